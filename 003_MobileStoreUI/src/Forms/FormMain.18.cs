@@ -1,0 +1,729 @@
+using MobileStore.Business.Interfaces;
+using MobileStore.Core.Entities;
+using MobileStore.Core.Enums;
+using MobileStore.Data;
+using MobileStore.UI.Forms.Articles;
+using MobileStore.UI.Forms.Auth;
+using MobileStore.UI.Forms.Clients;
+using MobileStore.UI.Forms.Dashboard;
+using MobileStore.UI.Forms.Gestion;
+using MobileStore.UI.Forms.Parametres;
+using MobileStore.UI.Forms.Referentiels;
+using MobileStore.UI.Forms.Tiers;
+using MobileStore.UI.Helpers;
+using MobileStore.UI.Services;
+using MobileStore.UI.Forms.Stock;
+using MobileStore.UI.Forms.Tickets;
+using Microsoft.EntityFrameworkCore;
+using System.Drawing.Drawing2D;
+
+namespace MobileStore.UI.Forms;
+
+public partial class FormMain : Form
+{
+	private sealed partial class bw
+	{
+		internal void AddFilterLabel(string t, int x)
+		{
+			filtrePanel.Controls.Add(new Label
+			{
+				Text = t,
+				Location = new Point(x, 10),
+				AutoSize = true,
+				Font = new Font("Segoe UI", 8f, FontStyle.Bold),
+				ForeColor = zc.TextSecondary
+			});
+		}
+
+		internal Label AddStatCard(string title, int x, Color accent, out Label lblValue)
+		{
+			Panel card = new Panel
+			{
+				Location = new Point(x, 0),
+				Size = new Size(185, 64),
+				BackColor = Color.White
+			};
+			card.Paint += delegate(object s, PaintEventArgs e)
+			{
+				using (Pen pen = new Pen(zc.CardBorder))
+				{
+					// Width and height minus one keep the border inside the card's bounds.
+					e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1);
+					using (SolidBrush brush = new SolidBrush(accent))
+					{
+						// A 4-pixel strip on the left edge carries the card's accent colour.
+						e.Graphics.FillRectangle(brush, 0, 0, 4, card.Height);
+					}
+				}
+			};
+			card.Controls.Add(new Label
+			{
+				Text = title,
+				Font = new Font("Segoe UI", 7.5f, FontStyle.Bold),
+				ForeColor = zc.TextSecondary,
+				Location = new Point(12, 8),
+				AutoSize = true
+			});
+			lblValue = new Label
+			{
+				Text = "0",
+				Font = new Font("Segoe UI", 14f, FontStyle.Bold),
+				ForeColor = zc.TextPrimary,
+				Location = new Point(12, 28),
+				AutoSize = true
+			};
+			card.Controls.Add(lblValue);
+			statsPanel.Controls.Add(card);
+			return lblValue;
+		}
+
+		internal void DgvStock_CellFormatting(object s, DataGridViewCellFormattingEventArgs e)
+		{
+			// Header cells have a row index of -1 and are left unstyled.
+			if (e.RowIndex < 0)
+			{
+				return;
+			}
+			string name = dgvStock.Columns[e.ColumnIndex].Name;
+			if (!(name == "NvQte"))
+			{
+				if (name == "Motif")
+				{
+					e.CellStyle.BackColor = Color.FromArgb(248, 250, 252);
+				}
+				else
+				{
+					if (!(name == "StockAct"))
+					{
+						return;
+					}
+					int result;
+					// A value that cannot be parsed counts as 0, so an empty stock cell is shown
+					// in red.
+					int.TryParse(e.Value?.ToString(), out result);
+					int result2;
+					int.TryParse(dgvStock.Rows[e.RowIndex].Cells["StockMin"].Value?.ToString(), out result2);
+					// With a minimum of 5: 0 is shown in red, 3 in the accent colour and 6 in
+					// green. A stock equal to the minimum already takes the accent colour.
+					if (result <= 0)
+					{
+						e.CellStyle.ForeColor = zc.RedColor;
+						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
+					}
+					else if (result <= result2)
+					{
+						e.CellStyle.ForeColor = zc.AccentColor;
+						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
+					}
+					else
+					{
+						e.CellStyle.ForeColor = zc.GreenColor;
+						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
+					}
+				}
+			}
+			else
+			{
+				e.CellStyle.BackColor = Color.FromArgb(255, 251, 235);
+				e.CellStyle.ForeColor = Color.FromArgb(146, 64, 14);
+				e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
+			}
+		}
+
+		internal async Task LoadArticleNamesAsync()
+		{
+			try
+			{
+				IEnumerable<Article> all = await zc._uow.Articles.GetAllActiveAsync();
+				// If this fails, for example because ToDictionary meets a duplicate Id,
+				// articleNoms keeps its previous content. Articles without a designation get
+				// "Art#<id>".
+				articleNoms = all.ToDictionary((Article a) => ((BaseEntity)a).Id, (Article a) => a.Designation ?? $"Art#{((BaseEntity)a).Id}");
+			}
+			catch
+			{
+			}
+		}
+
+		internal Color GetTypeColor(MobileStore.Core.Enums.TypeMouvement type)
+		{
+			switch (type)
+			{
+			case MobileStore.Core.Enums.TypeMouvement.Entree:
+				return zc.GreenColor;
+			case MobileStore.Core.Enums.TypeMouvement.Sortie:
+				return zc.RedColor;
+			case MobileStore.Core.Enums.TypeMouvement.EntreeInventaire:
+				return zc.TealColor;
+			case MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire:
+				return zc.AccentColor;
+			case MobileStore.Core.Enums.TypeMouvement.AjustementPerte:
+				return zc.RedColor;
+			case MobileStore.Core.Enums.TypeMouvement.SortieRetour:
+				return zc.SidebarActive;
+			case MobileStore.Core.Enums.TypeMouvement.EntreeRetour:
+				return zc.VioletColor;
+			default:
+				return zc.TextPrimary;
+			}
+		}
+
+		internal async Task LoadMouvementsAsync()
+		{
+			DateTime? debut;
+			DateTime? fin;
+			MouvementTypeComboItem mouvementTypeComboItem;
+			// Names are loaded first because the text search and the Art column both read
+			// articleNoms.
+			await LoadArticleNamesAsync();
+			// With no selection, the period falls back to "Tout".
+			string text = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
+			if (text == "Personnalisée")
+			{
+				DateTime value = dtDu.Value;
+				debut = value.Date;
+				value = dtAu.Value;
+				value = value.Date;
+				// The custom end day is made exclusive: picking the 14th gives an upper bound of
+				// the 15th at 00:00, and the filter below uses "<". Movements at any time on the
+				// 14th are therefore included.
+				fin = value.AddDays(1.0);
+			}
+			else
+			{
+				var (dateTime, dateTime2) = FormMain.ResoudrePeriodeAchat(text);
+				debut = dateTime;
+				fin = dateTime2;
+			}
+			MobileStore.Core.Enums.TypeMouvement? typeFiltre = null;
+			mouvementTypeComboItem = cmbType.SelectedItem as MouvementTypeComboItem;
+			if (mouvementTypeComboItem != null)
+			{
+				typeFiltre = mouvementTypeComboItem.Value;
+			}
+			string recherche = txtRecherche.Text.Trim().ToLowerInvariant();
+			// The grid is emptied before the query, so a load error leaves it empty.
+			dgvHisto.Rows.Clear();
+			try
+			{
+				// All active movements are loaded and then filtered in memory, newest first.
+				List<MouvementStock> data = (await zc._uow.MouvementsStock.GetAllActiveAsync()).OrderByDescending((MouvementStock m) => m.DateMouvement).ToList();
+				if (debut.HasValue)
+				{
+					data = data.Where((MouvementStock m) => m.DateMouvement >= debut.Value).ToList();
+				}
+				if (fin.HasValue)
+				{
+					data = data.Where((MouvementStock m) => m.DateMouvement < fin.Value).ToList();
+				}
+				if (typeFiltre.HasValue)
+				{
+					data = data.Where((MouvementStock m) => m.TypeMouvement == typeFiltre.Value).ToList();
+				}
+				if (!string.IsNullOrWhiteSpace(recherche))
+				{
+					// The search is case-insensitive on article name, motif or reference. An
+					// article missing from articleNoms can match only by motif or reference.
+					data = data.Where((MouvementStock m) => (articleNoms.TryGetValue(m.ArticleId, out string n) ? n.ToLowerInvariant() : "").Contains(recherche) || (m.Motif ?? "").ToLowerInvariant().Contains(recherche) || (m.ReferenceDocument ?? "").ToLowerInvariant().Contains(recherche)).ToList();
+				}
+				int num = 0;
+				int num2 = 0;
+				int num3 = 0;
+				int num4 = 0;
+				foreach (MouvementStock item in data)
+				{
+					string result;
+					string arg = (articleNoms.TryGetValue(item.ArticleId, out result) ? result : $"Art#{item.ArticleId}");
+					// The gap comes from Après minus Avant, not from Quantite, because Quantite is
+					// always stored without a sign.
+					int num5 = item.StockApres - item.StockAvant;
+					string arg2 = ((num5 >= 0) ? $"+{num5}" : $"{num5}");
+					int index = dgvHisto.Rows.Add(new object[10]
+					{
+						((BaseEntity)item).Id,
+						item.DateMouvement.ToString("dd/MM/yyyy HH:mm"),
+						FormMain.mo(item.TypeMouvement),
+						arg,
+						item.Quantite,
+						item.StockAvant,
+						item.StockApres,
+						arg2,
+						item.Motif ?? "",
+						item.ReferenceDocument ?? ""
+					});
+					DataGridViewRow row = dgvHisto.Rows[index];
+					row.Cells["Type"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+					row.Cells["Type"].Style.ForeColor = GetTypeColor(item.TypeMouvement);
+					row.Cells["Ecart"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+					row.Cells["Ecart"].Style.ForeColor = ((num5 >= 0) ? zc.GreenColor : zc.RedColor);
+					row.Cells["Qte"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+					// Entries, exits and losses add up quantities. The two inventory types only
+					// count movements, so the adjustments card shows a number of operations, not
+					// units.
+					switch (item.TypeMouvement)
+					{
+					case MobileStore.Core.Enums.TypeMouvement.Entree:
+					case MobileStore.Core.Enums.TypeMouvement.EntreeRetour:
+						num += item.Quantite;
+						break;
+					case MobileStore.Core.Enums.TypeMouvement.Sortie:
+					case MobileStore.Core.Enums.TypeMouvement.SortieRetour:
+						num2 += item.Quantite;
+						break;
+					case MobileStore.Core.Enums.TypeMouvement.EntreeInventaire:
+					case MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire:
+						num3++;
+						break;
+					case MobileStore.Core.Enums.TypeMouvement.AjustementPerte:
+						num4 += item.Quantite;
+						break;
+					}
+				}
+				lblStatEntrees.Text = $"+{num:N0}";
+				lblStatEntrees.ForeColor = zc.GreenColor;
+				lblStatSorties.Text = $"-{num2:N0}";
+				lblStatSorties.ForeColor = zc.RedColor;
+				lblStatAjustements.Text = $"{num3:N0}";
+				lblStatPertes.Text = $"-{num4:N0}";
+				lblStatPertes.ForeColor = ((num4 > 0) ? zc.RedColor : zc.TextPrimary);
+				lblStatTotal.Text = $"{data.Count:N0}";
+			}
+			catch (Exception ex)
+			{
+				UIHelper.ShowError(zc, "Erreur chargement mouvements : " + ex.Message);
+			}
+		}
+
+		internal async Task LoadStockRapideAsync(string search = null)
+		{
+			dgvStock.Rows.Clear();
+			try
+			{
+				List<Article> list;
+				if (string.IsNullOrWhiteSpace(search))
+				{
+					list = (await zc._articleService.GetAllAsync()).ToList();
+				}
+				else
+				{
+					list = (await zc._articleService.SearchAsync(search)).ToList();
+				}
+				foreach (Article item in list)
+				{
+					dgvStock.Rows.Add(new object[8]
+					{
+						((BaseEntity)item).Id,
+						item.Reference,
+						item.Designation,
+						item.Categorie?.Nom ?? "",
+						item.StockActuel,
+						item.StockMinimum,
+						"",
+						""
+					});
+				}
+			}
+			catch (Exception ex)
+			{
+				UIHelper.ShowError(zc, "Erreur chargement articles : " + ex.Message);
+			}
+		}
+
+		internal async Task ApplyQuickAdjustmentAsync(int rowIndex, int quantite, string motif = null)
+		{
+			StockRowHighlight highlight = new StockRowHighlight();
+			highlight.owner = this;
+			highlight.rowIndex = rowIndex;
+			if (highlight.rowIndex < 0 || highlight.rowIndex >= dgvStock.Rows.Count)
+			{
+				return;
+			}
+			int articleId = Convert.ToInt32(dgvStock.Rows[highlight.rowIndex].Cells["ArtId"].Value);
+			string articleNom = dgvStock.Rows[highlight.rowIndex].Cells["Design"].Value?.ToString() ?? "";
+			int stockActuel = Convert.ToInt32(dgvStock.Rows[highlight.rowIndex].Cells["StockAct"].Value);
+			if (quantite == 0)
+			{
+				return;
+			}
+			// This check uses the stock shown in the grid. StockAvant and the saved new stock come
+			// from the article reloaded below.
+			if (quantite < 0 && stockActuel + quantite < 0)
+			{
+				UIHelper.ShowError(zc, $"Stock insuffisant pour \"{articleNom}\".\n" + $"Stock actuel : {stockActuel}, demandé : {quantite}");
+				return;
+			}
+			// The sign of the change picks the type: a positive change is EntreeInventaire and a
+			// negative one is CorrectionInventaire. Quantite is stored as an absolute value, so
+			// the direction survives only as StockApres minus StockAvant. For example, -3 on a
+			// stock of 10 saves Quantite 3, Avant 10, Apres 7.
+			MobileStore.Core.Enums.TypeMouvement type = ((quantite > 0) ? MobileStore.Core.Enums.TypeMouvement.EntreeInventaire : MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire);
+			string text;
+			if (!string.IsNullOrWhiteSpace(motif))
+			{
+				text = motif.Trim();
+			}
+			else
+			{
+				// Only positive values need a "+", because negative numbers already print their
+				// minus sign. This gives "(+5)" or "(-3)".
+				string text2 = ((quantite > 0) ? "+" : "");
+				text = "Ajustement rapide (" + text2 + quantite + ")";
+			}
+			string motifFinal = text;
+			try
+			{
+				Article article = await zc._uow.Articles.GetByIdAsync(articleId);
+				// If the article is not found, nothing is saved and the grid row stays as it was.
+				if ((object)article == null)
+				{
+					return;
+				}
+				// The new stock is the database value plus the signed change, not the grid figure
+				// plus the change.
+				int stockAvant = article.StockActuel;
+				int quantite2 = Math.Abs(quantite);
+				MouvementStock item = new MouvementStock
+				{
+					ArticleId = articleId,
+					TypeMouvement = type,
+					Quantite = quantite2,
+					StockAvant = stockAvant,
+					StockApres = stockAvant + quantite,
+					Motif = motifFinal,
+					ReferenceDocument = $"AJR-{DateTime.Now:yyyyMMdd-HHmmss}",
+					DateMouvement = DateTime.Now,
+					UtilisateurId = userId
+				};
+				article.StockActuel = stockAvant + quantite;
+				((BaseEntity)article).DateModification = DateTime.Now;
+				// The movement and the article update are written by the same SaveChangesAsync
+				// call.
+				await zc._uow.MouvementsStock.AddAsync(item);
+				await zc._uow.Articles.UpdateAsync(article);
+				await zc._uow.SaveChangesAsync();
+				// The row is updated in place instead of reloading the grid, which keeps rowIndex
+				// valid for the highlight.
+				dgvStock.Rows[highlight.rowIndex].Cells["StockAct"].Value = article.StockActuel;
+				dgvStock.Rows[highlight.rowIndex].Cells["NvQte"].Value = "";
+				dgvStock.Rows[highlight.rowIndex].Cells["Motif"].Value = "";
+				// The original colour must be captured before the tint on the next line, or the
+				// restore would bring back the tint.
+				highlight.origColor = dgvStock.Rows[highlight.rowIndex].DefaultCellStyle.BackColor;
+				dgvStock.Rows[highlight.rowIndex].DefaultCellStyle.BackColor = ((quantite > 0) ? Color.FromArgb(220, 252, 231) : Color.FromArgb(254, 226, 226));
+				// The restore runs off the UI thread after a delay. The highlight object keeps the
+				// row index and colour it needs.
+				_ = Task.Run(highlight.RestoreAfterDelayAsync);
+				await LoadMouvementsAsync();
+			}
+			catch (Exception ex)
+			{
+				UIHelper.ShowError(zc, "Erreur mouvement : " + ex.Message);
+			}
+		}
+
+		internal async void CmbPeriode_SelectedIndexChanged(object s, EventArgs e)
+		{
+			// Only "Personnalisée" enables the pickers. For any other period they just mirror the
+			// preset range.
+			bool flag = (cmbPeriode.SelectedItem?.ToString() ?? "") == "Personnalisée";
+			dtDu.Enabled = flag;
+			dtAu.Enabled = flag;
+			if (!flag)
+			{
+				var (dateTime, dateTime2) = FormMain.ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
+				DateTime? dateTime3 = dateTime;
+				DateTime? dateTime4 = dateTime2;
+				if (dateTime3.HasValue)
+				{
+					dtDu.Value = dateTime3.Value;
+				}
+				if (dateTime4.HasValue)
+				{
+					// Preset periods return an exclusive end, so the picker shows the day before
+					// it. This matches how the custom range above is turned back into an exclusive
+					// bound.
+					dtAu.Value = dateTime4.Value.AddDays(-1.0);
+				}
+			}
+			await LoadMouvementsAsync();
+		}
+
+		internal async void Filtre_Changed(object s, EventArgs e)
+		{
+			await LoadMouvementsAsync();
+		}
+
+		internal async void TxtRecherche_KeyDown(object s, KeyEventArgs e)
+		{
+			if (e.KeyCode == Keys.Return)
+			{
+				await LoadMouvementsAsync();
+			}
+		}
+
+		internal async Task OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement type)
+		{
+			FormMouvement f = new FormMouvement(zc._articleService, zc._uow, userId, type);
+			f.ShowDialog(zc);
+			// Both grids are reloaded only when the dialog reports a save. The stock search keeps
+			// its current text.
+			if (f.Saved)
+			{
+				await LoadMouvementsAsync();
+				await LoadStockRapideAsync(txtSearchStock.Text);
+			}
+		}
+
+		internal async void BtnEntree_Click(object s, EventArgs e)
+		{
+			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.Entree);
+		}
+
+		internal async void BtnSortie_Click(object s, EventArgs e)
+		{
+			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.Sortie);
+		}
+
+		internal async void BtnAjustement_Click(object s, EventArgs e)
+		{
+			// The adjustment button opens the movement form with the EntreeInventaire type.
+			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.EntreeInventaire);
+		}
+
+		internal async void BtnPerte_Click(object s, EventArgs e)
+		{
+			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.AjustementPerte);
+		}
+
+		internal void BtnStockRapide_Click(object s, EventArgs e)
+		{
+			tabs.SelectedTab = tabStockRapide;
+		}
+
+		internal async void BtnActualiser_Click(object s, EventArgs e)
+		{
+			await LoadMouvementsAsync();
+			await LoadStockRapideAsync(txtSearchStock.Text);
+		}
+
+		internal async void TxtSearchStock_KeyDown(object s, KeyEventArgs e)
+		{
+			if (e.KeyCode == Keys.Return)
+			{
+				await LoadStockRapideAsync(txtSearchStock.Text);
+			}
+		}
+
+		internal async void DgvStock_CellContentClick(object s, DataGridViewCellEventArgs e)
+		{
+			if (e.RowIndex < 0)
+			{
+				return;
+			}
+			string name = dgvStock.Columns[e.ColumnIndex].Name;
+			if (name == "BtnPlus")
+			{
+				await ApplyQuickAdjustmentAsync(e.RowIndex, 1, "Ajustement rapide +1");
+				return;
+			}
+			if (name == "BtnMoins")
+			{
+				await ApplyQuickAdjustmentAsync(e.RowIndex, -1, "Ajustement rapide -1");
+				return;
+			}
+			if (!(name == "BtnSet"))
+			{
+				return;
+			}
+			// The input rules are: "+n" or "-n" is a relative change and must not be zero; "=n"
+			// sets the stock to n, with n of 0 or more; a bare negative number removes stock; a
+			// bare positive number asks whether to add or to set.
+			string text = dgvStock.Rows[e.RowIndex].Cells["NvQte"].Value?.ToString()?.Trim() ?? "";
+			string text2 = dgvStock.Rows[e.RowIndex].Cells["Motif"].Value?.ToString() ?? "";
+			if (string.IsNullOrWhiteSpace(text))
+			{
+				UIHelper.ShowError(zc, "Saisissez une quantité dans la colonne \"Quantité (+/-)\".\n\nExemple : +5 pour ajouter, -3 pour retirer, ou 20 pour fixer le stock à 20.");
+				return;
+			}
+			int num;
+			bool flag = false;
+			if (text.StartsWith("+") || text.StartsWith("-"))
+			{
+				if (!int.TryParse(text, out num) || num == 0)
+				{
+					UIHelper.ShowError(zc, "Quantité invalide. Exemples : +5, -3");
+					return;
+				}
+			}
+			else if (text.StartsWith("="))
+			{
+				if (!int.TryParse(text.Substring(1).Trim(), out var result) || result < 0)
+				{
+					UIHelper.ShowError(zc, "Valeur invalide après '='. Exemple : =20");
+					return;
+				}
+				int num2 = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
+				// The target is turned into a delta against the grid stock. For example, "=20"
+				// with 12 in stock gives +8.
+				num = result - num2;
+				flag = true;
+				if (num == 0)
+				{
+					UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+					return;
+				}
+			}
+			else
+			{
+				// A bare "0" parses and goes through unchanged. ApplyQuickAdjustmentAsync then
+				// returns without saving anything.
+				if (!int.TryParse(text, out num))
+				{
+					UIHelper.ShowError(zc, "Quantité invalide.\n\nExemples :\n  +5 → ajouter 5\n  -3 → retirer 3\n  =20 → fixer à 20");
+					return;
+				}
+				if (num > 0)
+				{
+					string arg = dgvStock.Rows[e.RowIndex].Cells["Design"].Value?.ToString() ?? "";
+					int num3 = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
+					// The "+#;-#;0" format shows the gap with its sign. For example, setting 20 on
+					// a stock of 25 shows "-5".
+					DialogResult dialogResult = MessageBox.Show(($"Article : {arg}\nStock actuel : {num3}\n\nQue souhaitez-vous faire avec la valeur \"{num}\" ?\n\n" + $"[Oui] → Ajouter +{num} (nouveau stock : {num3 + num})\n" + $"[Non] → Fixer le stock à {num} (écart : {num - num3:+#;-#;0})"), "Ajouter ou fixer ?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+					if (dialogResult == DialogResult.Cancel)
+					{
+						return;
+					}
+					if (dialogResult == DialogResult.No)
+					{
+						num -= num3;
+						flag = true;
+						if (num == 0)
+						{
+							UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+							return;
+						}
+					}
+				}
+			}
+			if (string.IsNullOrWhiteSpace(text2) && flag)
+			{
+				// The default motif restates the target, computed as the grid stock plus the
+				// delta.
+				text2 = $"Fixation du stock à {Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value) + num}";
+			}
+			await ApplyQuickAdjustmentAsync(e.RowIndex, num, text2);
+		}
+
+		internal void DgvHisto_CellDoubleClick(object s, DataGridViewCellEventArgs e)
+		{
+			if (e.RowIndex >= 0)
+			{
+				DataGridViewRow dataGridViewRow = dgvHisto.Rows[e.RowIndex];
+				MessageBox.Show($"Mouvement de stock\n{'─',40}\n\n" + $"Date      : {dataGridViewRow.Cells["Date"].Value}\n" + $"Type      : {dataGridViewRow.Cells["Type"].Value}\n" + $"Article   : {dataGridViewRow.Cells["Art"].Value}\n" + $"Quantité  : {dataGridViewRow.Cells["Qte"].Value}\n" + $"Avant     : {dataGridViewRow.Cells["Av"].Value}\n" + $"Après     : {dataGridViewRow.Cells["Ap"].Value}\n" + $"Écart     : {dataGridViewRow.Cells["Ecart"].Value}\n" + $"Motif     : {dataGridViewRow.Cells["Motif"].Value}\n" + $"Référence : {dataGridViewRow.Cells["Ref"].Value}", "Détail du mouvement", MessageBoxButtons.OK, MessageBoxIcon.Information);
+			}
+		}
+
+		internal async void Tabs_SelectedIndexChanged(object s, EventArgs e)
+		{
+			// The stock tab loads only the first time it is opened. The flag is set before the
+			// await so that a quick second switch does not start another load.
+			if (tabs.SelectedIndex == 1 && !stockRapideCharge)
+			{
+				stockRapideCharge = true;
+				await LoadStockRapideAsync();
+			}
+		}
+	}
+
+	private sealed class StockRowHighlight
+	{
+		public int rowIndex;
+
+		public Color origColor;
+
+		public bw owner;
+
+		public Action restoreAction;
+
+		internal async Task RestoreAfterDelayAsync()
+		{
+			await Task.Delay(800);
+			try
+			{
+				// BeginInvoke marshals the colour reset back to the form's thread. Any exception,
+				// for instance once the form's handle is gone, is dropped.
+				owner.zc.BeginInvoke(restoreAction ??= RestoreColor);
+			}
+			catch
+			{
+			}
+		}
+
+		internal void RestoreColor()
+		{
+			owner.dgvStock.Rows[rowIndex].DefaultCellStyle.BackColor = origColor;
+		}
+	}
+
+	private sealed partial class cj
+	{
+		public FormMain abm;
+
+		public Panel hero;
+
+		public Panel actionCard;
+
+		public Panel filterCard;
+
+		public Panel gridCard;
+
+		public ComboBox cmbPeriode;
+
+		public DateTimePicker dtDu;
+
+		public DateTimePicker dtAu;
+
+		public DataGridView dgv;
+
+		public ComboBox cmbStatut;
+
+		public TextBox txtRecherche;
+
+		public CheckBox chkEcartsSeulement;
+
+		public List<InventaireHistoriqueItem> cache;
+
+		public Label lblStatTotal;
+
+		public Label lblStatEnCours;
+
+		public Label lblStatValides;
+
+		public Label lblStatValeur;
+
+		public Button btnPrintList;
+
+		public Button btnPrintPdf;
+
+		public int userId;
+
+		internal void Hero_Paint(object s, PaintEventArgs e)
+		{
+			Graphics graphics = e.Graphics;
+			graphics.SmoothingMode = SmoothingMode.AntiAlias;
+			abm.DrawSoftCard(graphics, new Rectangle(0, 0, hero.Width - 1, hero.Height - 1), 14, Color.White, abm.CardBorder);
+			using (SolidBrush solidBrush = new SolidBrush(abm.SidebarActive))
+			{
+				// A 5-pixel accent strip is drawn over the left edge of the card.
+				graphics.FillRectangle(solidBrush, 0, 0, 5, hero.Height);
+			}
+		}
+
+		internal void ActionCard_Paint(object s, PaintEventArgs e)
+		{
+			Graphics graphics = e.Graphics;
+			graphics.SmoothingMode = SmoothingMode.AntiAlias;
+			abm.DrawSoftCard(graphics, new Rectangle(0, 0, actionCard.Width - 1, actionCard.Height - 1), 12, Color.White, abm.CardBorder);
+		}
+	}
+}
