@@ -325,8 +325,7 @@ namespace MobileStore.Business.Services
 
         /// <summary>
         /// The type decides whether quantite is added or removed. Removal types throw when stock
-        /// would drop below zero, and nothing is saved. Any other type leaves the stock unchanged
-        /// but still records a movement.
+        /// would drop below zero, and nothing is saved.
         /// </summary>
         public async Task UpdateStockAsync(int articleId, int quantite,
             TypeMouvement type, int utilisateurId,
@@ -342,6 +341,10 @@ namespace MobileStore.Business.Services
                 case TypeMouvement.Entree:
                 case TypeMouvement.RetourClient:
                 case TypeMouvement.Regularisation:
+                case TypeMouvement.AjustementPositif:
+                case TypeMouvement.CorrectionPositive:
+                case TypeMouvement.EntreeInventaire:
+                case TypeMouvement.EntreeRetour:
                     article.StockActuel += quantite;
                     break;
 
@@ -350,6 +353,14 @@ namespace MobileStore.Business.Services
                 case TypeMouvement.Perte:
                 case TypeMouvement.Vol:
                 case TypeMouvement.PertOu_Casse:
+                case TypeMouvement.Vente:
+                case TypeMouvement.RetourFournisseur:
+                case TypeMouvement.AjustementNegatif:
+                case TypeMouvement.CorrectionNegative:
+                case TypeMouvement.CorrectionInventaire:
+                case TypeMouvement.AjustementPerte:
+                case TypeMouvement.SortieRetour:
+                case TypeMouvement.SortieReparation:
                     if (article.StockActuel < quantite)
                         throw new InvalidOperationException(
                             $"Stock insuffisant. Disponible : {article.StockActuel}, Demandé : {quantite}");

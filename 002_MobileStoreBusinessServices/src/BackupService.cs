@@ -74,7 +74,7 @@ namespace MobileStore.Business.Services
 
             // 1. Extraire le nom de la base depuis la chaîne de connexion
             var connBuilder = new SqlConnectionStringBuilder(
-                _db.Database.GetConnectionString() ?? throw new InvalidOperationException("Connection string introuvable."));
+                _db.Database.GetDbConnection().ConnectionString ?? throw new InvalidOperationException("Connection string introuvable."));
 
             var dbName = connBuilder.InitialCatalog;
             // Names cannot be parameters, so the name goes inside brackets with every ] doubled;

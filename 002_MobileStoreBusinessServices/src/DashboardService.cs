@@ -39,8 +39,8 @@ namespace MobileStore.Business.Services
 
             // Any status other than delivered or irreparable counts as an open repair.
             data.ReparationsEnCours = await _uow.Reparations.CountAsync(
-                r => r.Statut != Core.Enums.StatutReparation.Livree &&
-                     r.Statut != Core.Enums.StatutReparation.Irreparable);
+                r => r.Statut != Core.Enums.StatutReparation.Livre &&
+                     r.Statut != Core.Enums.StatutReparation.Abandonne);
 
             // Counted without any filter.
             data.TotalClients = await _uow.Clients.CountAsync();

@@ -177,7 +177,7 @@ namespace MobileStore.Business.Services
                 {
                     if (_listener == null) break;
 
-                    var client = await _listener.AcceptTcpClientAsync(ct);
+                    var client = await _listener.AcceptTcpClientAsync();
                     _ = Task.Run(() => HandleClient(client, ct), ct);
                 }
                 catch (OperationCanceledException)
@@ -209,15 +209,8 @@ namespace MobileStore.Business.Services
                         networkStream,
                         leaveInnerStreamOpen: false);
 
-                    var serverOptions = new SslServerAuthenticationOptions
-                    {
-                        ServerCertificate = _certificate,
-                        ClientCertificateRequired = false,
-                        EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
-                        CertificateRevocationCheckMode = X509RevocationMode.NoCheck
-                    };
-
-                    await sslStream.AuthenticateAsServerAsync(serverOptions, ct);
+                    // Certificat serveur, pas de certificat client, TLS 1.2/1.3, sans contrôle de révocation.
+                    await sslStream.AuthenticateAsServerAsync(_certificate, false, SslProtocols.Tls12 | SslProtocols.Tls13, false);
 
                     var request = await ReadHttpRequestAsync(sslStream, ct);
 
@@ -309,7 +302,7 @@ namespace MobileStore.Business.Services
 
             while (true)
             {
-                var read = await stream.ReadAsync(buffer.AsMemory(0, buffer.Length), ct);
+                var read = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
 
                 if (read <= 0)
                     return null;
@@ -379,7 +372,7 @@ namespace MobileStore.Business.Services
                 while (remaining > 0)
                 {
                     var toRead = Math.Min(buffer.Length, remaining);
-                    var read = await stream.ReadAsync(buffer.AsMemory(0, toRead), ct);
+                    var read = await stream.ReadAsync(buffer, 0, toRead, ct);
 
                     if (read <= 0)
                         break;
@@ -428,10 +421,10 @@ namespace MobileStore.Business.Services
 
             var headerBytes = Encoding.UTF8.GetBytes(headerBuilder.ToString());
 
-            await stream.WriteAsync(headerBytes.AsMemory(), ct);
+            await stream.WriteAsync(headerBytes, 0, headerBytes.Length, ct);
 
             if (responseBytes.Length > 0)
-                await stream.WriteAsync(responseBytes.AsMemory(), ct);
+                await stream.WriteAsync(responseBytes, 0, responseBytes.Length, ct);
 
             await stream.FlushAsync(ct);
         }

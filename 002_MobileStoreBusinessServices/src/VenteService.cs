@@ -93,7 +93,7 @@ namespace MobileStore.Business.Services
                 // Each line is taken out of stock under the invoice number as reference.
                 await _articleService.UpdateStockAsync(
                     ligne.ArticleId, ligne.Quantite,
-                    TypeMouvement.SORTIE_VENTE,
+                    TypeMouvement.Vente,
                     utilisateurId,
                     "Vente",
                     vente.NumeroFacture);
@@ -144,7 +144,7 @@ namespace MobileStore.Business.Services
             var paiement = new Paiement
             {
                 NumeroPaiement    = await GenererNumeroPaiementAsync(),
-                TypePaiement      = TypePaiement.RECU,
+                TypePaiement      = TypePaiement.Encaissement,
                 ModePaiement      = mode,
                 Montant           = montant,
                 VenteId           = venteId,
@@ -162,7 +162,7 @@ namespace MobileStore.Business.Services
             else if (vente.MontantPaye > 0)
                 vente.Statut = StatutVente.PARTIEL;
 
-            if (vente.ClientId.HasValue && mode == ModePaiement.CREDIT)
+            if (vente.ClientId.HasValue && mode == ModePaiement.Credit)
             {
                 var client = await _uow.Clients.GetByIdAsync(vente.ClientId.Value);
                 if (client != null)
@@ -195,12 +195,12 @@ namespace MobileStore.Business.Services
                 {
                     await _articleService.UpdateStockAsync(
                         ligne.ArticleId, ligne.Quantite,
-                        TypeMouvement.ENTREE_RETOUR,
+                        TypeMouvement.RetourClient,
                         utilisateurId, "Annulation vente", vente.NumeroFacture);
                 }
             }
 
-            vente.Statut = StatutVente.ANNULE;
+            vente.Statut = StatutVente.Annulee;
             await _uow.Ventes.UpdateAsync(vente);
             await _uow.SaveChangesAsync();
             return vente;

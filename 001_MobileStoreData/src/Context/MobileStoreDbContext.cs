@@ -500,7 +500,7 @@ namespace MobileStore.Data.Context
                     Prenom = "Système",
                     Login = "admin",
                     MotDePasseHash = "$2a$11$kDJ5eA/cMmg833eD6RTEgeLln1K6YcbMAb8Ig1PAGf/5pTdr3mbGG",
-                    Role = RoleUtilisateur.Admin,
+                    Role = RoleUtilisateur.Administrateur,
                     EstActif = true
                 }
             );

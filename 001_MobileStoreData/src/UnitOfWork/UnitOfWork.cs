@@ -1,0 +1,54 @@
+using MobileStore.Core.Entities;
+using MobileStore.Core.Interfaces;
+using MobileStore.Data.Context;
+using MobileStore.Data.Repositories;
+
+namespace MobileStore.Data.UnitOfWork;
+
+/// <summary>Un dépôt par ensemble, tous sur le même contexte ; SaveChangesAsync les enregistre ensemble.</summary>
+public class UnitOfWork : IUnitOfWork
+{
+    private readonly MobileStoreDbContext _context;
+
+    public UnitOfWork(MobileStoreDbContext context)
+    {
+        _context = context;
+        Articles = new Repository<Article>(context);
+        Categories = new Repository<Categorie>(context);
+        Clients = new Repository<Client>(context);
+        CommandesFournisseurs = new Repository<CommandeFournisseur>(context);
+        Depenses = new Repository<Depense>(context);
+        Fournisseurs = new Repository<Fournisseur>(context);
+        IMEIs = new Repository<ArticleIMEI>(context);
+        Inventaires = new Repository<Inventaire>(context);
+        LignesInventaire = new Repository<LigneInventaire>(context);
+        LignesVente = new Repository<LigneVente>(context);
+        MouvementsStock = new Repository<MouvementStock>(context);
+        Paiements = new Repository<Paiement>(context);
+        PiecesReparation = new Repository<PieceReparation>(context);
+        Reparations = new Repository<Reparation>(context);
+        Utilisateurs = new Repository<Utilisateur>(context);
+        Ventes = new Repository<Vente>(context);
+    }
+
+    public IRepository<Article> Articles { get; }
+    public IRepository<Categorie> Categories { get; }
+    public IRepository<Client> Clients { get; }
+    public IRepository<CommandeFournisseur> CommandesFournisseurs { get; }
+    public IRepository<Depense> Depenses { get; }
+    public IRepository<Fournisseur> Fournisseurs { get; }
+    public IRepository<ArticleIMEI> IMEIs { get; }
+    public IRepository<Inventaire> Inventaires { get; }
+    public IRepository<LigneInventaire> LignesInventaire { get; }
+    public IRepository<LigneVente> LignesVente { get; }
+    public IRepository<MouvementStock> MouvementsStock { get; }
+    public IRepository<Paiement> Paiements { get; }
+    public IRepository<PieceReparation> PiecesReparation { get; }
+    public IRepository<Reparation> Reparations { get; }
+    public IRepository<Utilisateur> Utilisateurs { get; }
+    public IRepository<Vente> Ventes { get; }
+
+    public Task<int> SaveChangesAsync() => _context.SaveChangesAsync();
+
+    public void Dispose() => _context.Dispose();
+}

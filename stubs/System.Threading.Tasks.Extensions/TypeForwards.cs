@@ -1,0 +1,20 @@
+// Stand-in de System.Threading.Tasks.Extensions : uniquement des renvois de types vers mscorlib (Mono).
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Threading.Tasks.Sources;
+
+[assembly: AssemblyVersion("4.2.0.1")]
+[assembly: TypeForwardedTo(typeof(ValueTask))]
+[assembly: TypeForwardedTo(typeof(ValueTask<>))]
+[assembly: TypeForwardedTo(typeof(IValueTaskSource))]
+[assembly: TypeForwardedTo(typeof(IValueTaskSource<>))]
+[assembly: TypeForwardedTo(typeof(ValueTaskSourceOnCompletedFlags))]
+[assembly: TypeForwardedTo(typeof(ValueTaskSourceStatus))]
+[assembly: TypeForwardedTo(typeof(AsyncMethodBuilderAttribute))]
+[assembly: TypeForwardedTo(typeof(AsyncValueTaskMethodBuilder))]
+[assembly: TypeForwardedTo(typeof(AsyncValueTaskMethodBuilder<>))]
+[assembly: TypeForwardedTo(typeof(ConfiguredValueTaskAwaitable))]
+[assembly: TypeForwardedTo(typeof(ConfiguredValueTaskAwaitable<>))]
+[assembly: TypeForwardedTo(typeof(ValueTaskAwaiter))]
+[assembly: TypeForwardedTo(typeof(ValueTaskAwaiter<>))]
