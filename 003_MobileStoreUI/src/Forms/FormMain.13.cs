@@ -1,5 +1,4 @@
 using MobileStore.Business.Services;
-using MobileStore.Data.Entities;
 using MobileStore.UI.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 

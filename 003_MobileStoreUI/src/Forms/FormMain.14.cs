@@ -5,10 +5,8 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using MobileStore.Core.Models;
 using MobileStore.Data.Context;
 using MobileStore.UI.Helpers;
-using MobileStore.UI.Tabs;
 
 namespace MobileStore.UI.Forms;
 

@@ -31,7 +31,7 @@ namespace MobileStore.UI.Forms
             // Paiement, not deleted), so the list totals and the history grid count the same
             // payments.
             var toutesPaiements = (await _uow.Paiements.FindAsync(
-                p => !p.EstSupprime && p.TypePaiement == TypeTransaction.Paiement && p.VenteId != null)).ToList();
+                p => !p.EstSupprime && p.TypePaiement == TypePaiement.Encaissement && p.VenteId != null)).ToList();
             var toutesLignes = (await _uow.LignesVente.FindAsync(l => !l.EstSupprime)).ToList();
 
             // === Construire les dictionnaires pour accès O(1) ===
@@ -247,7 +247,7 @@ namespace MobileStore.UI.Forms
                 if (item.Id == 0) return;
 
                 var paiements = await _uow.Paiements.FindAsync(
-                    p => p.VenteId == item.Id && !p.EstSupprime && p.TypePaiement == TypeTransaction.Paiement);
+                    p => p.VenteId == item.Id && !p.EstSupprime && p.TypePaiement == TypePaiement.Encaissement);
                 // The grid is cleared before refilling, so reloading after a new payment does not
                 // duplicate rows.
                 dgvPaiements.Rows.Clear();
@@ -296,7 +296,7 @@ namespace MobileStore.UI.Forms
             btnRecuPaie.Click += async (s, e) =>
             {
                 var histP = (await _uow.Paiements.FindAsync(
-                    p => p.VenteId == item.Id && !p.EstSupprime && p.TypePaiement == TypeTransaction.Paiement)).ToList();
+                    p => p.VenteId == item.Id && !p.EstSupprime && p.TypePaiement == TypePaiement.Encaissement)).ToList();
                 if (histP.Count == 0)
                 {
                     MessageBox.Show("Aucun paiement enregistre.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);

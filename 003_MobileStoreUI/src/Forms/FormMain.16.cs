@@ -76,7 +76,7 @@ namespace MobileStore.UI.Forms
                     TypeMouvement.AjustementNegatif => "Ajustement -",
                     TypeMouvement.Perte => "Perte / Vol",
                     TypeMouvement.Vente => "Vente",
-                    TypeMouvement.Retour => "Retour",
+                    TypeMouvement.RetourClient => "Retour",
                     _ => Value.ToString()
                 };
             }
@@ -94,7 +94,7 @@ namespace MobileStore.UI.Forms
             TypeMouvement.AjustementNegatif => "Ajustement -",
             TypeMouvement.Perte => "Perte / Vol",
             TypeMouvement.Vente => "Vente",
-            TypeMouvement.Retour => "Retour",
+            TypeMouvement.RetourClient => "Retour",
             _ => type.ToString()
         };
 
@@ -180,7 +180,7 @@ namespace MobileStore.UI.Forms
             internal decimal SelectMontantPaye(VenteListeItem x) => x.MontantPaye;
 
             internal decimal SelectResteAPayer(VenteListeItem x) => x.ResteAPayer;
-            internal bool IsInventaireOuvert(InventaireHistoriqueItem x) => x.Statut == StatutInventaire.Ouvert;
+            internal bool IsInventaireOuvert(InventaireHistoriqueItem x) => x.Statut == StatutInventaire.EnCours;
             internal bool IsInventaireValide(InventaireHistoriqueItem x) => x.Statut == StatutInventaire.Valide;
 
             internal decimal SelectValeurEcarts(InventaireHistoriqueItem x) => x.ValeurEcarts;

@@ -496,7 +496,7 @@ public partial class FormMain : Form
                     // The payment mode shown on the receipt comes from the last payment in the
                     // order FindAsync returns them, with no ordering applied. It falls back to
                     // Cash when there is none.
-                    var md2 = pays2.LastOrDefault()?.ModePaiement ?? ModePaiement.Cash;
+                    var md2 = pays2.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
                     var path2 = await _recuPdfService.GenererRecuAsync(v2, ligs2, it.Client,
                         md2,
                         _authService.UtilisateurConnecte?.NomComplet ?? "Caissier",
@@ -568,7 +568,7 @@ public partial class FormMain : Form
                     if (vente == null) return;
                     var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id);
                     var paiements = (await _uow.Paiements.FindAsync(p => !p.EstSupprime && p.VenteId == v.Id && p.TypePaiement == TypePaiement.Encaissement)).ToList();
-                    var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Cash;
+                    var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
                     string resteStr = v.ResteAPayer > 0 ? $" | Reste: {v.ResteAPayer:N0} {devise}" : "";
                     var path = await _recuPdfService.GenererRecuAsync(
                         vente, lignes, v.Client,
@@ -603,7 +603,7 @@ public partial class FormMain : Form
                     if (vente == null) return;
                     var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id);
                     var paiements = (await _uow.Paiements.FindAsync(p => !p.EstSupprime && p.VenteId == v.Id && p.TypePaiement == TypePaiement.Encaissement)).ToList();
-                    var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Cash;
+                    var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
 
                     var pdfPath = await _recuPdfService.GenererRecuAsync(
                         vente, lignes, v.Client,
@@ -819,7 +819,7 @@ public partial class FormMain : Form
                 // The receipt recomputes the paid and remaining amounts from the sale as stored,
                 // not from the item. This way it reflects payments made since the list was loaded.
                 decimal resteRestant = Math.Max(0, vente.MontantTTC - totalVerse);
-                var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Cash;
+                var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
 
                 var path = await _recuPdfService.GenererRecuAsync(
                     vente, lignes, item.Client,
@@ -964,9 +964,9 @@ public partial class FormMain : Form
             Font = new Font("Segoe UI", 10f),
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
         };
-        cmbMode.Items.Add(new ModePaiementComboItem("Especes", ModePaiement.Cash));
-        cmbMode.Items.Add(new ModePaiementComboItem("Mobile Money (M-Pesa / Airtel)", ModePaiement.MobileMoney));
-        cmbMode.Items.Add(new ModePaiementComboItem("Carte bancaire", ModePaiement.Carte));
+        cmbMode.Items.Add(new ModePaiementComboItem("Especes", ModePaiement.Especes));
+        cmbMode.Items.Add(new ModePaiementComboItem("Mobile Money (M-Pesa / Airtel)", ModePaiement.OrangeMoney));
+        cmbMode.Items.Add(new ModePaiementComboItem("Carte bancaire", ModePaiement.CarteBancaire));
         cmbMode.Items.Add(new ModePaiementComboItem("Virement bancaire", ModePaiement.Virement));
         cmbMode.Items.Add(new ModePaiementComboItem("Cheque", ModePaiement.Cheque));
         cmbMode.SelectedIndex = 0;

@@ -1,19 +1,12 @@
-using MobileStore.Business.Interfaces;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
 using MobileStore.Data;
 using MobileStore.UI.Forms.Articles;
 using MobileStore.UI.Forms.Auth;
 using MobileStore.UI.Forms.Clients;
-using MobileStore.UI.Forms.Dashboard;
-using MobileStore.UI.Forms.Gestion;
-using MobileStore.UI.Forms.Parametres;
-using MobileStore.UI.Forms.Referentiels;
-using MobileStore.UI.Forms.Tiers;
 using MobileStore.UI.Helpers;
 using MobileStore.UI.Services;
 using MobileStore.UI.Forms.Stock;
-using MobileStore.UI.Forms.Tickets;
 using Microsoft.EntityFrameworkCore;
 using System.Drawing.Drawing2D;
 

@@ -4,16 +4,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.EntityFrameworkCore;
-using MobileStore.Core.DTOs;
+
 using MobileStore.Core.Entities;
 using MobileStore.UI.Forms.Inventaire;
-using MobileStore.UI.Forms.Commercial;
-using MobileStore.UI.Forms.Admin;
-using MobileStore.UI.Forms.Rapports;
 using MobileStore.UI.Helpers;
 using MobileStore.Core.Enums;
 using MobileStore.Business.Services;
-using MobileStore.Business.Services.Interfaces;
 using MobileStore.Data.Repositories;
 
 namespace MobileStore.UI.Forms

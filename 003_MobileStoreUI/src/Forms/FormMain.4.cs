@@ -50,8 +50,8 @@ namespace MobileStore.UI.Forms
             cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.Especes, "Espèces"));
             cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.OrangeMoney, "Orange Money"));
             cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.Wave, "Wave"));
-            cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.MTN, "MTN Money"));
-            cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.Carte, "Carte bancaire"));
+            cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.MtnMoney, "MTN Money"));
+            cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.CarteBancaire, "Carte bancaire"));
             cmbMode.Items.Add(new ModePaiementComboItem(Core.Enums.ModePaiement.Credit, "Crédit client"));
             cmbMode.SelectedIndex = 0;
 

@@ -1,8 +1,4 @@
 using MobileStore.Core.Enums;
-using MobileStore.Core.Exceptions;
-using MobileStore.Core.Interfaces.IServices;
-using MobileStore.Core.Interfaces.IServices.IBusiness;
-using MobileStore.Core.Interfaces.IRepositories;
 using MobileStore.UI.Helpers;
 using MobileStore.Core.Entities;
 using MobileStore.Business.Services;
@@ -140,7 +136,7 @@ public partial class FormMain : Form
 
         split.Panel2.Controls.Add(new Label { Text = "MODE DE PAIEMENT", Font = new Font("Segoe UI", 8, FontStyle.Bold), ForeColor = TextSecondary, Location = new Point(0, y), AutoSize = true }); y += 22;
         var cmbModePaiement = new ComboBox { Location = new Point(0, y), Size = new Size(280, 28), Font = new Font("Segoe UI", 10), DropDownStyle = ComboBoxStyle.DropDownList };
-        cmbModePaiement.Items.AddRange(new object[] { new ModePaiementComboItem(ModePaiement.Especes, "Especes"), new ModePaiementComboItem(ModePaiement.OrangeMoney, "Orange Money"), new ModePaiementComboItem(ModePaiement.Wave, "Wave"), new ModePaiementComboItem(ModePaiement.MtnMoney, "MTN Money"), new ModePaiementComboItem(ModePaiement.CarteBancaire, "Carte bancaire"), new ModePaiementComboItem(ModePaiement.CreditClient, "Credit client") });
+        cmbModePaiement.Items.AddRange(new object[] { new ModePaiementComboItem(ModePaiement.Especes, "Especes"), new ModePaiementComboItem(ModePaiement.OrangeMoney, "Orange Money"), new ModePaiementComboItem(ModePaiement.Wave, "Wave"), new ModePaiementComboItem(ModePaiement.MtnMoney, "MTN Money"), new ModePaiementComboItem(ModePaiement.CarteBancaire, "Carte bancaire"), new ModePaiementComboItem(ModePaiement.Credit, "Credit client") });
         cmbModePaiement.SelectedIndex = 0; split.Panel2.Controls.Add(cmbModePaiement); y += 38;
 
         split.Panel2.Controls.Add(new Label { Text = "MONTANT RECU", Font = new Font("Segoe UI", 8, FontStyle.Bold), ForeColor = TextSecondary, Location = new Point(0, y), AutoSize = true }); y += 20;

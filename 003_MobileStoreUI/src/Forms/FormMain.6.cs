@@ -6,7 +6,6 @@ using MobileStore.Business.Services;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
 using MobileStore.UI.Helpers;
-using MobileStore.UI.Theme;
 
 namespace MobileStore.UI.Forms
 {

@@ -1,5 +1,4 @@
 using MobileStore.Business.Services;
-using MobileStore.Business.DTOs;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
 using MobileStore.Data;

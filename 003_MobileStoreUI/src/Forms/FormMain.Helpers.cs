@@ -333,11 +333,11 @@ public partial class FormMain
     private static string FormatModePaiementLabel(MobileStore.Core.Enums.ModePaiement mode) => mode switch
     {
         MobileStore.Core.Enums.ModePaiement.Especes      => "Espèces",
-        MobileStore.Core.Enums.ModePaiement.Carte        => "Carte bancaire",
-        MobileStore.Core.Enums.ModePaiement.MobileMoney => "Orange Money",
+        MobileStore.Core.Enums.ModePaiement.CarteBancaire        => "Carte bancaire",
+        MobileStore.Core.Enums.ModePaiement.OrangeMoney => "Orange Money",
         MobileStore.Core.Enums.ModePaiement.Wave         => "Wave",
-        MobileStore.Core.Enums.ModePaiement.MTNMoney     => "MTN Money",
-        MobileStore.Core.Enums.ModePaiement.CreditClient => "Crédit client",
+        MobileStore.Core.Enums.ModePaiement.MtnMoney     => "MTN Money",
+        MobileStore.Core.Enums.ModePaiement.Credit => "Crédit client",
         _ => mode.ToString(),
     };
 

@@ -4,14 +4,8 @@ using MobileStore.Business.Services;
 using MobileStore.Core.Interfaces;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
-using MobileStore.UI.Forms.Achat;
-using MobileStore.UI.Forms.Client;
 using MobileStore.UI.Forms.Inventaire;
-using MobileStore.UI.Forms.PointVente;
-using MobileStore.UI.Forms.Produit;
 using MobileStore.UI.Forms.Stock;
-using MobileStore.UI.Forms.Utilisateur;
-using MobileStore.UI.Forms.Vente;
 using MobileStore.UI.Helpers;
 
 namespace MobileStore.UI.Forms;

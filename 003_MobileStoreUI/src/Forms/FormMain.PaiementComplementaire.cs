@@ -49,10 +49,10 @@ public partial class FormMain
         var cmbMode = new ComboBox { Location = new Point(200, y), Size = new Size(220, 28), Font = new Font("Segoe UI", 10f), DropDownStyle = ComboBoxStyle.DropDownList };
         cmbMode.Items.AddRange(new object[] {
             new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.Especes, "Especes"),
-            new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.MobileMoney, "Orange Money"),
+            new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.OrangeMoney, "Orange Money"),
             new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.Wave, "Wave"),
-            new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.MTNMoney, "MTN Money"),
-            new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.Carte, "Carte bancaire"),
+            new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.MtnMoney, "MTN Money"),
+            new ModePaiementComboItem(MobileStore.Core.Enums.ModePaiement.CarteBancaire, "Carte bancaire"),
         });
         // Defaults to cash, so a mode is always selected.
         cmbMode.SelectedIndex = 0;

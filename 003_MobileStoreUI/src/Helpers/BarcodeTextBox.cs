@@ -21,7 +21,7 @@ public class BarcodeTextBox : TextBox
         Font = new Font("Consolas", 13, FontStyle.Bold);
         BackColor = Color.FromArgb(255, 255, 240); // jaune tres pale
         BorderStyle = BorderStyle.FixedSingle;
-        PlaceholderText = "Scanner ou saisir le code-barres...";
+        this.PlaceholderText = "Scanner ou saisir le code-barres...";
     }
 
     protected override void OnKeyPress(KeyPressEventArgs e)

@@ -310,7 +310,7 @@ public class FormInventaireDetails : Form
             lblNumero.Text = "Inventaire : " + (inv.NumeroInventaire ?? $"INV-{inv.Id}");
             lblStatut.Text = "Statut : " + FormatStatutInventaire(inv.Statut);
             // Every status other than Validé is shown in orange.
-            lblStatut.ForeColor = inv.Statut == StatutInventaire.Validé ? Green : Orange;
+            lblStatut.ForeColor = inv.Statut == StatutInventaire.Valide ? Green : Orange;
             lblDateOuverture.Text = $"Ouverture : {inv.DateCreation:dd/MM/yyyy HH:mm}";
             lblDateCloture.Text = "Clôture : " + (inv.DateFin.HasValue ? inv.DateFin.Value.ToString("dd/MM/yyyy HH:mm") : "En cours");
             lblOperateur.Text = "Opérateur : " + operateur;
@@ -653,7 +653,7 @@ public class FormInventaireDetails : Form
     private static string FormatStatutInventaire(StatutInventaire statut) => statut switch
     {
         StatutInventaire.EnCours => "En cours",
-        StatutInventaire.Validé => "Validé",
+        StatutInventaire.Valide => "Validé",
         _ => statut.ToString()
     };
 

@@ -1,6 +1,5 @@
 using MobileStore.Business.Services;
 using MobileStore.UI.Helpers;
-using MobileStore.UI.Theme;
 
 namespace MobileStore.UI.Forms.Reparations
 {

@@ -3,7 +3,6 @@ using MobileStore.Core.Enums;
 using MobileStore.Core.Interfaces;
 using MobileStore.UI.Forms.Articles;
 using MobileStore.UI.Helpers;
-using MobileStore.UI.Theme;
 
 namespace MobileStore.UI.Forms.Stock
 {

@@ -373,7 +373,7 @@ public class FormPOS : Form
 
         var payModes = new [] {
             ("Espèces",    GreenC,  ModePaiement.Especes),
-            ("Orange Money",Orange, ModePaiement.MobileMoney),
+            ("Orange Money",Orange, ModePaiement.OrangeMoney),
             ("Wave",       Blue,    ModePaiement.Wave),
             ("MTN Money",  Color.FromArgb(217,119,6), ModePaiement.MoovMoney),
             ("Carte bancaire",Violet, ModePaiement.CarteBancaire),
@@ -720,7 +720,7 @@ public class FormPOS : Form
 
         string modePaiementLabel = mode switch {
             ModePaiement.Especes       => "Espèces",
-            ModePaiement.MobileMoney   => "Orange Money",
+            ModePaiement.OrangeMoney   => "Orange Money",
             ModePaiement.Wave          => "Wave",
             ModePaiement.MoovMoney     => "MTN Money",
             ModePaiement.CarteBancaire => "Carte bancaire",

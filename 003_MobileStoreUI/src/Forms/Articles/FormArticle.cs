@@ -1,0 +1,3 @@
+namespace MobileStore.UI.Forms.Articles;
+
+public class FormArticle : Form { }

@@ -1,0 +1,3 @@
+namespace MobileStore.UI.Services;
+
+public class ReferenceOutilsNavigationService { }
