@@ -1,6 +1,9 @@
 using MobileStore.Data.Context;
 using MobileStore.Data.UnitOfWork;
 
+// Program.ServiceProvider est statique : les tests passent un par un.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MobileStore.Tests;
 
 /// <summary>
