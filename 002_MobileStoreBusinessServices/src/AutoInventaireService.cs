@@ -13,12 +13,14 @@ namespace MobileStore.Business.Services
         public DateTime? ProchainInventaire { get; private set; }
         public bool EstActif => _isRunning;
 
+        /// <summary>Dossier des rapports mensuels ; GenererRapportInventaireAuto y écrit.</summary>
+        public static string DossierInventaires => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "MobileStore", "Inventaires_Auto");
+
         public AutoInventaireService(IServiceProvider serviceProvider)
         {
             _serviceProvider = serviceProvider;
-            _dossierInventaires = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                "MobileStore", "Inventaires_Auto");
+            _dossierInventaires = DossierInventaires;
             // Created here so the folder normally exists when the first delay is computed.
             Directory.CreateDirectory(_dossierInventaires);
         }

@@ -28,6 +28,7 @@ public class ParametresBoutique
     public decimal TauxTVA { get; set; } = 0.18m;
     public string RegimeFiscal { get; set; } = "Normal";
     public string Devise { get; set; } = "FCFA";
+    public string NomGerant { get; set; } = "";
     public decimal RemiseMax { get; set; } = 100m;
     public string DossierExportPDF { get; set; } = "";
 }
@@ -174,6 +175,7 @@ public class ParametreService
             TauxTVA = GetDecimal("TauxTVA", 18m) / 100m,
             RegimeFiscal = Get("RegimeFiscal", "Normal"),
             Devise = Get("Devise", "FCFA"),
+            NomGerant = Get("NomGerant", ""),
             RemiseMax = GetDecimal("RemiseMax", 100m),
             DossierExportPDF = Get("DossierExportPDF", Path.Combine(docsDefault, "MobileStore", "Recus"))
         };

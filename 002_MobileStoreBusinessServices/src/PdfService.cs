@@ -242,7 +242,7 @@ public class PdfService
     {
         // Using <= counts an article sitting exactly at its minimum, so Ecart is zero or negative
         // on every row.
-        var articles = (await _uow.Articles.FindAsync(a => a.StockActuel <= a.StockMinimum && a.Statut == StatutArticle.Actif)).ToList();
+        var articles = (await _uow.Articles.FindAsync(a => a.StockActuel <= a.StockMinimum && a.Statut == StatutArticle.EnStock)).ToList();
         var titre = "Articles en Rupture de Stock";
         var colonnes = new[] { "Reference", "Designation", "Stock Actuel", "Stock Min", "Ecart" };
         var lignes = articles.Select(a => new[] { a.Reference, a.Designation, a.StockActuel.ToString(), a.StockMinimum.ToString(), (a.StockActuel - a.StockMinimum).ToString() }).ToList();
@@ -292,8 +292,8 @@ public class PdfService
             var client = await _uow.Clients.GetByIdAsync(r.ClientId);
             rows.Add(new[] { r.NumeroDossier, client?.Nom ?? "?", r.NumeroIMEI ?? "", r.Statut.ToString(), $"{r.CoutTotal:N0}", r.DateDepot.ToString("dd/MM/yyyy") });
         }
-        // "En cours" counts every active file whose status is not RestitueAuClient.
-        return await GenererRapportHtml("Reparations SAV", dossier, "rapport_reparations", new[] { "Dossier", "Client", "IMEI", "Statut", "Cout FCFA", "Date Depot" }, rows, $"Total: {reps.Count} dossiers | En cours: {reps.Count(r => r.Statut != Core.Enums.StatutReparation.RestitueAuClient)}");
+        // "En cours" counts every active file whose status is not Livre.
+        return await GenererRapportHtml("Reparations SAV", dossier, "rapport_reparations", new[] { "Dossier", "Client", "IMEI", "Statut", "Cout FCFA", "Date Depot" }, rows, $"Total: {reps.Count} dossiers | En cours: {reps.Count(r => r.Statut != Core.Enums.StatutReparation.Livre)}");
     }
 
     public async Task<string> GenererRapportValorisationAsync(string dossier)

@@ -192,11 +192,11 @@ public partial class RapportPdfService
                     foreach (var v in ventes)
                     {
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(v.DateVente.ToString("HH:mm"));
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(v.Reference ?? "").Bold();
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(v.NomClientLibre ?? "Comptoir");
-                        // The article count is the sum of line quantities; a null LignesVente
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(v.NumeroFacture ?? "").Bold();
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(v.Client?.NomComplet ?? "Comptoir");
+                        // The article count is the sum of line quantities; a null Lignes
                         // shows 0.
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.LignesVente?.Sum(l => l.Quantite) ?? 0}");
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.Lignes?.Sum(l => l.Quantite) ?? 0}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantHT:N0}");
                         if (afficherTva) table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantTVA:N0}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantTTC:N0} {devise}").Bold();
@@ -259,7 +259,7 @@ public partial class RapportPdfService
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(rang);
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{c.Prenom} {c.Nom}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{c.NbAchats}");
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{c.TotalDepense:N0} {p.DeviseSymbole}").Bold();
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{c.TotalDepense:N0} {p.Devise}").Bold();
                     }
                 });
                 page.Footer().Element(BuildFooter);
@@ -312,7 +312,7 @@ public partial class RapportPdfService
                         row.RelativeItem().Background("#FFF7ED").Padding(10).Column(c =>
                         {
                             c.Item().Text("Créance Totale Dette").FontSize(8).FontColor(Gris);
-                            c.Item().Text($"{totalDette:N0} {p.DeviseSymbole}").FontSize(17).Bold().FontColor("#EA580C");
+                            c.Item().Text($"{totalDette:N0} {p.Devise}").FontSize(17).Bold().FontColor("#EA580C");
                         });
                     });
                 });
@@ -387,19 +387,19 @@ public partial class RapportPdfService
                         row.RelativeItem().Background("#EFF6FF").Padding(10).Column(c =>
                         {
                             c.Item().Text("Valeur achat (HT)").FontSize(8).FontColor(Gris);
-                            c.Item().Text($"{totalAchat:N0} {p.DeviseSymbole}").FontSize(17).Bold().FontColor(BleuPrimaire);
+                            c.Item().Text($"{totalAchat:N0} {p.Devise}").FontSize(17).Bold().FontColor(BleuPrimaire);
                         });
                         row.ConstantItem(10);
                         row.RelativeItem().Background("#F0FDF4").Padding(10).Column(c =>
                         {
                             c.Item().Text("Valeur vente (HT)").FontSize(8).FontColor(Gris);
-                            c.Item().Text($"{totalVente:N0} {p.DeviseSymbole}").FontSize(17).Bold().FontColor("#16A34A");
+                            c.Item().Text($"{totalVente:N0} {p.Devise}").FontSize(17).Bold().FontColor("#16A34A");
                         });
                         row.ConstantItem(10);
                         row.RelativeItem().Background("#FFF7ED").Padding(10).Column(c =>
                         {
                             c.Item().Text("Marge potentielle").FontSize(8).FontColor(Gris);
-                            c.Item().Text($"{margePotent:N0} {p.DeviseSymbole}").FontSize(17).Bold().FontColor("#EA580C");
+                            c.Item().Text($"{margePotent:N0} {p.Devise}").FontSize(17).Bold().FontColor("#EA580C");
                         });
                     });
                 });
@@ -431,11 +431,11 @@ public partial class RapportPdfService
                     {
                         var art = item.Art;
                         // At or below the threshold counts as an alert, so stock equal to
-                        // SeuilAlerte is flagged with a red border.
-                        bool alertStock = art.StockActuel <= art.SeuilAlerte;
+                        // StockMinimum is flagged with a red border.
+                        bool alertStock = art.StockActuel <= art.StockMinimum;
                         
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(art.CodeBarre ?? "").Bold();
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(art.Nom);
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(art.CodeBarres ?? "").Bold();
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(art.Designation);
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(alertStock ? "#DC2626" : MarginLight).AlignRight().Text($"{art.StockActuel}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{art.PrixAchatHT:N0}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{art.PrixVenteHT:N0}");
@@ -485,13 +485,13 @@ public partial class RapportPdfService
                         row.RelativeItem().Background("#EFF6FF").Padding(10).Column(c =>
                         {
                             c.Item().Text("CA net vente (HT)").FontSize(8).FontColor(Gris);
-                            c.Item().Text($"{sumCa:N0} {p.DeviseSymbole}").FontSize(17).Bold().FontColor(BleuPrimaire);
+                            c.Item().Text($"{sumCa:N0} {p.Devise}").FontSize(17).Bold().FontColor(BleuPrimaire);
                         });
                         row.ConstantItem(10);
                         row.RelativeItem().Background("#F0FDF4").Padding(10).Column(c =>
                         {
                             c.Item().Text("MARGE BRUTE TOTALE").FontSize(8).FontColor(Gris);
-                            c.Item().Text($"{sumMarge:N0} {p.DeviseSymbole}").FontSize(17).Bold().FontColor("#16A34A");
+                            c.Item().Text($"{sumMarge:N0} {p.Devise}").FontSize(17).Bold().FontColor("#16A34A");
                         });
                         row.ConstantItem(10);
                         row.RelativeItem().Background("#FFF7ED").Padding(10).Column(c =>
@@ -581,10 +581,10 @@ public partial class RapportPdfService
                     {
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(m.DateMouvement.ToString("HH:mm"));
                         // A null Article leaves the name cell empty.
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{m.Article?.Nom}");
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{m.TypeLibelle}");
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{m.Article?.Designation}");
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{m.TypeMouvement}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{m.Quantite}").Bold();
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{m.NomUtilisateur}");
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{m.Utilisateur?.NomComplet}");
                     }
                 });
                 page.Footer().Element(BuildFooter);
@@ -639,7 +639,7 @@ public partial class RapportPdfService
                         grandCumul += montant;
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{g.Key}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{g.Count()}");
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{montant:N0} {p.DeviseSymbole}").Bold();
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{montant:N0} {p.Devise}").Bold();
                     }
                     // The total row adds three borderless cells, filling exactly one row of the
                     // three-column table.
@@ -647,7 +647,7 @@ public partial class RapportPdfService
                     // This is the count of all payments, which equals the sum of the per-group
                     // counts.
                     table.Cell().Padding(5).AlignCenter().Text($"{toutPaiements.Count}").Bold().FontColor(BleuPrimaire);
-                    table.Cell().Padding(5).AlignRight().Text($"{grandCumul:N0} {p.DeviseSymbole}").Bold().FontColor(BleuPrimaire);
+                    table.Cell().Padding(5).AlignRight().Text($"{grandCumul:N0} {p.Devise}").Bold().FontColor(BleuPrimaire);
                 });
                 page.Footer().Element(BuildFooter);
             });
@@ -730,15 +730,14 @@ public partial class RapportPdfService
                     });
                     foreach (var d in depenses)
                     {
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(d.NumeroPiece);
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(d.Date.ToString("HH:mm"));
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Libelle}").Bold();
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Categorie.ObtenirLabel()}");
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(d.NumeroDepense);
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text(d.DateDepense.ToString("HH:mm"));
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Description}").Bold();
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{FormatCategorieDepense(d.Categorie)}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{d.Montant:N0} {devise}").Bold();
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{d.ModePaiement.ObtenirLabel()}");
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{FormatModeDepense(d.ModePaiement)}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text(d.ImpacterCaisse ? "Caisse" : "Hors Cloître");
-                        // A null UtilisateurId prints "Système".
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{d.UtilisateurId?.ToString() ?? "Système"}");
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{d.UtilisateurId}");
                     }
                 });
                 page.Footer().Element(BuildFooter);
@@ -808,11 +807,11 @@ public partial class RapportPdfService
                         });
                         foreach (var v in ventes)
                         {
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.Reference}").Bold();
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.NumeroFacture}").Bold();
                             table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.DateVente:HH:mm}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.NomClientLibre ?? "Comptoir"}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{v.LignesVente?.Sum(l => l.Quantite) ?? 0}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantTTC:N0} {p.DeviseSymbole}").Bold();
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.Client?.NomComplet ?? "Comptoir"}");
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{v.Lignes?.Sum(l => l.Quantite) ?? 0}");
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantTTC:N0} {p.Devise}").Bold();
                             // A sale without ModePaiement shows "Espèces" in this report.
                             table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{v.ModePaiement?.ToString() ?? "Espèces"}");
                         }
@@ -838,7 +837,7 @@ public partial class RapportPdfService
                         {
                             table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{m.Key}");
                             table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{paiements.Count(x => x.ModePaiement == m.Key)}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{m.Total:N0} {p.DeviseSymbole}").Bold();
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{m.Total:N0} {p.Devise}").Bold();
                         }
                     });
 
@@ -860,9 +859,9 @@ public partial class RapportPdfService
                         });
                         foreach (var d in depCategories)
                         {
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Key.ObtenirLabel()}");
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{FormatCategorieDepense(d.Key)}");
                             table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{d.Nb}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{d.Montant:N0} {p.DeviseSymbole}").Bold();
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{d.Montant:N0} {p.Devise}").Bold();
                         }
                     });
 
@@ -870,7 +869,7 @@ public partial class RapportPdfService
                     col.Item().PaddingTop(12).Row(row =>
                     {
                         row.RelativeItem().Text("Caisse réelle prévue (Codi Caisse) :").Bold().FontSize(11);
-                        row.RelativeItem().AlignRight().Text($"{caisseFinale:N0} {p.DeviseSymbole}").Bold().FontSize(14).FontColor(BleuPrimaire);
+                        row.RelativeItem().AlignRight().Text($"{caisseFinale:N0} {p.Devise}").Bold().FontSize(14).FontColor(BleuPrimaire);
                     });
                 });
 
@@ -891,7 +890,7 @@ public partial class RapportPdfService
         // Lines with zero or negative Margebrute add nothing. For example, 2 × 10 000 with a
         // positive margin and 1 × 5 000 with margin 0 give caNet 20 000, while caBrute still
         // counts both sales in full.
-        decimal caNet = lignesVente.Sum(x => x.Margebrute > 0 ? x.PrixUnitaireHT * x.Quantite : 0);
+        decimal caNet = lignesVente.Sum(x => x.Margebrute > 0 ? x.PrixUnitaire * x.Quantite : 0);
         decimal balance = paiements.Sum(x => x.Montant);
         decimal sumDepenses = depenses.Sum(x => x.Montant);
 
@@ -923,12 +922,12 @@ public partial class RapportPdfService
                         table.Header(h => { HeaderCell(h.Cell(), "N° FACTURE"); HeaderCell(h.Cell(), "DATE COMPTABLE CONSTATÉE"); HeaderCell(h.Cell(), "CLIENT / BENEF."); HeaderCell(h.Cell(), "TOTAL HT"); HeaderCell(h.Cell(), "TOTAL TTC"); HeaderCell(h.Cell(), "Nb. Art."); HeaderCell(h.Cell(), "Mode"); });
                         foreach (var v in sorties)
                         {
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.Reference}");
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.NumeroFacture}");
                             table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.DateVente.ToString("dd/MM/yyyy")} {v.DateVente:HH:mm}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.NomClientLibre ?? "Comptoir"}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantHT:N0} {p.DeviseSymbole}");
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantTTC:N0} {p.DeviseSymbole}").Bold();
-                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{v.LignesVente?.Sum(l => l.Quantite) ?? 0}");
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).Text($"{v.Client?.NomComplet ?? "Comptoir"}");
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantHT:N0} {p.Devise}");
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{v.MontantTTC:N0} {p.Devise}").Bold();
+                            table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{v.Lignes?.Sum(l => l.Quantite) ?? 0}");
                             table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{v.ModePaiement?.ToString() ?? "Espèces"}");
                         }
                     });
@@ -939,13 +938,13 @@ public partial class RapportPdfService
                         row.RelativeItem().Background("#F1F5F9").Padding(10).Column(c =>
                         {
                             c.Item().Text($"CA global brut (N={sorties.Count})").FontSize(9).FontColor(Gris);
-                            c.Item().Text($"{caBrute:N0} {p.DeviseSymbole}").FontSize(16).Bold().FontColor(BleuPrimaire);
+                            c.Item().Text($"{caBrute:N0} {p.Devise}").FontSize(16).Bold().FontColor(BleuPrimaire);
                         });
                         row.ConstantItem(10);
                         row.RelativeItem().Background("#F0FDF4").Padding(10).Column(c =>
                         {
                             c.Item().Text("CA net réel (Marge positive seule)").FontSize(9).FontColor(Gris);
-                            c.Item().Text($"{caNet:N0} {p.DeviseSymbole}").FontSize(16).Bold().FontColor("#16A34A");
+                            c.Item().Text($"{caNet:N0} {p.Devise}").FontSize(16).Bold().FontColor("#16A34A");
                         });
                         row.ConstantItem(10);
                         row.RelativeItem().Background("#FEF2F2").Padding(10).Column(c =>
@@ -953,7 +952,7 @@ public partial class RapportPdfService
                             c.Item().Text("Balance Encaissements / Financé").FontSize(9).FontColor(Gris);
                             // This figure is payments plus expenses added together. For example,
                             // 300 000 paid in and 40 000 spent show 340 000.
-                            c.Item().Text($"{balance+sumDepenses:N0} {p.DeviseSymbole}").FontSize(16).Bold().FontColor("#DC2626");
+                            c.Item().Text($"{balance+sumDepenses:N0} {p.Devise}").FontSize(16).Bold().FontColor("#DC2626");
                         });
                     });
 
@@ -969,12 +968,12 @@ public partial class RapportPdfService
                         {
                             // DateDepot supplies both the date and the hour shown.
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{r.DateDepot:dd/MM/yyyy} {r.DateDepot:HH:mm}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{r.Reference}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{r.Immobilisation} — {r.MarqueModele}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{r.NumeroDossier}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{r.DescriptionPanne} — {r.MarqueAppareil} {r.ModeleAppareil}");
                             // Each repair always counts as one unit.
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text("1");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{r.Prix:N0} {p.DeviseSymbole}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{r.PrenomTechnicien} {r.PrenomTechnicien}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{r.MontantDevis:N0} {p.Devise}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{r.Technicien?.NomComplet}");
                         }
                         foreach (var m in entreesMouvements)
                         {
@@ -983,17 +982,17 @@ public partial class RapportPdfService
                             // cells per row. Dropping it would shift every following cell one
                             // column to the left.
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text("");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{m.Article?.Nom}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{m.Article?.Designation}");
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignCenter().Text($"{m.Quantite}");
                             // The ?? applies to the whole product, so a null Article gives 0. For
                             // example, PrixVenteHT 15 000 × 3 gives 45 000.
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{(m.Article?.PrixVenteHT * m.Quantite ?? 0):N0} {p.DeviseSymbole}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{(m.Article?.PrixVenteHT * m.Quantite ?? 0):N0} {p.Devise}");
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{m.Motif}");
                         }
                     });
 
                     // SECTION D: DÉPENSES ANNEXES
-                    col.Item().PaddingTop(12).Text($"Frais & Dépenses d'exploitation ({depenses.Count} saisies — Balance : {sumDepenses:N0} {p.DeviseSymbole})").FontSize(10).Bold().FontColor("#DC2626");
+                    col.Item().PaddingTop(12).Text($"Frais & Dépenses d'exploitation ({depenses.Count} saisies — Balance : {sumDepenses:N0} {p.Devise})").FontSize(10).Bold().FontColor("#DC2626");
                     col.Item().PaddingTop(2).Table(table =>
                     {
                         // Six columns: the header and each expense add six cells.
@@ -1001,21 +1000,21 @@ public partial class RapportPdfService
                         table.Header(h => { HeaderCell(h.Cell(), "N° RÉFÉR."); HeaderCell(h.Cell(), "DATE ET HEURE"); HeaderCell(h.Cell(), "LIBELLÉ / DÉSIGNATION"); HeaderCell(h.Cell(), "MONTANT"); HeaderCell(h.Cell(), "CATÉGORIE FISCALE"); HeaderCell(h.Cell(), "IMPACT TRÉSORERIE"); });
                         foreach (var d in depenses)
                         {
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.NumeroPiece}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Date:dd/MM/yyyy} {d.Date:HH:mm}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Libelle}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{d.Montant:N0} {p.DeviseSymbole}").Bold();
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Categorie.ObtenirLabel()}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.ModePaiementDepense.ObtenirLabel()}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.NumeroDepense}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.DateDepense:dd/MM/yyyy} {d.DateDepense:HH:mm}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{d.Description}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{d.Montant:N0} {p.Devise}").Bold();
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{FormatCategorieDepense(d.Categorie)}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{FormatModeDepense(d.ModePaiement)}");
                         }
                     });
 
                     // SECTION E: INVENTAIRE & VALEURISATION
-                    col.Item().PaddingTop(12).Text($"Valorisation inventaire stock en magasin\n(Stock physique zéro, total valorisation : {valorisationInventaire:N0} {p.DeviseSymbole})").FontSize(10).Bold().FontColor(BleuPrimaire);
+                    col.Item().PaddingTop(12).Text($"Valorisation inventaire stock en magasin\n(Stock physique zéro, total valorisation : {valorisationInventaire:N0} {p.Devise})").FontSize(10).Bold().FontColor(BleuPrimaire);
                     // Only lines with a positive Margebrute are listed, the same filter as caNet.
                     // Grouping is by display name, so two articles with the same Nom merge into
                     // one row with their quantities summed.
-                    var articlesStock = lignesVente.Where(l => l.Margebrute > 0).GroupBy(l => l.Article?.Nom ?? "Article").Select(g => new { Nom = g.Key, Qte = g.Sum(x => x.Quantite) }).ToList();
+                    var articlesStock = lignesVente.Where(l => l.Margebrute > 0).GroupBy(l => l.Article?.Designation ?? "Article").Select(g => new { Nom = g.Key, Qte = g.Sum(x => x.Quantite) }).ToList();
                     col.Item().PaddingTop(2).Table(table =>
                     {
                         table.ColumnsDefinition(c => { c.RelativeColumn(5); c.RelativeColumn(2); c.RelativeColumn(2); });
@@ -1027,13 +1026,13 @@ public partial class RapportPdfService
                             // that first price is shown. Lines grouped under the "Article"
                             // fallback have a null Article, so they never match here and print 0,
                             // unless a real article carries that exact name.
-                            var lv = lignesVente.FirstOrDefault(x => x.PrixUnitaireHT > 0 && x.Article?.Nom == a.Nom);
+                            var lv = lignesVente.FirstOrDefault(x => x.PrixUnitaire > 0 && x.Article?.Designation == a.Nom);
                             // TauxTVA is applied as a fraction, and a null Article counts as zero
                             // tax. For example, 10 000 HT at 0.2 gives 12 000.
-                            decimal prix = lv != null ? (lv.PrixUnitaireHT * (1 + (decimal)(lv.Article?.TauxTVA ?? 0))) : 0;
+                            decimal prix = lv != null ? (lv.PrixUnitaire * (1 + (decimal)(lv.Article?.TauxTVA ?? 0))) : 0;
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{a.Nom}").Bold();
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{a.Qte}");
-                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{prix:N0} {p.DeviseSymbole}");
+                            table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{prix:N0} {p.Devise}");
                         }
                     });
 
@@ -1042,7 +1041,7 @@ public partial class RapportPdfService
                         row.RelativeItem().AlignLeft().Text("Codi Caisse Réelle et Régularisée :").Bold().FontSize(11).FontColor("#92400E");
                         // codiCaisseReelle is printed as passed in; nothing in this method
                         // computes it.
-                        row.RelativeItem().AlignRight().Text($"{codiCaisseReelle:N0} {p.DeviseSymbole}").Bold().FontSize(13).FontColor("#92400E");
+                        row.RelativeItem().AlignRight().Text($"{codiCaisseReelle:N0} {p.Devise}").Bold().FontSize(13).FontColor("#92400E");
                     });
                 });
                 page.Footer().Element(BuildFooter);

@@ -1,7 +1,6 @@
 using MobileStore.Core.Entities;
 using Microsoft.EntityFrameworkCore;
 using MobileStore.Core.Enums;
-using MobileStore.Core.Interfaces.Services;
 using MobileStore.Data.Repositories;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -298,8 +297,8 @@ namespace MobileStore.Business.Services
         {
             // ── Calculs financiers ──────────────────────────────
             decimal caTTC = ventesPeriode.Sum(v => v.MontantTTC);
-            decimal caHT = ventesPeriode.Sum(v => v.TotalHT);
-            decimal caTVA = ventesPeriode.Sum(v => v.TotalTVA);
+            decimal caHT = ventesPeriode.Sum(v => v.MontantHT);
+            decimal caTVA = ventesPeriode.Sum(v => v.MontantTVA);
             // The cost of goods is the unit cost price times the quantity, summed over every sold
             // line that is passed in.
             decimal coutMarchandises = lignesVente.Sum(l => l.CoutRevientUnitaire * l.Quantite);
@@ -351,7 +350,7 @@ namespace MobileStore.Business.Services
 
             // This report takes its currency from the shop settings, whereas the debts report
             // always prints FCFA.
-            string devise = p.DeviseMonnetaire;
+            string devise = p.Devise;
 
             var document = Document.Create(container =>
             {

@@ -9,15 +9,8 @@ namespace MobileStore.Business.Services;
 public partial class RapportPdfService
 {
     // ── Palette ───────────────────────────────────────────────────
-    private static readonly string BleuPrimaire = "#1E3A5F";
-    private static readonly string BleuAccent   = "#2563EB";
-    private static readonly string Vert      = "#059669";
     private static readonly string VertClair = "#D1FAE5";
-    private static readonly string Rouge     = "#DC2626";
     private static readonly string RougeClair = "#FEE2E2";
-    private static readonly string Gris      = "#6B7280";
-    private static readonly string GrisClair = "#F3F4F6";
-    private static readonly string Orange    = "#D97706";
     private static readonly string OrangeClr = "#FEF3C7";
     private static readonly string Violet    = "#7C3AED";
     private static readonly string VioletClr = "#EDE9FE";
@@ -29,10 +22,10 @@ public partial class RapportPdfService
         RapportJournalierDto rapport,
         ParametresBoutique p)
     {
-        var devise = p.DeviseSymbole;
+        var devise = p.Devise;
         // VAT-inclusive figures are shown only when the flag is on and the rate is above zero.
         // Otherwise the HT figures and labels are used.
-        var afficherTva = p.AfficherTVAFacture && p.TauxTVA > 0;
+        var afficherTva = p.TVAActive && p.TauxTVA > 0;
         return Document.Create(doc =>
         {
             doc.Page(page =>
@@ -131,7 +124,7 @@ public partial class RapportPdfService
                             table.Cell().Element(c => CellNormal(c, bg))
                                 .Text(v.NomClient ?? "Anonyme").FontSize(8).FontColor(Gris);
                             table.Cell().Element(c => CellNormal(c, bg))
-                                .AlignLeft().Text(FormaterModePaiement(v.ModePaiement)).FontSize(8);
+                                .AlignLeft().Text(FormatModePaiementLabel(v.ModePaiement)).FontSize(8);
                             table.Cell().Element(c => CellNormal(c, bg))
                                 .AlignRight().Text($"{v.TotalTTC:N0} {devise}").FontSize(8).Bold();
                         }
@@ -241,7 +234,7 @@ public partial class RapportPdfService
                     }
 
                     // ✅ "annulee" (sans apostrophe typographique)
-                    var texteFooter = string.IsNullOrWhiteSpace(p.MessageFacture)
+                    var texteFooter = string.IsNullOrWhiteSpace(p.PiedDePageRecu)
                         ? $"Ce rapport est confidentiel et fonctionne exclusivement pour {p.NomBoutique}."
                         : $"Ce rapport est confidentiel. " +
                           $"{rapport.NombreVentesAnnulees} vente(s) annulee(s) exclue(s) du CA.";
@@ -261,8 +254,8 @@ public partial class RapportPdfService
     public byte[] GenererRapportMensuelPdf(
         RapportMensuelDto r, ParametresBoutique p)
     {
-        var devise = p.DeviseSymbole;
-        var afficherTva = p.AfficherTVAFacture && p.TauxTVA > 0;
+        var devise = p.Devise;
+        var afficherTva = p.TVAActive && p.TauxTVA > 0;
         var caTTC = r.ChiffreAffairesTTC;
         // HT is derived from TTC with a fixed 1.18 divisor. p.TauxTVA only decides below which of
         // the two figures is printed. Example: 118 000 TTC gives 100 000 HT.
@@ -431,7 +424,7 @@ public partial class RapportPdfService
                                 row.ConstantItem(6);
                             premier = false;
 
-                            KpiCard(row.RelativeItem(), FormaterModePaiement(mode.ModePaiement),
+                            KpiCard(row.RelativeItem(), FormatModePaiementLabel(mode.ModePaiement),
                                 $"{mode.Montant:N0} {devise}", "#EFF6FF", BleuPrimaire);
                         }
                     });

@@ -12,14 +12,9 @@ namespace MobileStore.Business.Services;
 /// encaissements par mode de paiement.
 /// Utilise la bibliotheque QuestPDF (Community License).
 /// </summary>
-public class RapportPdfService
+public partial class RapportPdfService
 {
     // Couleurs de la charte graphique
-    private static readonly string BleuPrimaire   = "#4F46E5";
-    private static readonly string Gris            = "#6B7280";
-    private static readonly string GrisClair       = "#F3F4F6";
-    private static readonly string Rouge           = "#DC2626";
-    private static readonly string Vert            = "#16A34A";
     private static readonly string Blanc           = "#FFFFFF";
 
     // ============================================================
@@ -30,7 +25,7 @@ public class RapportPdfService
     /// Genere le rapport comptable (compte de resultat simplifie + tresorerie par mode de paiement).
     /// </summary>
     public byte[] GenererRapportComptable(
-        string periode, DateOnly debut, DateOnly fin,
+        string periode, DateTime debut, DateTime fin,
         decimal caHT, decimal caTTC, decimal caTVA, decimal coutMarchandises,
         decimal margeBrute, decimal tauxMargeBrute,
         Dictionary<CategorieDepense, decimal> depensesParCategorie,
@@ -220,7 +215,7 @@ public class RapportPdfService
     }
 
     private static void EnTeteRapport(IContainer container, string titre, string periode,
-        DateOnly debut, DateOnly fin, string magasin)
+        DateTime debut, DateTime fin, string magasin)
     {
         container.Column(col =>
         {
@@ -454,26 +449,4 @@ public class RapportPdfService
             });
         });
     }
-
-    // ============================================================
-    // UTILITAIRES
-    // ============================================================
-
-    private static string FormatCategorieDepense(CategorieDepense cat) => cat switch
-    {
-        CategorieDepense.Loyer => "Loyer",
-        CategorieDepense.Salaires => "Salaires",
-        CategorieDepense.Electricite => "Électricité",
-        CategorieDepense.Internet => "Internet / Telecom",
-        CategorieDepense.Transport => "Transport",
-        CategorieDepense.Maintenance => "Maintenance & Réparation",
-        CategorieDepense.FraisBancaires => "Frais bancaires",
-        CategorieDepense.Emballages => "Emballages",
-        CategorieDepense.Fournitures => "Fournitures",
-        CategorieDepense.Autre => "Autre",
-        CategorieDepense.AdministrationVentes => "Administration et Ventes",
-        CategorieDepense.FinancementCa => "Financement du Chiffre d'Affaires",
-        CategorieDepense.AutresTitre => "Autres titre",
-        _ => cat.ToString()
-    };
 }

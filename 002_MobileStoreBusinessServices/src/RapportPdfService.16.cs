@@ -12,7 +12,7 @@ public partial class RapportPdfService
     #region Rapport Journalier
 
     public async Task<string> GenererRapportJournalierAsync(
-        DateOnly date, decimal caTTC, decimal caHT, decimal totalDepenses,
+        DateTime date, decimal caTTC, decimal caHT, decimal totalDepenses,
         List<KeyValuePair<ModePaiement, decimal>> encaissementsParMode,
         decimal totalEncaisse, int nbVentes, decimal creancesClients,
         decimal valeurStock, int nbArticlesStock, decimal seuilRentabilite)
@@ -21,7 +21,7 @@ public partial class RapportPdfService
         string devise = string.IsNullOrWhiteSpace(p.Devise) ? "FCFA" : p.Devise;
 
         // Without TVA only one CA card is shown, and it uses caHT.
-        bool afficherTva = p.SystemeFiscal == SystemeFiscal.AvecTva;
+        bool afficherTva = p.TVAActive;
 
         // One file per date, so regenerating the same day targets the same path.
         string cheminFinal = Path.Combine(GetDossierRapports(p),
@@ -34,8 +34,8 @@ public partial class RapportPdfService
                 PageStyleA4(page);
 
                 // Day and month names follow the current culture.
-                page.Header().Element(cont => EnteteRapport(cont, p,
-                    "RAPPORT JOURNALIER", date.ToString("dddd dd MMMM yyyy").ToUpperInvariant()));
+                page.Header().Element(cont => BuildHeader(cont, p,
+                    "RAPPORT JOURNALIER", date.ToString("dddd dd MMMM yyyy").ToUpperInvariant(), BleuPrimaire));
 
                 page.Content().Column(col =>
                 {
@@ -51,7 +51,7 @@ public partial class RapportPdfService
                         if (afficherTva)
                         {
                             row.RelativeItem().Element(cont => KpiCard(cont, "CA HT",
-                                FormatMoney(caHT, devise), BleuSecondaire));
+                                FormatMoney(caHT, devise), BleuAccent));
                             row.RelativeItem().Element(cont => KpiCard(cont, "TVA",
                                 FormatMoney(caTTC - caHT, devise), Orange));
                         }
@@ -115,9 +115,9 @@ public partial class RapportPdfService
                             // Ardoise900.
                             void Row(string lbl, string val, string? col2 = null)
                             {
-                                tInd.Cell().BorderBottom(0.3f).BorderColor(BorderLight).Padding(3)
+                                tInd.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(3)
                                     .Text(lbl).FontSize(8f).FontColor(Ardoise600);
-                                tInd.Cell().BorderBottom(0.3f).BorderColor(BorderLight).Padding(3)
+                                tInd.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(3)
                                     .AlignRight().Text(val).FontSize(8f).Bold()
                                     .FontColor(col2 ?? Ardoise900);
                             }
@@ -139,7 +139,7 @@ public partial class RapportPdfService
                     });
                 });
 
-                page.Footer().Element(PiedPage);
+                page.Footer().Element(BuildFooter);
             });
         }).GeneratePdf(cheminFinal);
 
@@ -164,7 +164,7 @@ public partial class RapportPdfService
         // balance.
         var paiements = (await _uow.Paiements.FindAsync(x =>
             !x.EstSupprime
-            && x.TypePaiement == TypeTransaction.Encaissement
+            && x.TypePaiement == TypePaiement.Encaissement
             && x.VenteId != null)).ToList();
 
         // Keyed by Id. ToDictionary throws if two clients share an Id.
@@ -225,9 +225,9 @@ public partial class RapportPdfService
             {
                 PageStyleA4(page);
 
-                page.Header().Element(cont => EnteteRapport(cont, p,
+                page.Header().Element(cont => BuildHeader(cont, p,
                     "CREANCES CLIENTS",
-                    $"Situation au {DateTime.Now:dd/MM/yyyy}"));
+                    $"Situation au {DateTime.Now:dd/MM/yyyy}", BleuPrimaire));
 
                 page.Content().Column(col =>
                 {
@@ -273,14 +273,14 @@ public partial class RapportPdfService
                             });
                             foreach (var item in creancesParClient)
                             {
-                                table.Cell().BorderBottom(0.3f).BorderColor(BorderLight).Padding(4)
+                                table.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(4)
                                      .Text(item.Nom).FontSize(8f);
-                                table.Cell().BorderBottom(0.3f).BorderColor(BorderLight).Padding(4)
+                                table.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(4)
                                      .AlignRight().Text($"{item.TotalCreance:N0} {devise}")
                                      .FontSize(8f).Bold().FontColor(Rouge);
-                                table.Cell().BorderBottom(0.3f).BorderColor(BorderLight).Padding(4)
+                                table.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(4)
                                      .AlignCenter().Text($"{item.NbFactures}").FontSize(8f);
-                                table.Cell().BorderBottom(0.3f).BorderColor(BorderLight).Padding(4)
+                                table.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(4)
                                      .AlignRight().Text($"{item.PlusAncien:dd/MM/yyyy}\n({item.JoursMax}j)")
                                      .FontSize(7f).FontColor(item.JoursMax > 30 ? Rouge : Ardoise600);
                             }
@@ -296,7 +296,7 @@ public partial class RapportPdfService
                        });
                 });
 
-                page.Footer().Element(PiedPage);
+                page.Footer().Element(BuildFooter);
             });
         }).GeneratePdf(cheminFinal);
 

@@ -2,7 +2,6 @@ using MobileStore.Core.Entities;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using MobileStore.Core.Services;
 
 namespace MobileStore.Business.Services;
 

@@ -1,4 +1,5 @@
 using MobileStore.Core.Entities;
+using MobileStore.Core.Enums;
 using MobileStore.Core.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using QuestPDF.Fluent;
@@ -10,10 +11,8 @@ namespace MobileStore.Business.Services;
 /// <summary>
 /// Genere le bilan financier en PDF professionnel.
 /// </summary>
-public class RapportPdfService
+public partial class RapportPdfService
 {
-    private const string Orange = "#F59E0B";
-
     /// <summary>
     /// Genere le bilan financier et retourne le chemin du fichier PDF.
     /// </summary>
@@ -409,7 +408,7 @@ public class RapportPdfService
     /// <summary>
     /// Any category not listed here falls back to its enum name.
     /// </summary>
-    private static string FormatCategorieDepense(CategorieDepense cat) => cat switch
+    internal static string FormatCategorieDepense(CategorieDepense cat) => cat switch
     {
         CategorieDepense.Loyer => "Loyer",
         CategorieDepense.Electricite => "Electricite",
@@ -423,17 +422,17 @@ public class RapportPdfService
         CategorieDepense.Entretien => "Entretien / Menage",
         CategorieDepense.Impots => "Impots / Taxes",
         CategorieDepense.Assurance => "Assurance",
-        CategorieDepense.Reparations => "Reparations boutique",
+        CategorieDepense.Reparation => "Reparations boutique",
         CategorieDepense.Nourriture => "Nourriture / Repas",
         CategorieDepense.Carburant => "Carburant",
-        CategorieDepense.Autres => "Autres",
+        CategorieDepense.Autre => "Autres",
         _ => cat.ToString()
     };
 
     /// <summary>
     /// Any payment mode not listed here falls back to its enum name.
     /// </summary>
-    private static string FormatModeDepense(ModePaiementDepense mode) => mode switch
+    internal static string FormatModeDepense(ModePaiementDepense mode) => mode switch
     {
         ModePaiementDepense.Especes => "Especes",
         ModePaiementDepense.OrangeMoney => "Orange Money",

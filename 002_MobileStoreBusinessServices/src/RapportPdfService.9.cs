@@ -19,7 +19,8 @@ public partial class RapportPdfService
     public async Task<string> GenererRapportInventaireAuto()
     {
         // Builds the stock report from every article and writes it to a timestamped PDF in the
-        // reports folder, then returns the file path. A blank currency setting falls back to FCFA.
+        // auto-inventory folder, then returns the file path. A blank currency setting falls back
+        // to FCFA.
         var params_ = await ResolveParamsAsync();
         var devise = string.IsNullOrWhiteSpace(params_.Devise) ? "FCFA" : params_.Devise;
 
@@ -46,7 +47,9 @@ public partial class RapportPdfService
             .OrderByDescending(x => x.ValeurAchat).ToList();
 
         // The name is precise to the second, so two runs in the same second give the same path.
-        var cheminFichier = Path.Combine(GetDossierRapports(params_), $"Inventaire_Auto_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");
+        // Written where AutoInventaireService looks for the monthly reports.
+        Directory.CreateDirectory(AutoInventaireService.DossierInventaires);
+        var cheminFichier = Path.Combine(AutoInventaireService.DossierInventaires, $"Inventaire_Auto_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");
 
         Document.Create(container =>
         {
@@ -83,17 +86,17 @@ public partial class RapportPdfService
                     // Tableau synthese
                     col.Item().PaddingTop(6).Row(row =>
                     {
-                        LigneInventSynthese(row.RelativeItem(1), "References", $"{totalRefs}", "#EFF6FF", BleuPrimaire);
+                        CarteSynthese(row.RelativeItem(1), "References", $"{totalRefs}", "#EFF6FF", BleuPrimaire);
                         row.ConstantItem(6);
-                        LigneInventSynthese(row.RelativeItem(1), "Pieces totales", $"{totalPieces:N0}", "#F0FDF4", Vert);
+                        CarteSynthese(row.RelativeItem(1), "Pieces totales", $"{totalPieces:N0}", "#F0FDF4", Vert);
                         row.ConstantItem(6);
-                        LigneInventSynthese(row.RelativeItem(1), "Valeur achat", $"{valeurAchat:N0} {devise}", "#EFF6FF", BleuPrimaire);
+                        CarteSynthese(row.RelativeItem(1), "Valeur achat", $"{valeurAchat:N0} {devise}", "#EFF6FF", BleuPrimaire);
                         row.ConstantItem(6);
-                        LigneInventSynthese(row.RelativeItem(1), "Valeur vente", $"{valeurVente:N0} {devise}", "#F0FDF4", Vert);
+                        CarteSynthese(row.RelativeItem(1), "Valeur vente", $"{valeurVente:N0} {devise}", "#F0FDF4", Vert);
                         row.ConstantItem(6);
-                        LigneInventSynthese(row.RelativeItem(1), "En rupture", $"{enRupture}", "#FEF2F2", Rouge);
+                        CarteSynthese(row.RelativeItem(1), "En rupture", $"{enRupture}", "#FEF2F2", Rouge);
                         row.ConstantItem(6);
-                        LigneInventSynthese(row.RelativeItem(1), "Stock zero", $"{stockZero}", "#FEF2F2", Rouge);
+                        CarteSynthese(row.RelativeItem(1), "Stock zero", $"{stockZero}", "#FEF2F2", Rouge);
                     });
 
                     // Section par categorie
@@ -191,7 +194,7 @@ public partial class RapportPdfService
         ModePaiement.Wave => "Wave",
         ModePaiement.MtnMoney => "MTN Money",
         ModePaiement.CarteBancaire => "Carte bancaire",
-        ModePaiement.CreditClient => "Crédit client",
+        ModePaiement.Credit => "Crédit client",
         _ => mode.ToString()
     };
 }

@@ -7,11 +7,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using MobileStore.Core.Models;
 
 namespace MobileStore.Business.Services;
 
-public class RapportPdfService
+public partial class RapportPdfService
 {
     private readonly IUnitOfWork _uow;
     private readonly ArticleService _articleService;
@@ -253,7 +252,7 @@ public class RapportPdfService
         string cheminFichier = Path.Combine(GetDossierRapports(p), $"Ventes_{date:yyyyMMdd}.pdf");
 
         // Turnover and count cover every returned sale, whatever its status.
-        decimal caTotal = ventes.Sum(v => v.TotalTTC);
+        decimal caTotal = ventes.Sum(v => v.MontantTTC);
         int nbVentes = ventes.Count;
 
         Document.Create(container =>
@@ -315,14 +314,14 @@ public class RapportPdfService
                         foreach (var v in ventes.OrderByDescending(v => v.DateVente))
                         {
                             string bg = r % 2 == 0 ? Colors.White : GrisClair;
-                            table.Cell().Background(bg).Padding(4).Text(v.NumeroTicket).FontSize(9);
+                            table.Cell().Background(bg).Padding(4).Text(v.NumeroFacture).FontSize(9);
                             table.Cell().Background(bg).Padding(4).Text($"{v.DateVente:HH:mm}").FontSize(9);
                             // A sale without a client is shown as a cash sale, "Comptant".
                             table.Cell().Background(bg).Padding(4)
-                                .Text(v.Client?.RaisonSociale ?? "Comptant").FontSize(9);
+                                .Text(v.Client?.NomComplet ?? "Comptant").FontSize(9);
                             table.Cell().Background(bg).Padding(4).AlignRight()
-                                .Text($"{v.TotalTTC:N0}").FontSize(9);
-                            table.Cell().Background(bg).Padding(4).Text(v.StatutVente.ToString()).FontSize(9);
+                                .Text($"{v.MontantTTC:N0}").FontSize(9);
+                            table.Cell().Background(bg).Padding(4).Text(v.Statut.ToString()).FontSize(9);
                             r++;
                         }
                     });

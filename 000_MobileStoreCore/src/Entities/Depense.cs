@@ -13,6 +13,7 @@ public class Depense : BaseEntity
     public Utilisateur Utilisateur { get; set; } = null!;
     public string? ReferenceDocument { get; set; }
     public string? Observations { get; set; }
+    public bool ImpacterCaisse { get; set; }
 }
 
 public enum CategorieDepense
