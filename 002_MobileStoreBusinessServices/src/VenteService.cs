@@ -186,9 +186,9 @@ namespace MobileStore.Business.Services
             var vente = await _uow.Ventes.GetByIdAsync(venteId)
                 ?? throw new InvalidOperationException("Vente introuvable.");
 
-            // Stock is returned only for VALIDE or PAYE sales. Any other status is cancelled
-            // without a stock movement.
-            if (vente.Statut == StatutVente.VALIDE || vente.Statut == StatutVente.PAYE)
+            // Stock is returned only for validated sales (VALIDE, PARTIEL or PAYE). Any other
+            // status is cancelled without a stock movement.
+            if (vente.Statut == StatutVente.VALIDE || vente.Statut == StatutVente.PARTIEL || vente.Statut == StatutVente.PAYE)
             {
                 var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == venteId);
                 foreach (var ligne in lignes)
