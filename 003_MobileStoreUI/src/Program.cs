@@ -73,5 +73,6 @@ internal static class Program
         services.AddSingleton(sp => new AutoBackupService(sp));
         services.AddSingleton(sp => new AutoInventaireService(sp));
         ServiceProvider = services.BuildServiceProvider();
+        App.Services = ServiceProvider;
     }
 }
