@@ -31,19 +31,20 @@ namespace MobileStore.Business.Services
         public string ScanUrl { get; private set; }
         public bool IsRunning { get; private set; }
 
-        public ScannerService(int port = 5555) : this(
+        /// <param name="adresse">Adresse de ce poste que le téléphone joint ; vide : celle que le système trouve.</param>
+        public ScannerService(int port = 5555, string? adresse = null) : this(
             System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MobileStore", "certs", "mobilestore.pfx"),
             "<certificate-password>",
-            port)
+            port, adresse)
         {
         }
 
-        public ScannerService(string certificatePath, string certificatePassword, int port = 5555)
+        public ScannerService(string certificatePath, string certificatePassword, int port = 5555, string? adresse = null)
         {
             _port = port;
             _certificatePath = certificatePath;
             _certificatePassword = certificatePassword;
-            LocalIP = GetLocalIP();
+            LocalIP = string.IsNullOrWhiteSpace(adresse) ? GetLocalIP() : adresse!;
 
             if (string.IsNullOrWhiteSpace(_certificatePath))
                 throw new ArgumentException("Le chemin du certificat est requis.", nameof(certificatePath));

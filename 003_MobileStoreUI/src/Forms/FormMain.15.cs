@@ -260,7 +260,7 @@ namespace MobileStore.UI.Forms
                         p.DatePaiement.ToString("dd/MM/yyyy HH:mm"),
                         $"{p.Montant:N0}",
                         p.ModePaiement.ToString(),
-                        p.ReferenceTransaction ?? "-",
+                        p.ReferenceExterne ?? "-",
                         p.Observations ?? "-"
                     );
                 }
@@ -280,8 +280,8 @@ namespace MobileStore.UI.Forms
                     return;
                 }
 
-                // The computed balance is passed to the payment dialog along with the sale.
-                var dlgP = new DialogPaiement(item, resteActuel, _uow);
+                // The payment dialog reads the sale and its balance itself.
+                var dlgP = new FormPaiementAchat(item.Id);
                 // The history is reloaded only when the payment dialog returns OK.
                 if (dlgP.ShowDialog() == DialogResult.OK)
                 {
@@ -302,34 +302,8 @@ namespace MobileStore.UI.Forms
                     MessageBox.Show("Aucun paiement enregistre.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
-                // Only the most recent payment goes on the receipt. Because OrderByDescending is
-                // stable, payments with equal dates keep the order in which the repository
-                // returned them.
-                var lp = histP.OrderByDescending(p => p.DatePaiement).First();
-                var recuData = new RecuPaiement
-                {
-                    NumeroRecu = lp.NumeroPaiement,
-                    DateRecu = lp.DatePaiement,
-                    ClientNom = item.Client,
-                    ClientTelephone = "-",
-                    ClientAdresse = "-",
-                    MontantComptant = lp.Montant,
-                    MontantCredit = 0,
-                    MontantTotal = lp.Montant,
-                    ModePaiement = (int)lp.ModePaiement,
-                    ReferenceTransaction = lp.ReferenceTransaction,
-                    NumeroFacture = item.NumeroFacture,
-                    TypeTransaction = "Paiement",
-                    SoldeCreditAvant = 0,
-                    SoldeCreditApres = 0,
-                    SoldeArriereAvant = 0,
-                    SoldeArriereApres = 0,
-                    Devise = devise
-                };
-                // The credit and arrears balances are zero and the total equals this one payment,
-                // because the receipt covers a single payment on a sale rather than an account
-                // balance.
-                UIHelper.GenerateAndOpenPdf(recuData);
+                // The sale's receipt shows what has been paid so far and what is left.
+                await FormPaiementAchat.OuvrirRecuAsync(item.Id);
             };
             dlg.Controls.Add(btnRecuPaie);
 

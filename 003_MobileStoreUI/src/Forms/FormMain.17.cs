@@ -71,6 +71,8 @@ public partial class FormMain : Form
 
         return dlg.ShowDialog();
     }
+    private readonly EmailService _emailService = new();
+
     private async Task ShowVentesListeAsync()
     {
         ClearContent();
@@ -180,9 +182,9 @@ public partial class FormMain : Form
         try
         {
             var clients = await _uow.Clients.FindAsync(c => !c.EstSupprime);
-            foreach (var cl in clients.OrderBy(c => c.RaisonSociale))
+            foreach (var cl in clients.OrderBy(c => c.NomComplet))
             {
-                cmbClient.Items.Add(new ClientComboItem(cl.Id, cl.RaisonSociale));
+                cmbClient.Items.Add(new ComboItem(cl.Id, cl.NomComplet));
             }
         }
         catch { }
@@ -217,15 +219,15 @@ public partial class FormMain : Form
         btnAjouter.FlatAppearance.BorderSize = 0;
         filtrePanel.Controls.Add(btnAjouter);
 
-        _content.Controls.Add(filtrePanel);
+        panelContent.Controls.Add(filtrePanel);
 
         // When nobody is logged in, user Id 1 is used for the deletion below.
         int userId = _authService.UtilisateurConnecte?.Id ?? 1;
-        string devise = await _settingService.GetAsync(SettingKeys.DeviseSymbole, "FC");
+        string devise = await _parametreService.GetAsync(ClesParametre.Devise, "FC");
 
         // ── Barre statistiques (3 cartes) ──
         var statsPanel = new Panel { Location = new Point(0, 66), Size = new Size(W, 64), BackColor = Color.White };
-        _content.Controls.Add(statsPanel);
+        panelContent.Controls.Add(statsPanel);
 
         // The value label is both returned and handed out through the out parameter; callers read
         // it through the out variable.
@@ -280,9 +282,11 @@ public partial class FormMain : Form
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Statut", HeaderText = "Statut", FillWeight = 75 });
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Paiement", HeaderText = "Payé/Reste", FillWeight = 85 });
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Echeance", HeaderText = "Échéance", FillWeight = 85 });
-        _content.Controls.Add(dgv);
+        panelContent.Controls.Add(dgv);
 
         List<VenteListeItem> cache = new();
+        // Client de chaque vente chargée (plafond, délai de paiement, e-mail).
+        var clientsVente = new Dictionary<int, Client?>();
 
         async Task ChargerAsync()
         {
@@ -335,32 +339,31 @@ public partial class FormMain : Form
                 {
                     Id = v.Id,
                     NumeroFacture = v.NumeroFacture,
-                    DateVente = v.DateVente.ToString("dd/MM/yyyy HH:mm"),
-                    ClientNom = client?.RaisonSociale ?? "Comptoir",
-                    NombreArticles = lignes.Sum(l => (int)l.Quantite),
+                    DateVente = v.DateVente,
+                    Client = client?.NomComplet ?? "Comptoir",
+                    NbArticles = lignes.Sum(l => (int)l.Quantite),
                     MontantHT = v.MontantHT,
                     MontantTVA = v.MontantTVA,
                     MontantTTC = v.MontantTTC,
                     MontantPaye = montantPaye,
                     ResteAPayer = resteAPayer,
                     StatutPaiement = statut,
-                    EstPaye = resteAPayer <= 0,
-                    Client = client,
                 });
+                clientsVente[v.Id] = client;
             }
 
             // Filtre client (select)
-            if (cmbClient.SelectedItem is ClientComboItem ci)
-                cache = cache.Where(r => string.Equals(r.ClientNom, ci.Nom, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (cmbClient.SelectedItem is ComboItem ci)
+                cache = cache.Where(r => string.Equals(r.Client, ci.Label, StringComparison.OrdinalIgnoreCase)).ToList();
             else if (cmbClient.SelectedItem is string cs && cs == "Comptoir")
-                cache = cache.Where(r => r.Client == null).ToList();
+                cache = cache.Where(r => clientsVente[r.Id] == null).ToList();
 
             // Recherche texte
             string rech = txtSearch.Text.Trim();
             if (!string.IsNullOrWhiteSpace(rech))
                 cache = cache.Where(v =>
                     v.NumeroFacture.Contains(rech, StringComparison.OrdinalIgnoreCase) ||
-                    v.ClientNom.Contains(rech, StringComparison.OrdinalIgnoreCase)).ToList();
+                    v.Client.Contains(rech, StringComparison.OrdinalIgnoreCase)).ToList();
 
             // Grid rows are added in cache order, which keeps row indexes aligned with cache. A
             // row added, removed or reordered here without matching cache would make a click act
@@ -372,34 +375,24 @@ public partial class FormMain : Form
                 // A due date is shown only for clients with a positive credit ceiling and a
                 // positive number of payment days. The due date is the sale day plus that many
                 // days; for example, 30 days after the sale day.
-                if (r.Client?.PlafondCredit > 0 && r.Client.NombreJoursPaiement > 0 && !string.IsNullOrWhiteSpace(r.DateVente))
-                {
-                    try
-                    {
-                        // DateVente holds the "dd/MM/yyyy HH:mm" text built above. Splitting it on
-                        // '/' and ' ' gives day, month, year and time, and the time is dropped. If
-                        // the format changes, parsing fails and the column shows "—".
-                        var dtParts = r.DateVente.Split(new[] { '/', ' ' });
-                        var dtVente = new DateTime(int.Parse(dtParts[2]), int.Parse(dtParts[1]), int.Parse(dtParts[0]));
-                        dateEcheance = dtVente.AddDays(r.Client!.NombreJoursPaiement).ToString("dd/MM/yyyy");
-                    }
-                    catch { }
-                }
+                var clientVente = clientsVente[r.Id];
+                if (clientVente?.PlafondCredit > 0 && clientVente.NombreJoursPaiement > 0)
+                    dateEcheance = r.DateVente.Date.AddDays(clientVente.NombreJoursPaiement).ToString("dd/MM/yyyy");
 
-                string montantPaiement = r.EstPaye
+                string montantPaiement = r.ResteAPayer <= 0
                     ? $"PAYE ({r.MontantPaye:N0})"
                     : $"Reste: {r.ResteAPayer:N0} / Paye: {r.MontantPaye:N0} {devise}";
 
                 // These values are positional and must follow the column order added above: 13
                 // values for 13 columns, with Id first and Echeance last.
                 int rowIdx = dgv.Rows.Add(
-                    r.Id, r.NumeroFacture, r.DateVente, r.ClientNom, r.NombreArticles,
+                    r.Id, r.NumeroFacture, r.DateVente.ToString("dd/MM/yyyy HH:mm"), r.Client, r.NbArticles,
                     $"{r.MontantHT:N0}", $"{r.MontantTVA:N0}", $"{r.MontantTTC:N0}",
                     $"{r.MontantPaye:N0}", $"{r.ResteAPayer:N0}", r.StatutPaiement,
                     montantPaiement, dateEcheance ?? "—");
 
                 var row = dgv.Rows[rowIdx];
-                if (r.EstPaye)
+                if (r.ResteAPayer <= 0)
                 {
                     row.Cells["MontantPaye"].Style.ForeColor = GreenColor;
                     row.Cells["MontantPaye"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
@@ -436,11 +429,8 @@ public partial class FormMain : Form
 
             try
             {
-                // The dates passed to the service are the inclusive range: the exclusive end minus
-                // one day. The three cards themselves are computed from cache, so they also
-                // reflect the client and text filters. Any failure leaves the previous card values
-                // in place.
-                LigneStatsVenteDto? stats = await _venteService.GetStatsAsync(dateDebut, dateFin?.AddDays(-1));
+                // The three cards are computed from cache, so they also reflect the client and
+                // text filters. Any failure leaves the previous card values in place.
                 lblStatTotalCAVal.Text      = $"{cache.Sum(x => x.MontantTTC):N0} {devise}";
                 // The remainder is clamped per sale, so an overpaid sale cannot lower the total
                 // balance due.
@@ -501,7 +491,7 @@ public partial class FormMain : Form
                         md2,
                         _authService.UtilisateurConnecte?.NomComplet ?? "Caissier",
                         0, it.MontantPaye, it.ResteAPayer, 0);
-                    UIHelper.OpenPdfsDir(this);
+                    Process.Start(new ProcessStartInfo { FileName = path2, UseShellExecute = true });
                 }
                 catch (Exception ex) { UIHelper.ShowError(this, "Erreur recu : " + ex.Message); }
                 return;
@@ -513,8 +503,8 @@ public partial class FormMain : Form
 
         btnAjouter.Click += async (s, e) =>
         {
-            // Ouvre le formulaire complet de creation de vente (bloc "nouvelle vente", PAS le POS)
-            await ShowFormNouvelleVenteAsync(() => _ = ChargerAsync());
+            // Une vente se crée au point de vente.
+            await AfficherAsync("Point de vente", LoadPOS);
         };
 
         dgv.CellContentClick += async (s, e) =>
@@ -545,7 +535,7 @@ public partial class FormMain : Form
                         {
                             // Quantite is cast to int, so any fractional part of a line quantity
                             // is dropped before it is added back to stock.
-                            article.QuantiteStock += (int)l.Quantite;
+                            article.StockActuel += (int)l.Quantite;
                             await _uow.Articles.UpdateAsync(article);
                         }
                     }
@@ -566,7 +556,7 @@ public partial class FormMain : Form
                 {
                     var vente = await _uow.Ventes.GetByIdAsync(v.Id);
                     if (vente == null) return;
-                    var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id);
+                    var lignes = (await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id)).ToList();
                     var paiements = (await _uow.Paiements.FindAsync(p => !p.EstSupprime && p.VenteId == v.Id && p.TypePaiement == TypePaiement.Encaissement)).ToList();
                     var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
                     string resteStr = v.ResteAPayer > 0 ? $" | Reste: {v.ResteAPayer:N0} {devise}" : "";
@@ -575,7 +565,7 @@ public partial class FormMain : Form
                         modePaiement,
                         _authService.UtilisateurConnecte?.NomComplet ?? "Caissier",
                         0, v.MontantPaye, v.ResteAPayer, 0);
-                    UIHelper.OpenPdfsDir(this);
+                    Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
@@ -588,20 +578,21 @@ public partial class FormMain : Form
             {
                 // A sale needs a client with a non-blank email. Counter sales can never be sent by
                 // email.
-                if (v.Client == null || string.IsNullOrWhiteSpace(v.Client.Email))
+                var clientVente = clientsVente[v.Id];
+                if (clientVente == null || string.IsNullOrWhiteSpace(clientVente.Email))
                 {
-                    UIHelper.ShowError(this, $"Le client {v.ClientNom} n'a pas d'adresse email enregistrée. Ajoutez-la dans la fiche client d'abord.");
+                    UIHelper.ShowError(this, $"Le client {v.Client} n'a pas d'adresse email enregistrée. Ajoutez-la dans la fiche client d'abord.");
                     return;
                 }
 
-                var confirm = ShowConfirmYesNo($"Envoyer le reçu {v.NumeroFacture} à {v.Client.Email} ?", "Envoi email");
+                var confirm = ShowConfirmYesNo($"Envoyer le reçu {v.NumeroFacture} à {clientVente.Email} ?", "Envoi email");
                 if (confirm != DialogResult.Yes) return;
 
                 try
                 {
                     var vente   = await _uow.Ventes.GetByIdAsync(v.Id);
                     if (vente == null) return;
-                    var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id);
+                    var lignes = (await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id)).ToList();
                     var paiements = (await _uow.Paiements.FindAsync(p => !p.EstSupprime && p.VenteId == v.Id && p.TypePaiement == TypePaiement.Encaissement)).ToList();
                     var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
 
@@ -612,10 +603,10 @@ public partial class FormMain : Form
                         0, v.MontantPaye, v.ResteAPayer, 0);
 
                     // Envoyer par email avec le PDF joint
-                    var resultat = await _emailService.EnvoyerRecuVenteReelAsync(vente, v.Client, lignes, pdfPath, null);
+                    var resultat = await _emailService.EnvoyerRecuVenteReelAsync(vente, clientVente, lignes, pdfPath, null);
                     if (resultat.Succes)
                     {
-                        UIHelper.ShowInfo(this, $"Reçu envoyé avec succès à {v.Client.Email}");
+                        UIHelper.ShowInfo(this, $"Reçu envoyé avec succès à {clientVente.Email}");
                     }
                     else
                     {
@@ -964,11 +955,11 @@ public partial class FormMain : Form
             Font = new Font("Segoe UI", 10f),
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
         };
-        cmbMode.Items.Add(new ModePaiementComboItem("Especes", ModePaiement.Especes));
-        cmbMode.Items.Add(new ModePaiementComboItem("Mobile Money (M-Pesa / Airtel)", ModePaiement.OrangeMoney));
-        cmbMode.Items.Add(new ModePaiementComboItem("Carte bancaire", ModePaiement.CarteBancaire));
-        cmbMode.Items.Add(new ModePaiementComboItem("Virement bancaire", ModePaiement.Virement));
-        cmbMode.Items.Add(new ModePaiementComboItem("Cheque", ModePaiement.Cheque));
+        cmbMode.Items.Add(new ModePaiementComboItem(ModePaiement.Especes, "Especes"));
+        cmbMode.Items.Add(new ModePaiementComboItem(ModePaiement.OrangeMoney, "Mobile Money (M-Pesa / Airtel)"));
+        cmbMode.Items.Add(new ModePaiementComboItem(ModePaiement.CarteBancaire, "Carte bancaire"));
+        cmbMode.Items.Add(new ModePaiementComboItem(ModePaiement.Virement, "Virement bancaire"));
+        cmbMode.Items.Add(new ModePaiementComboItem(ModePaiement.Cheque, "Cheque"));
         cmbMode.SelectedIndex = 0;
         tabSaisie.Controls.Add(new Label { Text = "Mode de paiement :", Location = new Point(20, 10), AutoSize = true, Font = new Font("Segoe UI", 9f), ForeColor = TextSecondary });
         tabSaisie.Controls.Add(cmbMode);

@@ -63,8 +63,8 @@ namespace MobileStore.UI.Forms
                 PlaceholderText = "N° facture, client, observation...",
             };
 
-            var btnFiltrer = UIHelper.MakeButton("Filtrer", 880, 28, 100, color: SidebarActive);
-            var btnReset = UIHelper.MakeButton("Réinitialiser", 990, 28, 120, color: Color.FromArgb(100, 116, 139));
+            var btnFiltrer = UIHelper.MakeButton("Filtrer", 880, 28, 100, bgColor: SidebarActive);
+            var btnReset = UIHelper.MakeButton("Réinitialiser", 990, 28, 120, bgColor: Color.FromArgb(100, 116, 139));
 
             void AddFilterLabel(string text, int x)
             {
@@ -88,16 +88,6 @@ namespace MobileStore.UI.Forms
             filtrePanel.Controls.AddRange(new Control[] { cmbPeriode, dtDu, dtAu, cmbMode, txtRecherche, btnFiltrer, btnReset });
             panelContent.Controls.Add(filtrePanel);
 
-            // Boutons exports
-            var toolbar = MakeToolbar(
-                ("Actualiser", Color.FromArgb(100, 116, 139), () => ChargerVentes()),
-                ("Exporter PDF", SidebarActive, () => ExporterVentesPDF())
-            );
-            // Vertical stacking: filters 0–76, toolbar at 84, totals 136–208, grid from 220.
-            // Moving one block means shifting the ones below it.
-            toolbar.Location = new Point(0, 84);
-            panelContent.Controls.Add(toolbar);
-
             // Widgets statistiques (4 Widgets) - Ligne 2
             var statsPanel = new Panel
             {
@@ -113,6 +103,17 @@ namespace MobileStore.UI.Forms
             AddStat("Montant TTC", 255, GreenColor, out Label lblTotalTtc);
             AddStat("Encaissé", 510, VioletColor, out Label lblEncaisse);
             AddStat("Reste", 765, RedColor, out Label lblReste);
+
+            // Boutons exports
+            var toolbar = MakeToolbar(
+                ("Actualiser", Color.FromArgb(100, 116, 139), () => ChargerVentes()),
+                ("Exporter PDF", SidebarActive, () => ExporterVentesPDF())
+            );
+            // Vertical stacking: filters 0–76, toolbar at 84, totals 136–208, grid from 220.
+            // Moving one block means shifting the ones below it.
+            toolbar.Dock = DockStyle.None;
+            toolbar.Location = new Point(0, 84);
+            panelContent.Controls.Add(toolbar);
 
             // DataGridView - Lignes 3+
             dgv = UIHelper.MakeDataGrid();
@@ -183,6 +184,48 @@ namespace MobileStore.UI.Forms
             // The first load runs only after the grid and totals exist, using the default filters:
             // today, all methods, no text.
             await ChargerVentes();
+
+            // Carte de total : titre, montant en gras, liseré de couleur à gauche.
+            void AddStat(string titre, int x, Color couleur, out Label lblValeur)
+            {
+                var carte = new Panel { Location = new Point(x, 0), Size = new Size(245, 72), BackColor = Color.White };
+                carte.Paint += (s, e) => { using var b = new SolidBrush(couleur); e.Graphics.FillRectangle(b, 0, 0, 4, carte.Height); };
+                carte.Controls.Add(new Label { Text = titre, Location = new Point(14, 10), AutoSize = true, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = TextSecondary });
+                lblValeur = new Label { Text = $"0 {devise}", Location = new Point(14, 32), AutoSize = true, Font = new Font("Segoe UI", 14f, FontStyle.Bold), ForeColor = couleur };
+                carte.Controls.Add(lblValeur);
+                statsPanel.Controls.Add(carte);
+            }
+
+            // Période choisie, en bornes [début, fin[ ; "Tout" n'en a pas.
+            (DateTime? debut, DateTime? fin) Periode()
+            {
+                if (cmbPeriode.SelectedItem?.ToString() == "Personnalisée")
+                    return (dtDu.Value.Date, dtAu.Value.Date.AddDays(1));
+                return ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
+            }
+
+            async Task ChargerVentes()
+            {
+                var (debut, fin) = Periode();
+                var ventes = await ChargerListeVentesAsync(debut, fin, (cmbMode.SelectedItem as ModePaiementComboItem)?.Value, txtRecherche.Text);
+                dgv.Rows.Clear();
+                foreach (var v in ventes)
+                    dgv.Rows.Add(v.Id, v.NumeroFacture, v.DateVente.ToString("dd/MM/yyyy HH:mm"), v.Client, v.NbArticles,
+                        $"{v.MontantHT:N0}", $"{v.MontantTVA:N0}", $"{v.MontantTTC:N0}", $"{v.MontantPaye:N0}", $"{v.ResteAPayer:N0}",
+                        v.ModePaiementLabel, v.StatutPaiement);
+                lblTotalHt.Text = $"{ventes.Sum(v => v.MontantHT):N0} {devise}";
+                lblTotalTtc.Text = $"{ventes.Sum(v => v.MontantTTC):N0} {devise}";
+                lblEncaisse.Text = $"{ventes.Sum(v => v.MontantPaye):N0} {devise}";
+                lblReste.Text = $"{ventes.Sum(v => v.ResteAPayer):N0} {devise}";
+            }
+
+            // Le rapport reprend les filtres de l'écran.
+            async Task ExporterVentesPDF()
+            {
+                var (debut, fin) = Periode();
+                var chemin = await _rapportPdfService.GenererRapportHistoriqueVentes(debut, fin, (cmbMode.SelectedItem as ModePaiementComboItem)?.Value, txtRecherche.Text);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = chemin, UseShellExecute = true });
+            }
         }
     }
 }

@@ -20,12 +20,13 @@ public partial class FormMain : Form
         _panier.Clear();
 
         // Restart scanner service with the current config
-        _scannerPOS?.Dispose();
         // Unhook and stop the previous phone scanner before replacing it, so that a second visit
         // to this screen neither delivers each scan twice nor leaves the old listener holding the
         // port.
         if (_phoneScannerService != null) { _phoneScannerService.OnCodeScanned -= PhoneScanner_OnCodeScanned; _phoneScannerService.Stop(); _phoneScannerService = null; }
-        _phoneScannerService = new ScannerService(5555);
+        // Port et adresse du poste : réglages ScannerPort et ScannerAdresse du fichier de configuration.
+        var reglages = System.Configuration.ConfigurationManager.AppSettings;
+        _phoneScannerService = new ScannerService(int.TryParse(reglages["ScannerPort"], out var port) ? port : 5555, reglages["ScannerAdresse"]);
         // A start failure is ignored here and only shows up through IsRunning, which drives the
         // red or green indicator below.
         try { _phoneScannerService.Start(); } catch { }
@@ -224,7 +225,7 @@ public partial class FormMain : Form
         panelContent.Controls.Add(split);
 
         // Evenements
-        txtBarcode.CodeValidated += async (s, args) => await AjouterAuPanierParCode(args.code);
+        txtBarcode.CodeValidated += async (s, args) => await AjouterAuPanierParCode(args.Code);
 
         // ENTREE dans recherche = lance la recherche
         txtSearch.KeyDown += async (s, e) => { if (e.KeyCode != Keys.Enter) return; dgvRes.Rows.Clear();

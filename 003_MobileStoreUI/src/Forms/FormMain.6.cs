@@ -119,7 +119,7 @@ namespace MobileStore.UI.Forms
                 {
                     cheminRecu = await _recuPdfService.GenererRecuAsync(
                         venteResult, lignes, nomClient, mode, nomCaissier, remisePct,
-                        montantRecu: montantPaiement, resteAPayer: resteAPayer, monnaieRendue: monnaie);
+                        montantPaye: montantPaiement, resteAPayer: resteAPayer, monnaieRendue: monnaie);
                 }
                 catch
                 {
