@@ -6,6 +6,7 @@ public interface IUnitOfWork : IDisposable
 {
     IRepository<Article> Articles { get; }
     IRepository<Categorie> Categories { get; }
+    IRepository<Marque> Marques { get; }
     IRepository<Client> Clients { get; }
     IRepository<CommandeFournisseur> CommandesFournisseurs { get; }
     IRepository<Depense> Depenses { get; }

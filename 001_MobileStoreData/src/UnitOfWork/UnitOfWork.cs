@@ -15,6 +15,7 @@ public class UnitOfWork : IUnitOfWork
         _context = context;
         Articles = new Repository<Article>(context);
         Categories = new Repository<Categorie>(context);
+        Marques = new Repository<Marque>(context);
         Clients = new Repository<Client>(context);
         CommandesFournisseurs = new Repository<CommandeFournisseur>(context);
         Depenses = new Repository<Depense>(context);
@@ -33,6 +34,7 @@ public class UnitOfWork : IUnitOfWork
 
     public IRepository<Article> Articles { get; }
     public IRepository<Categorie> Categories { get; }
+    public IRepository<Marque> Marques { get; }
     public IRepository<Client> Clients { get; }
     public IRepository<CommandeFournisseur> CommandesFournisseurs { get; }
     public IRepository<Depense> Depenses { get; }

@@ -235,7 +235,7 @@ public partial class FormMain : Form
 					{
 						((BaseEntity)item).Id,
 						item.DateMouvement.ToString("dd/MM/yyyy HH:mm"),
-						FormMain.mo(item.TypeMouvement),
+						FormMain.GetTypeMouvementLabel(item.TypeMouvement),
 						arg,
 						item.Quantite,
 						item.StockAvant,
@@ -493,7 +493,7 @@ public partial class FormMain : Form
 			tabs.SelectedTab = tabStockRapide;
 		}
 
-		internal async void BtnActualiser_Click(object s, EventArgs e)
+		internal async Task BtnActualiser_Click(object s, EventArgs e)
 		{
 			await LoadMouvementsAsync();
 			await LoadStockRapideAsync(txtSearchStock.Text);
@@ -507,7 +507,7 @@ public partial class FormMain : Form
 			}
 		}
 
-		internal async void DgvStock_CellContentClick(object s, DataGridViewCellEventArgs e)
+		internal async Task DgvStock_CellContentClick(object s, DataGridViewCellEventArgs e)
 		{
 			if (e.RowIndex < 0)
 			{

@@ -5,6 +5,7 @@ using MobileStore.Data;
 using MobileStore.Data.Repositories;
 using MobileStore.UI.Helpers;
 using MobileStore.UI.Services;
+using MobileStore.UI.Forms.Stock;
 using System.Drawing;
 
 namespace MobileStore.UI.Forms;
@@ -16,6 +17,7 @@ public partial class FormMain : Form
         var parametres = await _parametreService.ChargerParametresBoutiqueAsync();
         var devise = string.IsNullOrWhiteSpace(parametres.Devise) ? "FCFA" : parametres.Devise;
         var userId = _authService.UtilisateurConnecte?.Id ?? 1;
+        var mv = new bw { zc = this, userId = userId };
         // Layout is suspended while every section is rebuilt from scratch, and resumed once they
         // are all added.
         panelContent.SuspendLayout();
@@ -111,6 +113,7 @@ public partial class FormMain : Form
             Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right,
             BackColor = Color.Transparent
         };
+        mv.statsPanel = statsPanel;
         // Stat cards sit 195 px apart, from x = 0 to x = 780.
         AddStatMouv("Entrées (période)", 0,    GreenColor,  out var lblStatEntrees);
         AddStatMouv("Sorties (période)", 195,  RedColor,    out var lblStatSorties);
@@ -237,6 +240,10 @@ public partial class FormMain : Form
         tabStockRapide.Controls.Add(stockPanel);
 
         var articleNoms = new Dictionary<int, string>();
+        mv.filtrePanel = filtrePanel; mv.dgvHisto = dgvHisto; mv.dgvStock = dgvStock; mv.articleNoms = articleNoms;
+        mv.cmbPeriode = cmbPeriode; mv.cmbType = cmbType; mv.dtDu = dtDu; mv.dtAu = dtAu; mv.txtRecherche = txtRecherche; mv.txtSearchStock = txtSearchStock;
+        mv.lblStatEntrees = lblStatEntrees; mv.lblStatSorties = lblStatSorties; mv.lblStatAjustements = lblStatAjustements; mv.lblStatPertes = lblStatPertes; mv.lblStatTotal = lblStatTotal;
+        mv.tabs = tabs; mv.tabStockRapide = tabStockRapide;
 
         // ── Events ───────────────────────────────────────────────────
         cmbPeriode.SelectedIndexChanged += (_, _) =>
@@ -245,9 +252,9 @@ public partial class FormMain : Form
             bool p = (string?)cmbPeriode.SelectedItem == "Personnalisée";
             dtDu.Enabled = p; dtAu.Enabled = p;
         };
-        btnFiltrer.Click += async (_, _) => await LoadMouvements();
+        btnFiltrer.Click += async (_, _) => await LoadStock();
         // Enter in the text filter reloads the same way as the filter button.
-        txtRecherche.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) await LoadMouvements(); };
+        txtRecherche.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter) await LoadStock(); };
         // Each stock dialog refreshes the screen only when it closes with OK; cancelling leaves
         // the view as it was.
         btnEntree.Click += async (_, _) => { using var f = new FormEntreeStock(_authService, _parametreService); if (f.ShowDialog() == DialogResult.OK) await RefreshAll(); };
@@ -266,10 +273,12 @@ public partial class FormMain : Form
         // ── Gestion des articles – dispatch cellule ──────────────────
         dgvStock.CellClick += async (_, e) =>
         {
-            // Clicks on the header row are ignored; only the apply column acts on a row.
+            // Clicks on the header row are ignored; the apply column reads the typed quantity,
+            // +1 and -1 go through bw's dispatch.
             if (e.RowIndex < 0) return;
             if (e.ColumnIndex == dgvStock.Columns["BtnSet"].Index)
                 await AppliquerStockInputAsync(e.RowIndex);
+            else await mv.DgvStock_CellContentClick(dgvStock, e);
         };
 
         // Double-clic sur historique → modifier mouvement
@@ -296,5 +305,20 @@ public partial class FormMain : Form
 
         panelContent.ResumeLayout();
         await LoadStock();
+
+        // ── Pièces de l'écran : les membres de bw travaillent sur ses contrôles ──
+        Button MakeBtn(string texte, Color couleur, int largeur)
+        {
+            var b = UIHelper.MakeButton(texte, tx, 6, largeur, couleur);
+            tx += largeur + 8;
+            toolbarPanel.Controls.Add(b);
+            return b;
+        }
+        void AddStatMouv(string titre, int x, Color couleur, out Label lblValeur) => mv.AddStatCard(titre, x, couleur, out lblValeur);
+        Task LoadStock() => mv.LoadMouvementsAsync();
+        Task RefreshAll() => mv.BtnActualiser_Click(this, EventArgs.Empty);
+        Task LoadStockRapide(string? recherche = null) => mv.LoadStockRapideAsync(recherche);
+        // Le bouton Appliquer passe par l'analyse de bw (+n, -n, =n, nombre seul).
+        Task AppliquerStockInputAsync(int ligne) => mv.DgvStock_CellContentClick(dgvStock, new DataGridViewCellEventArgs(dgvStock.Columns["BtnSet"].Index, ligne));
     }
 }

@@ -1,3 +1,7 @@
 namespace MobileStore.UI.Services;
 
-public class ReferenceOutilsNavigationService { }
+/// <summary>Instance unique, passée au dialogue d'ajustement de stock.</summary>
+public class ReferenceOutilsNavigationService
+{
+    public static ReferenceOutilsNavigationService Instance { get; } = new();
+}

@@ -3,6 +3,7 @@ using MobileStore.Core.Enums;
 using MobileStore.Core.Interfaces;
 using MobileStore.UI.Forms.Articles;
 using MobileStore.UI.Helpers;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MobileStore.UI.Forms.Stock
 {
@@ -41,6 +42,16 @@ namespace MobileStore.UI.Forms.Stock
         }
 
         /// <summary>
+        /// Used by the stock dialogs of the movements screen: the services come from the
+        /// program's container and the user from the session.
+        /// </summary>
+        public FormMouvement(AuthService authService, TypeMouvement type)
+            : this(Program.ServiceProvider.GetRequiredService<ArticleService>(), Program.ServiceProvider.GetRequiredService<IUnitOfWork>(),
+                   authService.UtilisateurConnecte?.Id ?? 1, type)
+        {
+        }
+
+        /// <summary>
         /// Shared by the window title, the heading, the confirmation prompt and the success
         /// message. Any unlisted type gets the generic label.
         /// </summary>
@@ -48,11 +59,11 @@ namespace MobileStore.UI.Forms.Stock
         {
             TypeMouvement.Entree           => "Entree de stock",
             TypeMouvement.Sortie           => "Sortie de stock",
-            TypeMouvement.AjustementPositif => "Ajustement positif",
+            TypeMouvement.AjustementPositif or TypeMouvement.EntreeInventaire => "Ajustement positif",
             TypeMouvement.AjustementNegatif => "Ajustement negatif",
             TypeMouvement.RetourClient     => "Retour client",
             TypeMouvement.RetourFournisseur => "Retour fournisseur",
-            TypeMouvement.Perte            => "Perte / Vol",
+            TypeMouvement.Perte or TypeMouvement.AjustementPerte => "Perte / Vol",
             TypeMouvement.Transfert        => "Transfert",
             _                              => "Mouvement de stock"
         };
@@ -63,9 +74,9 @@ namespace MobileStore.UI.Forms.Stock
         /// </summary>
         private Color CouleurType => _typeMouvement switch
         {
-            TypeMouvement.Entree or TypeMouvement.AjustementPositif or TypeMouvement.RetourClient
+            TypeMouvement.Entree or TypeMouvement.AjustementPositif or TypeMouvement.RetourClient or TypeMouvement.EntreeInventaire
                                      => UIHelper.Green,
-            TypeMouvement.Sortie or TypeMouvement.AjustementNegatif or TypeMouvement.Perte
+            TypeMouvement.Sortie or TypeMouvement.AjustementNegatif or TypeMouvement.Perte or TypeMouvement.AjustementPerte
                                      => UIHelper.Red,
             TypeMouvement.Transfert  => UIHelper.Blue,
             _                        => UIHelper.Blue
@@ -235,10 +246,11 @@ namespace MobileStore.UI.Forms.Stock
                     txtMotif.Text,
                     txtRefDocument.Text);
 
-                // Set before the message and Close, so the caller sees true once ShowDialog
-                // returns.
+                // Set before the message and Close, so the caller sees true (and OK) once
+                // ShowDialog returns.
                 Saved = true;
                 UIHelper.ShowSuccess(this, TitreType + " enregistre avec succes !");
+                DialogResult = DialogResult.OK;
                 Close();
             }
             catch (Exception ex)
