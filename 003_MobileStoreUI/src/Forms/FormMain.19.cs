@@ -105,6 +105,7 @@ namespace MobileStore.UI.Forms
                             m.Operateur,
                             m.Validateur);
                         DataGridViewRow q = dgv.Rows[p];
+                        q.Tag = m;
                         q.Cells["Statut"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
                         q.Cells["Statut"].Style.ForeColor = abm.GetStatutInventaireColor(m.Statut);
                         q.Cells["Ecarts"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);

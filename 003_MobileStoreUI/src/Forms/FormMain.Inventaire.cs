@@ -236,12 +236,21 @@ public partial class FormMain : Form
         panelContent.Controls.Add(gridCard);
 
         var cache = new List<InventaireHistoriqueItem>();
+        var ecran = new cj
+        {
+            abm = this, cmbPeriode = cmbPeriode, dtDu = dtDu, dtAu = dtAu, dgv = dgv, cmbStatut = cmbStatut,
+            txtRecherche = txtRecherche, chkEcartsSeulement = chkEcartsSeulement, cache = cache,
+            lblStatTotal = lblStatTotal, lblStatEnCours = lblStatEnCours, lblStatValides = lblStatValides,
+            lblStatValeur = lblStatValeur, btnPrintList = btnPrintList, btnPrintPdf = btnPrintPdf, userId = userId
+        };
+        Task ChargerListeInventairesDepuisUI() => ecran.ChargerInventairesAsync();
+        dgv.SelectionChanged += ecran.Dgv_SelectionChanged;
 
         btnNouveau.Click += async (s, e) =>
         {
             // The dialog is disposed on exit. The screen is rebuilt only when the dialog returns
             // OK.
-            using var dlg = new FormCreerInventaire(_uow, userId);
+            using var dlg = new FormInventaire(_inventaireService, _uow, userId);
             if (dlg.ShowDialog(this) == DialogResult.OK)
                 await LoadInventaire();
         };
@@ -291,21 +300,19 @@ public partial class FormMain : Form
                 await OuvrirDetailInventaireAsync(item.Id);
         };
 
-        btnPrintList.Click += async (s, e) =>
+        btnDetail.Click += async (s, e) =>
+        {
+            if (dgv.CurrentRow?.Tag is InventaireHistoriqueItem item)
+                await OuvrirDetailInventaireAsync(item.Id);
+            else
+                UIHelper.ShowWarning(this, "Sélectionnez un inventaire.");
+        };
+
+        btnPrintList.Click += (s, e) =>
         {
             try
             {
-                var db = CreateDbContext();
-
-                // "Tous" becomes null, so the PDF is printed with no status filter.
-                await PdfService.GenererListeInventairesAsync(
-                    db,
-                    lblPeriode.Text,
-                    GetPeriodeDebut(),
-                    GetPeriodeFin(),
-                    cmbStatut.SelectedItem?.ToString() == "Tous" ? null : cmbStatut.SelectedItem?.ToString(),
-                    txtRecherche.Text,
-                    chkEcartsSeulement.Checked);
+                ecran.PrintList_Click(s, e);
             }
             catch (Exception ex)
             {
@@ -321,73 +328,7 @@ public partial class FormMain : Form
                 return;
             }
 
-            try
-            {
-                var db = CreateDbContext();
-
-                var lignesInventaire = await _uow.LignesInventaire.FindAsync(
-                    l => l.InventaireId == item.Id && !l.EstSupprime);
-
-                // All products are loaded to resolve reference and name. ToDictionary throws if
-                // two products share an Id.
-                var produits = await _uow.Produits.FindAsync(
-                    p => !p.EstSupprime);
-
-                // A product with no NumeroProduit is shown as "PROD-{Id}", for example "PROD-42".
-                var produitsDict = produits.ToDictionary(
-                    p => p.Id,
-                    p => (
-                        p.NumeroProduit ?? $"PROD-{p.Id}",
-                        p.NomProduit
-                    ));
-
-                var lignes = lignesInventaire.Select(l =>
-                {
-                    // When the product is missing or deleted, p stays the default tuple, so both
-                    // number and name come out null.
-                    produitsDict.TryGetValue(
-                        l.ProduitId,
-                        out var p);
-
-                    // The line keeps the signed Difference, but ValeurEcart is printed as an
-                    // absolute amount. A value of -5000 prints as 5000.
-                    return new ListeInventairePdfLine
-                    {
-                        ProduitId = l.ProduitId,
-                        NumeroProduit = p.Item1,
-                        NomProduit = p.Item2,
-                        StockSysteme = l.StockSysteme,
-                        StockPhysique = l.StockPhysique,
-                        Difference = l.Ecart,
-                        CoutUnitaire = l.CoutUnitaire,
-                        ValeurEcart = Math.Abs(l.ValeurEcart),
-                        Observation = l.Remarque
-                    };
-                }).ToList();
-
-                // A fresh item is built from the selected row's values rather than passing the
-                // row's Tag object itself.
-                await PdfService.GenererFicheInventaireAsync(
-                    db,
-                    new InventaireHistoriqueItem
-                    {
-                        Id = item.Id,
-                        NumeroInventaire = item.NumeroInventaire,
-                        DateOuverture = item.DateOuverture,
-                        DateCloture = item.DateCloture,
-                        Statut = item.Statut,
-                        TotalArticles = item.TotalArticles,
-                        TotalEcarts = item.TotalEcarts,
-                        ValeurEcarts = item.ValeurEcarts,
-                        Operateur = item.Operateur,
-                        Validateur = item.Validateur
-                    },
-                    lignes);
-            }
-            catch (Exception ex)
-            {
-                UIHelper.ShowError(this, "Erreur PDF inventaire : " + ex.Message);
-            }
+            await ExporterInventaireSelectionnePdfAsync(item.Id);
         };
 
         panelContent.ResumeLayout();
