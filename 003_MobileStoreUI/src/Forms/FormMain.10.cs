@@ -106,6 +106,15 @@ namespace MobileStore.UI.Forms
                         $"{r.CoutTotal:N0}", r.DateDepot.ToString("dd/MM/yyyy"));
             }
             catch {}
+
+            // A listed file opens for its status and parts.
+            dgv.CellDoubleClick += async (s, e) =>
+            {
+                if (e.RowIndex < 0) return;
+                var f = new FormReparation(_reparationService, _clientService, Convert.ToInt32(dgv.Rows[e.RowIndex].Cells["Id"].Value));
+                f.ShowDialog(this);
+                if (f.Saved) { panelContent.Controls.Clear(); await LoadReparations(); }
+            };
             panelContent.Controls.Add(dgv);
         }
     }

@@ -1100,7 +1100,7 @@ public partial class FormMain : Form
     {
         ClearContent();
         int userId = _authService.UtilisateurConnecte?.Id ?? 1;
-        string devise = await _settingService.GetAsync(SettingKeys.DeviseSymbole, "FC");
+        string devise = await _parametreService.GetAsync(ClesParametre.Devise, "FC");
 
         // Panel filtres
         var filtrePanel = new Panel
@@ -1152,7 +1152,7 @@ public partial class FormMain : Form
         // DepenseService.GetCategorieLabel.
         foreach (CategorieDepense cat in Enum.GetValues(typeof(CategorieDepense)))
         {
-            cmbCat.Items.Add(new DepenseCategorieComboItem(DepenseService.GetCategorieLabel(cat), cat));
+            cmbCat.Items.Add(new DepenseCategorieComboItem(cat));
         }
         cmbCat.SelectedIndex = 0;
         filtrePanel.Controls.Add(cmbCat);
@@ -1184,7 +1184,7 @@ public partial class FormMain : Form
         btnAjouter.FlatAppearance.BorderSize = 0;
         filtrePanel.Controls.Add(btnAjouter);
 
-        _content.Controls.Add(filtrePanel);
+        panelContent.Controls.Add(filtrePanel);
 
         // Stats cards en haut
         var statsPanel = new Panel { Location = new Point(0, 55), Size = new Size(W, 80), BackColor = Color.White };
@@ -1219,7 +1219,7 @@ public partial class FormMain : Form
         var lblAnnee = MkStatCard("Cette annee", 480, RedColor, out var lblAnneeVal);
         var lblFiltre = MkStatCard("Sur la période", 720, GreenColor, out var lblFiltreVal);
 
-        _content.Controls.Add(statsPanel);
+        panelContent.Controls.Add(statsPanel);
 
         // DataGridView
         var dgv = CreateModernGrid(W, H - 150);
@@ -1234,7 +1234,7 @@ public partial class FormMain : Form
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Beneficiaire", HeaderText = "Bénéficiaire", FillWeight = 120 });
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Montant", HeaderText = "Montant", FillWeight = 110 });
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "ModePaiement", HeaderText = "Mode", FillWeight = 110 });
-        _content.Controls.Add(dgv);
+        panelContent.Controls.Add(dgv);
 
         List<Depense> cache = new();
 
@@ -1339,5 +1339,11 @@ public partial class FormMain : Form
         };
 
         await ChargerAsync();
+    }
+
+    private Task ShowFormDepenseAsync(Func<Task> onSaved)
+    {
+        ShowFormDepense(null, _authService.UtilisateurConnecte?.Id ?? 1, onSaved);
+        return Task.CompletedTask;
     }
 }

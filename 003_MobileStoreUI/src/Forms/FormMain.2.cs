@@ -45,7 +45,7 @@ public partial class FormMain
         };
 
         var cmbPeriode = new ComboBox { Location = new Point(12, 30), Size = new Size(120, 28), Font = new Font("Segoe UI", 9f), DropDownStyle = ComboBoxStyle.DropDownList };
-        cmbPeriode.Items.AddRange(new object[] { "Tout", "Jour", "Mois", "Annee", "Personnalisee" });
+        cmbPeriode.Items.AddRange(new object[] { "Tout", "Jour", "Mois", "Année", "Personnalisee" });
         // Index 2 is "Mois". It is set before the SelectedIndexChanged handler is attached, so
         // this initial choice does not run ToggleDatesDepense.
         cmbPeriode.SelectedIndex = 2;
@@ -140,5 +140,94 @@ public partial class FormMain
         // This pairs with SuspendLayout above, so all added controls are laid out once.
         panelContent.ResumeLayout();
         await ChargerDepenses();
+
+        void LabelSmall(string texte, int x) => filtrePanel.Controls.Add(new Label
+        {
+            Text = texte, Location = new Point(x, 8), AutoSize = true,
+            Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = TextSecondary
+        });
+
+        void StatMini(string titre, int x, Color couleur, out Label lblValeur)
+        {
+            var carte = new Panel { Location = new Point(x, 0), Size = new Size(220, 64), BackColor = Color.White };
+            carte.Paint += (_, e) =>
+            {
+                UIHelper.DrawRoundedRect(e.Graphics, new Rectangle(0, 0, carte.Width - 1, carte.Height - 1), 10, Color.White, Color.FromArgb(219, 229, 240), 1f);
+                using var b = new SolidBrush(couleur);
+                e.Graphics.FillRectangle(b, 0, 8, 4, carte.Height - 16);
+            };
+            carte.Controls.Add(new Label { Text = titre, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = TextSecondary, Location = new Point(12, 10), AutoSize = true, BackColor = Color.Transparent });
+            lblValeur = new Label { Text = $"0 {devise}", Font = new Font("Segoe UI", 14f, FontStyle.Bold), ForeColor = couleur, Location = new Point(12, 28), AutoSize = true, BackColor = Color.Transparent };
+            carte.Controls.Add(lblValeur);
+            statsPanel.Controls.Add(carte);
+        }
+
+        // "Personnalisee" takes the pickers, "Au" included whole; the other periods are half-open.
+        (DateTime? debut, DateTime? fin) PeriodeDepense()
+        {
+            var periode = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
+            return periode == "Personnalisee" ? (dtDu.Value.Date, dtAu.Value.Date.AddDays(1)) : ResoudrePeriodeAchat(periode);
+        }
+
+        void ToggleDatesDepense()
+        {
+            bool perso = cmbPeriode.SelectedItem?.ToString() == "Personnalisee";
+            dtDu.Enabled = dtAu.Enabled = perso;
+            var (debut, fin) = PeriodeDepense();
+            if (!perso && debut.HasValue) { dtDu.Value = debut.Value; dtAu.Value = fin!.Value.AddDays(-1); }
+        }
+
+        async Task FiltrerDepenses()
+        {
+            var (debut, fin) = _periodeDepenses = PeriodeDepense();
+            var categorie = (cmbCategorie.SelectedItem as DepenseCategorieComboItem)?.Value;
+            cache = await _depenseService.RechercherAsync(debut, fin, categorie, null, txtRecherche.Text);
+            dgv.Rows.Clear();
+            foreach (var d in cache)
+            {
+                int i = dgv.Rows.Add(d.Id, d.NumeroDepense, d.DateDepense.ToString("dd/MM/yyyy HH:mm"),
+                    DepenseService.GetCategorieLabel(d.Categorie), d.Description, d.Beneficiaire ?? "",
+                    $"{d.Montant:N0}", DepenseService.GetModePaiementLabel(d.ModePaiement));
+                dgv.Rows[i].Tag = d;
+            }
+            lblFiltre.Text = $"{cache.Sum(d => d.Montant):N0} {devise}";
+        }
+
+        async Task ChargerDepenses()
+        {
+            var stats = await _depenseService.GetStatsAsync();
+            lblJour.Text = $"{stats.DepensesJour:N0} {devise}";
+            lblMois.Text = $"{stats.DepensesMois:N0} {devise}";
+            lblAnnee.Text = $"{stats.DepensesAnnee:N0} {devise}";
+            await FiltrerDepenses();
+        }
+
+        Task ShowModifierDepenseDialog(Depense dep)
+        {
+            ShowFormDepense(dep.Id, uid, ChargerDepenses);
+            return Task.CompletedTask;
+        }
+
+        async Task SupprimerDepense(Depense dep)
+        {
+            if (!UIHelper.Confirm($"Supprimer la depense {dep.NumeroDepense} ({dep.Montant:N0} {devise}) ?")) return;
+            await _uow.Depenses.SoftDeleteAsync(dep.Id);
+            await _uow.SaveChangesAsync();
+            await ChargerDepenses();
+        }
+    }
+
+    // The toolbar is built before the filter, so its buttons reach the screen through members:
+    // the report takes the period the list last showed.
+    private (DateTime? debut, DateTime? fin) _periodeDepenses;
+
+    private Task ShowNouvelleDepenseDialog() => ShowFormDepenseAsync(LoadDepenses);
+
+    private async Task GenererRapportPdfDepensesFiltre()
+    {
+        var chemin = await _rapportPdfService.GenererRapportDepenses(_periodeDepenses.debut, _periodeDepenses.fin);
+        if (MessageBox.Show($"Rapport genere :\n{Path.GetFileName(chemin)}\n\nOuvrir le PDF ?", "Rapport depenses",
+            MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = chemin, UseShellExecute = true });
     }
 }

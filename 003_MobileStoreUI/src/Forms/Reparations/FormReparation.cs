@@ -1,11 +1,13 @@
+using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
+using MobileStore.Core.Enums;
 using MobileStore.UI.Helpers;
 
 namespace MobileStore.UI.Forms.Reparations
 {
     /// <summary>
-    /// Dialog for a repair file. reparationId only selects the window and heading titles. Saving
-    /// always goes through CreerDossierAsync.
+    /// Dialog for a repair file. Without reparationId, saving goes through CreerDossierAsync. With
+    /// it, the listed file is shown read-only and only its status and parts change.
     /// </summary>
     public class FormReparation : Form
     {
@@ -25,6 +27,10 @@ namespace MobileStore.UI.Forms.Reparations
         private ComboBox cmbTechnicien;
         private DateTimePicker dtpLivraisonPrevue;
         private TextBox txtObservations;
+        private ComboBox cmbStatut;
+        private ComboBox cmbArticle;
+        private NumericUpDown numQtePiece;
+        private Core.Entities.Reparation? _reparation;
 
         public bool Saved { get; private set; } = false;
 
@@ -139,6 +145,28 @@ namespace MobileStore.UI.Forms.Reparations
             var btnCancel = UIHelper.MakeOutlineButton("ANNULER", 550, 480, 130, UIHelper.Red);
             btnCancel.Click += (s, e) => Close();
             Controls.Add(btnCancel);
+
+            if (_reparationId == null) return;
+            // Existing file: what was typed at drop-off stays read-only; status and parts follow.
+            sec1.Enabled = sec2.Enabled = false;
+            var sec3 = UIHelper.MakeFormSection("Suivi", 15, 465, 670, 120);
+            sec3.Controls.Add(UIHelper.MakeFieldLabel("STATUT", x, 42));
+            cmbStatut = UIHelper.MakeCombo(xV, 38, 200);
+            foreach (StatutReparation statut in Enum.GetValues(typeof(StatutReparation)))
+                cmbStatut.Items.Add(statut);
+            sec3.Controls.Add(cmbStatut);
+            sec3.Controls.Add(UIHelper.MakeFieldLabel("PIECE", x, 82));
+            cmbArticle = UIHelper.MakeCombo(xV, 78, 300);
+            sec3.Controls.Add(cmbArticle);
+            numQtePiece = UIHelper.MakeNumeric(xV + 310, 78, 60, 1, 9999, 0);
+            sec3.Controls.Add(numQtePiece);
+            var btnPiece = UIHelper.MakeOutlineButton("+ Ajouter", xV + 380, 78, 100, UIHelper.Green);
+            btnPiece.Size = new Size(100, 30);
+            btnPiece.Click += async (s, e) => await AjouterPiece();
+            sec3.Controls.Add(btnPiece);
+            Controls.Add(sec3);
+            ClientSize = new Size(700, 650);
+            btnSave.Top = btnCancel.Top = 600;
         }
 
         private async void LoadComboData()
@@ -152,12 +180,68 @@ namespace MobileStore.UI.Forms.Reparations
                 // Preselecting the first client means the client check in SaveReparation fails
                 // only when the list came back empty or the load failed.
                 if (cmbClient.Items.Count > 0) cmbClient.SelectedIndex = 0;
+                if (_reparationId != null) await ChargerDossierAsync();
             }
             catch { }
         }
 
+        private async Task ChargerDossierAsync()
+        {
+            // The form is opened from the list of files in progress, which is where it is found.
+            _reparation = (await _reparationService.GetEnCoursAsync()).FirstOrDefault(r => r.Id == _reparationId);
+            if (_reparation == null) { UIHelper.ShowError(this, "Dossier introuvable."); Close(); return; }
+            Text += " " + _reparation.NumeroDossier;
+            foreach (Articles.ComboItem item in cmbClient.Items)
+                if (item.Id == _reparation.ClientId) cmbClient.SelectedItem = item;
+            txtIMEI.Text = _reparation.NumeroIMEI ?? "";
+            txtMarque.Text = _reparation.MarqueAppareil;
+            txtModele.Text = _reparation.ModeleAppareil;
+            txtPanne.Text = _reparation.DescriptionPanne;
+            txtDiagnostic.Text = _reparation.Diagnostic ?? "";
+            numCoutMO.Value = _reparation.CoutMainOeuvre;
+            numDevis.Value = _reparation.MontantDevis;
+            chkGarantie.Checked = _reparation.SousGarantie;
+            if (_reparation.DateLivraisonPrevue.HasValue) dtpLivraisonPrevue.Value = _reparation.DateLivraisonPrevue.Value;
+            txtObservations.Text = _reparation.Observations ?? "";
+            cmbStatut.SelectedItem = _reparation.Statut;
+
+            var articles = await Program.ServiceProvider.GetRequiredService<ArticleService>().GetAllAsync();
+            foreach (var a in articles)
+                cmbArticle.Items.Add(new Articles.ComboItem(a.Id, $"{a.Designation} ({a.StockActuel})"));
+        }
+
+        private async Task AjouterPiece()
+        {
+            if (_reparation == null) return;
+            if (cmbArticle.SelectedItem is not Articles.ComboItem piece)
+            { UIHelper.ShowError(this, "Selectionnez une piece."); return; }
+            try
+            {
+                int userId = Program.ServiceProvider.GetRequiredService<AuthService>().UtilisateurConnecte?.Id ?? 1;
+                await _reparationService.AjouterPieceAsync(_reparation.Id, piece.Id, (int)numQtePiece.Value, userId);
+                Saved = true;
+                UIHelper.ShowSuccess(this, $"Piece ajoutee. Cout pieces : {_reparation.CoutPieces:N0}");
+            }
+            catch (Exception ex) { UIHelper.ShowError(this, ex.Message); }
+        }
+
         private async Task SaveReparation()
         {
+            if (_reparationId != null)
+            {
+                if (_reparation == null) return;
+                try
+                {
+                    var statut = (StatutReparation)cmbStatut.SelectedItem;
+                    if (statut != _reparation.Statut)
+                        await _reparationService.ChangerStatutAsync(_reparation.Id, statut);
+                    Saved = true;
+                    UIHelper.ShowSuccess(this, "Dossier " + _reparation.NumeroDossier + " : " + statut);
+                    Close();
+                }
+                catch (Exception ex) { UIHelper.ShowError(this, ex.Message); }
+                return;
+            }
             // Only the client and the fault are mandatory. The other text fields are saved as
             // typed, possibly empty.
             if (cmbClient.SelectedItem == null)
