@@ -93,8 +93,8 @@ public class ReparationService
             PrixUnitaire = article.PrixAchatHT
         };
 
-        await _uow.PiecesReparation.AddAsync(piece);
         await _articleService.UpdateStockAsync(articleId, quantite, TypeMouvement.SortieReparation, utilisateurId, $"Réparation {reparation.NumeroDossier}", reparation.NumeroDossier);
+        await _uow.PiecesReparation.AddAsync(piece);
 
         // Cost is kept at purchase price and accumulates per call: 3 parts at 12.50 add 37.50.
         reparation.CoutPieces += quantite * article.PrixAchatHT;
