@@ -232,8 +232,8 @@ public partial class FormMain : Form
         int bx = 16, by = 48;
         var btnData = new[] { ("Aujourd'hui", "Jour"), ("Hier", "Hier"), ("Cette semaine", "Semaine"), ("Semaine derniere", "SemDerniere"), ("Ce mois", "Mois"), ("Mois dernier", "MoisDernier"), ("Ce trimestre", "Trimestre"), ("Cette annee", "Annee"), ("Tout", "Tout") };
         Button? btnPeriodeActive = null;
-        var dtDu = new DateTimePicker { Location = new Point(16, 78), Size = new Size(140, 26), Format = DateTimePickerFormat.Short, Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1), Font = new Font("Segoe UI", 9) };
-        var dtAu = new DateTimePicker { Location = new Point(170, 78), Size = new Size(140, 26), Format = DateTimePickerFormat.Short, Value = DateTime.Today, Font = new Font("Segoe UI", 9) };
+        dtDu = new DateTimePicker { Location = new Point(16, 78), Size = new Size(140, 26), Format = DateTimePickerFormat.Short, Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1), Font = new Font("Segoe UI", 9) };
+        dtAu = new DateTimePicker { Location = new Point(170, 78), Size = new Size(140, 26), Format = DateTimePickerFormat.Short, Value = DateTime.Today, Font = new Font("Segoe UI", 9) };
         filterCard.Controls.Add(new Label { Text = "Du :", Font = new Font("Segoe UI", 8, FontStyle.Bold), ForeColor = TextSecondary, Location = new Point(16, 62), AutoSize = true });
         filterCard.Controls.Add(new Label { Text = "Au :", Font = new Font("Segoe UI", 8, FontStyle.Bold), ForeColor = TextSecondary, Location = new Point(170, 62), AutoSize = true });
         filterCard.Controls.Add(dtDu); filterCard.Controls.Add(dtAu);
@@ -260,7 +260,6 @@ public partial class FormMain : Form
                 if (btnPeriodeActive != null) { btnPeriodeActive.BackColor = Color.White; btnPeriodeActive.ForeColor = TextPrimary; }
                 capturedBtn.BackColor = SidebarActive; capturedBtn.ForeColor = Color.White;
                 btnPeriodeActive = capturedBtn;
-                LoadRapports();
             };
             filterCard.Controls.Add(bar);
             bx += bar.Width + 4;
@@ -314,7 +313,14 @@ public partial class FormMain : Form
             Func<DateTime, DateTime, Task<string>> capturedGen = gen;
             bool capturedUsePeriode = usePeriode;
             var card = new Panel { Size = new Size(cardW, cardH), Location = new Point(bx2, by2), BackColor = Color.White, Cursor = Cursors.Hand };
-            card.Paint += (s, e) => { using var bs = new SolidBrush(capturedColor); e.Graphics.FillEllipse(bs, 14, 14, 16, 16); };
+            card.Paint += (s, e) =>
+            {
+                using var bs = new SolidBrush(capturedColor); e.Graphics.FillEllipse(bs, 14, 14, 16, 16);
+                using var fTitre = new Font("Segoe UI", 10f, FontStyle.Bold); using var fDesc = new Font("Segoe UI", 8f);
+                using var brTitre = new SolidBrush(TextPrimary); using var brDesc = new SolidBrush(TextSecondary);
+                e.Graphics.DrawString(capturedTitle, fTitre, brTitre, 38, 12);
+                e.Graphics.DrawString(capturedDesc, fDesc, brDesc, 38, 38);
+            };
             card.Click += async (s, e) =>
             {
                     string path;
@@ -385,19 +391,20 @@ public partial class FormMain : Form
     {
         // When someone is logged in, only their own sales are kept. With no logged-in user, every
         // sale in the period is kept.
-        var ventes = (await _uow.Ventes.FindAsync(v => v.DateVente >= debut && v.DateVente < fin && !v.EstSupprime)).Where(v => _authService.UtilisateurConnecte == null || v.ProprietaireId == _authService.UtilisateurConnecte!.Id).ToList();
-        // A repair is included if either its repair date or its creation date falls in [debut,
+        var ventes = (await _uow.Ventes.FindAsync(v => v.DateVente >= debut && v.DateVente < fin && !v.EstSupprime)).Where(v => _authService.UtilisateurConnecte == null || v.VendeurId == _authService.UtilisateurConnecte!.Id).ToList();
+        // A repair is included if either its drop-off date or its creation date falls in [debut,
         // fin). Unset (default) dates never match, and a repair matching on both dates is still
         // listed once.
-        var reparations = (await _uow.Reparations.FindAsync(r => ((r.DateReparation != default && r.DateReparation >= debut && r.DateReparation < fin) || (r.DateCreation != default && r.DateCreation >= debut && r.DateCreation < fin)) && !r.EstSupprime)).Where(r => _authService.UtilisateurConnecte == null || r.ProprietaireId == _authService.UtilisateurConnecte!.Id).ToList();
-        var depenses = (await _uow.DepensesBoutique.FindAsync(d => d.DateDepense >= debut && d.DateDepense < fin && !d.EstSupprime)).ToList();
+        var reparations = (await _uow.Reparations.FindAsync(r => ((r.DateDepot != default && r.DateDepot >= debut && r.DateDepot < fin) || (r.DateCreation != default && r.DateCreation >= debut && r.DateCreation < fin)) && !r.EstSupprime)).Where(r => _authService.UtilisateurConnecte == null || r.TechnicienId == _authService.UtilisateurConnecte!.Id).ToList();
+        var depenses = (await _uow.Depenses.FindAsync(d => d.DateDepense >= debut && d.DateDepense < fin && !d.EstSupprime)).ToList();
 
         // Cancelled sales are left out of the revenue total. The sale count further down still
         // counts every sale that isn't deleted, cancelled ones included.
-        decimal totalVentes = ventes.Where(v => v.Statut != StatutVente.Annulee).Sum(v => v.TotalVente);
-        // A billed repair counts at MontantFacture when that is positive and falls back to
-        // PrixFinal otherwise. For example, MontantFacture 0 with PrixFinal 15000 adds 15000.
-        decimal totalReparationsFacturees = reparations.Where(r => r.StatutFacturation == StatutFacturation.Facturee).Sum(r => r.MontantFacture > 0 ? r.MontantFacture : r.PrixFinal);
+        decimal totalVentes = ventes.Where(v => v.Statut != StatutVente.Annulee).Sum(v => v.MontantTTC);
+        // A billed repair counts at its cost (CoutTotal, parts plus labour) when that is positive
+        // and falls back to the quote (MontantDevis) otherwise. For example, CoutTotal 0 with
+        // MontantDevis 15000 adds 15000.
+        decimal totalReparationsFacturees = reparations.Where(r => r.StatutFacturation == StatutFacturation.Facturee).Sum(r => r.CoutTotal > 0 ? r.CoutTotal : r.MontantDevis);
         decimal totalRecettes = totalVentes + totalReparationsFacturees;
         decimal totalDepenses = depenses.Sum(d => d.Montant);
         decimal beneficeBrut = totalRecettes - totalDepenses;

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Data.Context;
+using MobileStore.Business.Services;
 using MobileStore.UI.Helpers;
 
 namespace MobileStore.UI.Forms;
@@ -145,7 +146,7 @@ public partial class FormMain : Form
 				// remains. Reversing the order lets the grid cover the toolbar.
 				tab.Controls.Add(dgv);
 				tab.Controls.Add(toolbar);
-				return null!;
+				return () => Task.CompletedTask;
 			}
     private int AddSectionBanner(Panel parent, string title, int y, int w, Color accent)
     {
@@ -387,11 +388,11 @@ public partial class FormMain : Form
 
 		async Task LoadFormDataAsync()
 		{
-			using var scope = AppServices.Provider.CreateScope();
+			using var scope = Program.ServiceProvider.CreateScope();
 
 			if (utilisateurId.HasValue)
 			{
-				var user = await AppServices.UtilisateurService.GetByIdAsync(utilisateurId.Value);
+				var user = await scope.ServiceProvider.GetRequiredService<UtilisateurService>().GetByIdAsync(utilisateurId.Value);
 
 				// Login is displayed but never passed to ModifierAsync, so changes to it in edit
 				// mode are not saved.
@@ -400,9 +401,9 @@ public partial class FormMain : Form
 				txtPrenom.Text = user.Prenom ?? "";
 				txtEmail.Text = user.Email ?? "";
 				txtTelephone.Text = user.Telephone ?? "";
-				chkActif.Checked = user.Actif;
+				chkActif.Checked = user.EstActif;
 
-				var role = MapUtilisateurRoleToNom(user.Role);
+				var role = GetUtilisateurRoleLabel(user);
 
 				// A role whose name is not among the items leaves the combo on its first entry.
 				if (cmbRole.Items.Contains(role))
@@ -453,7 +454,7 @@ public partial class FormMain : Form
 					btnSave.Text = "Enregistrement...";
 
 					if (utilisateurId.HasValue)
-						await AppServices.UtilisateurService.ModifierAsync(
+						await Program.ServiceProvider.GetRequiredService<UtilisateurService>().ModifierAsync(
 							utilisateurId.Value,
 							txtNom.Text.Trim(),
 							txtPrenom.Text.Trim(),
@@ -463,7 +464,7 @@ public partial class FormMain : Form
 							chkActif.Checked
 						);
 					else
-						await AppServices.UtilisateurService.CreerAsync(
+						await Program.ServiceProvider.GetRequiredService<UtilisateurService>().CreerAsync(
 							txtLogin.Text.Trim(),
 							txtPwd!.Text,
 							txtNom.Text.Trim(),

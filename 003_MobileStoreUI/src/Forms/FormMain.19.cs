@@ -464,7 +464,7 @@ namespace MobileStore.UI.Forms
             }
             internal async Task<string> GenererCreancesClients(DateTime d, DateTime f)
             {
-                return await form._rapportPdfService.GenererRapportCreancesClients();
+                return await form._rapportPdfService.GenererRapportCreancesAsync();
             }
             internal async Task<string> GenererFournisseurs(DateTime d, DateTime f)
             {

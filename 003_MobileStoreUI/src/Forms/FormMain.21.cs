@@ -18,7 +18,7 @@ namespace MobileStore.UI.Forms
         // SECTION 1 — PARAMÈTRES BOUTIQUE
         // ════════════════════════════════════════════════════════════
 
-        private void PanelParametres_Panel()
+        private Func<Task> PanelParametres_Panel()
         {
             // The panel starts hidden. AutoScroll lets the user scroll to the lower rows when the
             // window is shorter than the card.
@@ -173,6 +173,26 @@ namespace MobileStore.UI.Forms
                 // Each two-column row uses 38 px: a 28 px control plus a 10 px gap.
                 curY = curYInner + 38;
                 return null!;
+            }
+
+            // Ligne pleine largeur : libellé puis contrôle, dans la carte, puis y descend de 38 px
+            // comme pour AddRow2.
+            void AddRow(string lbl, Control ctrl, ref int y)
+            {
+                card.Controls.Add(new Label
+                {
+                    Text      = lbl + " :",
+                    Font      = new Font("Segoe UI", 9f),
+                    ForeColor = TextPrimary,
+                    Location  = new Point(48, y + 5),
+                    Size      = new Size(160, 22),
+                    TextAlign = ContentAlignment.MiddleLeft,
+                    BackColor = Color.Transparent
+                });
+                ctrl.Location = new Point(48 + 160 + 4, y);
+                ctrl.Width    = Math.Min(ctrl.Width, card.Width - 48 - ctrl.Left);
+                card.Controls.Add(ctrl);
+                y += 38;
             }
 
             // ══ SECTION GÉNÉRAL ════════════════════════════════════
@@ -454,6 +474,28 @@ namespace MobileStore.UI.Forms
                 card.Location = new Point(
                     Math.Max(0, (panel.ClientSize.Width - card.Width) / 2), 20);
             };
+
+            // Relit les clés que le bouton Enregistrer écrit.
+            async Task ChargerParametresAsync()
+            {
+                var p = await _parametreService.ChargerParametresBoutiqueAsync();
+                cmbDevise.SelectedItem = p.Devise;
+                if (cmbDevise.SelectedIndex < 0) cmbDevise.SelectedIndex = 0;
+                txtRemMax.Text = p.RemiseMax.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+                txtFooter.Text = p.PiedDePageRecu;
+                chkTVA.Checked = p.TVAActive;
+                // TauxTVA est lu en fraction (0.18) et affiché en pourcentage (18).
+                txtTVA.Text = (p.TauxTVA * 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+                txtRegime.Text = p.RegimeFiscal;
+                txtNINEA.Text = p.NINEA;
+                cmbMeth.SelectedItem = await _parametreService.GetAsync("MethodeValorisation", "CUMP");
+                if (cmbMeth.SelectedIndex < 0) cmbMeth.SelectedIndex = 0;
+                txtSeuil.Text = await _parametreService.GetAsync("SeuilAlerteBas", txtSeuil.Text);
+                txtDormant.Text = await _parametreService.GetAsync("JoursStockDormant", txtDormant.Text);
+                chkAutoRecu.Checked = await _parametreService.GetBoolAsync("ImpressionAutoRecu");
+                txtPdfDir.Text = p.DossierExportPDF;
+            }
+            return ChargerParametresAsync;
         }
     }
 
@@ -463,7 +505,7 @@ namespace MobileStore.UI.Forms
 
     public partial class FormMain
     {
-        private void PanelUtilisateurs_Panel()
+        private Func<Task> PanelUtilisateurs_Panel()
         {
             // This uses the same pattern as the settings panel: it is added hidden and scrolls
             // when the content overflows.
@@ -796,6 +838,7 @@ namespace MobileStore.UI.Forms
             // Filtres
             cmbFilterRole.SelectedIndexChanged += async (s, e) =>
                 await chargerUtilisateursAsync();
+            return chargerUtilisateursAsync;
         }
     }
 }
