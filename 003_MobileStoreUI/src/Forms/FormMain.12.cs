@@ -115,7 +115,7 @@ public partial class FormMain : Form
         // Info
         var lblInfo = new Label
         {
-            Text = "Emplacement : Documents / MobileStore / Sauvegardes /     Format : .bak (SQL Server natif, compresse)",
+            Text = $"Emplacement : {DossierSauvegardes()}     Format : .bak (SQL Server natif, compresse)",
             Font = new Font("Segoe UI", 9F),
             ForeColor = Color.FromArgb(120, 130, 140),
             Dock = DockStyle.Top,
@@ -161,6 +161,9 @@ public partial class FormMain : Form
             try
             {
                 await autoBackup.ForcerSauvegardeAsync();
+                // The service keeps its error instead of throwing it, so it is raised here for the
+                // error box below.
+                if (autoBackup.DerniereErreur != null) throw new InvalidOperationException(autoBackup.DerniereErreur);
                 btnForcer.Text = "OK !";
                 lblAutoStatus.Text = $"Actif  |  Derniere : {autoBackup.DerniereSauvegarde:dd/MM/yyyy HH:mm}  |  Prochaine : {autoBackup.ProchaineSauvegarde:dd/MM/yyyy HH:mm}";
                 refreshGrid();
@@ -291,7 +294,7 @@ public partial class FormMain : Form
         // ── Restaurer depuis fichier ────────────────
         btnRestore.Click += async (s, e) =>
         {
-            var dossiers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "MobileStore", "Sauvegardes");
+            var dossiers = DossierSauvegardes();
             using var ofd = new OpenFileDialog
             {
                 Title = "Choisir un fichier de sauvegarde (.bak)",

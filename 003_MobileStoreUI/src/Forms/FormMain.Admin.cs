@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using MobileStore.Business.Services;
 using MobileStore.Core.Enums;
 using MobileStore.UI.Helpers;
 
@@ -18,6 +20,13 @@ public partial class FormMain
         var charger = construire();
         foreach (Control c in tab.Controls) c.Visible = true;
         return charger;
+    }
+
+    /// <summary>Le dossier où BackupService écrit les sauvegardes : l'écran montre et parcourt celui-là.</summary>
+    private static string DossierSauvegardes()
+    {
+        using var scope = Program.ServiceProvider.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<BackupService>().DossierSauvegardes;
     }
 
     private static RoleUtilisateur MapUtilisateurRoleToEnum(string nom) => (RoleUtilisateur)Enum.Parse(typeof(RoleUtilisateur), nom);
