@@ -97,7 +97,7 @@ public partial class FormMain : Form
             // Existing values load off the UI thread, so the controls are set only inside
             // BeginInvoke. Until that load finishes the fields keep their defaults, and a failed
             // or missing lookup leaves them as they are.
-            _ = Task.Run(async () =>
+            dlg.Load += (_, _) => _ = Task.Run(async () =>
             {
                 try
                 {
