@@ -98,7 +98,9 @@ public partial class FormMain : Form
         BackColor = ContentBg;
         Font = new Font("Segoe UI", 9.5f);
 
-        panelContent = new Panel { Dock = DockStyle.Fill, BackColor = ContentBg, Padding = new Padding(20), AutoScroll = true };
+        panelContent = new Panel { Dock = DockStyle.Fill, BackColor = ContentBg, AutoScroll = true };
+        var marge = new Panel { Dock = DockStyle.Fill, BackColor = ContentBg, Padding = new Padding(16) };
+        marge.Controls.Add(panelContent);
         var entete = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Color.White };
         lblTitrePage = new Label
         {
@@ -107,7 +109,7 @@ public partial class FormMain : Form
         };
         entete.Controls.Add(lblTitrePage);
         panelSidebar = new Panel { Dock = DockStyle.Left, Width = SIDEBAR_WIDTH, BackColor = SidebarBg };
-        Controls.Add(panelContent);
+        Controls.Add(marge);
         Controls.Add(entete);
         Controls.Add(panelSidebar);
         ConstruireSidebar();
@@ -220,13 +222,13 @@ public partial class FormMain : Form
 
     private Panel MakeToolbar(params (string Texte, Color Couleur, Func<Task> Action)[] boutons)
     {
-        var toolbar = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = ContentBg };
+        var toolbar = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = ContentBg };
         int x = 0;
         foreach (var (texte, couleur, action) in boutons)
         {
             var b = new Button
             {
-                Text = texte, Location = new Point(x, 8), AutoSize = true, MinimumSize = new Size(120, 36),
+                Text = texte, Location = new Point(x, 4), AutoSize = true, MinimumSize = new Size(120, 36),
                 FlatStyle = FlatStyle.Flat, BackColor = couleur, ForeColor = Color.White,
                 Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), Cursor = Cursors.Hand
             };
