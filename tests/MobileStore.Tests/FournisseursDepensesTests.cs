@@ -1,51 +1,17 @@
-using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
 using MobileStore.Core.Entities;
-using MobileStore.UI.Forms;
 using MobileStore.UI.Forms.Fournisseurs;
 using Xunit;
 
 namespace MobileStore.Tests;
 
-/// <summary>
-/// Fournisseurs et dépenses par les écrans du programme, sur sa propre base. Une minuterie répond
-/// aux fenêtres : boîtes de message lues puis fermées (Oui aux confirmations) ; sous Mono, une
-/// boîte de message est une fenêtre de l'application.
-/// </summary>
-public sealed class FournisseursDepensesTests : IDisposable
+/// <summary>Fournisseurs et dépenses par les écrans du programme.</summary>
+public sealed class FournisseursDepensesTests : EcranDeTest
 {
-    private readonly BaseDeTest _base = new();
-    private readonly SynchronizationContext? _contexteAvant = SynchronizationContext.Current;
-    private readonly List<string> _messages = new();
-    private readonly List<(Func<Form, bool> Quand, Action<Form> Faire)> _scenario = new();
-    private readonly System.Windows.Forms.Timer _minuteur = new() { Interval = 50 };
-    private readonly IServiceProvider _sp;
-    private readonly FormMain _principal;
-
-    public FournisseursDepensesTests()
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        var program = typeof(FormMain).Assembly.GetType("MobileStore.UI.Program")!;
-        program.GetMethod("Configurer")!.Invoke(null, new object[] { BaseDeTest.Fournisseur, _base.ChaineConnexion });
-        _sp = (IServiceProvider)program.GetProperty("ServiceProvider")!.GetValue(null);
-        _principal = new FormMain(_sp.GetRequiredService<AuthService>());
-        _minuteur.Tick += (_, _) => RepondreAuxFenetres();
-        _minuteur.Start();
-    }
-
-    public void Dispose()
-    {
-        _minuteur.Dispose();
-        _principal.Dispose();
-        (_sp as IDisposable)?.Dispose();
-        SynchronizationContext.SetSynchronizationContext(_contexteAvant);
-        _base.Dispose();
-    }
-
     [Fact]
-    public void UnFournisseurCreeEstListeEtSeModifieDepuisLaListe()
+    public void UnFournisseurCreeEstListeEtSeModifieDepuisLaListe() => SurLeFil(() =>
     {
         using (var fiche = new FormFournisseur(_sp.GetRequiredService<FournisseurService>()))
         {
@@ -66,10 +32,10 @@ public sealed class FournisseursDepensesTests : IDisposable
         Appeler(Grille(), "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0));
         // La liste se reconstruit : la grille manque un instant.
         AttendreQue(() => Controles<DataGridView>(Contenu).SingleOrDefault() is { Rows.Count: 1 } g && Equals(g.Rows[0].Cells[4].Value, "Bouaké"));
-    }
+    });
 
     [Fact]
-    public void UneDepenseCreeeModifieePuisSupprimeeChangeLeTotalDuJour()
+    public void UneDepenseCreeeModifieePuisSupprimeeChangeLeTotalDuJour() => SurLeFil(() =>
     {
         Attendre(Appeler(_principal, "LoadDepenses"));
         Assert.StartsWith($"{0m:N0} ", Stat("Depenses du jour"));
@@ -97,10 +63,10 @@ public sealed class FournisseursDepensesTests : IDisposable
         CliquerCellule("BtnDel");
         AttendreQue(() => Stat("Depenses du jour").StartsWith($"{0m:N0} ") && Grille().Rows.Count == 0);
         Assert.Contains(_messages, m => m.StartsWith("Supprimer la depense DEP-"));
-    }
+    });
 
     [Fact]
-    public void UneDepenseDeMontantNulEstRefusee()
+    public void UneDepenseDeMontantNulEstRefusee() => SurLeFil(() =>
     {
         Attendre(Appeler(_principal, "LoadDepenses"));
         string? erreur = null;
@@ -119,19 +85,7 @@ public sealed class FournisseursDepensesTests : IDisposable
         Assert.Equal("Le montant doit etre un nombre positif.", erreur);
         using var db = _base.NouveauContexte();
         Assert.Empty(db.Depenses);
-    }
-
-    // ── Écrans ──
-
-    private Panel Contenu => Champ<Panel>(_principal, "panelContent");
-
-    private DataGridView Grille(string? chargement = null)
-    {
-        if (chargement != null) Attendre(Appeler(_principal, chargement));
-        return Controles<DataGridView>(Contenu).Single();
-    }
-
-    private Button Bouton(string texte) => Controles<Button>(Contenu).Single(b => b.Text == texte);
+    });
 
     /// <summary>La valeur de la carte de statistiques titrée ainsi.</summary>
     private string Stat(string titre)
@@ -142,69 +96,6 @@ public sealed class FournisseursDepensesTests : IDisposable
         var grille = Grille();
         grille.CurrentCell = grille.Rows[0].Cells["Numero"];
         Appeler(grille, "OnCellClick", new DataGridViewCellEventArgs(grille.Columns[colonne].Index, 0));
-    }
-
-    private static IEnumerable<T> Controles<T>(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(Controles<T>(c)));
-
-    // ── Fenêtres : boîtes de message et scénario ──
-
-    private void Quand(Func<Form, bool> quand, Action<Form> faire) => _scenario.Add((quand, faire));
-
-    private void RepondreAuxFenetres()
-    {
-        foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
-        {
-            var texte = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (texte != null)
-            {
-                if (f.DialogResult != DialogResult.None) continue;
-                _messages.Add((string)texte.GetValue(f));
-                var boutons = (MessageBoxButtons)f.GetType().GetField("msgbox_buttons", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
-                f.DialogResult = boutons is MessageBoxButtons.YesNo ? DialogResult.Yes : DialogResult.OK;
-                continue;
-            }
-            foreach (var etape in _scenario.ToArray())
-                if (etape.Quand(f)) { _scenario.Remove(etape); etape.Faire(f); }
-        }
-    }
-
-    private static void AttendreQue(Func<bool> condition)
-    {
-        var limite = DateTime.Now.AddSeconds(30);
-        while (!condition())
-        {
-            Assert.True(DateTime.Now < limite, "Délai dépassé");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static void Attendre(object? tache)
-    {
-        var t = (Task)tache!;
-        AttendreQue(() => t.IsCompleted);
-        t.GetAwaiter().GetResult();
-    }
-
-    private static object? Appeler(object cible, string methode, params object[] arguments)
-    {
-        for (var type = cible.GetType(); type != null; type = type.BaseType)
-        {
-            var m = type.GetMethod(methode, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, arguments.Select(a => a.GetType()).ToArray(), null);
-            if (m != null) return m.Invoke(cible, arguments);
-        }
-        throw new MissingMethodException(cible.GetType().Name, methode);
-    }
-
-    private static T Champ<T>(object cible, string nom)
-    {
-        for (var type = cible.GetType(); type != null; type = type.BaseType)
-        {
-            var f = type.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f != null) return (T)f.GetValue(cible);
-        }
-        throw new MissingFieldException(cible.GetType().Name, nom);
     }
 }
 

@@ -1,6 +1,9 @@
+using System.Windows.Forms;
+using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
+using MobileStore.UI.Forms.Reparations;
 using Xunit;
 
 namespace MobileStore.Tests;
@@ -8,7 +11,7 @@ namespace MobileStore.Tests;
 public class ReparationsTests
 {
     /// <summary>Un client et un téléphone vendu (IMEI 356000000000017) apporté en réparation.</summary>
-    private static async Task<(ReparationService service, Client client, ArticleIMEI imei)> DepotAsync(BaseDeTest b)
+    internal static async Task<(ReparationService service, Client client, ArticleIMEI imei)> DepotAsync(BaseDeTest b)
     {
         var articles = new ArticleService(b.Uow);
         var article = await articles.CreateAsync(new Article { Designation = "Galaxy A15", CategorieId = 1, PrixAchatHT = 70000, PrixVenteHT = 100000 });
@@ -18,43 +21,6 @@ public class ReparationsTests
         await b.Uow.IMEIs.AddAsync(imei);
         await b.Uow.SaveChangesAsync();
         return (new ReparationService(b.Uow, articles), client, imei);
-    }
-
-    [Fact]
-    public async Task UnDossierPrendSonNumeroEtMetLImeiEnReparation()
-    {
-        using var b = new BaseDeTest();
-        var (service, client, imei) = await DepotAsync(b);
-
-        var rep = await service.CreerDossierAsync(new Reparation
-        {
-            ClientId = client.Id, NumeroIMEI = "356000000000017", MarqueAppareil = "Samsung", ModeleAppareil = "A15",
-            DescriptionPanne = "Écran cassé", MontantDevis = 25000, DateLivraisonPrevue = DateTime.Today.AddDays(3)
-        });
-
-        Assert.Equal($"REP-{DateTime.Now:yyyyMM}-00001", rep.NumeroDossier);
-        Assert.Equal(StatutReparation.Depose, rep.Statut);
-        Assert.Equal(imei.Id, rep.IMEIId);
-        using var relu = b.NouveauContexte();
-        Assert.Equal(StatutIMEI.EnReparation, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
-        Assert.Equal(rep.Id, (await service.GetEnCoursAsync()).Single().Id);
-    }
-
-    [Fact]
-    public async Task LaLivraisonEstEnregistreeEtRendLImeiAuStock()
-    {
-        using var b = new BaseDeTest();
-        var (service, client, imei) = await DepotAsync(b);
-        var rep = await service.CreerDossierAsync(new Reparation { ClientId = client.Id, NumeroIMEI = imei.NumeroIMEI, DescriptionPanne = "Batterie" });
-
-        await service.ChangerStatutAsync(rep.Id, StatutReparation.Livre);
-
-        using var relu = b.NouveauContexte();
-        var lu = relu.Reparations.Single(r => r.Id == rep.Id);
-        Assert.Equal(StatutReparation.Livre, lu.Statut);
-        Assert.NotNull(lu.DateLivraison);
-        Assert.Equal(StatutIMEI.EnStock, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
-        Assert.Empty(await service.GetEnCoursAsync());
     }
 
     [Fact]
@@ -89,4 +55,60 @@ public class ReparationsTests
         Assert.Empty(relu.PiecesReparation.Where(p => p.ReparationId == rep.Id));
         Assert.Equal(0, relu.Reparations.Single(r => r.Id == rep.Id).CoutPieces);
     }
+}
+
+/// <summary>Un dossier saisi dans sa fiche, puis ouvert depuis la liste des réparations en cours.</summary>
+public sealed class ReparationsEcranTests : EcranDeTest
+{
+    private (Client client, ArticleIMEI imei) Depot()
+    {
+        var depot = ReparationsTests.DepotAsync(_base);
+        Attendre(depot);
+        return (depot.Result.client, depot.Result.imei);
+    }
+
+    [Fact]
+    public void UnDossierSaisiPrendSonNumeroEtMetLImeiEnReparation() => SurLeFil(() =>
+    {
+        var (_, imei) = Depot();
+        using (var fiche = new FormReparation(_sp.GetRequiredService<ReparationService>(), _sp.GetRequiredService<ClientService>()))
+        {
+            fiche.Show();
+            AttendreQue(() => Champ<ComboBox>(fiche, "cmbClient").SelectedItem != null);
+            Champ<TextBox>(fiche, "txtIMEI").Text = imei.NumeroIMEI;
+            Champ<TextBox>(fiche, "txtPanne").Text = "Écran cassé";
+            Attendre(Appeler(fiche, "SaveReparation"));
+            Assert.True(fiche.Saved);
+        }
+
+        var numero = $"REP-{DateTime.Now:yyyyMM}-00001";
+        Assert.Contains($"Dossier {numero} cree !", _messages);
+        using var relu = _base.NouveauContexte();
+        Assert.Equal(StatutIMEI.EnReparation, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
+        var ligne = Assert.Single(Grille("LoadReparations").Rows.Cast<DataGridViewRow>());
+        Assert.Equal((numero, "Traoré Moussa", "Depose"), (ligne.Cells[1].Value, ligne.Cells[2].Value, ligne.Cells[5].Value));
+    });
+
+    [Fact]
+    public void UnDossierOuvertDepuisLaListeEstLivreEtRendLImeiAuStock() => SurLeFil(() =>
+    {
+        var (client, imei) = Depot();
+        Attendre(new ReparationService(_base.Uow, new ArticleService(_base.Uow))
+            .CreerDossierAsync(new Reparation { ClientId = client.Id, NumeroIMEI = imei.NumeroIMEI, DescriptionPanne = "Batterie" }));
+
+        Quand(f => f is FormReparation && Champ<ComboBox>(f, "cmbStatut")?.SelectedItem is StatutReparation.Depose, f =>
+        {
+            Champ<ComboBox>(f, "cmbStatut").SelectedItem = StatutReparation.Livre;
+            Appeler(f, "SaveReparation");
+        });
+        Appeler(Grille("LoadReparations"), "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0));
+        // La liste se reconstruit sans le dossier livré.
+        AttendreQue(() => Controles<DataGridView>(Contenu).SingleOrDefault() is { Rows.Count: 0 });
+
+        using var relu = _base.NouveauContexte();
+        var lu = relu.Reparations.Single();
+        Assert.Equal(StatutReparation.Livre, lu.Statut);
+        Assert.NotNull(lu.DateLivraison);
+        Assert.Equal(StatutIMEI.EnStock, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
+    });
 }

@@ -203,11 +203,11 @@ namespace MobileStore.UI.Forms.Reparations
             chkGarantie.Checked = _reparation.SousGarantie;
             if (_reparation.DateLivraisonPrevue.HasValue) dtpLivraisonPrevue.Value = _reparation.DateLivraisonPrevue.Value;
             txtObservations.Text = _reparation.Observations ?? "";
-            cmbStatut.SelectedItem = _reparation.Statut;
 
             var articles = await Program.ServiceProvider.GetRequiredService<ArticleService>().GetAllAsync();
             foreach (var a in articles)
                 cmbArticle.Items.Add(new Articles.ComboItem(a.Id, $"{a.Designation} ({a.StockActuel})"));
+            cmbStatut.SelectedItem = _reparation.Statut;
         }
 
         private async Task AjouterPiece()
