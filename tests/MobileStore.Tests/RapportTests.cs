@@ -1,0 +1,63 @@
+using MobileStore.Business.Services;
+using MobileStore.Core.Entities;
+using MobileStore.Core.Enums;
+using Xunit;
+
+namespace MobileStore.Tests;
+
+public class RapportTests
+{
+    private static RapportPdfService Rapports(BaseDeTest b)
+    {
+        var articles = new ArticleService(b.Uow);
+        return new RapportPdfService(b.Uow, articles, new VenteService(b.Uow, articles), new ParametreService(b.Db));
+    }
+
+    [Fact]
+    public async Task LeRapportDesVentesDuJourMontreSesVentesEtSonChiffreDAffaires()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.DossierPdfAsync(b);
+        var vendeur = await JeuDeTest.VendeurAsync(b);
+        var article = await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var ventes = new VenteService(b.Uow, new ArticleService(b.Uow));
+        var faites = new List<Vente>();
+        // 3, 1 et 2 pièces : 354 000, 118 000 et 236 000 TTC.
+        foreach (var quantite in new[] { 3, 1, 2 })
+        {
+            var v = await ventes.CreerVenteAsync(new Vente(),
+                new List<LigneVente> { new() { ArticleId = article.Id, Quantite = quantite, PrixUnitaire = 100_000 } }, vendeur.Id, true, 18);
+            await ventes.ValiderVenteAsync(v.Id, vendeur.Id);
+            faites.Add(v);
+        }
+        // La troisième vente passe à la veille : elle sort du rapport du jour.
+        faites[2].DateVente = DateTime.Today.AddDays(-1).AddHours(15);
+        await b.Uow.SaveChangesAsync();
+
+        var texte = JeuDeTest.TextePdf(await Rapports(b).GenererRapportVentesJour(DateTime.Today));
+
+        Assert.Contains("RAPPORT DE VENTES JOURNALIER", texte);
+        Assert.Matches(@"Nombre de ventes\s+Chiffre d'affaires\s+2\s+" + $"{472_000:N0} FCFA", texte);
+        // Les numéros de facture passent à la ligne dans leur colonne : les lignes se lisent au montant.
+        Assert.Contains($"{354_000:N0}", texte);
+        Assert.Contains($"{118_000:N0}", texte);
+        Assert.DoesNotContain($"{236_000:N0}", texte);
+    }
+
+    [Fact]
+    public async Task LEtatDuStockMontreChaqueArticleSaValeurEtSesAlertes()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.DossierPdfAsync(b);
+        var galaxy = await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var coque = await JeuDeTest.ArticleAsync(b, "Coque A15", 5_000, 1);
+
+        var texte = JeuDeTest.TextePdf(await Rapports(b).GenererRapportStock());
+
+        Assert.Contains("ETAT DU STOCK", texte);
+        Assert.Contains($"Références: 2 | Pièces: 11", texte);
+        Assert.Contains($"Valeur totale: {10 * 70_000 + 1 * 3_500:N0} FCFA", texte);
+        Assert.Matches($@"{galaxy.Reference}\s+Galaxy A15.*\s10\s+2\s+{700_000:N0}\s+OK", texte);
+        Assert.Matches($@"{coque.Reference}\s+Coque A15.*\s1\s+2\s+{3_500:N0}\s+ALERTE", texte);
+    }
+}
