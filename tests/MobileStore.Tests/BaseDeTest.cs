@@ -13,6 +13,8 @@ public sealed class BaseDeTest : IDisposable
     public string ChaineConnexion { get; }
     public MobileStoreDbContext Db { get; }
     public UnitOfWork Uow { get; }
+    /// <summary>Dossier de fichiers du test (PDF), supprimé avec la base.</summary>
+    public string Dossier { get; } = Path.Combine(Path.GetTempPath(), $"mobilestore_test_{Guid.NewGuid():N}");
 
     public BaseDeTest()
     {
@@ -31,5 +33,6 @@ public sealed class BaseDeTest : IDisposable
     {
         Db.Database.EnsureDeleted();
         Db.Dispose();
+        if (Directory.Exists(Dossier)) Directory.Delete(Dossier, true);
     }
 }

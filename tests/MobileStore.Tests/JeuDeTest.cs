@@ -22,7 +22,7 @@ public static class JeuDeTest
     /// <summary>Règle DossierExportPDF sur un dossier neuf : reçus dedans, rapports dans ../Rapports.</summary>
     public static async Task<string> DossierPdfAsync(BaseDeTest b)
     {
-        var dossier = Path.Combine(Path.GetTempPath(), $"mobilestore_test_{Guid.NewGuid():N}", "Recus");
+        var dossier = Path.Combine(b.Dossier, "Recus");
         await new ParametreService(b.Db).SetAsync("DossierExportPDF", dossier);
         return dossier;
     }
