@@ -9,7 +9,7 @@ namespace MobileStore.Business.Services;
 
 /// <summary>
 /// Couleurs et blocs de mise en page que les rapports appellent et qu'aucune autre partie ne
-/// déclare.
+/// déclare, et les deux rapports de l'écran Rapports que PdfService produit.
 /// </summary>
 public partial class RapportPdfService
 {
@@ -31,6 +31,14 @@ public partial class RapportPdfService
     {
         _context = context;
     }
+
+    /// <summary>Journal des mouvements de la période : page HTML imprimable de PdfService.</summary>
+    public async Task<string> GenererRapportJournalMouvements(DateTime? debut = null, DateTime? fin = null)
+        => await new PdfService(_uow).GenererRapportMouvementsAsync(GetDossierRapports(await ResolveParamsAsync()), debut, fin);
+
+    /// <summary>Marges par article : page HTML imprimable de PdfService.</summary>
+    public async Task<string> GenererRapportMarges()
+        => await new PdfService(_uow).GenererRapportMargesAsync(GetDossierRapports(await ResolveParamsAsync()));
 
     private static void PageStyleA4(PageDescriptor page)
     {

@@ -206,6 +206,16 @@ namespace MobileStore.Business.Services
             return vente;
         }
 
+        /// <summary>
+        /// Suppression logique de la vente seule ; l'écran a remis le stock avant l'appel.
+        /// utilisateurId n'est enregistré nulle part.
+        /// </summary>
+        public async Task SupprimerAsync(int venteId, int utilisateurId)
+        {
+            await _uow.Ventes.SoftDeleteAsync(venteId);
+            await _uow.SaveChangesAsync();
+        }
+
         // ── Queries ───────────────────────────────────────────────
         public async Task<IEnumerable<Vente>> GetVentesDuJourAsync()
             => await _uow.Ventes.FindAsync(v => v.DateVente.Date == DateTime.Today);

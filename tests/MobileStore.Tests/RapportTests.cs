@@ -60,4 +60,25 @@ public class RapportTests
         Assert.Matches($@"{galaxy.Reference}\s+Galaxy A15.*\s10\s+2\s+{700_000:N0}\s+OK", texte);
         Assert.Matches($@"{coque.Reference}\s+Coque A15.*\s1\s+2\s+{3_500:N0}\s+ALERTE", texte);
     }
+
+    [Fact]
+    public async Task LeJournalDesMouvementsListeLesMouvementsDeLaPeriode()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.DossierPdfAsync(b);
+        var vendeur = await JeuDeTest.VendeurAsync(b);
+        var article = await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var articles = new ArticleService(b.Uow);
+        await articles.UpdateStockAsync(article.Id, 4, TypeMouvement.Entree, vendeur.Id, "Arrivage");
+        await articles.UpdateStockAsync(article.Id, 1, TypeMouvement.Perte, vendeur.Id, "Casse");
+        (await b.Uow.MouvementsStock.FirstOrDefaultAsync(m => m.Motif == "Casse"))!.DateMouvement = DateTime.Today.AddDays(-40);
+        await b.Uow.SaveChangesAsync();
+
+        var chemin = await Rapports(b).GenererRapportJournalMouvements(DateTime.Today, DateTime.Today.AddDays(1));
+
+        var html = File.ReadAllText(chemin);
+        Assert.Contains("Total: 1 mouvements", html);
+        Assert.Contains("<td>Entree</td><td>Galaxy A15</td><td>4</td><td>10</td><td>14</td><td>Arrivage</td>", html);
+        Assert.DoesNotContain("Casse", html);
+    }
 }

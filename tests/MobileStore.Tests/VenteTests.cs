@@ -61,4 +61,16 @@ public class VenteTests
         Assert.Equal(10, (await db.Articles.SingleAsync(a => a.Id == article.Id)).StockActuel);
         Assert.Equal(StatutVente.Annulee, (await db.Ventes.SingleAsync(v => v.Id == vente.Id)).Statut);
     }
+
+    [Fact]
+    public async Task UneVenteSupprimeeSortDesVentesDuJour()
+    {
+        using var b = new BaseDeTest();
+        var (vente, _) = await VenteValideeAsync(b, 354_000);
+        var service = new VenteService(b.Uow, new ArticleService(b.Uow));
+
+        await service.SupprimerAsync(vente.Id, vente.VendeurId);
+
+        Assert.Empty(await new VenteService(new Data.UnitOfWork.UnitOfWork(b.NouveauContexte()), new ArticleService(b.Uow)).GetVentesDuJourAsync());
+    }
 }
