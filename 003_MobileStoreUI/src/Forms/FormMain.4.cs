@@ -112,6 +112,7 @@ namespace MobileStore.UI.Forms
             // Vertical stacking: filters 0–76, toolbar at 84, totals 136–208, grid from 220.
             // Moving one block means shifting the ones below it.
             toolbar.Dock = DockStyle.None;
+            toolbar.Width = filtrePanel.Width;
             toolbar.Location = new Point(0, 84);
             panelContent.Controls.Add(toolbar);
 

@@ -26,16 +26,15 @@ public partial class FormMain : Form
         if (_phoneScannerService != null) { _phoneScannerService.OnCodeScanned -= PhoneScanner_OnCodeScanned; _phoneScannerService.Stop(); _phoneScannerService = null; }
         // Port et adresse du poste : réglages ScannerPort et ScannerAdresse du fichier de configuration.
         var reglages = System.Configuration.ConfigurationManager.AppSettings;
-        _phoneScannerService = new ScannerService(int.TryParse(reglages["ScannerPort"], out var port) ? port : 5555, reglages["ScannerAdresse"]);
-        // A start failure is ignored here and only shows up through IsRunning, which drives the
-        // red or green indicator below.
-        try { _phoneScannerService.Start(); } catch { }
+        // A failure to create (certificate) or start the scanner is ignored here and only shows up
+        // through IsRunning, which drives the red or green indicator below.
+        try { _phoneScannerService = new ScannerService(int.TryParse(reglages["ScannerPort"], out var port) ? port : 5555, reglages["ScannerAdresse"]); _phoneScannerService.Start(); } catch { }
         // Removing the handler before adding it keeps exactly one subscription on this instance.
-        _phoneScannerService.OnCodeScanned -= PhoneScanner_OnCodeScanned;
-        _phoneScannerService.OnCodeScanned += PhoneScanner_OnCodeScanned;
+        _phoneScannerService?.OnCodeScanned -= PhoneScanner_OnCodeScanned;
+        _phoneScannerService?.OnCodeScanned += PhoneScanner_OnCodeScanned;
         // With no URL the indicator shows an empty string rather than null.
-        string scanUrl = _phoneScannerService.ScanUrl ?? "";
-        bool scannerOk = _phoneScannerService.IsRunning;
+        string scanUrl = _phoneScannerService?.ScanUrl ?? "";
+        bool scannerOk = _phoneScannerService?.IsRunning == true;
 
         var split = new SplitContainer { Dock = DockStyle.Fill, SplitterWidth = 2, BackColor = ContentBg, Orientation = Orientation.Vertical };
         split.SplitterDistance = (int)(panelContent.ClientSize.Width * 0.68);
@@ -223,6 +222,8 @@ public partial class FormMain : Form
         btnVec.Click += (s,e) => { if (_panier.Count>0 && UIHelper.Confirm("Vider le panier ?","Confirmation")) { _panier.Clear(); RefreshPanier(); txtMontantRecu.Text = "0"; lblMonnaieCaption.Text = ""; lblMonnaieValeur.Text = ""; } };
         split.Panel2.Controls.Add(btnVec);
         panelContent.Controls.Add(split);
+        // Once docked the split has its real width: the 68 % set above, before docking, is applied again.
+        split.SplitterDistance = (int)(panelContent.ClientSize.Width * 0.68);
 
         // Evenements
         txtBarcode.CodeValidated += async (s, args) => await AjouterAuPanierParCode(args.Code);

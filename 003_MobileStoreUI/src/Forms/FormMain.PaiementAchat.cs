@@ -35,7 +35,8 @@ public partial class FormMain
             _venteId = venteId;
             Text = "Paiements de la vente";
             ClientSize = new Size(690, 560);
-            StartPosition = FormStartPosition.CenterParent;
+            // L'historique l'ouvre sans propriétaire.
+            StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
