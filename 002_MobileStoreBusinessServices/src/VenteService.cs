@@ -206,6 +206,13 @@ namespace MobileStore.Business.Services
             return vente;
         }
 
+        // ── Supprimer une vente (suppression logique ; le stock est remis par l'appelant) ──
+        public async Task SupprimerAsync(int venteId, int utilisateurId)
+        {
+            await _uow.Ventes.SoftDeleteAsync(venteId);
+            await _uow.SaveChangesAsync();
+        }
+
         // ── Queries ───────────────────────────────────────────────
         public async Task<IEnumerable<Vente>> GetVentesDuJourAsync()
             => await _uow.Ventes.FindAsync(v => v.DateVente.Date == DateTime.Today);

@@ -15,7 +15,7 @@ public partial class FormMain
     /// de plus tant qu'il reste à payer (comme ShowFormPaiementComplementaire). Le dialogue rend OK
     /// quand un paiement a été enregistré.
     /// </summary>
-    internal sealed class FormPaiementAchat : Form
+    private sealed class FormPaiementAchat : Form
     {
         private readonly int _venteId;
         private readonly IUnitOfWork _uow = Program.ServiceProvider.GetRequiredService<IUnitOfWork>();
@@ -26,9 +26,9 @@ public partial class FormMain
 
         private readonly Label lblTitre, lblResume, lblErr;
         private readonly DataGridView dgvPaiements;
-        internal readonly TextBox txtMontant, txtRef, txtObs;
-        internal readonly ComboBox cmbMode;
-        internal readonly Button btnOk;
+        private readonly TextBox txtMontant, txtRef, txtObs;
+        private readonly ComboBox cmbMode;
+        private readonly Button btnOk;
 
         public FormPaiementAchat(int venteId)
         {
@@ -96,7 +96,7 @@ public partial class FormMain
             Load += async (s, e) => await ChargerAsync();
         }
 
-        internal async Task ChargerAsync()
+        private async Task ChargerAsync()
         {
             _devise = (await Program.ServiceProvider.GetRequiredService<ParametreService>().ChargerParametresBoutiqueAsync()).Devise;
             var vente = await _uow.Ventes.GetByIdAsync(_venteId) ?? throw new InvalidOperationException("Vente introuvable.");
@@ -117,7 +117,7 @@ public partial class FormMain
         }
 
         /// <summary>Mêmes contrôles que le paiement complémentaire, puis VenteService.EnregistrerPaiementAsync.</summary>
-        internal async Task EnregistrerAsync()
+        private async Task EnregistrerAsync()
         {
             lblErr.Text = "";
             decimal montant = ParseDecimalInput(txtMontant.Text);
@@ -155,7 +155,7 @@ public partial class FormMain
         /// Reçu de la vente (RecuPdfService) avec le total encaissé et le reste, au mode du dernier
         /// paiement, puis ouvert.
         /// </summary>
-        internal static async Task<string> OuvrirRecuAsync(int venteId)
+        public static async Task<string> OuvrirRecuAsync(int venteId)
         {
             var sp = Program.ServiceProvider;
             var uow = sp.GetRequiredService<IUnitOfWork>();
