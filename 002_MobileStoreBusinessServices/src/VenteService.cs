@@ -206,10 +206,7 @@ namespace MobileStore.Business.Services
             return vente;
         }
 
-        /// <summary>
-        /// Suppression logique de la vente seule ; l'écran a remis le stock avant l'appel.
-        /// utilisateurId n'est enregistré nulle part.
-        /// </summary>
+        // ── Supprimer une vente (suppression logique ; le stock est remis par l'appelant) ──
         public async Task SupprimerAsync(int venteId, int utilisateurId)
         {
             await _uow.Ventes.SoftDeleteAsync(venteId);
