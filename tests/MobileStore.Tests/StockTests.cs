@@ -1,0 +1,253 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using MobileStore.Business.Services;
+using MobileStore.Core.Entities;
+using MobileStore.Core.Enums;
+using MobileStore.Core.Interfaces;
+using MobileStore.UI.Forms;
+using MobileStore.UI.Forms.Articles;
+using MobileStore.UI.Forms.Stock;
+using Xunit;
+
+namespace MobileStore.Tests;
+
+/// <summary>
+/// Articles, catégories, mouvements et dialogues de stock, IMEI : par les écrans et dialogues du
+/// programme, sur sa propre base. Les boîtes de message sont lues puis fermées (Oui aux
+/// confirmations) ; sous Mono, une boîte de message est une fenêtre de l'application.
+/// </summary>
+public sealed class StockTests : IDisposable
+{
+    private readonly BaseDeTest _base = new();
+    private readonly SynchronizationContext? _contexteAvant = SynchronizationContext.Current;
+    private readonly List<string> _messages = new();
+    private readonly List<(Func<Form, bool> Quand, Action<Form> Faire)> _scenario = new();
+    private readonly System.Windows.Forms.Timer _minuteur = new() { Interval = 50 };
+    private readonly IServiceProvider _sp;
+
+    public StockTests()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // Program (interne au programme) : même conteneur de services qu'au démarrage.
+        var program = typeof(FormMain).Assembly.GetType("MobileStore.UI.Program")!;
+        program.GetMethod("Configurer")!.Invoke(null, new object[] { BaseDeTest.Fournisseur, _base.ChaineConnexion });
+        _sp = (IServiceProvider)program.GetProperty("ServiceProvider")!.GetValue(null);
+        _minuteur.Tick += (_, _) => RepondreAuxFenetres();
+        _minuteur.Start();
+    }
+
+    public void Dispose()
+    {
+        _minuteur.Dispose();
+        (_sp as IDisposable)?.Dispose();
+        SynchronizationContext.SetSynchronizationContext(_contexteAvant);
+        _base.Dispose();
+    }
+
+    [Fact]
+    public void UnArticleCreeParSaFicheRecoitSaReferenceEtEstListe()
+    {
+        using var fiche = new FormArticle(_sp.GetRequiredService<ArticleService>(), _sp.GetRequiredService<IUnitOfWork>());
+        fiche.Show();
+        var categories = Champ<ComboBox>(fiche, "cmbCategorie");
+        AttendreQue(() => Champ<ComboBox>(fiche, "cmbMarque").SelectedIndex == 0);
+        Champ<TextBox>(fiche, "txtDesignation").Text = "Galaxy A15";
+        categories.SelectedItem = categories.Items.Cast<Categorie>().Single(c => c.Nom == "Smartphones");
+        Attendre(Appeler(fiche, "Enregistrer"));
+
+        var reference = $"TEL-{DateTime.Now.Year}-00001";
+        Assert.True(fiche.Saved);
+        Assert.Contains($"Article enregistre : {reference}", _messages);
+
+        var ecran = Ecran("LoadArticles");
+        var liste = Controles<DataGridView>(ecran).Single();
+        var ligne = Assert.Single(liste.Rows.Cast<DataGridViewRow>());
+        Assert.Equal(reference, ligne.Cells["Ref"].Value);
+        Assert.Equal("Galaxy A15", ligne.Cells["Des"].Value);
+    }
+
+    [Fact]
+    public void EntreeSortieEtPerteBougentLeStockSelonLeurTypeEtLaissentUnMouvement()
+    {
+        var articleId = NouvelArticle(0);
+        var auth = _sp.GetRequiredService<AuthService>();
+        var parametres = _sp.GetRequiredService<ParametreService>();
+
+        Mouvement(new FormEntreeStock(auth, parametres), 10);
+        DernierMouvementEst(articleId, TypeMouvement.Entree, 10, 0, 10);
+        Mouvement(new FormSortieStock(auth, parametres), 3);
+        DernierMouvementEst(articleId, TypeMouvement.Sortie, 3, 10, 7);
+        Mouvement(new FormPerteVol(auth, parametres), 2);
+        DernierMouvementEst(articleId, TypeMouvement.AjustementPerte, 2, 7, 5);
+    }
+
+    [Fact]
+    public void UneSortiePlusGrandeQueLeStockEstRefuseeSansMouvement()
+    {
+        var articleId = NouvelArticle(4);
+        using var dialogue = Mouvement(new FormSortieStock(_sp.GetRequiredService<AuthService>(), _sp.GetRequiredService<ParametreService>()), 5);
+
+        Assert.Contains("Stock insuffisant. Disponible : 4, Demandé : 5", _messages);
+        Assert.NotEqual(DialogResult.OK, dialogue.DialogResult);
+        using var db = _base.NouveauContexte();
+        Assert.Equal(4, db.Articles.Single(a => a.Id == articleId).StockActuel);
+        Assert.Empty(db.MouvementsStock);
+    }
+
+    [Fact]
+    public void LAjustementRapideEgalFixeLeStock()
+    {
+        var articleId = NouvelArticle(10);
+        var ecran = Ecran("LoadMouvements");
+        var recherche = Controles<TextBox>(ecran).Single(t => t.Parent?.Controls.OfType<Label>().Any(l => l.Text == "RECHERCHER UN ARTICLE") == true);
+        Appeler(recherche, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        var stock = Controles<DataGridView>(ecran).Single(g => g.Columns.Contains("NvQte"));
+        AttendreQue(() => stock.Rows.Count == 1);
+
+        stock.Rows[0].Cells["NvQte"].Value = "=3";
+        Appeler(stock, "OnCellClick", new DataGridViewCellEventArgs(stock.Columns["BtnSet"].Index, 0));
+        AttendreQue(() => Equals(stock.Rows[0].Cells["StockAct"].Value, 3));
+
+        DernierMouvementEst(articleId, TypeMouvement.CorrectionInventaire, 7, 10, 3);
+        Assert.Equal("Fixation du stock à 3", DernierMouvement(articleId).Motif);
+    }
+
+    [Fact]
+    public void UneCategorieQuiADesArticlesNEstPasSupprimee()
+    {
+        NouvelArticle(0);
+        var ecran = NouvelEcranPrincipal();
+        Quand(f => f.Text == "Gestion des categories" && Controles<DataGridView>(f).Single().Rows.Count > 0, dialogue =>
+        {
+            var grille = Controles<DataGridView>(dialogue).Single();
+            var ligne = grille.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Nom"].Value == "Smartphones");
+            dialogue.BeginInvoke(new Action(() => Appeler(grille, "OnCellClick", new DataGridViewCellEventArgs(grille.Columns["BtnDel"].Index, ligne.Index))));
+            Quand(_ => _messages.Count > 0, _ => dialogue.Close());
+        });
+        Appeler(ecran, "ShowFormCategories");
+
+        Assert.Equal(new[] { "Impossible de supprimer : 1 article(s) dans cette categorie." }, _messages);
+        using var db = _base.NouveauContexte();
+        Assert.False(db.Categories.Single(c => c.Nom == "Smartphones").EstSupprime);
+    }
+
+    [Fact]
+    public void UnImeiInconnuNEstPasTrouve()
+    {
+        var ecran = Ecran("LoadIMEI");
+        Controles<TextBox>(ecran).Single().Text = "359999999999999";
+        Appeler(Controles<Button>(ecran).Single(b => b.Text == "Rechercher"), "OnClick", EventArgs.Empty);
+        AttendreQue(() => _messages.Count > 0);
+        Assert.Equal(new[] { "IMEI non trouvé." }, _messages);
+    }
+
+    // ── Données et écrans ──
+
+    private int NouvelArticle(int stock)
+    {
+        var article = new Article { Designation = "iPhone 13", CategorieId = 1, PrixAchatHT = 300000, PrixVenteHT = 400000, StockActuel = stock };
+        Attendre(_sp.GetRequiredService<ArticleService>().CreateAsync(article));
+        return article.Id;
+    }
+
+    private FormMain NouvelEcranPrincipal() => new(_sp.GetRequiredService<AuthService>());
+
+    /// <summary>Construit l'écran (LoadArticles, LoadMouvements…) dans la zone de contenu.</summary>
+    private Control Ecran(string chargement)
+    {
+        var principal = NouvelEcranPrincipal();
+        var resultat = Appeler(principal, chargement);
+        if (resultat is Task t) Attendre(t);
+        return Champ<Panel>(principal, "panelContent");
+    }
+
+    /// <summary>Choisit le premier article trouvé, saisit la quantité et un motif, valide.</summary>
+    private FormMouvement Mouvement(FormMouvement dialogue, int quantite)
+    {
+        dialogue.Show();
+        Champ<TextBox>(dialogue, "txtSearchArticle").Text = "iPhone";
+        Attendre(Appeler(dialogue, "SearchArticles"));
+        Appeler(Champ<DataGridView>(dialogue, "dgvArticles"), "OnCellClick", new DataGridViewCellEventArgs(5, 0));
+        Champ<NumericUpDown>(dialogue, "numQuantite").Value = quantite;
+        Champ<TextBox>(dialogue, "txtMotif").Text = "Test";
+        Attendre(Appeler(dialogue, "ValiderMouvement"));
+        return dialogue;
+    }
+
+    private MouvementStock DernierMouvement(int articleId)
+    {
+        using var db = _base.NouveauContexte();
+        return db.MouvementsStock.Where(m => m.ArticleId == articleId).OrderByDescending(m => m.Id).First();
+    }
+
+    private void DernierMouvementEst(int articleId, TypeMouvement type, int quantite, int avant, int apres)
+    {
+        var m = DernierMouvement(articleId);
+        Assert.Equal((type, quantite, avant, apres), (m.TypeMouvement, m.Quantite, m.StockAvant, m.StockApres));
+        using var db = _base.NouveauContexte();
+        Assert.Equal(apres, db.Articles.Single(a => a.Id == articleId).StockActuel);
+    }
+
+    // ── Fenêtres : boîtes de message et scénario ──
+
+    private void Quand(Func<Form, bool> quand, Action<Form> faire) => _scenario.Add((quand, faire));
+
+    private void RepondreAuxFenetres()
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
+        {
+            var texte = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (texte != null)
+            {
+                _messages.Add((string)texte.GetValue(f));
+                var boutons = (MessageBoxButtons)f.GetType().GetField("msgbox_buttons", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
+                f.DialogResult = boutons is MessageBoxButtons.YesNo or MessageBoxButtons.YesNoCancel ? DialogResult.Yes : DialogResult.OK;
+                continue;
+            }
+            foreach (var etape in _scenario.ToArray())
+                if (etape.Quand(f)) { _scenario.Remove(etape); etape.Faire(f); }
+        }
+    }
+
+    private static void AttendreQue(Func<bool> condition)
+    {
+        var limite = DateTime.Now.AddSeconds(30);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < limite, "Délai dépassé");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static void Attendre(object? tache)
+    {
+        var t = (Task)tache!;
+        AttendreQue(() => t.IsCompleted);
+        t.GetAwaiter().GetResult();
+    }
+
+    private static object? Appeler(object cible, string methode, params object[] arguments)
+    {
+        for (var type = cible.GetType(); type != null; type = type.BaseType)
+        {
+            var m = type.GetMethod(methode, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, arguments.Select(a => a.GetType()).ToArray(), null);
+            if (m != null) return m.Invoke(cible, arguments);
+        }
+        throw new MissingMethodException(cible.GetType().Name, methode);
+    }
+
+    private static T Champ<T>(object cible, string nom)
+    {
+        for (var type = cible.GetType(); type != null; type = type.BaseType)
+        {
+            var f = type.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            if (f != null) return (T)f.GetValue(cible);
+        }
+        throw new MissingFieldException(cible.GetType().Name, nom);
+    }
+
+    private static IEnumerable<T> Controles<T>(Control parent) where T : Control
+        => parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(Controles<T>(c)));
+}
