@@ -105,6 +105,7 @@ namespace MobileStore.UI.Forms
                             m.Operateur,
                             m.Validateur);
                         DataGridViewRow q = dgv.Rows[p];
+                        q.Tag = m;
                         q.Cells["Statut"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
                         q.Cells["Statut"].Style.ForeColor = abm.GetStatutInventaireColor(m.Statut);
                         q.Cells["Ecarts"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
@@ -464,7 +465,7 @@ namespace MobileStore.UI.Forms
             }
             internal async Task<string> GenererCreancesClients(DateTime d, DateTime f)
             {
-                return await form._rapportPdfService.GenererRapportCreancesClients();
+                return await form._rapportPdfService.GenererRapportCreancesAsync();
             }
             internal async Task<string> GenererFournisseurs(DateTime d, DateTime f)
             {
