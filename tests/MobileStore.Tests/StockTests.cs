@@ -146,9 +146,9 @@ public sealed class StockTests : IDisposable
 
     private int NouvelArticle(int stock)
     {
-        var article = new Article { Designation = "iPhone 13", CategorieId = 1, PrixAchatHT = 300000, PrixVenteHT = 400000, StockActuel = stock };
-        Attendre(_sp.GetRequiredService<ArticleService>().CreateAsync(article));
-        return article.Id;
+        var creation = JeuDeTest.ArticleAsync(_base, "iPhone 13", 400000, stock);
+        Attendre(creation);
+        return creation.Result.Id;
     }
 
     private FormMain NouvelEcranPrincipal() => new(_sp.GetRequiredService<AuthService>());
