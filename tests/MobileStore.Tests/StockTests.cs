@@ -20,33 +20,30 @@ namespace MobileStore.Tests;
 public sealed class StockTests : IDisposable
 {
     private readonly BaseDeTest _base = new();
-    private readonly SynchronizationContext? _contexteAvant = SynchronizationContext.Current;
-    private readonly List<string> _messages = new();
+    private List<string> _messages = new();
     private readonly List<(Func<Form, bool> Quand, Action<Form> Faire)> _scenario = new();
-    private readonly System.Windows.Forms.Timer _minuteur = new() { Interval = 50 };
-    private readonly IServiceProvider _sp;
+    private IServiceProvider _sp = null!;
 
-    public StockTests()
-    {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        // Program (interne au programme) : même conteneur de services qu'au démarrage.
-        var program = typeof(FormMain).Assembly.GetType("MobileStore.UI.Program")!;
-        program.GetMethod("Configurer")!.Invoke(null, new object[] { BaseDeTest.Fournisseur, _base.ChaineConnexion });
-        _sp = (IServiceProvider)program.GetProperty("ServiceProvider")!.GetValue(null);
-        _minuteur.Tick += (_, _) => RepondreAuxFenetres();
-        _minuteur.Start();
-    }
+    public void Dispose() => _base.Dispose();
 
-    public void Dispose()
+    /// <summary>Le test tourne sur le fil de l'interface d'EcranDeTest, qui répond aux boîtes de message.</summary>
+    private Task Ecrans(Action test)
     {
-        _minuteur.Dispose();
-        (_sp as IDisposable)?.Dispose();
-        SynchronizationContext.SetSynchronizationContext(_contexteAvant);
-        _base.Dispose();
+        var ecran = new EcranDeTest();
+        _messages = ecran.Messages;
+        return ecran.Executer(_base, () =>
+        {
+            _sp = (IServiceProvider)typeof(FormMain).Assembly.GetType("MobileStore.UI.Program")!.GetProperty("ServiceProvider")!.GetValue(null)!;
+            using var minuteur = new System.Windows.Forms.Timer { Interval = 50 };
+            minuteur.Tick += (_, _) => SuivreLeScenario();
+            minuteur.Start();
+            test();
+            return Task.CompletedTask;
+        });
     }
 
     [Fact]
-    public void UnArticleCreeParSaFicheRecoitSaReferenceEtEstListe()
+    public Task UnArticleCreeParSaFicheRecoitSaReferenceEtEstListe() => Ecrans(() =>
     {
         using var fiche = new FormArticle(_sp.GetRequiredService<ArticleService>(), _sp.GetRequiredService<IUnitOfWork>());
         fiche.Show();
@@ -65,10 +62,10 @@ public sealed class StockTests : IDisposable
         var ligne = Assert.Single(liste.Rows.Cast<DataGridViewRow>());
         Assert.Equal(reference, ligne.Cells["Ref"].Value);
         Assert.Equal("Galaxy A15", ligne.Cells["Des"].Value);
-    }
+    });
 
     [Fact]
-    public void EntreeSortieEtPerteBougentLeStockSelonLeurTypeEtLaissentUnMouvement()
+    public Task EntreeSortieEtPerteBougentLeStockSelonLeurTypeEtLaissentUnMouvement() => Ecrans(() =>
     {
         var articleId = NouvelArticle(0);
         var auth = _sp.GetRequiredService<AuthService>();
@@ -80,10 +77,10 @@ public sealed class StockTests : IDisposable
         DernierMouvementEst(articleId, TypeMouvement.Sortie, 3, 10, 7);
         Mouvement(new FormPerteVol(auth, parametres), 2);
         DernierMouvementEst(articleId, TypeMouvement.AjustementPerte, 2, 7, 5);
-    }
+    });
 
     [Fact]
-    public void UneSortiePlusGrandeQueLeStockEstRefuseeSansMouvement()
+    public Task UneSortiePlusGrandeQueLeStockEstRefuseeSansMouvement() => Ecrans(() =>
     {
         var articleId = NouvelArticle(4);
         using var dialogue = Mouvement(new FormSortieStock(_sp.GetRequiredService<AuthService>(), _sp.GetRequiredService<ParametreService>()), 5);
@@ -93,10 +90,10 @@ public sealed class StockTests : IDisposable
         using var db = _base.NouveauContexte();
         Assert.Equal(4, db.Articles.Single(a => a.Id == articleId).StockActuel);
         Assert.Empty(db.MouvementsStock);
-    }
+    });
 
     [Fact]
-    public void LAjustementRapideEgalFixeLeStock()
+    public Task LAjustementRapideEgalFixeLeStock() => Ecrans(() =>
     {
         var articleId = NouvelArticle(10);
         var ecran = Ecran("LoadMouvements");
@@ -111,10 +108,10 @@ public sealed class StockTests : IDisposable
 
         DernierMouvementEst(articleId, TypeMouvement.CorrectionInventaire, 7, 10, 3);
         Assert.Equal("Fixation du stock à 3", DernierMouvement(articleId).Motif);
-    }
+    });
 
     [Fact]
-    public void UneCategorieQuiADesArticlesNEstPasSupprimee()
+    public Task UneCategorieQuiADesArticlesNEstPasSupprimee() => Ecrans(() =>
     {
         NouvelArticle(0);
         var ecran = NouvelEcranPrincipal();
@@ -130,17 +127,17 @@ public sealed class StockTests : IDisposable
         Assert.Equal(new[] { "Impossible de supprimer : 1 article(s) dans cette categorie." }, _messages);
         using var db = _base.NouveauContexte();
         Assert.False(db.Categories.Single(c => c.Nom == "Smartphones").EstSupprime);
-    }
+    });
 
     [Fact]
-    public void UnImeiInconnuNEstPasTrouve()
+    public Task UnImeiInconnuNEstPasTrouve() => Ecrans(() =>
     {
         var ecran = Ecran("LoadIMEI");
         Controles<TextBox>(ecran).Single().Text = "359999999999999";
         Appeler(Controles<Button>(ecran).Single(b => b.Text == "Rechercher"), "OnClick", EventArgs.Empty);
         AttendreQue(() => _messages.Count > 0);
         Assert.Equal(new[] { "IMEI non trouvé." }, _messages);
-    }
+    });
 
     // ── Données et écrans ──
 
@@ -189,25 +186,15 @@ public sealed class StockTests : IDisposable
         Assert.Equal(apres, db.Articles.Single(a => a.Id == articleId).StockActuel);
     }
 
-    // ── Fenêtres : boîtes de message et scénario ──
+    // ── Fenêtres : scénario ──
 
     private void Quand(Func<Form, bool> quand, Action<Form> faire) => _scenario.Add((quand, faire));
 
-    private void RepondreAuxFenetres()
+    private void SuivreLeScenario()
     {
         foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
-        {
-            var texte = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (texte != null)
-            {
-                _messages.Add((string)texte.GetValue(f));
-                var boutons = (MessageBoxButtons)f.GetType().GetField("msgbox_buttons", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
-                f.DialogResult = boutons is MessageBoxButtons.YesNo or MessageBoxButtons.YesNoCancel ? DialogResult.Yes : DialogResult.OK;
-                continue;
-            }
             foreach (var etape in _scenario.ToArray())
                 if (etape.Quand(f)) { _scenario.Remove(etape); etape.Faire(f); }
-        }
     }
 
     private static void AttendreQue(Func<bool> condition)
