@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Data.SqlClient;
+using System.Data.Common;
 using MobileStore.Data.Context;
 
 namespace MobileStore.Business.Services
@@ -15,6 +15,25 @@ namespace MobileStore.Business.Services
             // Dossier dédié aux sauvegardes SQL Server (accessible par le service SQL)
             _dossierSauvegardes = @"C:\MobileStore_Backups";
             Directory.CreateDirectory(_dossierSauvegardes);
+        }
+
+        // Connexions, commandes et paramètres viennent du fournisseur de la base (SQL Server, ou
+        // PostgreSQL qui en tient lieu ici : BACKUP et RESTORE y échouent avec l'erreur du serveur).
+        private DbProviderFactory Fabrique => DbProviderFactories.GetFactory(_db.Database.GetDbConnection());
+
+        private DbParameter Parametre(string nom, object valeur)
+        {
+            var p = Fabrique.CreateParameter()!;
+            p.ParameterName = nom;
+            p.Value = valeur;
+            return p;
+        }
+
+        private static DbCommand Commande(string sql, DbConnection conn)
+        {
+            var cmd = conn.CreateCommand();
+            cmd.CommandText = sql;
+            return cmd;
         }
 
         // ==================== SAUVEGARDE SQL SERVER ====================
@@ -38,9 +57,9 @@ namespace MobileStore.Business.Services
             // The database name is fixed here, while RestaurerAsync takes it from the connection
             // string.
             await _db.Database.ExecuteSqlRawAsync(sql,
-                new SqlParameter("@chemin", filePath),
-                new SqlParameter("@nom", $"MobileStore Sauvegarde {dateStr}"),
-                new SqlParameter("@description", description ?? "Sauvegarde manuelle"));
+                Parametre("@chemin", filePath),
+                Parametre("@nom", $"MobileStore Sauvegarde {dateStr}"),
+                Parametre("@description", description ?? "Sauvegarde manuelle"));
 
             // Créer aussi un fichier .txt avec les métadonnées
             var txtPath = filePath.Replace(".bak", ".txt");
@@ -73,19 +92,21 @@ namespace MobileStore.Business.Services
                 throw new ArgumentException("Le fichier doit etre un .bak (sauvegarde SQL Server).");
 
             // 1. Extraire le nom de la base depuis la chaîne de connexion
-            var connBuilder = new SqlConnectionStringBuilder(
-                _db.Database.GetDbConnection().ConnectionString ?? throw new InvalidOperationException("Connection string introuvable."));
+            var connBuilder = Fabrique.CreateConnectionStringBuilder()!;
+            connBuilder.ConnectionString =
+                _db.Database.GetDbConnection().ConnectionString ?? throw new InvalidOperationException("Connection string introuvable.");
 
-            var dbName = connBuilder.InitialCatalog;
+            var dbName = (string)connBuilder["Database"];
             // Names cannot be parameters, so the name goes inside brackets with every ] doubled;
             // the sys.databases check uses a parameter.
             var dbNameSql = dbName.Replace("]", "]]");
             // Changer de base pour 'master' pour pouvoir restaurer
-            connBuilder.InitialCatalog = "master";
+            connBuilder["Database"] = "master";
             var masterConn = connBuilder.ConnectionString;
 
             // 2. Fermer toutes les connexions sur la base et restaurer via master
-            using var conn = new SqlConnection(masterConn);
+            using var conn = Fabrique.CreateConnection()!;
+            conn.ConnectionString = masterConn;
             await conn.OpenAsync();
 
             // Mettre la base en mode SINGLE_USER (kill les connexions)
@@ -94,9 +115,9 @@ namespace MobileStore.Business.Services
                 BEGIN
                     ALTER DATABASE [{dbNameSql}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
                 END";
-            using (var cmd1 = new SqlCommand(killSql, conn))
+            using (var cmd1 = Commande(killSql, conn))
             {
-                cmd1.Parameters.AddWithValue("@dbName", dbName);
+                cmd1.Parameters.Add(Parametre("@dbName", dbName));
                 cmd1.CommandTimeout = 120;
                 await cmd1.ExecuteNonQueryAsync();
             }
@@ -108,9 +129,9 @@ namespace MobileStore.Business.Services
                 WITH REPLACE, 
                      STATS = 10";
 
-            using (var cmd2 = new SqlCommand(restoreSql, conn))
+            using (var cmd2 = Commande(restoreSql, conn))
             {
-                cmd2.Parameters.AddWithValue("@fichier", fichierBak);
+                cmd2.Parameters.Add(Parametre("@fichier", fichierBak));
                 // Restore may take a long time; the final ALTER keeps the default timeout.
                 cmd2.CommandTimeout = 300;
                 await cmd2.ExecuteNonQueryAsync();
@@ -118,7 +139,7 @@ namespace MobileStore.Business.Services
 
             // 4. Remettre en MULTI_USER
             var setMultiSql = $"ALTER DATABASE [{dbNameSql}] SET MULTI_USER;";
-            using var cmd3 = new SqlCommand(setMultiSql, conn);
+            using var cmd3 = Commande(setMultiSql, conn);
             await cmd3.ExecuteNonQueryAsync();
         }
 

@@ -278,7 +278,7 @@ public partial class FormMain : Form
         var dlg = new Form
         {
             Text            = utilisateurId.HasValue ? "Modifier utilisateur" : "Nouvel utilisateur",
-            Size            = new Size(500, 520),
+            Size            = new Size(500, 600),
             StartPosition   = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox     = false, MinimizeBox = false,
