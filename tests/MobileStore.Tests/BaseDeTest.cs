@@ -16,6 +16,8 @@ public sealed class BaseDeTest : IDisposable
     public string ChaineConnexion { get; }
     public MobileStoreDbContext Db { get; }
     public UnitOfWork Uow { get; }
+    /// <summary>Dossier de fichiers du test (PDF), supprimé avec la base.</summary>
+    public string Dossier { get; } = Path.Combine(Path.GetTempPath(), $"mobilestore_test_{Guid.NewGuid():N}");
 
     public BaseDeTest()
     {
@@ -34,5 +36,6 @@ public sealed class BaseDeTest : IDisposable
     {
         Db.Database.EnsureDeleted();
         Db.Dispose();
+        if (Directory.Exists(Dossier)) Directory.Delete(Dossier, true);
     }
 }
