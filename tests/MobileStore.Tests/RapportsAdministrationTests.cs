@@ -149,7 +149,7 @@ public class RapportsAdministrationTests
             Assert.True((await auth.ConnexionAsync("fatou", "Caisse-2026")).Succes);
 
             Invoquer(grille, "OnCellClick", new DataGridViewCellEventArgs(grille.Columns["BtnToggle"].Index, Ligne()!.Index));
-            await EcranDeTest.Attendre(() => (string)Ligne()!.Cells["Statut"].Value == "Inactif");
+            await EcranDeTest.Attendre(() => Ligne()?.Cells["Statut"].Value as string == "Inactif");
         });
 
         var auth = new AuthService(new MobileStore.Data.UnitOfWork.UnitOfWork(b.NouveauContexte()));
