@@ -286,6 +286,10 @@ public partial class FormMain : Form
         // box.
         dgv.SelectionChanged += async (s, e) =>
         {
+            // Only a row the user picks in the grid: under Mono, clearing the grid or taking it off the
+            // screen also reselects the old row, while the list is being reloaded.
+            if (!dgv.Focused)
+                return;
             if (dgv.CurrentRow?.Tag is InventaireHistoriqueItem item)
                 await AfficherDetailInventaireAsync(item);
         };

@@ -111,7 +111,7 @@ public class FormInventaire : Form
     }
 
     /// <summary>Charge l'inventaire en cours et ses lignes ; sans inventaire en cours, seul Démarrer reste actif.</summary>
-    internal async Task ChargerAsync()
+    private async Task ChargerAsync()
     {
         _inventaire = await _inventaireService.ObtenirInventaireEnCoursAsync();
         dgv.Rows.Clear();
@@ -135,14 +135,14 @@ public class FormInventaire : Form
         }
     }
 
-    internal async Task DemarrerAsync()
+    private async Task DemarrerAsync()
     {
         await _inventaireService.DemarrerInventaireAsync(_utilisateurId);
         _modifie = true;
     }
 
     /// <summary>Enregistre la quantité comptée de chaque ligne ; une quantité qui n'est pas un entier positif arrête tout.</summary>
-    internal async Task EnregistrerAsync()
+    private async Task EnregistrerAsync()
     {
         dgv.EndEdit();
         var comptages = new List<(int ligneId, int stockPhysique)>();
@@ -157,13 +157,13 @@ public class FormInventaire : Form
         _modifie = true;
     }
 
-    internal async Task ValiderAsync()
+    private async Task ValiderAsync()
     {
         await EnregistrerAsync();
         await _inventaireService.ValiderInventaireAsync(_inventaire!.Id, _utilisateurId);
     }
 
-    internal async Task AnnulerAsync()
+    private async Task AnnulerAsync()
     {
         await _inventaireService.AnnulerInventaireAsync(_inventaire!.Id);
         _modifie = true;
