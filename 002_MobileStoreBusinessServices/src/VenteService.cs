@@ -186,9 +186,9 @@ namespace MobileStore.Business.Services
             var vente = await _uow.Ventes.GetByIdAsync(venteId)
                 ?? throw new InvalidOperationException("Vente introuvable.");
 
-            // Stock is returned only for VALIDE or PAYE sales. Any other status is cancelled
-            // without a stock movement.
-            if (vente.Statut == StatutVente.VALIDE || vente.Statut == StatutVente.PAYE)
+            // Stock is returned only for validated sales (VALIDE, PARTIEL or PAYE). Any other
+            // status is cancelled without a stock movement.
+            if (vente.Statut == StatutVente.VALIDE || vente.Statut == StatutVente.PARTIEL || vente.Statut == StatutVente.PAYE)
             {
                 var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == venteId);
                 foreach (var ligne in lignes)
@@ -204,6 +204,13 @@ namespace MobileStore.Business.Services
             await _uow.Ventes.UpdateAsync(vente);
             await _uow.SaveChangesAsync();
             return vente;
+        }
+
+        // ── Supprimer une vente (suppression logique ; le stock est remis par l'appelant) ──
+        public async Task SupprimerAsync(int venteId, int utilisateurId)
+        {
+            await _uow.Ventes.SoftDeleteAsync(venteId);
+            await _uow.SaveChangesAsync();
         }
 
         // ── Queries ───────────────────────────────────────────────

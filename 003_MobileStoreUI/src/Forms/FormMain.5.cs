@@ -20,21 +20,21 @@ public partial class FormMain : Form
         _panier.Clear();
 
         // Restart scanner service with the current config
-        _scannerPOS?.Dispose();
         // Unhook and stop the previous phone scanner before replacing it, so that a second visit
         // to this screen neither delivers each scan twice nor leaves the old listener holding the
         // port.
         if (_phoneScannerService != null) { _phoneScannerService.OnCodeScanned -= PhoneScanner_OnCodeScanned; _phoneScannerService.Stop(); _phoneScannerService = null; }
-        _phoneScannerService = new ScannerService(5555);
-        // A start failure is ignored here and only shows up through IsRunning, which drives the
-        // red or green indicator below.
-        try { _phoneScannerService.Start(); } catch { }
+        // Port et adresse du poste : réglages ScannerPort et ScannerAdresse du fichier de configuration.
+        var reglages = System.Configuration.ConfigurationManager.AppSettings;
+        // A failure to create (certificate) or start the scanner is ignored here and only shows up
+        // through IsRunning, which drives the red or green indicator below.
+        try { _phoneScannerService = new ScannerService(int.TryParse(reglages["ScannerPort"], out var port) ? port : 5555, reglages["ScannerAdresse"]); _phoneScannerService.Start(); } catch { }
         // Removing the handler before adding it keeps exactly one subscription on this instance.
-        _phoneScannerService.OnCodeScanned -= PhoneScanner_OnCodeScanned;
-        _phoneScannerService.OnCodeScanned += PhoneScanner_OnCodeScanned;
+        _phoneScannerService?.OnCodeScanned -= PhoneScanner_OnCodeScanned;
+        _phoneScannerService?.OnCodeScanned += PhoneScanner_OnCodeScanned;
         // With no URL the indicator shows an empty string rather than null.
-        string scanUrl = _phoneScannerService.ScanUrl ?? "";
-        bool scannerOk = _phoneScannerService.IsRunning;
+        string scanUrl = _phoneScannerService?.ScanUrl ?? "";
+        bool scannerOk = _phoneScannerService?.IsRunning == true;
 
         var split = new SplitContainer { Dock = DockStyle.Fill, SplitterWidth = 2, BackColor = ContentBg, Orientation = Orientation.Vertical };
         split.SplitterDistance = (int)(panelContent.ClientSize.Width * 0.68);
@@ -222,9 +222,11 @@ public partial class FormMain : Form
         btnVec.Click += (s,e) => { if (_panier.Count>0 && UIHelper.Confirm("Vider le panier ?","Confirmation")) { _panier.Clear(); RefreshPanier(); txtMontantRecu.Text = "0"; lblMonnaieCaption.Text = ""; lblMonnaieValeur.Text = ""; } };
         split.Panel2.Controls.Add(btnVec);
         panelContent.Controls.Add(split);
+        // Once docked the split has its real width: the 68 % set above, before docking, is applied again.
+        split.SplitterDistance = (int)(panelContent.ClientSize.Width * 0.68);
 
         // Evenements
-        txtBarcode.CodeValidated += async (s, args) => await AjouterAuPanierParCode(args.code);
+        txtBarcode.CodeValidated += async (s, args) => await AjouterAuPanierParCode(args.Code);
 
         // ENTREE dans recherche = lance la recherche
         txtSearch.KeyDown += async (s, e) => { if (e.KeyCode != Keys.Enter) return; dgvRes.Rows.Clear();
