@@ -1,7 +1,10 @@
+using System.Windows.Forms;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
 using MobileStore.Core.Enums;
+using MobileStore.Core.Interfaces;
+using MobileStore.UI.Forms.Inventaire;
 using Xunit;
 
 namespace MobileStore.Tests;
@@ -50,6 +53,99 @@ public class InventaireTests
             suivant.Demarrer();
             suivant.Arreter();
             Assert.Equal(File.GetCreationTime(chemin), suivant.DernierInventaire);
+        }
+        finally { File.Delete(chemin); }
+    }
+
+    /// <summary>Inventaire démarré, l'article compté 7 pour 10 attendus, puis validé, par le service.</summary>
+    private static async Task<MobileStore.Core.Entities.Inventaire> InventaireValideAvecManqueAsync(InventaireService service)
+    {
+        var inventaire = await service.DemarrerInventaireAsync(1);
+        var ligne = (await service.ObtenirLignesAsync(inventaire.Id)).Single();
+        await service.SaisirComptageAsync(ligne.Id, 7);
+        await service.ValiderInventaireAsync(inventaire.Id, 1);
+        return inventaire;
+    }
+
+    [Fact]
+    public async Task UnInventaireDemarreCompteEtValideParSaFenetreFixeLeStockEtLaisseUneCorrection()
+    {
+        using var b = new BaseDeTest();
+        var galaxy = await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            using var form = new FormInventaire(EcranDeTest.Service<InventaireService>(), EcranDeTest.Service<IUnitOfWork>(), 1);
+            var grille = EcranDeTest.Controles(form).OfType<DataGridView>().Single();
+            EcranDeTest.Cliquer(EcranDeTest.Champ<Button>(form, "btnDemarrer"));
+            await EcranDeTest.Attendre(() => grille.Rows.Count == 1);
+            Assert.Equal("Galaxy A15", grille.Rows[0].Cells["Designation"].Value);
+            grille.Rows[0].Cells["Physique"].Value = "7";
+            EcranDeTest.Cliquer(EcranDeTest.Champ<Button>(form, "btnValider"));
+            await EcranDeTest.Attendre(() => grille.Rows.Count == 0);
+        });
+
+        using var db = b.NouveauContexte();
+        Assert.Equal(7, (await db.Articles.SingleAsync(a => a.Id == galaxy.Id)).StockActuel);
+        var mouvement = await db.MouvementsStock.SingleAsync();
+        Assert.Equal((galaxy.Id, TypeMouvement.CorrectionNegative, 3), (mouvement.ArticleId, mouvement.TypeMouvement, mouvement.Quantite));
+        Assert.Equal(StatutInventaire.Valide, (await db.Inventaires.SingleAsync()).Statut);
+    }
+
+    [Fact]
+    public async Task UnSecondInventaireNeDemarrePasTantQuUnAutreEstOuvert()
+    {
+        using var b = new BaseDeTest();
+        var service = new InventaireService(b.Uow);
+        var premier = await service.DemarrerInventaireAsync(1);
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => service.DemarrerInventaireAsync(1));
+        Assert.Contains(premier.NumeroInventaire, ex.Message);
+        Assert.Single(await b.Uow.Inventaires.GetAllActiveAsync());
+    }
+
+    [Fact]
+    public async Task LHistoriqueListeLInventaireAvecSaValeurDEcarts()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            var inventaire = await InventaireValideAvecManqueAsync(EcranDeTest.Service<InventaireService>());
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadInventaire");
+
+            var ligne = EcranDeTest.Controles(f).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Single();
+            Assert.Equal(inventaire.NumeroInventaire, ligne.Cells["Numero"].Value);
+            Assert.Equal($"{-3 * 70_000m:N0} FCFA", ligne.Cells["Valeur"].Value);
+        });
+    }
+
+    [Fact]
+    public async Task LeDetailExporteUnPdfAvecLArticleEtSonEcart()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var inventaire = await InventaireValideAvecManqueAsync(new InventaireService(b.Uow));
+        var ecran = new EcranDeTest { Reponse = _ => DialogResult.No };
+
+        await ecran.Executer(b, async () =>
+        {
+            using var details = new FormInventaireDetails(EcranDeTest.Service<IUnitOfWork>(), inventaire.Id);
+            await EcranDeTest.Appeler(details, "ChargerAsync");
+            await EcranDeTest.Appeler(details, "ExporterPdfAsync");
+        });
+
+        // « PDF généré avec succès :\n<fichier>\n\nOuvrir le fichier ? »
+        var fichier = ecran.Messages.Single().Split('\n')[1];
+        var chemin = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "MobileStore", "Inventaires", fichier);
+        try
+        {
+            var ligne = JeuDeTest.TextePdf(chemin).Split('\n').Single(l => l.Contains("Galaxy A15"));
+            Assert.Matches(@"\b10\s+7\s+-3\b", ligne);
         }
         finally { File.Delete(chemin); }
     }
