@@ -169,10 +169,12 @@ public sealed class FournisseursDepensesTests : IDisposable
         }
     }
 
+    /// <summary>Pendant qu'un écran se reconstruit, ses contrôles manquent : la condition est alors fausse.</summary>
     private static void AttendreQue(Func<bool> condition)
     {
         var limite = DateTime.Now.AddSeconds(30);
-        while (!condition())
+        bool Vraie() { try { return condition(); } catch (InvalidOperationException) { return false; } }
+        while (!Vraie())
         {
             Assert.True(DateTime.Now < limite, "Délai dépassé");
             Application.DoEvents();
