@@ -1,4 +1,3 @@
-using System.Drawing.Drawing2D;
 using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
 using MobileStore.Core.Interfaces;
@@ -253,20 +252,7 @@ public partial class FormMain : Form
     }
 
     private void DrawSoftCard(Graphics g, Rectangle r, int rayon, Color fond, Color bordure)
-    {
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        using var chemin = new GraphicsPath();
-        int d = rayon * 2;
-        chemin.AddArc(r.X, r.Y, d, d, 180, 90);
-        chemin.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        chemin.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        chemin.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-        chemin.CloseFigure();
-        using var brush = new SolidBrush(fond);
-        using var pen = new Pen(bordure);
-        g.FillPath(brush, chemin);
-        g.DrawPath(pen, chemin);
-    }
+        => UIHelper.DrawRoundedRect(g, r, rayon, fond, bordure, 1f);
 
     private Panel CarteArrondie(int x, int y, int largeur, int hauteur)
     {
