@@ -1,157 +1,119 @@
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
 using MobileStore.UI.Forms;
-using Xunit;
 
 namespace MobileStore.Tests;
 
 /// <summary>
-/// Les écrans du programme sur une base de test : le conteneur de services du démarrage
-/// (Program.Configurer) et une fenêtre principale. Une minuterie répond aux fenêtres : boîtes de
-/// message lues puis fermées (Oui aux confirmations) — sous Mono, une boîte de message est une
-/// fenêtre de l'application — et étapes du scénario (Quand) pour les dialogues modaux. Les tests
-/// passent leur corps à SurLeFil.
+/// Fait tourner le code des écrans comme le programme : un fil STA avec sa boucle de messages,
+/// les services de Program sur la base du test, et chaque boîte de message répondue (son texte
+/// est gardé dans Messages).
 /// </summary>
-public abstract class EcranDeTest : IDisposable
+public sealed class EcranDeTest
 {
-    protected readonly BaseDeTest _base = new();
-    protected readonly List<string> _messages = new();
-    private readonly List<(Func<Form, bool> Quand, Action<Form> Faire)> _scenario = new();
-    private System.Windows.Forms.Timer _minuteur = null!;
-    protected IServiceProvider _sp = null!;
-    protected FormMain _principal = null!;
+    private const BindingFlags Prive = BindingFlags.NonPublic | BindingFlags.Instance;
 
-    protected EcranDeTest() => SurLeFil(() =>
+    public List<string> Messages { get; } = new();
+
+    /// <summary>Réponse donnée à une boîte de message selon son texte ; Oui par défaut.</summary>
+    public Func<string, DialogResult> Reponse { get; set; } = _ => DialogResult.Yes;
+
+    /// <summary>
+    /// Le fil de l'interface, un seul pour tous les tests (le WinForms de Mono ne reprend pas une
+    /// boucle de messages sur un second fil) ; sa minuterie répond aux boîtes de message du test en cours.
+    /// </summary>
+    private static readonly Lazy<SynchronizationContext> Interface = new(() =>
     {
-        var program = typeof(FormMain).Assembly.GetType("MobileStore.UI.Program")!;
-        program.GetMethod("Configurer")!.Invoke(null, new object[] { BaseDeTest.Fournisseur, _base.ChaineConnexion });
-        _sp = (IServiceProvider)program.GetProperty("ServiceProvider")!.GetValue(null);
-        _principal = new FormMain(_sp.GetRequiredService<AuthService>());
-        _minuteur = new System.Windows.Forms.Timer { Interval = 50 };
-        _minuteur.Tick += (_, _) => RepondreAuxFenetres();
-        _minuteur.Start();
-    });
-
-    public void Dispose()
-    {
-        SurLeFil(() =>
-        {
-            _minuteur.Dispose();
-            _principal.Dispose();
-            (_sp as IDisposable)?.Dispose();
-        });
-        _base.Dispose();
-    }
-
-    // ── Un seul fil pour toutes les fenêtres : Windows Forms sous Mono ne sert les fenêtres que
-    //    sur le fil qui en a ouvert une le premier, et xunit passe d'un fil à l'autre. ──
-
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Travaux = new();
-    private static readonly Thread Fil = Demarrer();
-
-    private static Thread Demarrer()
-    {
+        SynchronizationContext? contexte = null;
+        using var pret = new ManualResetEventSlim();
         var fil = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            foreach (var travail in Travaux.GetConsumingEnumerable()) travail();
+            contexte = SynchronizationContext.Current;
+            var repondues = new HashSet<Form>();
+            var minuterie = new System.Windows.Forms.Timer { Interval = 50 };
+            minuterie.Tick += (_, _) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.GetType().Name == "MessageBoxForm" && f.Visible && repondues.Add(f) && _enCours != null)
+                    {
+                        var texte = f.GetType().GetField("msgbox_text", Prive)?.GetValue(f) as string ?? f.Text;
+                        _enCours.Messages.Add(texte);
+                        f.DialogResult = _enCours.Reponse(texte);
+                    }
+            };
+            minuterie.Start();
+            pret.Set();
+            Application.Run();
         }) { IsBackground = true };
         fil.SetApartmentState(ApartmentState.STA);
         fil.Start();
-        return fil;
-    }
+        pret.Wait();
+        return contexte!;
+    });
 
-    /// <summary>Passe le corps d'un test (ou sa préparation) sur le fil des fenêtres et l'attend.</summary>
-    protected static void SurLeFil(Action corps)
+    private static EcranDeTest? _enCours;
+
+    /// <summary>Configure Program sur la base du test, puis lance l'action sur le fil de l'interface.</summary>
+    public async Task Executer(BaseDeTest b, Func<Task> action)
     {
-        System.Runtime.ExceptionServices.ExceptionDispatchInfo? erreur = null;
-        using var fini = new ManualResetEventSlim();
-        Travaux.Add(() =>
+        Program.GetMethod("Configurer")!.Invoke(null, new object[] { BaseDeTest.Fournisseur, b.ChaineConnexion });
+        _enCours = this;
+        var fini = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Interface.Value.Post(async _ =>
         {
-            try { corps(); }
-            catch (Exception ex) { erreur = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
-            finally { fini.Set(); }
-        });
-        fini.Wait();
-        erreur?.Throw();
-    }
-
-    // ── Écrans ──
-
-    protected Panel Contenu => Champ<Panel>(_principal, "panelContent");
-
-    protected DataGridView Grille(string? chargement = null)
-    {
-        if (chargement != null) Attendre(Appeler(_principal, chargement));
-        return Controles<DataGridView>(Contenu).Single();
-    }
-
-    protected Button Bouton(string texte) => Controles<Button>(Contenu).Single(b => b.Text == texte);
-
-    protected static IEnumerable<T> Controles<T>(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : Array.Empty<T>()).Concat(Controles<T>(c)));
-
-    // ── Fenêtres : boîtes de message et scénario ──
-
-    protected void Quand(Func<Form, bool> quand, Action<Form> faire) => _scenario.Add((quand, faire));
-
-    private void RepondreAuxFenetres()
-    {
-        foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
+            try { await action(); fini.SetResult(true); }
+            catch (Exception e) { fini.SetException(e); }
+        }, null);
+        try
         {
-            var texte = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (texte != null)
-            {
-                if (f.DialogResult != DialogResult.None) continue;
-                _messages.Add((string)texte.GetValue(f));
-                var boutons = (MessageBoxButtons)f.GetType().GetField("msgbox_buttons", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
-                f.DialogResult = boutons is MessageBoxButtons.YesNo ? DialogResult.Yes : DialogResult.OK;
-                continue;
-            }
-            foreach (var etape in _scenario.ToArray())
-                // Hors de la minuterie : une boîte de message ouverte par l'étape reçoit sa réponse.
-                if (etape.Quand(f)) { _scenario.Remove(etape); f.BeginInvoke(new Action(() => etape.Faire(f))); }
+            if (await Task.WhenAny(fini.Task, Task.Delay(TimeSpan.FromMinutes(2))) != fini.Task)
+                throw new TimeoutException("L'écran n'a pas rendu la main.");
+            await fini.Task;
         }
+        finally { _enCours = null; }
     }
 
-    protected static void AttendreQue(Func<bool> condition)
+    /// <summary>Program, le point d'entrée de l'interface (interne à son assemblage).</summary>
+    private static readonly Type Program = typeof(FormMain).Assembly.GetType("MobileStore.UI.Program")!;
+
+    /// <summary>Un service du programme, tel que Program.Configurer l'a enregistré.</summary>
+    public static T Service<T>() where T : notnull
+        => ((IServiceProvider)Program.GetProperty("ServiceProvider")!.GetValue(null)!).GetRequiredService<T>();
+
+    /// <summary>La fenêtre principale, comme Program la crée après la connexion.</summary>
+    public static FormMain FenetrePrincipale() => new(Service<AuthService>()) { Size = new Size(1400, 860) };
+
+    /// <summary>Un formulaire de l'interface construit par son constructeur, même s'il n'est pas public.</summary>
+    public static Form Formulaire(Type type, params object[] arguments)
+        => (Form)Activator.CreateInstance(type, Prive | BindingFlags.Public, null, arguments, null)!;
+
+    /// <summary>Appelle une méthode privée de l'écran (Load…, Valider…, Enregistrer…) ; la tâche rendue dit sa fin.</summary>
+    public static Task Appeler(object cible, string methode, params object[] arguments)
+        => (Task)cible.GetType().GetMethod(methode, Prive)!.Invoke(cible, arguments)!;
+
+    /// <summary>Un champ privé de l'écran (contrôle, panier, scanner…).</summary>
+    public static T Champ<T>(object cible, string nom) => (T)cible.GetType().GetField(nom, Prive)!.GetValue(cible)!;
+
+    /// <summary>Un clic sur un bouton d'une fenêtre non affichée (PerformClick n'agit que sur un bouton visible).</summary>
+    public static void Cliquer(Button bouton)
+        => typeof(Button).GetMethod("OnClick", Prive)!.Invoke(bouton, new object[] { EventArgs.Empty });
+
+    /// <summary>Attend (en laissant tourner la boucle de messages) que la condition soit vraie.</summary>
+    public static async Task Attendre(Func<bool> condition, int secondes = 15)
     {
-        var limite = DateTime.Now.AddSeconds(30);
+        var limite = DateTime.Now.AddSeconds(secondes);
         while (!condition())
         {
-            Assert.True(DateTime.Now < limite, "Délai dépassé");
-            Application.DoEvents();
-            Thread.Sleep(10);
+            if (DateTime.Now > limite) throw new TimeoutException("La condition attendue n'est pas venue.");
+            await Task.Delay(50);
         }
     }
 
-    protected static void Attendre(object? tache)
-    {
-        var t = (Task)tache!;
-        AttendreQue(() => t.IsCompleted);
-        t.GetAwaiter().GetResult();
-    }
-
-    protected static object? Appeler(object cible, string methode, params object[] arguments)
-    {
-        for (var type = cible.GetType(); type != null; type = type.BaseType)
-        {
-            var m = type.GetMethod(methode, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, arguments.Select(a => a.GetType()).ToArray(), null);
-            if (m != null) return m.Invoke(cible, arguments);
-        }
-        throw new MissingMethodException(cible.GetType().Name, methode);
-    }
-
-    protected static T Champ<T>(object cible, string nom)
-    {
-        for (var type = cible.GetType(); type != null; type = type.BaseType)
-        {
-            var f = type.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f != null) return (T)f.GetValue(cible);
-        }
-        throw new MissingFieldException(cible.GetType().Name, nom);
-    }
+    /// <summary>Tous les contrôles sous un parent, en profondeur.</summary>
+    public static IEnumerable<Control> Controles(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controles(c)));
 }
-

@@ -1,105 +1,131 @@
+using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
 using MobileStore.Core.Entities;
+using MobileStore.UI.Forms;
 using MobileStore.UI.Forms.Fournisseurs;
 using Xunit;
 
 namespace MobileStore.Tests;
 
 /// <summary>Fournisseurs et dépenses par les écrans du programme.</summary>
-public sealed class FournisseursDepensesTests : EcranDeTest
+public class FournisseursDepensesTests
 {
     [Fact]
-    public void UnFournisseurCreeEstListeEtSeModifieDepuisLaListe() => SurLeFil(() =>
+    public async Task UnFournisseurCreeEstListeEtSeModifieDepuisLaListe()
     {
-        using (var fiche = new FormFournisseur(_sp.GetRequiredService<FournisseurService>()))
+        using var b = new BaseDeTest();
+        await new EcranDeTest().Executer(b, async () =>
         {
-            fiche.Show();
-            Champ<TextBox>(fiche, "txtRaisonSociale").Text = "Ets Diallo Import";
-            Champ<TextBox>(fiche, "txtVille").Text = "Abidjan";
-            Attendre(Appeler(fiche, "SaveFournisseur"));
-            Assert.True(fiche.Saved);
-        }
-        var ligne = Assert.Single(Grille("LoadFournisseurs").Rows.Cast<DataGridViewRow>());
-        Assert.Equal(("Ets Diallo Import", "Abidjan"), (ligne.Cells[1].Value, ligne.Cells[4].Value));
+            using (var fiche = new FormFournisseur(EcranDeTest.Service<FournisseurService>()))
+            {
+                EcranDeTest.Champ<TextBox>(fiche, "txtRaisonSociale").Text = "Ets Diallo Import";
+                EcranDeTest.Champ<TextBox>(fiche, "txtVille").Text = "Abidjan";
+                await EcranDeTest.Appeler(fiche, "SaveFournisseur");
+                Assert.True(fiche.Saved);
+            }
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadFournisseurs");
+            var ligne = Assert.Single(Grille(f)!.Rows.Cast<DataGridViewRow>());
+            Assert.Equal(("Ets Diallo Import", "Abidjan"), (ligne.Cells[1].Value, ligne.Cells[4].Value));
 
-        Quand(f => f is FormFournisseur && Champ<TextBox>(f, "txtVille").Text == "Abidjan", f =>
-        {
-            Champ<TextBox>(f, "txtVille").Text = "Bouaké";
-            Appeler(f, "SaveFournisseur");
+            var edition = await Ouvrir(() => Cellule(Grille(f)!, "OnCellDoubleClick", 1), d => d is FormFournisseur);
+            await EcranDeTest.Attendre(() => EcranDeTest.Champ<TextBox>(edition, "txtVille").Text == "Abidjan");
+            EcranDeTest.Champ<TextBox>(edition, "txtVille").Text = "Bouaké";
+            await EcranDeTest.Appeler(edition, "SaveFournisseur");
+            // La liste se reconstruit : la grille manque un instant.
+            await EcranDeTest.Attendre(() => Grille(f) is { Rows.Count: 1 } g && Equals(g.Rows[0].Cells[4].Value, "Bouaké"));
         });
-        Appeler(Grille(), "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0));
-        // La liste se reconstruit : la grille manque un instant.
-        AttendreQue(() => Controles<DataGridView>(Contenu).SingleOrDefault() is { Rows.Count: 1 } g && Equals(g.Rows[0].Cells[4].Value, "Bouaké"));
-    });
+    }
 
     [Fact]
-    public void UneDepenseCreeeModifieePuisSupprimeeChangeLeTotalDuJour() => SurLeFil(() =>
+    public async Task UneDepenseCreeeModifieePuisSupprimeeChangeLeTotalDuJour()
     {
-        Attendre(Appeler(_principal, "LoadDepenses"));
-        Assert.StartsWith($"{0m:N0} ", Stat("Depenses du jour"));
-
-        Quand(f => f.Text == "Nouvelle depense", f =>
+        using var b = new BaseDeTest();
+        var ecran = new EcranDeTest();
+        await ecran.Executer(b, async () =>
         {
-            var champs = Controles<TextBox>(f).ToList();
-            champs[0].Text = "Facture electricite";
-            champs[1].Text = "15000";
-            Controles<Button>(f).Single(b => b.Text == "Ajouter la depense").PerformClick();
-        });
-        Appeler(Bouton("+ Nouvelle depense"), "OnClick", EventArgs.Empty);
-        AttendreQue(() => Stat("Depenses du jour").StartsWith($"{15000m:N0} ") && Grille().Rows.Count == 1);
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadDepenses");
+            Assert.StartsWith($"{0m:N0} ", Stat(f, "Depenses du jour"));
 
-        // La fiche de modification arrive remplie ; le montant change.
-        Quand(f => f.Text == "Modifier la depense" && Controles<TextBox>(f).First().Text == "Facture electricite", f =>
-        {
-            Controles<TextBox>(f).ElementAt(1).Text = "18000";
-            Controles<Button>(f).Single(b => b.Text == "Enregistrer").PerformClick();
-        });
-        CliquerCellule("BtnEdit");
-        AttendreQue(() => Stat("Depenses du jour").StartsWith($"{18000m:N0} ")
-            && Grille().Rows.Count == 1 && Equals(Grille().Rows[0].Cells["Montant"].Value, $"{18000m:N0}"));
+            var nouvelle = await Ouvrir(() => EcranDeTest.Cliquer(Bouton(f, "+ Nouvelle depense")), d => d.Text == "Nouvelle depense");
+            Saisir(nouvelle, "Facture electricite", "15000", "Ajouter la depense");
+            await EcranDeTest.Attendre(() => Stat(f, "Depenses du jour").StartsWith($"{15000m:N0} ") && Grille(f)!.Rows.Count == 1);
 
-        CliquerCellule("BtnDel");
-        AttendreQue(() => Stat("Depenses du jour").StartsWith($"{0m:N0} ") && Grille().Rows.Count == 0);
-        Assert.Contains(_messages, m => m.StartsWith("Supprimer la depense DEP-"));
-    });
+            // La fiche de modification arrive remplie ; le montant change.
+            var modification = await Ouvrir(() => Cellule(Grille(f)!, "OnCellClick", Grille(f)!.Columns["BtnEdit"].Index), d => d.Text == "Modifier la depense");
+            await EcranDeTest.Attendre(() => Champs(modification)[0].Text == "Facture electricite");
+            Saisir(modification, "Facture electricite", "18000", "Enregistrer");
+            await EcranDeTest.Attendre(() => Stat(f, "Depenses du jour").StartsWith($"{18000m:N0} ")
+                && Grille(f)!.Rows.Count == 1 && Equals(Grille(f)!.Rows[0].Cells["Montant"].Value, $"{18000m:N0}"));
+
+            Cellule(Grille(f)!, "OnCellClick", Grille(f)!.Columns["BtnDel"].Index);
+            await EcranDeTest.Attendre(() => Stat(f, "Depenses du jour").StartsWith($"{0m:N0} ") && Grille(f)!.Rows.Count == 0);
+        });
+        Assert.Contains(ecran.Messages, m => m.StartsWith("Supprimer la depense DEP-"));
+    }
 
     [Fact]
-    public void UneDepenseDeMontantNulEstRefusee() => SurLeFil(() =>
+    public async Task UneDepenseDeMontantNulEstRefusee()
     {
-        Attendre(Appeler(_principal, "LoadDepenses"));
-        string? erreur = null;
-        Quand(f => f.Text == "Nouvelle depense", f =>
+        using var b = new BaseDeTest();
+        await new EcranDeTest().Executer(b, async () =>
         {
-            var champs = Controles<TextBox>(f).ToList();
-            champs[0].Text = "Facture electricite";
-            champs[1].Text = "0";
-            Controles<Button>(f).Single(b => b.Text == "Ajouter la depense").PerformClick();
-            erreur = Controles<Label>(f).Last(l => l.Text != "").Text;
-            f.Close();
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadDepenses");
+            var nouvelle = await Ouvrir(() => EcranDeTest.Cliquer(Bouton(f, "+ Nouvelle depense")), d => d.Text == "Nouvelle depense");
+            Saisir(nouvelle, "Facture electricite", "0", "Ajouter la depense");
+            var erreur = EcranDeTest.Controles(nouvelle).OfType<Label>().Last(l => l.Text != "").Text;
+            nouvelle.Close();
+            Assert.Equal("Le montant doit etre un nombre positif.", erreur);
         });
-        Appeler(Bouton("+ Nouvelle depense"), "OnClick", EventArgs.Empty);
-        AttendreQue(() => erreur != null);
-
-        Assert.Equal("Le montant doit etre un nombre positif.", erreur);
-        using var db = _base.NouveauContexte();
+        using var db = b.NouveauContexte();
         Assert.Empty(db.Depenses);
-    });
+    }
+
+    // ── Écrans ──
+
+    /// <summary>L'action ouvre un dialogue modal : elle part hors du test, qui reprend dialogue ouvert.</summary>
+    internal static async Task<Form> Ouvrir(Action action, Func<Form, bool> quel)
+    {
+        SynchronizationContext.Current!.Post(_ => action(), null);
+        Form? dialogue = null;
+        await EcranDeTest.Attendre(() => (dialogue = Application.OpenForms.Cast<Form>().FirstOrDefault(quel)) != null);
+        return dialogue!;
+    }
+
+    internal static DataGridView? Grille(FormMain f)
+        => EcranDeTest.Controles(EcranDeTest.Champ<Panel>(f, "panelContent")).OfType<DataGridView>().SingleOrDefault();
+
+    /// <summary>Un clic (ou double-clic) sur une cellule de la première ligne, ligne courante comprise.</summary>
+    internal static void Cellule(DataGridView grille, string evenement, int colonne)
+    {
+        grille.CurrentCell = grille.Rows[0].Cells[1];
+        typeof(DataGridView).GetMethod(evenement, BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(grille, new object[] { new DataGridViewCellEventArgs(colonne, 0) });
+    }
+
+    private static Button Bouton(FormMain f, string texte)
+        => EcranDeTest.Controles(EcranDeTest.Champ<Panel>(f, "panelContent")).OfType<Button>().Single(b => b.Text == texte);
 
     /// <summary>La valeur de la carte de statistiques titrée ainsi.</summary>
-    private string Stat(string titre)
-        => Controles<Label>(Contenu).Single(l => l.Text == titre).Parent!.Controls.OfType<Label>().Last().Text;
+    private static string Stat(FormMain f, string titre)
+        => EcranDeTest.Controles(EcranDeTest.Champ<Panel>(f, "panelContent")).OfType<Label>().Single(l => l.Text == titre)
+            .Parent!.Controls.OfType<Label>().Last().Text;
 
-    private void CliquerCellule(string colonne)
+    private static List<TextBox> Champs(Form dialogue) => EcranDeTest.Controles(dialogue).OfType<TextBox>().ToList();
+
+    /// <summary>Description et montant de la fiche dépense, puis son bouton.</summary>
+    private static void Saisir(Form dialogue, string description, string montant, string bouton)
     {
-        var grille = Grille();
-        grille.CurrentCell = grille.Rows[0].Cells["Numero"];
-        Appeler(grille, "OnCellClick", new DataGridViewCellEventArgs(grille.Columns[colonne].Index, 0));
+        Champs(dialogue)[0].Text = description;
+        Champs(dialogue)[1].Text = montant;
+        EcranDeTest.Cliquer(EcranDeTest.Controles(dialogue).OfType<Button>().Single(b => b.Text == bouton));
     }
 }
 
-/// <summary>Le rapport PDF des dépenses, hors écran (les tests asynchrones n'ont pas de pompe à messages).</summary>
+/// <summary>Le rapport PDF des dépenses, hors écran.</summary>
 public class RapportDepensesTests
 {
     [Fact]

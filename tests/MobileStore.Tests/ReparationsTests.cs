@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Microsoft.Extensions.DependencyInjection;
 using MobileStore.Business.Services;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
@@ -58,57 +57,61 @@ public class ReparationsTests
 }
 
 /// <summary>Un dossier saisi dans sa fiche, puis ouvert depuis la liste des réparations en cours.</summary>
-public sealed class ReparationsEcranTests : EcranDeTest
+public class ReparationsEcranTests
 {
-    private (Client client, ArticleIMEI imei) Depot()
+    [Fact]
+    public async Task UnDossierSaisiPrendSonNumeroEtMetLImeiEnReparation()
     {
-        var depot = ReparationsTests.DepotAsync(_base);
-        Attendre(depot);
-        return (depot.Result.client, depot.Result.imei);
+        using var b = new BaseDeTest();
+        var (_, _, imei) = await ReparationsTests.DepotAsync(b);
+        var ecran = new EcranDeTest();
+        var numero = $"REP-{DateTime.Now:yyyyMM}-00001";
+
+        await ecran.Executer(b, async () =>
+        {
+            using (var fiche = new FormReparation(EcranDeTest.Service<ReparationService>(), EcranDeTest.Service<ClientService>()))
+            {
+                await EcranDeTest.Attendre(() => EcranDeTest.Champ<ComboBox>(fiche, "cmbClient").SelectedItem != null);
+                EcranDeTest.Champ<TextBox>(fiche, "txtIMEI").Text = imei.NumeroIMEI;
+                EcranDeTest.Champ<TextBox>(fiche, "txtPanne").Text = "Écran cassé";
+                await EcranDeTest.Appeler(fiche, "SaveReparation");
+                Assert.True(fiche.Saved);
+            }
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadReparations");
+            var ligne = Assert.Single(FournisseursDepensesTests.Grille(f)!.Rows.Cast<DataGridViewRow>());
+            Assert.Equal((numero, "Traoré Moussa", "Depose"), (ligne.Cells[1].Value, ligne.Cells[2].Value, ligne.Cells[5].Value));
+        });
+
+        Assert.Contains($"Dossier {numero} cree !", ecran.Messages);
+        using var relu = b.NouveauContexte();
+        Assert.Equal(StatutIMEI.EnReparation, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
     }
 
     [Fact]
-    public void UnDossierSaisiPrendSonNumeroEtMetLImeiEnReparation() => SurLeFil(() =>
+    public async Task UnDossierOuvertDepuisLaListeEstLivreEtRendLImeiAuStock()
     {
-        var (_, imei) = Depot();
-        using (var fiche = new FormReparation(_sp.GetRequiredService<ReparationService>(), _sp.GetRequiredService<ClientService>()))
+        using var b = new BaseDeTest();
+        var (service, client, imei) = await ReparationsTests.DepotAsync(b);
+        await service.CreerDossierAsync(new Reparation { ClientId = client.Id, NumeroIMEI = imei.NumeroIMEI, DescriptionPanne = "Batterie" });
+
+        await new EcranDeTest().Executer(b, async () =>
         {
-            fiche.Show();
-            AttendreQue(() => Champ<ComboBox>(fiche, "cmbClient").SelectedItem != null);
-            Champ<TextBox>(fiche, "txtIMEI").Text = imei.NumeroIMEI;
-            Champ<TextBox>(fiche, "txtPanne").Text = "Écran cassé";
-            Attendre(Appeler(fiche, "SaveReparation"));
-            Assert.True(fiche.Saved);
-        }
-
-        var numero = $"REP-{DateTime.Now:yyyyMM}-00001";
-        Assert.Contains($"Dossier {numero} cree !", _messages);
-        using var relu = _base.NouveauContexte();
-        Assert.Equal(StatutIMEI.EnReparation, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
-        var ligne = Assert.Single(Grille("LoadReparations").Rows.Cast<DataGridViewRow>());
-        Assert.Equal((numero, "Traoré Moussa", "Depose"), (ligne.Cells[1].Value, ligne.Cells[2].Value, ligne.Cells[5].Value));
-    });
-
-    [Fact]
-    public void UnDossierOuvertDepuisLaListeEstLivreEtRendLImeiAuStock() => SurLeFil(() =>
-    {
-        var (client, imei) = Depot();
-        Attendre(new ReparationService(_base.Uow, new ArticleService(_base.Uow))
-            .CreerDossierAsync(new Reparation { ClientId = client.Id, NumeroIMEI = imei.NumeroIMEI, DescriptionPanne = "Batterie" }));
-
-        Quand(f => f is FormReparation && Champ<ComboBox>(f, "cmbStatut")?.SelectedItem is StatutReparation.Depose, f =>
-        {
-            Champ<ComboBox>(f, "cmbStatut").SelectedItem = StatutReparation.Livre;
-            Appeler(f, "SaveReparation");
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadReparations");
+            var fiche = await FournisseursDepensesTests.Ouvrir(() => FournisseursDepensesTests.Cellule(FournisseursDepensesTests.Grille(f)!, "OnCellDoubleClick", 1), d => d is FormReparation);
+            var statut = EcranDeTest.Champ<ComboBox>(fiche, "cmbStatut");
+            await EcranDeTest.Attendre(() => statut.SelectedItem is StatutReparation.Depose);
+            statut.SelectedItem = StatutReparation.Livre;
+            await EcranDeTest.Appeler(fiche, "SaveReparation");
+            // La liste se reconstruit sans le dossier livré.
+            await EcranDeTest.Attendre(() => FournisseursDepensesTests.Grille(f) is { Rows.Count: 0 });
         });
-        Appeler(Grille("LoadReparations"), "OnCellDoubleClick", new DataGridViewCellEventArgs(1, 0));
-        // La liste se reconstruit sans le dossier livré.
-        AttendreQue(() => Controles<DataGridView>(Contenu).SingleOrDefault() is { Rows.Count: 0 });
 
-        using var relu = _base.NouveauContexte();
+        using var relu = b.NouveauContexte();
         var lu = relu.Reparations.Single();
         Assert.Equal(StatutReparation.Livre, lu.Statut);
         Assert.NotNull(lu.DateLivraison);
         Assert.Equal(StatutIMEI.EnStock, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
-    });
+    }
 }
