@@ -28,9 +28,9 @@ namespace MobileStore.Business.Services
         public async Task<IEnumerable<Article>> SearchAsync(string terme)
             => await _uow.Articles.FindAsync(a =>
                 !a.EstSupprime && (
-                a.Designation.Contains(terme) ||
-                a.Reference.Contains(terme) ||
-                (a.CodeBarres != null && a.CodeBarres.Contains(terme))));
+                a.Designation.ToLower().Contains(terme.ToLower()) ||
+                a.Reference.ToLower().Contains(terme.ToLower()) ||
+                (a.CodeBarres != null && a.CodeBarres.ToLower().Contains(terme.ToLower()))));
 
         public async Task<IEnumerable<Article>> GetByCategorieAsync(int categorieId)
             => await _uow.Articles.FindAsync(a =>
@@ -412,7 +412,7 @@ namespace MobileStore.Business.Services
             string? search = null, int? categorieId = null)
             => await _uow.Articles.GetPagedAsync(page, pageSize,
                 a => !a.EstSupprime &&
-                     (search == null || a.Designation.Contains(search) || a.Reference.Contains(search)) &&
+                     (search == null || a.Designation.ToLower().Contains(search.ToLower()) || a.Reference.ToLower().Contains(search.ToLower())) &&
                      (categorieId == null || a.CategorieId == categorieId),
                 a => a.Designation);
     }

@@ -28,10 +28,10 @@ namespace MobileStore.Business.Services
         }
 
         /// <summary>
-        /// Substring match on Nom, Prenom or Telephone; null Prenom or Telephone is checked first.
+        /// Substring match on Nom, Prenom (case ignored) or Telephone; null Prenom or Telephone is checked first.
         /// </summary>
         public async Task<IEnumerable<Client>> SearchAsync(string terme)
-            => await _uow.Clients.FindAsync(c => c.Nom.Contains(terme) || (c.Prenom != null && c.Prenom.Contains(terme)) || (c.Telephone != null && c.Telephone.Contains(terme)));
+            => await _uow.Clients.FindAsync(c => c.Nom.ToLower().Contains(terme.ToLower()) || (c.Prenom != null && c.Prenom.ToLower().Contains(terme.ToLower())) || (c.Telephone != null && c.Telephone.Contains(terme)));
 
         // Créances
         public async Task<IEnumerable<Client>> GetClientsAvecCreancesAsync()

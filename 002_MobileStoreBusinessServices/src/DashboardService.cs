@@ -28,12 +28,12 @@ namespace MobileStore.Business.Services
 
             // Cancelled sales are left out of both the counts and the revenue.
             var ventesJour = (await _uow.Ventes.FindAsync(
-                v => v.DateVente.Date == aujourdHui && v.Statut != Core.Enums.StatutVente.Annulee)).ToList();
+                v => !v.EstSupprime && v.DateVente.Date == aujourdHui && v.Statut != Core.Enums.StatutVente.Annulee)).ToList();
             data.VentesJour = ventesJour.Count;
             data.CAJour = ventesJour.Sum(v => v.MontantTTC);
 
             var ventesMois = (await _uow.Ventes.FindAsync(
-                v => v.DateVente >= debutMois && v.Statut != Core.Enums.StatutVente.Annulee)).ToList();
+                v => !v.EstSupprime && v.DateVente >= debutMois && v.Statut != Core.Enums.StatutVente.Annulee)).ToList();
             data.VentesMois = ventesMois.Count;
             data.CAMois = ventesMois.Sum(v => v.MontantTTC);
 

@@ -71,14 +71,15 @@ public class DepenseService
     }
 
     /// <summary>
-    /// Numéro DEP-aaaaMM-NNNNN (nombre de dépenses plus un). Le dernier argument, que l'écran
+    /// Numéro DEP-aaaaMM-NNNNN (nombre de dépenses, supprimées comprises, plus un : un numéro
+    /// n'est pas redonné après une suppression). Le dernier argument, que l'écran
     /// passe à null, n'est pas lu.
     /// </summary>
     public async Task<Depense> CreerAsync(CategorieDepense categorie, string description, decimal montant,
         ModePaiementDepense mode, int utilisateurId, DateTime date, string? beneficiaire,
         string? reference, string? observations, object? complement)
     {
-        var count = await _uow.Depenses.CountAsync();
+        var count = (await _uow.Depenses.FindAsync(d => true)).Count();
         var depense = new Depense
         {
             NumeroDepense = $"DEP-{DateTime.Now:yyyyMM}-{(count + 1):D5}",

@@ -217,7 +217,7 @@ public class PdfService
         var today = DateTime.Today;
         // Sales are matched on their calendar date against the local today, and cancelled sales
         // are left out.
-        var ventes = (await _uow.Ventes.FindAsync(v => v.DateVente.Date == today && v.Statut != StatutVente.Annulee)).ToList();
+        var ventes = (await _uow.Ventes.FindAsync(v => !v.EstSupprime && v.DateVente.Date == today && v.Statut != StatutVente.Annulee)).ToList();
         var titre = "Ventes Journalieres";
         var colonnes = new[] { "N. Facture", "Client", "Montant TTC", "Paye", "Statut", "Heure" };
         var lignes = ventes.Select(v => new[] { v.NumeroFacture, v.ClientId?.ToString() ?? "Anonyme", $"{v.MontantTTC:N0}", $"{v.MontantPaye:N0}", v.Statut.ToString(), v.DateVente.ToString("HH:mm") }).ToList();
@@ -230,7 +230,7 @@ public class PdfService
         var debut = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         // There is only a lower bound from the first of the month. Any sale dated later is
         // included.
-        var ventes = (await _uow.Ventes.FindAsync(v => v.DateVente >= debut && v.Statut != StatutVente.Annulee)).ToList();
+        var ventes = (await _uow.Ventes.FindAsync(v => !v.EstSupprime && v.DateVente >= debut && v.Statut != StatutVente.Annulee)).ToList();
         var titre = "Ventes Mensuelles";
         var colonnes = new[] { "N. Facture", "Date", "Client", "Montant TTC", "Statut" };
         var lignes = ventes.Select(v => new[] { v.NumeroFacture, v.DateVente.ToString("dd/MM/yyyy"), v.ClientId?.ToString() ?? "Anonyme", $"{v.MontantTTC:N0}", v.Statut.ToString() }).ToList();
@@ -242,7 +242,7 @@ public class PdfService
     {
         // Using <= counts an article sitting exactly at its minimum, so Ecart is zero or negative
         // on every row.
-        var articles = (await _uow.Articles.FindAsync(a => a.StockActuel <= a.StockMinimum && a.Statut == StatutArticle.EnStock)).ToList();
+        var articles = (await _uow.Articles.FindAsync(a => !a.EstSupprime && a.StockActuel <= a.StockMinimum && a.Statut == StatutArticle.EnStock)).ToList();
         var titre = "Articles en Rupture de Stock";
         var colonnes = new[] { "Reference", "Designation", "Stock Actuel", "Stock Min", "Ecart" };
         var lignes = articles.Select(a => new[] { a.Reference, a.Designation, a.StockActuel.ToString(), a.StockMinimum.ToString(), (a.StockActuel - a.StockMinimum).ToString() }).ToList();

@@ -215,7 +215,7 @@ namespace MobileStore.Business.Services
 
         // ── Queries ───────────────────────────────────────────────
         public async Task<IEnumerable<Vente>> GetVentesDuJourAsync()
-            => await _uow.Ventes.FindAsync(v => v.DateVente.Date == DateTime.Today);
+            => await _uow.Ventes.FindAsync(v => !v.EstSupprime && v.DateVente.Date == DateTime.Today);
 
         /// <summary>
         /// The end date is exclusive here and soft-deleted sales are left out. The other range
@@ -229,7 +229,7 @@ namespace MobileStore.Business.Services
             // PARTIEL, BROUILLON and ANNULE sales are excluded. The sum is done in memory on
             // MontantTTC.
             var ventes = await _uow.Ventes.FindAsync(
-                v => v.DateVente >= debut && v.DateVente <= fin &&
+                v => !v.EstSupprime && v.DateVente >= debut && v.DateVente <= fin &&
                      (v.Statut == StatutVente.PAYE || v.Statut == StatutVente.VALIDE));
             return ventes.Sum(v => v.MontantTTC);
         }

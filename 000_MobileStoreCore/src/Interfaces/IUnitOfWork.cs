@@ -22,4 +22,6 @@ public interface IUnitOfWork : IDisposable
     IRepository<Utilisateur> Utilisateurs { get; }
     IRepository<Vente> Ventes { get; }
     Task<int> SaveChangesAsync();
+    /// <summary>Oublie les modifications non enregistrées (une saisie refusée, par exemple).</summary>
+    void AnnulerModifications();
 }

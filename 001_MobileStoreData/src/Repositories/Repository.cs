@@ -8,7 +8,8 @@ namespace MobileStore.Data.Repositories;
 
 /// <summary>
 /// Dépôt EF Core d'une entité. Les navigations simples (Article.Categorie, Vente.Client…) sont
-/// chargées avec l'entité ; "actif" veut dire non supprimé logiquement.
+/// chargées avec l'entité ; "actif" veut dire non supprimé logiquement. FindAsync rend aussi les
+/// supprimés : le prédicat de l'appelant les écarte ou non (!x.EstSupprime).
 /// </summary>
 public class Repository<T> : IRepository<T> where T : BaseEntity
 {
@@ -21,9 +22,11 @@ public class Repository<T> : IRepository<T> where T : BaseEntity
         _set = context.Set<T>();
     }
 
-    protected IQueryable<T> Query()
+    /// <param name="sansFiltres">Lève les filtres de suppression logique, de l'entité et de ses
+    /// navigations : les mouvements d'un article supprimé restent chargés avec lui.</param>
+    protected IQueryable<T> Query(bool sansFiltres = false)
     {
-        IQueryable<T> query = _set;
+        IQueryable<T> query = sansFiltres ? _set.IgnoreQueryFilters() : _set;
         foreach (var nav in _context.Model.FindEntityType(typeof(T)).GetNavigations().Where(n => !n.IsCollection()))
             query = query.Include(nav.Name);
         return query;
@@ -33,10 +36,10 @@ public class Repository<T> : IRepository<T> where T : BaseEntity
         => await Query().FirstOrDefaultAsync(e => e.Id == id);
 
     public async Task<IEnumerable<T>> GetAllActiveAsync()
-        => await Query().Where(e => !e.EstSupprime).ToListAsync();
+        => await Query(sansFiltres: true).Where(e => !e.EstSupprime).ToListAsync();
 
     public async Task<IEnumerable<T>> FindAsync(Expression<Func<T, bool>> predicate)
-        => await Query().Where(predicate).ToListAsync();
+        => await Query(sansFiltres: true).Where(predicate).ToListAsync();
 
     public async Task<T?> FirstOrDefaultAsync(Expression<Func<T, bool>> predicate)
         => await Query().FirstOrDefaultAsync(predicate);

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Interfaces;
 using MobileStore.Data.Context;
@@ -50,7 +51,26 @@ public class UnitOfWork : IUnitOfWork
     public IRepository<Utilisateur> Utilisateurs { get; }
     public IRepository<Vente> Ventes { get; }
 
-    public Task<int> SaveChangesAsync() => _context.SaveChangesAsync();
+    /// <summary>Un enregistrement refusé par la base ne laisse rien en attente pour le suivant.</summary>
+    public async Task<int> SaveChangesAsync()
+    {
+        try { return await _context.SaveChangesAsync(); }
+        catch { AnnulerModifications(); throw; }
+    }
+
+    /// <summary>Remet chaque entité suivie dans son état enregistré ; les ajouts sont oubliés.</summary>
+    public void AnnulerModifications()
+    {
+        foreach (var entree in _context.ChangeTracker.Entries().ToList())
+        {
+            if (entree.State == EntityState.Added) entree.State = EntityState.Detached;
+            else if (entree.State != EntityState.Unchanged)
+            {
+                entree.CurrentValues.SetValues(entree.OriginalValues);
+                entree.State = EntityState.Unchanged;
+            }
+        }
+    }
 
     public void Dispose() => _context.Dispose();
 }

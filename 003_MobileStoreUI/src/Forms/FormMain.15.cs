@@ -78,8 +78,8 @@ namespace MobileStore.UI.Forms
                 string modeStr = paiementsForVente.Count == 0 ? "Non payé"
                     : (modesPaiements.Count == 1 ? FormatModePaiementLabel(modesPaiements[0]) : "Mixte");
 
-                // Statut selon le montant PAYÉ par rapport au TTC
-                string statut = totalPaye <= 0m ? "Non payé"
+                // Statut selon le montant PAYÉ par rapport au TTC, sauf pour une vente annulée
+                string statut = v.Statut == StatutVente.Annulee ? "Annulée" : totalPaye <= 0m ? "Non payé"
                     : (totalPaye >= v.MontantTTC ? "Payé" : "Partiel");
 
                 // The invoice number falls back to FAC-{Id} and the observations to an empty

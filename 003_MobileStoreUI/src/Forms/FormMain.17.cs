@@ -529,7 +529,7 @@ public partial class FormMain : Form
                     var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id);
                     foreach (var l in lignes)
                     {
-                        var arts = await _uow.Articles.FindAsync(a => a.Id == l.ArticleId);
+                        var arts = await _uow.Articles.FindAsync(a => !a.EstSupprime && a.Id == l.ArticleId);
                         var article = arts.FirstOrDefault();
                         if (article != null)
                         {

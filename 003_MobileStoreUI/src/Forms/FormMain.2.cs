@@ -225,7 +225,15 @@ public partial class FormMain
 
     private async Task GenererRapportPdfDepensesFiltre()
     {
-        var chemin = await _rapportPdfService.GenererRapportDepenses(_periodeDepenses.debut, _periodeDepenses.fin);
+        var (debut, fin) = _periodeDepenses;
+        if (debut == null || fin == null)
+        {
+            // "Tout" : de la plus ancienne à la plus récente dépense (le rapport prendrait sinon le mois).
+            var dates = (await _depenseService.GetAllAsync()).Select(d => d.DateDepense.Date).DefaultIfEmpty(DateTime.Today).ToList();
+            debut ??= dates.Min();
+            fin ??= dates.Max().AddDays(1);
+        }
+        var chemin = await _rapportPdfService.GenererRapportDepenses(debut, fin);
         if (MessageBox.Show($"Rapport genere :\n{Path.GetFileName(chemin)}\n\nOuvrir le PDF ?", "Rapport depenses",
             MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = chemin, UseShellExecute = true });

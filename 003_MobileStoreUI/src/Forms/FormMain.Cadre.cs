@@ -134,7 +134,7 @@ public partial class FormMain : Form
             ("Dépenses", "", LoadDepenses),
             ("IMEI", "", () => { LoadIMEI(); return Task.CompletedTask; }),
             ("Rapports", "Rapports", () => { OuvrirModuleSousLicence("Rapports", LoadRapports); return Task.CompletedTask; }),
-            ("Administration", "", () => { OuvrirModuleSousLicence("Administration", LoadAdmin); return Task.CompletedTask; }),
+            ("Administration", "Administration", () => { OuvrirModuleSousLicence("Administration", LoadAdmin); return Task.CompletedTask; }),
         };
 
         var deconnexion = MakeSidebarButton("Déconnexion");

@@ -12,8 +12,8 @@ public partial class FormMain
 {
     /// <summary>
     /// Paiements d'une vente de l'historique : la liste de ses paiements, son reçu, et un paiement
-    /// de plus tant qu'il reste à payer (comme ShowFormPaiementComplementaire). Le dialogue rend OK
-    /// quand un paiement a été enregistré.
+    /// de plus tant qu'il reste à payer (comme ShowFormPaiementComplementaire), et son annulation.
+    /// Le dialogue rend OK quand un paiement a été enregistré ou la vente annulée.
     /// </summary>
     private sealed class FormPaiementAchat : Form
     {
@@ -28,7 +28,7 @@ public partial class FormMain
         private readonly DataGridView dgvPaiements;
         private readonly TextBox txtMontant, txtRef, txtObs;
         private readonly ComboBox cmbMode;
-        private readonly Button btnOk;
+        private readonly Button btnOk, btnAnnulerVente;
 
         public FormPaiementAchat(int venteId)
         {
@@ -89,6 +89,9 @@ public partial class FormMain
                 catch (Exception ex) { UIHelper.ShowError(this, "Erreur recu : " + ex.Message); }
             };
             Controls.Add(btnRecu);
+            btnAnnulerVente = UIHelper.MakeOutlineButton("Annuler la vente", 400, 505, 140, UIHelper.Red);
+            btnAnnulerVente.Click += async (s, e) => await AnnulerVenteAsync();
+            Controls.Add(btnAnnulerVente);
             var btnFermer = UIHelper.MakeOutlineButton("Fermer", 550, 505, 120, UIHelper.TextGray);
             btnFermer.Click += (s, e) => Close();
             Controls.Add(btnFermer);
@@ -114,6 +117,20 @@ public partial class FormMain
             txtMontant.Text = $"{_reste:0}";
             // Une vente soldée ne prend plus de paiement.
             btnOk.Enabled = _reste > 0;
+            btnAnnulerVente.Enabled = vente.Statut != StatutVente.Annulee;
+        }
+
+        /// <summary>VenteService.AnnulerVenteAsync après confirmation : statut Annulée, stock remis.</summary>
+        private async Task AnnulerVenteAsync()
+        {
+            if (!UIHelper.Confirm("Annuler cette vente ? Le stock de ses articles sera remis.", "Confirmation")) return;
+            try
+            {
+                await _venteService.AnnulerVenteAsync(_venteId, _authService.UtilisateurConnecte?.Id ?? 1);
+                UIHelper.ShowSuccess(this, "Vente annulee.");
+                DialogResult = DialogResult.OK;
+            }
+            catch (Exception ex) { lblErr.Text = $"Erreur : {ex.Message}"; }
         }
 
         /// <summary>Mêmes contrôles que le paiement complémentaire, puis VenteService.EnregistrerPaiementAsync.</summary>

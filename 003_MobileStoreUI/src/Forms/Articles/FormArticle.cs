@@ -161,7 +161,12 @@ namespace MobileStore.UI.Forms.Articles
                 DialogResult = DialogResult.OK;
                 Close();
             }
-            catch (Exception ex) { UIHelper.ShowError(this, ex.Message); }
+            catch (Exception ex)
+            {
+                // Une modification refusée laisse l'article tel qu'il est enregistré.
+                if (_article != null) _uow.AnnulerModifications();
+                UIHelper.ShowError(this, ex.Message);
+            }
         }
     }
 }

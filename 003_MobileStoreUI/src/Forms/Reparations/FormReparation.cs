@@ -73,7 +73,10 @@ namespace MobileStore.UI.Forms.Reparations
             btnNewClient.Size = new Size(100, 30);
             btnNewClient.Click += (s, e) =>
             {
-                MessageBox.Show("Formulaire nouveau client");
+                // Le client enregistré rejoint la liste.
+                using var f = new Clients.FormClient(_clientService);
+                f.ShowDialog(this);
+                if (f.Saved) LoadComboData();
             };
             sec1.Controls.Add(btnNewClient);
             yPos += 40;
