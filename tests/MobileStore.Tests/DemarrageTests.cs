@@ -11,10 +11,10 @@ namespace MobileStore.Tests;
 /// <summary>Le démarrage comme Program le fait : connexion, fenêtre principale, barre latérale, licence.</summary>
 public class DemarrageTests
 {
-    private static async Task<FormMain> ConnecterAsync(string motDePasse = "Caisse-7")
+    private static async Task<FormMain> ConnecterAsync(string motDePasse = "Caisse-7", RoleUtilisateur role = RoleUtilisateur.Administrateur)
     {
         var auth = EcranDeTest.Service<AuthService>();
-        await auth.CreerUtilisateurAsync(new Utilisateur { Login = "mariam", Nom = "Traoré", Prenom = "Mariam", Role = RoleUtilisateur.Administrateur }, "Caisse-7");
+        await auth.CreerUtilisateurAsync(new Utilisateur { Login = "mariam", Nom = "Traoré", Prenom = "Mariam", Role = role }, "Caisse-7");
         using var connexion = new FormConnexion(auth);
         EcranDeTest.Champ<TextBox>(connexion, "txtLogin").Text = "mariam";
         EcranDeTest.Champ<TextBox>(connexion, "txtMotDePasse").Text = motDePasse;
@@ -65,6 +65,21 @@ public class DemarrageTests
             Assert.Contains(EcranDeTest.Controles(f), c => c is Label && c.Text == "Cle invalide ou expiree. Verifiez et reessayez.");
             Assert.False(new LicenceService().VerifierLicence().EstActive);
         });
+    }
+
+    [Fact]
+    public async Task UnVendeurNOuvrePasLAdministration()
+    {
+        using var b = new BaseDeTest();
+        var ecran = new EcranDeTest();
+        await ecran.Executer(b, async () =>
+        {
+            using var f = await ConnecterAsync(role: RoleUtilisateur.Vendeur);
+            EcranDeTest.Cliquer(Entree(f, "Administration"));
+            await EcranDeTest.Attendre(() => ecran.Messages.Count > 0);
+            Assert.NotEqual("Administration", EcranDeTest.Champ<Label>(f, "lblTitrePage").Text);
+        });
+        Assert.Equal(new[] { "Vous n'avez pas accès au module \"Administration\"." }, ecran.Messages);
     }
 
     [Fact]

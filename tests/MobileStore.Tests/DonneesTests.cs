@@ -39,4 +39,42 @@ public class DonneesTests
         Assert.Equal(new[] { gardé.Id }, actifs.Select(a => a.Id));
         Assert.True((await b.Db.Articles.IgnoreQueryFilters().SingleAsync(a => a.Id == supprimé.Id)).EstSupprime);
     }
+
+    [Fact]
+    public async Task UnEnregistrementRefuseParLaBaseNeBloquePasLeSuivant()
+    {
+        using var b = new BaseDeTest();
+        var article = await new ArticleService(b.Uow).CreateAsync(new Article { Designation = "Coque A15", CategorieId = 6 });
+        // L'index unique refuse une seconde fois la même référence.
+        await b.Uow.Articles.AddAsync(new Article { Designation = "Coque A15 bis", CategorieId = 6, Reference = article.Reference });
+        await Assert.ThrowsAsync<DbUpdateException>(() => b.Uow.SaveChangesAsync());
+
+        await b.Uow.Categories.AddAsync(new Categorie { Nom = "Drones", Ordre = 6 });
+        await b.Uow.SaveChangesAsync();
+        using var db = b.NouveauContexte();
+        Assert.Equal(new[] { "Coque A15" }, await db.Articles.Select(a => a.Designation).ToListAsync());
+        Assert.True(await db.Categories.AnyAsync(c => c.Nom == "Drones"));
+    }
+
+    [Fact]
+    public async Task LaReferenceDUnArticleSupprimeNEstPasRedonnee()
+    {
+        using var b = new BaseDeTest();
+        var service = new ArticleService(b.Uow);
+        await service.CreateAsync(new Article { Designation = "Galaxy A15", CategorieId = 1 });
+        var supprime = await service.CreateAsync(new Article { Designation = "iPhone 13", CategorieId = 1 });
+        await service.DeleteAsync(supprime.Id);
+
+        var nouveau = await service.CreateAsync(new Article { Designation = "Redmi 13C", CategorieId = 1 });
+        Assert.Equal($"TEL-{DateTime.Now.Year}-00003", nouveau.Reference);
+    }
+
+    [Fact]
+    public async Task UnArticleEstTrouveParSonNomEnMinuscules()
+    {
+        using var b = new BaseDeTest();
+        var service = new ArticleService(b.Uow);
+        var article = await service.CreateAsync(new Article { Designation = "Samsung Galaxy A15", CategorieId = 1 });
+        Assert.Equal(new[] { article.Id }, (await service.SearchAsync("samsung")).Select(a => a.Id));
+    }
 }

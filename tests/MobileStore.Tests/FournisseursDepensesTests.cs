@@ -84,6 +84,30 @@ public class FournisseursDepensesTests
         Assert.Empty(db.Depenses);
     }
 
+    [Fact]
+    public async Task LeRapportDeLaPeriodeToutCouvreUneDepenseDUnMoisPrecedent()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.DossierPdfAsync(b);
+        var vendeur = await JeuDeTest.VendeurAsync(b);
+        await new DepenseService(b.Uow).CreerAsync(CategorieDepense.Loyer, "Loyer boutique", 150000,
+            ModePaiementDepense.Especes, vendeur.Id, DateTime.Today.AddMonths(-2), null, null, null, null);
+        var ecran = new EcranDeTest { Reponse = _ => DialogResult.No };
+        await ecran.Executer(b, async () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadDepenses");
+            var periode = EcranDeTest.Controles(EcranDeTest.Champ<Panel>(f, "panelContent")).OfType<ComboBox>().Single(c => c.Items.Contains("Tout"));
+            periode.SelectedItem = "Tout";
+            EcranDeTest.Cliquer(Bouton(f, "Filtrer"));
+            await EcranDeTest.Attendre(() => Grille(f)!.Rows.Count == 1);
+            EcranDeTest.Cliquer(Bouton(f, "Rapport PDF"));
+            await EcranDeTest.Attendre(() => ecran.Messages.Any(m => m.StartsWith("Rapport genere")));
+        });
+        var nom = ecran.Messages.Single(m => m.StartsWith("Rapport genere")).Split('\n')[1];
+        Assert.Contains("Loyer boutique", JeuDeTest.TextePdf(Directory.GetFiles(b.Dossier, nom, SearchOption.AllDirectories).Single()));
+    }
+
     // ── Écrans ──
 
     /// <summary>L'action ouvre un dialogue modal : elle part hors du test, qui reprend dialogue ouvert.</summary>
@@ -144,5 +168,21 @@ public class RapportDepensesTests
         Assert.Contains(depense.NumeroDepense, texte);
         Assert.Contains("Facture electricite", texte);
         Assert.Contains($"{15000m:N0} FCFA", texte);
+    }
+
+    [Fact]
+    public async Task UneDepenseCreeeApresUneSuppressionPrendUnNouveauNumero()
+    {
+        using var b = new BaseDeTest();
+        var vendeur = await JeuDeTest.VendeurAsync(b);
+        var service = new DepenseService(b.Uow);
+        Task<Depense> Creer() => service.CreerAsync(CategorieDepense.Transport, "Taxi", 2000, ModePaiementDepense.Especes, vendeur.Id, DateTime.Now, null, null, null, null);
+        await Creer();
+        var supprimee = await Creer();
+        await b.Uow.Depenses.SoftDeleteAsync(supprimee.Id);
+        await b.Uow.SaveChangesAsync();
+
+        var nouvelle = await Creer();
+        Assert.Equal($"DEP-{DateTime.Now:yyyyMM}-00003", nouvelle.NumeroDepense);
     }
 }

@@ -191,4 +191,32 @@ public class PointDeVenteTests
         var complement = db.Paiements.OrderBy(p => p.Id).Last();
         Assert.Equal((68_000m, ModePaiement.Wave, "WV-7781"), (complement.Montant, complement.ModePaiement, complement.ReferenceExterne));
     }
+
+    [Fact]
+    public async Task UneVenteAnnuleeDepuisSonDialogueRemetLeStockEtSAfficheAnnulee()
+    {
+        using var b = new BaseDeTest();
+        var article = await ArticleAsync(b);
+        var vente = await VenteAsync(b, article, 118_000, ModePaiement.Especes);
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            using (var dialogue = EcranDeTest.Formulaire(typeof(FormMain).GetNestedType("FormPaiementAchat", BindingFlags.NonPublic)!, vente.Id))
+            {
+                await EcranDeTest.Appeler(dialogue, "ChargerAsync");
+                EcranDeTest.Cliquer(EcranDeTest.Champ<Button>(dialogue, "btnAnnulerVente"));
+                await EcranDeTest.Attendre(() => dialogue.DialogResult == DialogResult.OK);
+            }
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadVentesHistorique");
+            var grille = EcranDeTest.Controles(EcranDeTest.Champ<Panel>(f, "panelContent")).OfType<DataGridView>().Single();
+            Assert.Equal("Annulée", Assert.Single(grille.Rows.Cast<DataGridViewRow>()).Cells["Statut"].Value);
+        });
+
+        Assert.Contains("Annuler cette vente ? Le stock de ses articles sera remis.", ecran.Messages);
+        using var db = b.NouveauContexte();
+        Assert.Equal(StatutVente.Annulee, db.Ventes.Single().Statut);
+        Assert.Equal(10, db.Articles.Single().StockActuel);
+    }
 }

@@ -2,6 +2,7 @@ using System.Windows.Forms;
 using MobileStore.Business.Services;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
+using MobileStore.UI.Forms.Clients;
 using MobileStore.UI.Forms.Reparations;
 using Xunit;
 
@@ -86,6 +87,23 @@ public class ReparationsEcranTests
         Assert.Contains($"Dossier {numero} cree !", ecran.Messages);
         using var relu = b.NouveauContexte();
         Assert.Equal(StatutIMEI.EnReparation, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
+    }
+
+    [Fact]
+    public async Task LeBoutonNouveauEnregistreUnClientQueLaListeDuDossierOffre()
+    {
+        using var b = new BaseDeTest();
+        await new EcranDeTest().Executer(b, async () =>
+        {
+            using var fiche = new FormReparation(EcranDeTest.Service<ReparationService>(), EcranDeTest.Service<ClientService>());
+            var bouton = EcranDeTest.Controles(fiche).OfType<Button>().Single(c => c.Text == "+ Nouveau");
+            var client = await FournisseursDepensesTests.Ouvrir(() => EcranDeTest.Cliquer(bouton), d => d is FormClient);
+            EcranDeTest.Champ<TextBox>(client, "txtNom").Text = "Koné";
+            EcranDeTest.Champ<TextBox>(client, "txtPrenom").Text = "Ali";
+            await EcranDeTest.Appeler(client, "SaveClient");
+            var clients = EcranDeTest.Champ<ComboBox>(fiche, "cmbClient");
+            await EcranDeTest.Attendre(() => clients.Items.Cast<object>().Any(i => i.ToString()!.StartsWith("Koné Ali")));
+        });
     }
 
     [Fact]

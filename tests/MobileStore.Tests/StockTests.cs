@@ -111,6 +111,43 @@ public sealed class StockTests : IDisposable
     });
 
     [Fact]
+    public Task UneModificationRefuseeLaisseLArticleEnregistreEtLaSauvegardeSuivantePasse() => Ecrans(() =>
+    {
+        var articleId = NouvelArticle(0);
+        var autre = JeuDeTest.ArticleAsync(_base, "Galaxy A15", 100000, 0);
+        Attendre(autre);
+        var uow = _sp.GetRequiredService<IUnitOfWork>();
+        using var fiche = new FormArticle(_sp.GetRequiredService<ArticleService>(), uow, articleId);
+        fiche.Show();
+        var reference = Champ<TextBox>(fiche, "txtReference");
+        AttendreQue(() => reference.Text != "");
+        var enregistree = reference.Text;
+        reference.Text = autre.Result.Reference;
+        Attendre(Appeler(fiche, "Enregistrer"));
+
+        Assert.Contains($"La référence \"{autre.Result.Reference}\" est déjà utilisée par un autre article actif.", _messages);
+        var lu = uow.Articles.GetByIdAsync(articleId);
+        Attendre(lu);
+        Assert.Equal(enregistree, lu.Result!.Reference);
+        Attendre(uow.Categories.AddAsync(new Categorie { Nom = "Drones", Ordre = 6 }));
+        Attendre(uow.SaveChangesAsync());
+    });
+
+    [Fact]
+    public Task LesMouvementsDUnArticleSupprimeRestentDansLHistorique() => Ecrans(() =>
+    {
+        var articleId = NouvelArticle(0);
+        var articles = _sp.GetRequiredService<ArticleService>();
+        Attendre(articles.UpdateStockAsync(articleId, 2, TypeMouvement.Entree, 1, "Arrivage", null));
+        Attendre(articles.DeleteAsync(articleId));
+
+        var ecran = Ecran("LoadMouvements");
+        var historique = Controles<DataGridView>(ecran).Single(g => g.Columns.Contains("Ecart"));
+        AttendreQue(() => historique.Rows.Count == 1);
+        Assert.Equal("+2", historique.Rows[0].Cells["Ecart"].Value);
+    });
+
+    [Fact]
     public Task UneCategorieQuiADesArticlesNEstPasSupprimee() => Ecrans(() =>
     {
         NouvelArticle(0);
