@@ -18,6 +18,8 @@ public class DonneesTests
         var admin = Assert.Single(await b.Uow.Utilisateurs.GetAllActiveAsync());
         Assert.Equal("admin", admin.Login);
         Assert.Equal(RoleUtilisateur.Administrateur, admin.Role);
+        // Aucun mot de passe commun à toutes les installations : admin n'en a pas avant qu'on lui en donne un.
+        Assert.Equal("", admin.MotDePasseHash);
         // La séquence repart après les Id semés : une catégorie ajoutée prend l'Id 11.
         var c = new Categorie { Nom = "Drones", Ordre = 6 };
         await b.Uow.Categories.AddAsync(c);

@@ -491,7 +491,7 @@ namespace MobileStore.Data.Context
                 new Parametre { Id = 15, Cle = "TimeoutSessionMinutes", Valeur = "30", Groupe = "Securite" }
             );
 
-            // Admin par défaut
+            // Admin par défaut, sans mot de passe : chaque installation lui donne le sien
             modelBuilder.Entity<Utilisateur>().HasData(
                 new Utilisateur
                 {
@@ -499,7 +499,7 @@ namespace MobileStore.Data.Context
                     Nom = "Administrateur",
                     Prenom = "Système",
                     Login = "admin",
-                    MotDePasseHash = "$2a$11$kDJ5eA/cMmg833eD6RTEgeLln1K6YcbMAb8Ig1PAGf/5pTdr3mbGG",
+                    MotDePasseHash = "",
                     Role = RoleUtilisateur.Administrateur,
                     EstActif = true
                 }
