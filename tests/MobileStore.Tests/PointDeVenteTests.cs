@@ -61,6 +61,47 @@ public class PointDeVenteTests
     }
 
     [Fact]
+    public async Task UnRecuQuiNePeutSOuvrirLaisseLePanierVideApresLaVente()
+    {
+        using var b = new BaseDeTest();
+        var article = await ArticleAsync(b);
+        await JeuDeTest.DossierPdfAsync(b);
+
+        await new EcranDeTest().Executer(b, async () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadPOS");
+            await EcranDeTest.Appeler(f, "AjouterAuPanierParCode", article.Reference);
+            // « Ouvrir ? » : oui ; ici aucun programme n'ouvre le PDF.
+            await EcranDeTest.Appeler(f, "ValiderVentePOS", ModePaiement.Especes, 118_000m);
+            EcranDeTest.Champ<IDisposable?>(f, "_phoneScannerService")?.Dispose();
+            Assert.Empty(EcranDeTest.Champ<IList>(f, "_panier"));
+        });
+
+        using var db = b.NouveauContexte();
+        Assert.Equal(StatutVente.PAYE, db.Ventes.Single().Statut);
+    }
+
+    [Fact]
+    public async Task UnCodeQuiNEstNiUnCodeBarresNiUneReferenceNAjouteRien()
+    {
+        using var b = new BaseDeTest();
+        await ArticleAsync(b);
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadPOS");
+            await EcranDeTest.Appeler(f, "AjouterAuPanierParCode", "A15");
+            EcranDeTest.Champ<IDisposable?>(f, "_phoneScannerService")?.Dispose();
+            Assert.Empty(EcranDeTest.Champ<IList>(f, "_panier"));
+        });
+
+        Assert.Equal(new[] { "Article non trouvé : A15" }, ecran.Messages);
+    }
+
+    [Fact]
     public async Task ValiderUnPanierVideNeCreeAucuneVente()
     {
         using var b = new BaseDeTest();
@@ -165,6 +206,38 @@ public class PointDeVenteTests
             await EcranDeTest.Attendre(() => grille.Rows.Count == 1);
             Assert.Equal((venteWave.NumeroFacture, "Wave"), (grille.Rows[0].Cells["Facture"].Value, grille.Rows[0].Cells["Mode"].Value));
         });
+    }
+
+    [Fact]
+    public async Task LeBoutonSupprimerDeLaListeDesVentesSupprimeLaVenteEtRemetLeStock()
+    {
+        using var b = new BaseDeTest();
+        var article = await ArticleAsync(b);
+        await VenteAsync(b, article, 118_000, ModePaiement.Especes);
+
+        await new EcranDeTest().Executer(b, async () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "ShowVentesListeAsync");
+            var grille = EcranDeTest.Controles(EcranDeTest.Champ<Panel>(f, "panelContent")).OfType<DataGridView>().Single();
+            // La confirmation est modale : une minuterie y clique Oui.
+            using var oui = new System.Windows.Forms.Timer { Interval = 50 };
+            oui.Tick += (_, _) =>
+            {
+                var dlg = Application.OpenForms.Cast<Form>().SingleOrDefault(x => x.Text == "Suppression" && x.Visible);
+                if (dlg == null) return;
+                oui.Stop();
+                EcranDeTest.Cliquer(dlg.Controls.OfType<Button>().Single(x => x.Text == "Oui"));
+            };
+            oui.Start();
+            typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(grille, new object[] { new DataGridViewCellEventArgs(grille.Columns["Supprimer"].Index, 0) });
+            await EcranDeTest.Attendre(() => grille.Rows.Count == 0);
+        });
+
+        using var db = b.NouveauContexte();
+        Assert.True(db.Ventes.IgnoreQueryFilters().Single().EstSupprime);
+        Assert.Equal(10, db.Articles.Single().StockActuel);
     }
 
     [Fact]

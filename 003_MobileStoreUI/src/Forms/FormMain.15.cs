@@ -135,7 +135,7 @@ namespace MobileStore.UI.Forms
         // ── Dialogue détail vente + paiement ─────────
         private void AfficherDetailVente(VenteListeItem item, string devise)
         {
-            var dlg = new Form
+            using var dlg = new Form
             {
                 Text = $"Detail vente {item.NumeroFacture}",
                 Size = new Size(680, 720),
@@ -281,7 +281,7 @@ namespace MobileStore.UI.Forms
                 }
 
                 // The payment dialog reads the sale and its balance itself.
-                var dlgP = new FormPaiementAchat(item.Id);
+                using var dlgP = new FormPaiementAchat(item.Id);
                 // The history is reloaded only when the payment dialog returns OK.
                 if (dlgP.ShowDialog() == DialogResult.OK)
                 {

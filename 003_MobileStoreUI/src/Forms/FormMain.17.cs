@@ -282,6 +282,11 @@ public partial class FormMain : Form
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Statut", HeaderText = "Statut", FillWeight = 75 });
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Paiement", HeaderText = "Payé/Reste", FillWeight = 85 });
         dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = "Echeance", HeaderText = "Échéance", FillWeight = 85 });
+        // Action columns, after the 13 value columns; the cell-click handler keys on their names.
+        dgv.Columns.Add(new DataGridViewButtonColumn { Name = "Payer", HeaderText = "", Text = "Payer", FillWeight = 55, UseColumnTextForButtonValue = true });
+        dgv.Columns.Add(new DataGridViewButtonColumn { Name = "Imprimer", HeaderText = "", Text = "Imprimer", FillWeight = 60, UseColumnTextForButtonValue = true });
+        dgv.Columns.Add(new DataGridViewButtonColumn { Name = "Email", HeaderText = "", Text = "Email", FillWeight = 55, UseColumnTextForButtonValue = true });
+        dgv.Columns.Add(new DataGridViewButtonColumn { Name = "Supprimer", HeaderText = "", Text = "Supprimer", FillWeight = 65, UseColumnTextForButtonValue = true });
         panelContent.Controls.Add(dgv);
 
         List<VenteListeItem> cache = new();
@@ -384,7 +389,8 @@ public partial class FormMain : Form
                     : $"Reste: {r.ResteAPayer:N0} / Paye: {r.MontantPaye:N0} {devise}";
 
                 // These values are positional and must follow the column order added above: 13
-                // values for 13 columns, with Id first and Echeance last.
+                // values for the 13 value columns, with Id first and Echeance last; the button
+                // columns after them take their text from the column.
                 int rowIdx = dgv.Rows.Add(
                     r.Id, r.NumeroFacture, r.DateVente.ToString("dd/MM/yyyy HH:mm"), r.Client, r.NbArticles,
                     $"{r.MontantHT:N0}", $"{r.MontantTVA:N0}", $"{r.MontantTTC:N0}",
@@ -521,8 +527,8 @@ public partial class FormMain : Form
                 var dlg = ShowConfirmYesNo($"Supprimer la vente {v.NumeroFacture} ?", "Suppression");
                 if (dlg != DialogResult.Yes) return;
 
-                // Stock is restored and saved before SupprimerAsync runs. These are two separate
-                // saves, so if the deletion throws, the restored quantities stay committed.
+                // The restored stock is saved by SupprimerAsync together with the deletion. If the
+                // deletion throws, the pending quantities are dropped and nothing is committed.
                 try
                 {
                     // Restaurer le stock pour chaque ligne
@@ -539,12 +545,12 @@ public partial class FormMain : Form
                             await _uow.Articles.UpdateAsync(article);
                         }
                     }
-                    await _uow.SaveChangesAsync();
                     await _venteService.SupprimerAsync(v.Id, userId);
                     await ChargerAsync();
                 }
                 catch (Exception ex)
                 {
+                    _uow.AnnulerModifications();
                     UIHelper.ShowError(this, "Erreur suppression : " + ex.Message);
                 }
                 return;

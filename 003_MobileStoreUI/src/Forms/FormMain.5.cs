@@ -40,8 +40,9 @@ public partial class FormMain : Form
         split.SplitterDistance = (int)(panelContent.ClientSize.Width * 0.68);
         // This keeps the 68% split when the window is resized, e.g. 1000 px gives 680.
         // SplitterDistance throws when it falls outside the allowed range, such as while the panel
-        // is very small, so that case is ignored.
-        panelContent.Resize += (s, e) => { try { split.SplitterDistance = (int)(panelContent.ClientSize.Width * 0.68); } catch { } };
+        // is very small, so that case is ignored. The handler sits on the docked split, which
+        // resizes with panelContent, so it goes away with the screen.
+        split.Resize += (s, e) => { try { split.SplitterDistance = (int)(panelContent.ClientSize.Width * 0.68); } catch { } };
 
         split.Panel1.BackColor = Color.White; split.Panel1.Padding = new Padding(18, 12, 18, 12);
 

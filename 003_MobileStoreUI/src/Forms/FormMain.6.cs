@@ -106,11 +106,21 @@ namespace MobileStore.UI.Forms
                     TauxTVA = tauxTVAPourcent
                 }).ToList();
 
-                // Creation, validation and payment run in sequence. If any step throws, control
-                // jumps to the outer catch, and the steps already completed are not undone here.
+                // Creation, validation and payment run in sequence. If validation or payment
+                // throws, the sale just created is cancelled (its stock put back if it was taken)
+                // before control jumps to the outer catch, so a retry of the kept cart does not
+                // record the same goods twice.
                 var venteResult = await _venteService.CreerVenteAsync(vente, lignes, userId, _posTvaActive, tauxTVAPourcent);
-                await _venteService.ValiderVenteAsync(venteResult.Id, userId);
-                await _venteService.EnregistrerPaiementAsync(venteResult.Id, montantPaiement, mode, userId);
+                try
+                {
+                    await _venteService.ValiderVenteAsync(venteResult.Id, userId);
+                    await _venteService.EnregistrerPaiementAsync(venteResult.Id, montantPaiement, mode, userId);
+                }
+                catch
+                {
+                    await _venteService.AnnulerVenteAsync(venteResult.Id, userId);
+                    throw;
+                }
 
                 string? cheminRecu = null;
                 // Receipt generation runs after the sale is recorded, so its failure must not
@@ -149,13 +159,22 @@ namespace MobileStore.UI.Forms
                 if (cheminRecu != null)
                 {
                     var opener = MessageBox.Show(message + "\n\nRecu enregistre. Ouvrir ?", "Vente validee", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                    // The sale is recorded: a receipt that cannot be opened is reported, and the
+                    // cart is still cleared below.
                     if (opener == DialogResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                        try
                         {
-                            FileName = cheminRecu,
-                            UseShellExecute = true
-                        });
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                            {
+                                FileName = cheminRecu,
+                                UseShellExecute = true
+                            });
+                        }
+                        catch (Exception ex)
+                        {
+                            UIHelper.ShowError(this, $"Ouverture du recu impossible : {ex.Message}\n{cheminRecu}");
+                        }
                     }
                 }
                 else
@@ -194,10 +213,10 @@ namespace MobileStore.UI.Forms
             try
             {
                 var results = await _articleService.SearchAsync(code);
-                // An exact barcode or reference match is preferred. Otherwise the first search
-                // result is taken, which can be a different article from the one scanned.
-                var article = results.FirstOrDefault(a => a.CodeBarres == code || a.Reference == code)
-                           ?? results.FirstOrDefault();
+                // Only an exact barcode or reference match (any case) is taken; a code that only
+                // appears inside another article's text is reported as not found.
+                var article = results.FirstOrDefault(a => string.Equals(a.CodeBarres, code, StringComparison.OrdinalIgnoreCase)
+                                                       || string.Equals(a.Reference, code, StringComparison.OrdinalIgnoreCase));
 
                 if (article == null)
                 {

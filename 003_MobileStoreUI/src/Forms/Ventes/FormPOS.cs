@@ -448,7 +448,7 @@ public class FormPOS : Form
             var articles = await _articleService.GetAllAsync();
             foreach(var a in articles)
                 dgvResultats.Rows.Add(a.Id,a.Reference,a.Designation,a.CodeBarres??"",$"{a.PrixVenteHT:N0}",a.StockActuel);
-        } catch {}
+        } catch(Exception ex) { UIHelper.ShowError(this,"Erreur chargement des articles : "+ex.Message); }
     }
 
     // ─────────────────────────────────────────────────────────────────────────
@@ -514,12 +514,12 @@ public class FormPOS : Form
         {
             SetScanStatus("Recherche…", Slate500, Slate50);
 
-                // Chercher par code-barres exact, puis par référence, puis recherche générale
+                // Chercher par code-barres exact, puis par référence
                 var results = await _articleService.SearchAsync(code);
-                // An exact barcode or reference match is preferred. Otherwise the first general
-                // search hit is added.
-                var article = results.FirstOrDefault(a => a.CodeBarres == code || a.Reference == code)
-                           ?? results.FirstOrDefault();
+                // Only an exact barcode or reference match (any case) is added; a code that only
+                // appears inside another article's text is reported as not found.
+                var article = results.FirstOrDefault(a => string.Equals(a.CodeBarres, code, StringComparison.OrdinalIgnoreCase)
+                                                       || string.Equals(a.Reference, code, StringComparison.OrdinalIgnoreCase));
 
                 if(article==null)
                 {
@@ -617,7 +617,7 @@ public class FormPOS : Form
                 }
             }
         }
-        catch {}
+        catch(Exception ex) { UIHelper.ShowError(this,"Erreur recherche : "+ex.Message); }
     }
 
     private void DgvResultats_CellClick(object? sender, DataGridViewCellEventArgs e)
@@ -755,8 +755,18 @@ public class FormPOS : Form
               Remise=remisePct, TauxTVA=tauxTVAPourcent }).ToList();
 
             var created = await _venteService.CreerVenteAsync(vente, lignes, _vendeurId, _tvaActive, tauxTVAPourcent);
-            await _venteService.ValiderVenteAsync(created.Id, _vendeurId);
-            await _venteService.EnregistrerPaiementAsync(created.Id, total, mode, _vendeurId);
+            // If validation or payment throws, the sale just created is cancelled (stock put back
+            // if taken), so a retry of the kept cart does not record the same goods twice.
+            try
+            {
+                await _venteService.ValiderVenteAsync(created.Id, _vendeurId);
+                await _venteService.EnregistrerPaiementAsync(created.Id, total, mode, _vendeurId);
+            }
+            catch
+            {
+                await _venteService.AnnulerVenteAsync(created.Id, _vendeurId);
+                throw;
+            }
 
             string? cheminRecu = null;
             // A failed receipt never blocks the sale, which is already recorded. cheminRecu stays
@@ -775,9 +785,15 @@ public class FormPOS : Form
             {
                 var rep = MessageBox.Show(msg + "\n\nOuvrir le reçu PDF ?","Vente validée",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                // The sale is recorded: a receipt that cannot be opened is reported, and the reset
+                // below still runs.
                 if (rep == DialogResult.Yes)
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                    { FileName = cheminRecu, UseShellExecute = true });
+                    try
+                    {
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                        { FileName = cheminRecu, UseShellExecute = true });
+                    }
+                    catch(Exception ex) { UIHelper.ShowError(this,$"Ouverture du reçu impossible : {ex.Message}\n{cheminRecu}"); }
             }
             else UIHelper.ShowSuccess(this,msg);
 
