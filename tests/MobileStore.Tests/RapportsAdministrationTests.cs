@@ -101,6 +101,7 @@ public class RapportsAdministrationTests
             ((ComboBox)Champ("Devise")).SelectedItem = "EURO";
             Champ("Jours avant stock dormant").Text = "45";
             Bouton<CheckBox>(tab, "Appliquer la TVA sur les ventes").Checked = false;
+            Bouton<CheckBox>(tab, "Générer les reçus de vente en format A5").Checked = false;
             EcranDeTest.Cliquer(Bouton<Button>(tab, "Enregistrer les paramètres"));
             await EcranDeTest.Attendre(() => ecran.Messages.Count > 0);
         });
@@ -114,6 +115,7 @@ public class RapportsAdministrationTests
         Assert.Equal("N-4521", p.NINEA);
         Assert.Equal("EURO", p.Devise);
         Assert.Equal(45, await lecteur.GetIntAsync("JoursStockDormant"));
+        Assert.False(await lecteur.GetBoolAsync("RecuFormatA5", true));
     }
 
     [Fact]
@@ -148,12 +150,47 @@ public class RapportsAdministrationTests
             var auth = new AuthService(new MobileStore.Data.UnitOfWork.UnitOfWork(b.NouveauContexte()));
             Assert.True((await auth.ConnexionAsync("fatou", "Caisse-2026")).Succes);
 
+            // Le filtre de rôle ne garde que les vendeurs : l'admin quitte la liste.
+            EcranDeTest.Controles(tab).OfType<ComboBox>().Single().SelectedItem = nameof(RoleUtilisateur.Vendeur);
+            await EcranDeTest.Attendre(() => grille.Rows.Count == 1 && Ligne() != null);
+
             Invoquer(grille, "OnCellClick", new DataGridViewCellEventArgs(grille.Columns["BtnToggle"].Index, Ligne()!.Index));
             await EcranDeTest.Attendre(() => Ligne()?.Cells["Statut"].Value as string == "Inactif");
         });
 
         var auth = new AuthService(new MobileStore.Data.UnitOfWork.UnitOfWork(b.NouveauContexte()));
         Assert.Equal((false, "Ce compte est désactivé."), await auth.ConnexionAsync("fatou", "Caisse-2026"));
+    }
+
+    [Fact]
+    public async Task UnCompteSansMotDePasseSaisiNEstPasCree()
+    {
+        using var b = new BaseDeTest();
+        bool refuse = false;
+        await new EcranDeTest().Executer(b, () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            using var fiche = new System.Windows.Forms.Timer { Interval = 50 };
+            fiche.Tick += async (_, _) =>
+            {
+                var dlg = Application.OpenForms.Cast<Form>().SingleOrDefault(x => x.Text == "Nouvel utilisateur" && x.Visible);
+                if (dlg == null) return;
+                fiche.Stop();
+                var champs = dlg.Controls.OfType<TextBox>().ToList();
+                champs[0].Text = "fatou"; champs[1].Text = "Diallo"; champs[2].Text = "Fatou";
+                EcranDeTest.Cliquer(Bouton<Button>(dlg, "Créer"));
+                await EcranDeTest.Attendre(() => !dlg.Visible || dlg.Controls.OfType<Label>().Any(l => l.Text == "Mot de passe requis"));
+                refuse = dlg.Visible;
+                dlg.Close();
+            };
+            fiche.Start();
+            Invoquer(f, "ShowFormUtilisateur", null!, (Func<Task>)(() => Task.CompletedTask));
+            return Task.CompletedTask;
+        });
+
+        Assert.True(refuse);
+        using var db = b.NouveauContexte();
+        Assert.DoesNotContain(db.Utilisateurs, u => u.Login == "fatou");
     }
 
     [Fact]

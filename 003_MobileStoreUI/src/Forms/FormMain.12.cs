@@ -201,8 +201,8 @@ public partial class FormMain : Form
         // Refresh grid
         refreshGrid = () =>
         {
-            // The grid is cleared before listing. If listing throws, the error is swallowed and
-            // the grid stays empty.
+            // The grid is cleared before listing. If listing throws, the grid stays empty and the
+            // error is shown.
             dgv.Rows.Clear();
             try
             {
@@ -223,7 +223,7 @@ public partial class FormMain : Form
                     if (sb.DateCreation > DateTime.Now.AddHours(-24)) dgv.Rows[idx].DefaultCellStyle.BackColor = Color.FromArgb(240, 255, 240);
                 }
             }
-            catch { }
+            catch (Exception ex) { UIHelper.ShowError(this, "Erreur liste des sauvegardes : " + ex.Message); }
         };
 
         // ── Sauvegarder ────────────────

@@ -275,7 +275,7 @@ public partial class FormMain : Form
 
     private void ShowFormUtilisateur(int? utilisateurId, Func<Task> onSaved)
     {
-        var dlg = new Form
+        using var dlg = new Form
         {
             Text            = utilisateurId.HasValue ? "Modifier utilisateur" : "Nouvel utilisateur",
             Size            = new Size(500, 600),
@@ -360,10 +360,6 @@ public partial class FormMain : Form
             AddField("Mot de passe", out var pwdField, true);
             AddField("Confirmer MDP", out var pwdField2, true);
             txtPwd = pwdField; txtPwd2 = pwdField2;
-            // Both password boxes are prefilled with the same value, for example "MS140509" at
-            // 14:05:09, so the match check passes unless one is edited.
-            string defaultPwd = $"MS{DateTime.Now:HHmmss}";
-            txtPwd!.Text = defaultPwd; txtPwd2!.Text = defaultPwd;
         }
 
         var lblError = new Label
@@ -392,7 +388,8 @@ public partial class FormMain : Form
 
 			if (utilisateurId.HasValue)
 			{
-				var user = await scope.ServiceProvider.GetRequiredService<UtilisateurService>().GetByIdAsync(utilisateurId.Value);
+				var user = await scope.ServiceProvider.GetRequiredService<UtilisateurService>().GetByIdAsync(utilisateurId.Value)
+					?? throw new InvalidOperationException("Utilisateur introuvable.");
 
 				// Login is displayed but never passed to ModifierAsync, so changes to it in edit
 				// mode are not saved.
@@ -439,8 +436,12 @@ public partial class FormMain : Form
 					lblError.Text = "Prénom requis"; return;
 				}
 
-				// Password fields exist only in create mode, so they are non-null whenever this
-				// check runs.
+				// Password fields exist only in create mode, so they are non-null whenever these
+				// checks run.
+				if (utilisateurId == null && string.IsNullOrWhiteSpace(txtPwd!.Text))
+				{
+					lblError.Text = "Mot de passe requis"; return;
+				}
 				if (utilisateurId == null && txtPwd!.Text != txtPwd2!.Text)
 				{
 					lblError.Text = "Mots de passe non identiques"; return;
@@ -494,8 +495,13 @@ public partial class FormMain : Form
 
 		// Load starts before ShowDialog because ShowDialog blocks until the dialog closes. The
 		// awaited continuations run on the dialog's message loop, so fields may fill in after the
-		// dialog appears.
-		_ = LoadFormDataAsync();
+		// dialog appears. A load error (user not found, database) is shown in the error label.
+		_ = ChargerOuSignalerAsync();
+		async Task ChargerOuSignalerAsync()
+		{
+			try { await LoadFormDataAsync(); }
+			catch (Exception ex) { lblError.Text = ex.Message; }
+		}
         dlg.ShowDialog(this);
     }
 }

@@ -249,6 +249,10 @@ namespace MobileStore.UI.Forms
                     // text exactly.
                     if (modFilter != "Tous" && mod != modFilter)
                         continue;
+                    // Only the calendar date counts, so both bounds are inclusive whole days.
+                    if (!DateTime.TryParseExact(heure.Split(' ')[0], "dd/MM/yyyy", null, System.Globalization.DateTimeStyles.None, out var d)
+                        || d.Date < from.Date || d.Date > to.Date)
+                        continue;
                     dgv.Rows.Add(heure, util, act, mod, detail);
                     // Rows.Add appends the row, so the new row is always the last one.
                     var row = dgv.Rows[dgv.Rows.Count - 1];
@@ -289,6 +293,8 @@ namespace MobileStore.UI.Forms
                 // Each page redraws the title, the period and the column headers before continuing
                 // with the rows.
                 var g = pe.Graphics; float x = 40, y = 40;
+                using var fHeader = new Font("Segoe UI", 8, FontStyle.Bold);
+                using var fCell = new Font("Segoe UI", 7);
                 g.DrawString("MOBILE STORE — Journal d'audit", new Font("Segoe UI", 14, FontStyle.Bold), Brushes.Black, x, y); y += 26;
                 g.DrawString($"Période : {dtFrom.Value:dd/MM/yyyy} → {dtTo.Value:dd/MM/yyyy}  |  {DateTime.Now:dd/MM/yyyy HH:mm}", new Font("Segoe UI", 9), Brushes.Gray, x, y); y += 28;
                 g.DrawLine(Pens.Black, x, y, 750, y); y += 10;
@@ -297,7 +303,7 @@ namespace MobileStore.UI.Forms
                 // ends at 730, inside the rules drawn to 750.
                 int[] cw = { 120, 90, 140, 90, 250 };
                 float cx = x;
-                foreach (var (h, w) in hdrs.Zip(cw)) { g.DrawString(h, new Font("Segoe UI", 8, FontStyle.Bold), Brushes.Black, cx, y); cx += w; }
+                foreach (var (h, w) in hdrs.Zip(cw)) { g.DrawString(h, fHeader, Brushes.Black, cx, y); cx += w; }
                 y += 20; g.DrawLine(Pens.LightGray, x, y, 750, y); y += 4;
                 while (printRowIndex < dgv.Rows.Count)
                 {
@@ -310,7 +316,7 @@ namespace MobileStore.UI.Forms
                         // which keeps them at 30 characters.
                         if (val.Length > 30)
                             val = val[..27] + "...";
-                        g.DrawString(val, new Font("Segoe UI", 7), Brushes.Black, cx, y);
+                        g.DrawString(val, fCell, Brushes.Black, cx, y);
                         cx += cw[i];
                     }
                     y += 18;
@@ -335,7 +341,9 @@ namespace MobileStore.UI.Forms
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("Date/Heure;Utilisateur;Action;Module;Détail");
                 foreach (DataGridViewRow row in dgv.Rows)
-                    sb.AppendLine(string.Join(";", Enumerable.Range(0, 5).Select(i => row.Cells[i].Value?.ToString() ?? "")));
+                    // A field holding the separator, a quote or a line break is quoted.
+                    sb.AppendLine(string.Join(";", Enumerable.Range(0, 5).Select(i => row.Cells[i].Value?.ToString() ?? "")
+                        .Select(v => v.IndexOfAny(new[] { ';', '"', '\n' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v)));
                 // Encoding.UTF8 writes a byte-order mark at the start of the file.
                 File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
                 MessageBox.Show("Exporté : " + dlg.FileName, "Export CSV", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -212,17 +212,18 @@ namespace MobileStore.UI.Forms
             dgv.Columns.Add("Size", "Taille (Mo)"); dgv.Columns["Size"].Width = 80;
             dgv.Columns.Add("Desc", "Description"); dgv.Columns["Desc"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             // refreshGrid fills only the first five columns. The click handler tells the two
-            // action columns apart by index, so their names must stay as declared here.
-            dgv.Columns.Add("BtnRestore", ""); dgv.Columns["BtnRestore"].Width = 110; dgv.Columns["BtnRestore"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
-            dgv.Columns.Add("BtnDelete", ""); dgv.Columns["BtnDelete"].Width = 50; dgv.Columns["BtnDelete"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
+            // action columns apart by index, so their names must stay as declared here. They are
+            // button columns, so a click anywhere in the cell raises CellContentClick.
+            dgv.Columns.Add(new DataGridViewButtonColumn { Name = "BtnRestore", HeaderText = "", Text = "Restaurer", UseColumnTextForButtonValue = true }); dgv.Columns["BtnRestore"].Width = 110; dgv.Columns["BtnRestore"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
+            dgv.Columns.Add(new DataGridViewButtonColumn { Name = "BtnDelete", HeaderText = "", Text = "✕", UseColumnTextForButtonValue = true }); dgv.Columns["BtnDelete"].Width = 50; dgv.Columns["BtnDelete"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             panel.Controls.Add(dgv);
             // 260 px grid plus a 10 px gap.
             y += 270;
 
             void refreshGrid()
             {
-                // Clearing first keeps repeated refreshes from duplicating rows. Any listing error
-                // is swallowed and leaves the grid empty.
+                // Clearing first keeps repeated refreshes from duplicating rows. A listing error
+                // leaves the grid empty and is shown.
                 dgv.Rows.Clear();
                 try
                 {
@@ -240,7 +241,7 @@ namespace MobileStore.UI.Forms
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex) { UIHelper.ShowError(this, "Erreur liste des sauvegardes : " + ex.Message); }
             }
 
             btnForcer.Click += async (s, e) =>

@@ -443,6 +443,7 @@ namespace MobileStore.UI.Forms
 
                         // POS / Reçus
                         ["ImpressionAutoRecu"] = chkAutoRecu.Checked ? "true" : "false",
+                        ["RecuFormatA5"] = chkRecuA5.Checked ? "true" : "false",
                         ["DossierExportPDF"] = txtPdfDir.Text.Trim(),
                         ["PiedDePageRecu"] = txtFooter.Text.Trim()
                     };
@@ -493,6 +494,7 @@ namespace MobileStore.UI.Forms
                 txtSeuil.Text = await _parametreService.GetAsync("SeuilAlerteBas", txtSeuil.Text);
                 txtDormant.Text = await _parametreService.GetAsync("JoursStockDormant", txtDormant.Text);
                 chkAutoRecu.Checked = await _parametreService.GetBoolAsync("ImpressionAutoRecu");
+                chkRecuA5.Checked = await _parametreService.GetBoolAsync("RecuFormatA5", true);
                 txtPdfDir.Text = p.DossierExportPDF;
             }
             return ChargerParametresAsync;
@@ -583,8 +585,8 @@ namespace MobileStore.UI.Forms
             // ── Stats rapides (3 cartes) ─────────────────────────────
             var lblTotalU  = CreateUserStatCard("👥", "TOTAL UTILISATEURS",  "…", panel, 180, 100, false);
             var lblActifsU = CreateUserStatCard("✅", "COMPTES ACTIFS",       "…", panel, 180, 100, false);
-            // The fixed "4" matches the four role names offered in the filter list below.
-            var lblRolesU  = CreateUserStatCard("🔑", "RÔLES DISPONIBLES",    "4", panel, 180, 100, false);
+            // The count matches the role names offered in the filter list below.
+            var lblRolesU  = CreateUserStatCard("🔑", "RÔLES DISPONIBLES",    GetUtilisateurRoleNames().Length.ToString(), panel, 180, 100, false);
 
             // Les panels ont Dock=Top, marge 20px de chaque côté, 3 cartes de 280px
             lblTotalU.Height = lblActifsU.Height = lblRolesU.Height = 100;
@@ -596,9 +598,11 @@ namespace MobileStore.UI.Forms
             panel.Controls.Remove(uHeader);
             panel.Controls.Add(uHeader);
 
-            // The local loader below captures this variable. It must be assigned, which happens
-            // further down when the grid is built, before any event can call the loader.
+            // The local loader below captures these variables. They must be assigned, which happens
+            // further down when the filter and the grid are built, before any event can call the
+            // loader.
             DataGridView dgvUtilisateurs = null!;
+            ComboBox cmbFilterRole = null!;
 
             // ── Charger les données ──────────────────────────────────
             async Task chargerUtilisateursAsync()
@@ -622,6 +626,10 @@ namespace MobileStore.UI.Forms
                         var nomComplet = (utilisateur.Nom + " " + utilisateur.Prenom).Trim();
                         var role       = GetUtilisateurRoleLabel(utilisateur);
                         var statut     = utilisateur.EstActif ? "Actif" : "Inactif";
+                        // Index 0 ("Tous les rôles") lists every account; any other entry keeps
+                        // only that role.
+                        if (cmbFilterRole.SelectedIndex > 0 && role != cmbFilterRole.SelectedItem?.ToString())
+                            continue;
 
                         // The value order must match the column order declared below: Id, Login,
                         // NomComplet, Role, Email, Telephone, Statut, DerniereConnexion. The
@@ -661,7 +669,7 @@ namespace MobileStore.UI.Forms
             }
 
             // ── Recherche + filtres ──────────────────────────────────
-            var cmbFilterRole = new ComboBox
+            cmbFilterRole = new ComboBox
             {
                 Size          = new Size(170, 34),
                 DropDownStyle = ComboBoxStyle.DropDownList,
@@ -671,9 +679,9 @@ namespace MobileStore.UI.Forms
                 ForeColor     = TextPrimary,
                 Cursor        = Cursors.Hand
             };
-            // Index 0 is the "all roles" entry. The other four entries are the same role labels
-            // used for colouring the rows.
-            cmbFilterRole.Items.AddRange(new object[] { "Tous les rôles","Admin","Vendeur","Magasinier","Comptable" });
+            // Index 0 is the "all roles" entry. The others are the role names the grid shows.
+            cmbFilterRole.Items.Add("Tous les rôles");
+            cmbFilterRole.Items.AddRange(GetUtilisateurRoleNames());
             cmbFilterRole.SelectedIndex = 0;
             // Reassigns Region on each paint so the combo box keeps rounded corners with radius 8
             // at any size.
