@@ -243,7 +243,8 @@ namespace MobileStore.Business.Services
 
         private async Task<string> GenererNumeroFactureAsync()
         {
-            var count = await _uow.Ventes.CountAsync();
+            // Deleted sales keep their number, so they are counted too.
+            var count = (await _uow.Ventes.FindAsync(v => true)).Count();
             return $"FAC-{DateTime.Now:yyyyMM}-{(count + 1):D5}";
         }
 

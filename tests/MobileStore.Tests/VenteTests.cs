@@ -66,11 +66,15 @@ public class VenteTests
     public async Task UneVenteSupprimeeSortDesVentesDuJour()
     {
         using var b = new BaseDeTest();
-        var (vente, _) = await VenteValideeAsync(b, 354_000);
+        var (vente, article) = await VenteValideeAsync(b, 354_000);
         var service = new VenteService(b.Uow, new ArticleService(b.Uow));
 
         await service.SupprimerAsync(vente.Id, vente.VendeurId);
 
         Assert.Empty(await new VenteService(new Data.UnitOfWork.UnitOfWork(b.NouveauContexte()), new ArticleService(b.Uow)).GetVentesDuJourAsync());
+        // La vente suivante ne reprend pas le numéro de facture de la vente supprimée.
+        var suivante = await service.CreerVenteAsync(new Vente(),
+            new List<LigneVente> { new() { ArticleId = article.Id, Quantite = 1, PrixUnitaire = 100_000 } }, vente.VendeurId, true, 18);
+        Assert.NotEqual(vente.NumeroFacture, suivante.NumeroFacture);
     }
 }
