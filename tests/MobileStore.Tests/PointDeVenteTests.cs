@@ -208,12 +208,15 @@ public class PointDeVenteTests
         });
     }
 
-    [Fact]
-    public async Task LeBoutonSupprimerDeLaListeDesVentesSupprimeLaVenteEtRemetLeStock()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // vente annulée avant : son stock déjà remis ne l'est pas une seconde fois
+    public async Task LeBoutonSupprimerDeLaListeDesVentesSupprimeLaVenteEtRemetLeStock(bool annulee)
     {
         using var b = new BaseDeTest();
         var article = await ArticleAsync(b);
-        await VenteAsync(b, article, 118_000, ModePaiement.Especes);
+        var vente = await VenteAsync(b, article, 118_000, ModePaiement.Especes);
+        if (annulee) await new VenteService(b.Uow, new ArticleService(b.Uow)).AnnulerVenteAsync(vente.Id, vente.VendeurId);
 
         await new EcranDeTest().Executer(b, async () =>
         {

@@ -531,8 +531,12 @@ public partial class FormMain : Form
                 // deletion throws, the pending quantities are dropped and nothing is committed.
                 try
                 {
-                    // Restaurer le stock pour chaque ligne
-                    var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id);
+                    // Restaurer le stock pour chaque ligne, sauf si l'annulation l'a déjà remis ou
+                    // si la vente, restée brouillon, ne l'a jamais sorti
+                    var statut = (await _uow.Ventes.GetByIdAsync(v.Id))?.Statut;
+                    var lignes = statut is StatutVente.Annulee or StatutVente.BROUILLON
+                        ? Enumerable.Empty<LigneVente>()
+                        : await _uow.LignesVente.FindAsync(l => l.VenteId == v.Id);
                     foreach (var l in lignes)
                     {
                         var arts = await _uow.Articles.FindAsync(a => !a.EstSupprime && a.Id == l.ArticleId);
