@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using Microsoft.EntityFrameworkCore;
 using MobileStore.Business.Services;
 using MobileStore.UI.Forms.Clients;
 using Xunit;
@@ -27,6 +28,23 @@ public class ClientsTests
             var ligne = EcranDeTest.Controles(EcranDeTest.Champ<Panel>(f, "panelContent")).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Single();
             Assert.Equal(new object[] { "Diallo", "Awa", "770001122" }, new[] { ligne.Cells[1].Value, ligne.Cells[2].Value, ligne.Cells[3].Value });
         });
+    }
+
+    [Fact]
+    public async Task UneListeQuiNeSeChargePasLeDitAuLieuDeParaitreVide()
+    {
+        using var b = new BaseDeTest();
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            // La table hors d'atteinte, comme une base injoignable.
+            b.Db.Database.ExecuteSqlRaw("ALTER TABLE \"Clients\" RENAME TO \"Clients_hors_ligne\"");
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadClients");
+        });
+
+        Assert.StartsWith("Erreur chargement clients : ", Assert.Single(ecran.Messages));
     }
 
     [Fact]

@@ -85,6 +85,31 @@ public class FournisseursDepensesTests
     }
 
     [Fact]
+    public async Task UnDoubleClicSurAjouterNEnregistreQuUneDepense()
+    {
+        using var b = new BaseDeTest();
+        var ecran = new EcranDeTest();
+        await ecran.Executer(b, async () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadDepenses");
+            var nouvelle = await Ouvrir(() => EcranDeTest.Cliquer(Bouton(f, "+ Nouvelle depense")), d => d.Text == "Nouvelle depense");
+            Champs(nouvelle)[0].Text = "Taxi";
+            Champs(nouvelle)[1].Text = "2000";
+            var ajouter = EcranDeTest.Controles(nouvelle).OfType<Button>().Single(c => c.Text == "Ajouter la depense");
+            ajouter.PerformClick();
+            ajouter.PerformClick();
+            await EcranDeTest.Attendre(() => Grille(f) is { Rows.Count: > 0 });
+            await Task.Delay(1000);
+            // L'étiquette d'erreur de la fiche, sous les champs.
+            Assert.Equal("", EcranDeTest.Controles(nouvelle).OfType<Label>().Last().Text);
+        });
+        Assert.Equal(new[] { "Depense enregistree avec succes." }, ecran.Messages);
+        using var db = b.NouveauContexte();
+        Assert.Single(db.Depenses);
+    }
+
+    [Fact]
     public async Task LeRapportDeLaPeriodeToutCouvreUneDepenseDUnMoisPrecedent()
     {
         using var b = new BaseDeTest();

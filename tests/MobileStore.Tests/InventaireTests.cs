@@ -125,6 +125,89 @@ public class InventaireTests
     }
 
     [Fact]
+    public async Task DeuxChangementsDeStatutRapprochesNeDoublentPasLaListe()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            await InventaireValideAvecManqueAsync(EcranDeTest.Service<InventaireService>());
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadInventaire");
+            var statut = EcranDeTest.Controles(f).OfType<ComboBox>().Single(c => c.Items.Contains("Validé"));
+            statut.SelectedItem = "En cours";
+            statut.SelectedItem = "Validé";
+            await Task.Delay(2000);
+            Assert.Single(EcranDeTest.Controles(f).OfType<DataGridView>().Single().Rows);
+        });
+        Assert.Empty(ecran.Messages);
+    }
+
+    [Fact]
+    public async Task LesFlechesDansLHistoriqueNOuvrentPasDeResume()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            var service = EcranDeTest.Service<InventaireService>();
+            await InventaireValideAvecManqueAsync(service);
+            await InventaireValideAvecManqueAsync(service);
+            using var f = EcranDeTest.FenetrePrincipale();
+            f.Show();
+            // Le tableau de bord, chargé à l'ouverture, d'abord.
+            await EcranDeTest.Attendre(() => EcranDeTest.Controles(f).Any(c => c.Text == "Ventes aujourd'hui"));
+            await EcranDeTest.Appeler(f, "LoadInventaire");
+            var grille = EcranDeTest.Controles(f).OfType<DataGridView>().Single();
+            grille.Focus();
+            typeof(DataGridView).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(grille, new object[] { new KeyEventArgs(Keys.Down) });
+            await Task.Delay(500);
+            Assert.Equal(1, grille.CurrentRow!.Index);
+        });
+        Assert.Empty(ecran.Messages);
+    }
+
+    [Fact]
+    public async Task LeBoutonFiltrerDeLHistoriqueTientDansSaCarte()
+    {
+        using var b = new BaseDeTest();
+        await new EcranDeTest().Executer(b, async () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            f.Size = new System.Drawing.Size(1280, 800);
+            await EcranDeTest.Appeler(f, "LoadInventaire");
+            var filtrer = EcranDeTest.Controles(f).OfType<Button>().Single(c => c.Text == "Filtrer");
+            Assert.True(filtrer.Right <= filtrer.Parent!.Width, $"{filtrer.Right} > {filtrer.Parent.Width}");
+        });
+    }
+
+    [Fact]
+    public async Task ActualiserPendantLeChargementDuDetailNeDoublePasSesLignes()
+    {
+        using var b = new BaseDeTest();
+        await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var inventaire = await InventaireValideAvecManqueAsync(new InventaireService(b.Uow));
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            using var details = new FormInventaireDetails(EcranDeTest.Service<IUnitOfWork>(), inventaire.Id);
+            details.Show();
+            var actualiser = EcranDeTest.Controles(details).OfType<Button>().Single(c => c.Text == "Actualiser");
+            actualiser.PerformClick();
+            actualiser.PerformClick();
+            await Task.Delay(2000);
+            Assert.Single(EcranDeTest.Controles(details).OfType<DataGridView>().Single().Rows);
+        });
+        Assert.Empty(ecran.Messages);
+    }
+
+    [Fact]
     public async Task LeDetailExporteUnPdfAvecLArticleEtSonEcart()
     {
         using var b = new BaseDeTest();

@@ -63,6 +63,41 @@ public class RapportsAdministrationTests
     }
 
     [Fact]
+    public async Task UnBoutonDePeriodeDesRapportsMetSesDatesSansReconstruireLEcran()
+    {
+        using var b = new BaseDeTest();
+        await new EcranDeTest().Executer(b, () =>
+        {
+            using var f = EcranDeTest.FenetrePrincipale();
+            Invoquer(f, "LoadRapports");
+            EcranDeTest.Cliquer(Bouton<Button>(f, "Hier"));
+            Assert.Equal(DateTime.Today.AddDays(-1), EcranDeTest.Champ<DateTimePicker>(f, "dtDu").Value.Date);
+            Assert.Contains(EcranDeTest.Controles(f).OfType<Label>(), l => l.Text == "Periode : Hier");
+            return Task.CompletedTask;
+        });
+    }
+
+    [Fact]
+    public async Task UneReparationFactureeNeCompteQueDansLeBilanDuMoisDeSonDepot()
+    {
+        using var b = new BaseDeTest();
+        var client = new Client { Nom = "Traoré" };
+        b.Db.Clients.Add(client);
+        await b.Db.SaveChangesAsync();
+        // Fiche ouverte la veille au soir, appareil déposé le 1er du mois.
+        var mois = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        b.Db.Reparations.Add(new Reparation { NumeroDossier = "REP-1", ClientId = client.Id, DateCreation = mois.AddMinutes(-5), DateDepot = mois,
+            CoutMainOeuvre = 20000m, StatutFacturation = StatutFacturation.Facturee });
+        await b.Db.SaveChangesAsync();
+
+        var precedent = TextePdf(await Carte(b, "GenererBilanFinancier", mois.AddMonths(-1), mois));
+        var courant = TextePdf(await Carte(b, "GenererBilanFinancier", mois, mois.AddMonths(1)));
+
+        Assert.Matches($@"Total reparations facturees\s+{0m:N0}\s", precedent);
+        Assert.Matches($@"Total reparations facturees\s+{20000m:N0}", courant);
+    }
+
+    [Fact]
     public async Task LaCarteValorisationStockMontreLaValeurDuStockActuel()
     {
         using var b = new BaseDeTest();

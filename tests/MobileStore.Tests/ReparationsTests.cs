@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using Microsoft.EntityFrameworkCore;
 using MobileStore.Business.Services;
 using MobileStore.Core.Entities;
 using MobileStore.Core.Enums;
@@ -87,6 +88,22 @@ public class ReparationsEcranTests
         Assert.Contains($"Dossier {numero} cree !", ecran.Messages);
         using var relu = b.NouveauContexte();
         Assert.Equal(StatutIMEI.EnReparation, relu.ArticleIMEIs.Single(i => i.Id == imei.Id).Statut);
+    }
+
+    [Fact]
+    public async Task UneListeDesDossiersQuiNeSeChargePasLeDit()
+    {
+        using var b = new BaseDeTest();
+        var ecran = new EcranDeTest();
+
+        await ecran.Executer(b, async () =>
+        {
+            b.Db.Database.ExecuteSqlRaw("ALTER TABLE \"Reparations\" RENAME TO \"Reparations_hors_ligne\"");
+            using var f = EcranDeTest.FenetrePrincipale();
+            await EcranDeTest.Appeler(f, "LoadReparations");
+        });
+
+        Assert.StartsWith("Erreur chargement reparations : ", Assert.Single(ecran.Messages));
     }
 
     [Fact]

@@ -96,11 +96,7 @@ public sealed class StockTests : IDisposable
     public Task LAjustementRapideEgalFixeLeStock() => Ecrans(() =>
     {
         var articleId = NouvelArticle(10);
-        var ecran = Ecran("LoadMouvements");
-        var recherche = Controles<TextBox>(ecran).Single(t => t.Parent?.Controls.OfType<Label>().Any(l => l.Text == "RECHERCHER UN ARTICLE") == true);
-        Appeler(recherche, "OnKeyDown", new KeyEventArgs(Keys.Enter));
-        var stock = Controles<DataGridView>(ecran).Single(g => g.Columns.Contains("NvQte"));
-        AttendreQue(() => stock.Rows.Count == 1);
+        var stock = GrilleAjustementRapide();
 
         stock.Rows[0].Cells["NvQte"].Value = "=3";
         Appeler(stock, "OnCellClick", new DataGridViewCellEventArgs(stock.Columns["BtnSet"].Index, 0));
@@ -108,6 +104,43 @@ public sealed class StockTests : IDisposable
 
         DernierMouvementEst(articleId, TypeMouvement.CorrectionInventaire, 7, 10, 3);
         Assert.Equal("Fixation du stock à 3", DernierMouvement(articleId).Motif);
+    });
+
+    [Fact]
+    public Task LeBoutonPlusUnDeLAjustementRapideAjouteUneUnite() => Ecrans(() =>
+    {
+        var articleId = NouvelArticle(10);
+        var stock = GrilleAjustementRapide();
+
+        Appeler(stock, "OnCellClick", new DataGridViewCellEventArgs(stock.Columns["BtnPlus"].Index, 0));
+        AttendreQue(() => Equals(stock.Rows[0].Cells["StockAct"].Value, 11));
+
+        DernierMouvementEst(articleId, TypeMouvement.EntreeInventaire, 1, 10, 11);
+    });
+
+    [Fact]
+    public Task LAjustementRapideEgalFixeLeStockMemeApresUneVenteQueLaGrilleNeMontrePas() => Ecrans(() =>
+    {
+        var articleId = NouvelArticle(10);
+        var stock = GrilleAjustementRapide();
+        // Deux vendus ailleurs dans le programme : la grille montre toujours 10.
+        Attendre(_sp.GetRequiredService<ArticleService>().UpdateStockAsync(articleId, 2, TypeMouvement.Vente, 1, "Vente", null));
+
+        stock.Rows[0].Cells["NvQte"].Value = "=3";
+        Appeler(stock, "OnCellClick", new DataGridViewCellEventArgs(stock.Columns["BtnSet"].Index, 0));
+        AttendreQue(() => !Equals(stock.Rows[0].Cells["StockAct"].Value, 10));
+
+        DernierMouvementEst(articleId, TypeMouvement.CorrectionInventaire, 5, 8, 3);
+    });
+
+    [Fact]
+    public Task LEcranMouvementsReconstruitLibereLAncien() => Ecrans(() =>
+    {
+        var principal = NouvelEcranPrincipal();
+        Attendre(Appeler(principal, "LoadMouvements"));
+        var ancienne = Controles<DataGridView>(Champ<Panel>(principal, "panelContent")).First();
+        Attendre(Appeler(principal, "LoadMouvements"));
+        Assert.True(ancienne.IsDisposed);
     });
 
     [Fact]
@@ -145,6 +178,24 @@ public sealed class StockTests : IDisposable
         var historique = Controles<DataGridView>(ecran).Single(g => g.Columns.Contains("Ecart"));
         AttendreQue(() => historique.Rows.Count == 1);
         Assert.Equal("+2", historique.Rows[0].Cells["Ecart"].Value);
+    });
+
+    [Fact]
+    public Task LeFiltreParTypeNeGardeQueLesMouvementsDeCeType() => Ecrans(() =>
+    {
+        var articleId = NouvelArticle(0);
+        var articles = _sp.GetRequiredService<ArticleService>();
+        Attendre(articles.UpdateStockAsync(articleId, 5, TypeMouvement.Entree, 1, "Arrivage", null));
+        Attendre(articles.UpdateStockAsync(articleId, 2, TypeMouvement.Sortie, 1, "Casse", null));
+        var ecran = Ecran("LoadMouvements");
+        var historique = Controles<DataGridView>(ecran).Single(g => g.Columns.Contains("Ecart"));
+        AttendreQue(() => historique.Rows.Count == 2);
+
+        var type = Controles<ComboBox>(ecran).Single(c => c.Items.Contains("Tous les types"));
+        type.SelectedItem = type.Items.Cast<object>().Single(i => i.ToString() == "Sortie");
+        Appeler(Controles<Button>(ecran).Single(b => b.Text == "Filtrer"), "OnClick", EventArgs.Empty);
+        AttendreQue(() => historique.Rows.Count == 1);
+        Assert.Equal("-2", historique.Rows[0].Cells["Ecart"].Value);
     });
 
     [Fact]
@@ -194,6 +245,17 @@ public sealed class StockTests : IDisposable
         var resultat = Appeler(principal, chargement);
         if (resultat is Task t) Attendre(t);
         return Champ<Panel>(principal, "panelContent");
+    }
+
+    /// <summary>L'onglet d'ajustement rapide de l'écran Mouvements, ses articles cherchés (Entrée).</summary>
+    private DataGridView GrilleAjustementRapide()
+    {
+        var ecran = Ecran("LoadMouvements");
+        var recherche = Controles<TextBox>(ecran).Single(t => t.Parent?.Controls.OfType<Label>().Any(l => l.Text == "RECHERCHER UN ARTICLE") == true);
+        Appeler(recherche, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        var stock = Controles<DataGridView>(ecran).Single(g => g.Columns.Contains("NvQte"));
+        AttendreQue(() => stock.Rows.Count == 1);
+        return stock;
     }
 
     /// <summary>Choisit le premier article trouvé, saisit la quantité et un motif, valide.</summary>

@@ -19,10 +19,11 @@ namespace MobileStore.UI.Forms
                     var f = new FormClient(_clientService, null);
                     f.ShowDialog(this);
                     // LoadClients only adds controls, so the panel is cleared first; otherwise a
-                    // second toolbar and grid would stack on the old ones.
-                    if (f.Saved) { panelContent.Controls.Clear(); await LoadClients(); }
+                    // second toolbar and grid would stack on the old ones. The old ones are
+                    // disposed, or their handles would stay behind on every reload.
+                    if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadClients(); }
                 }),
-                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { panelContent.Controls.Clear(); await LoadClients(); })
+                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadClients(); })
             );
             panelContent.Controls.Add(toolbar);
 
@@ -51,7 +52,7 @@ namespace MobileStore.UI.Forms
                     dgv.Rows.Add(c.Id, c.Nom, c.Prenom ?? "", c.Telephone ?? "",
                         c.TypeClient.ToString(), c.PointsFidelite, $"{c.Solde:N0}");
             }
-            catch {}
+            catch (Exception ex) { UIHelper.ShowError(this, "Erreur chargement clients : " + ex.Message); }
 
             dgv.CellDoubleClick += async (s, e) => {
                 // A negative row index means the header was double-clicked, which has no client
@@ -62,7 +63,7 @@ namespace MobileStore.UI.Forms
                 var id = Convert.ToInt32(dgv.Rows[e.RowIndex].Cells["Id"].Value);
                 var f  = new FormClient(_clientService, id);
                 f.ShowDialog(this);
-                if (f.Saved) { panelContent.Controls.Clear(); await LoadClients(); }
+                if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadClients(); }
             };
             panelContent.Controls.Add(dgv);
         }
@@ -74,9 +75,9 @@ namespace MobileStore.UI.Forms
                 ("+ Nouveau dossier", SidebarActive, async () => {
                     var f = new FormReparation(_reparationService, _clientService, null);
                     f.ShowDialog(this);
-                    if (f.Saved) { panelContent.Controls.Clear(); await LoadReparations(); }
+                    if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadReparations(); }
                 }),
-                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { panelContent.Controls.Clear(); await LoadReparations(); })
+                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadReparations(); })
             );
             panelContent.Controls.Add(toolbar);
 
@@ -105,7 +106,7 @@ namespace MobileStore.UI.Forms
                         r.NumeroIMEI ?? "", r.DescriptionPanne, r.Statut.ToString(),
                         $"{r.CoutTotal:N0}", r.DateDepot.ToString("dd/MM/yyyy"));
             }
-            catch {}
+            catch (Exception ex) { UIHelper.ShowError(this, "Erreur chargement reparations : " + ex.Message); }
 
             // A listed file opens for its status and parts.
             dgv.CellDoubleClick += async (s, e) =>
@@ -113,7 +114,7 @@ namespace MobileStore.UI.Forms
                 if (e.RowIndex < 0) return;
                 var f = new FormReparation(_reparationService, _clientService, Convert.ToInt32(dgv.Rows[e.RowIndex].Cells["Id"].Value));
                 f.ShowDialog(this);
-                if (f.Saved) { panelContent.Controls.Clear(); await LoadReparations(); }
+                if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadReparations(); }
             };
             panelContent.Controls.Add(dgv);
         }

@@ -155,8 +155,8 @@ public partial class FormMain : Form
                 printIdx++;
                 // The index has already moved past the row just drawn, so the next PrintPage call
                 // resumes at the following row. The title and headers are redrawn at the top of
-                // each page.
-                if (top > e.MarginBounds.Bottom - 25) { e.HasMorePages = true; return; }
+                // each page. After the last row there is no page to ask for.
+                if (top > e.MarginBounds.Bottom - 25 && printIdx < source.Count) { e.HasMorePages = true; return; }
             }
             e.HasMorePages = false;
         };
@@ -392,10 +392,10 @@ public partial class FormMain : Form
         // When someone is logged in, only their own sales are kept. With no logged-in user, every
         // sale in the period is kept.
         var ventes = (await _uow.Ventes.FindAsync(v => v.DateVente >= debut && v.DateVente < fin && !v.EstSupprime)).Where(v => _authService.UtilisateurConnecte == null || v.VendeurId == _authService.UtilisateurConnecte!.Id).ToList();
-        // A repair is included if either its drop-off date or its creation date falls in [debut,
-        // fin). Unset (default) dates never match, and a repair matching on both dates is still
-        // listed once.
-        var reparations = (await _uow.Reparations.FindAsync(r => ((r.DateDepot != default && r.DateDepot >= debut && r.DateDepot < fin) || (r.DateCreation != default && r.DateCreation >= debut && r.DateCreation < fin)) && !r.EstSupprime)).Where(r => _authService.UtilisateurConnecte == null || r.TechnicienId == _authService.UtilisateurConnecte!.Id).ToList();
+        // A repair is included when its drop-off date falls in [debut, fin), or its creation date
+        // when the drop-off date is unset (default). It counts in one period only, even when the
+        // two dates fall in different months.
+        var reparations = (await _uow.Reparations.FindAsync(r => (r.DateDepot != default ? r.DateDepot : r.DateCreation) >= debut && (r.DateDepot != default ? r.DateDepot : r.DateCreation) < fin && !r.EstSupprime)).Where(r => _authService.UtilisateurConnecte == null || r.TechnicienId == _authService.UtilisateurConnecte!.Id).ToList();
         var depenses = (await _uow.Depenses.FindAsync(d => d.DateDepense >= debut && d.DateDepense < fin && !d.EstSupprime)).ToList();
 
         // Cancelled sales are left out of the revenue total. The sale count further down still

@@ -16,6 +16,10 @@ public partial class FormMain : Form
 {
 	private sealed partial class bw
 	{
+		public bool chargementEnCours;
+
+		public bool rechargerEnSuite;
+
 		internal void AddFilterLabel(string t, int x)
 		{
 			filtrePanel.Controls.Add(new Label
@@ -163,6 +167,10 @@ public partial class FormMain : Form
 
 		internal async Task LoadMouvementsAsync()
 		{
+			// A load asked for while another one runs is made once that one ends, so two loads
+			// never add their rows to the grid together nor share the database context.
+			if (chargementEnCours) { rechargerEnSuite = true; return; }
+			chargementEnCours = true;
 			DateTime? debut;
 			DateTime? fin;
 			MouvementTypeComboItem mouvementTypeComboItem;
@@ -285,6 +293,8 @@ public partial class FormMain : Form
 			{
 				UIHelper.ShowError(zc, "Erreur chargement mouvements : " + ex.Message);
 			}
+			chargementEnCours = false;
+			if (rechargerEnSuite) { rechargerEnSuite = false; await LoadMouvementsAsync(); }
 		}
 
 		internal async Task LoadStockRapideAsync(string search = null)
@@ -322,7 +332,7 @@ public partial class FormMain : Form
 			}
 		}
 
-		internal async Task ApplyQuickAdjustmentAsync(int rowIndex, int quantite, string motif = null)
+		internal async Task ApplyQuickAdjustmentAsync(int rowIndex, int quantite, string motif = null, bool fixer = false)
 		{
 			StockRowHighlight highlight = new StockRowHighlight();
 			highlight.owner = this;
@@ -338,18 +348,6 @@ public partial class FormMain : Form
 			{
 				return;
 			}
-			// This check uses the stock shown in the grid. StockAvant and the saved new stock come
-			// from the article reloaded below.
-			if (quantite < 0 && stockActuel + quantite < 0)
-			{
-				UIHelper.ShowError(zc, $"Stock insuffisant pour \"{articleNom}\".\n" + $"Stock actuel : {stockActuel}, demandé : {quantite}");
-				return;
-			}
-			// The sign of the change picks the type: a positive change is EntreeInventaire and a
-			// negative one is CorrectionInventaire. Quantite is stored as an absolute value, so
-			// the direction survives only as StockApres minus StockAvant. For example, -3 on a
-			// stock of 10 saves Quantite 3, Avant 10, Apres 7.
-			MobileStore.Core.Enums.TypeMouvement type = ((quantite > 0) ? MobileStore.Core.Enums.TypeMouvement.EntreeInventaire : MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire);
 			string text;
 			if (!string.IsNullOrWhiteSpace(motif))
 			{
@@ -372,8 +370,27 @@ public partial class FormMain : Form
 					return;
 				}
 				// The new stock is the database value plus the signed change, not the grid figure
-				// plus the change.
+				// plus the change. A target ("=n", fixer) was turned into a change against the grid
+				// stock, which may be older than the database value: the change is taken again
+				// against the database value, so the stock still ends at n.
 				int stockAvant = article.StockActuel;
+				if (fixer) quantite = stockActuel + quantite - stockAvant;
+				if (quantite == 0)
+				{
+					UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+					return;
+				}
+				// The check also uses the database value, never the stock shown in the grid.
+				if (quantite < 0 && stockAvant + quantite < 0)
+				{
+					UIHelper.ShowError(zc, $"Stock insuffisant pour \"{articleNom}\".\n" + $"Stock actuel : {stockAvant}, demandé : {quantite}");
+					return;
+				}
+				// The sign of the change picks the type: a positive change is EntreeInventaire and a
+				// negative one is CorrectionInventaire. Quantite is stored as an absolute value, so
+				// the direction survives only as StockApres minus StockAvant. For example, -3 on a
+				// stock of 10 saves Quantite 3, Avant 10, Apres 7.
+				MobileStore.Core.Enums.TypeMouvement type = ((quantite > 0) ? MobileStore.Core.Enums.TypeMouvement.EntreeInventaire : MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire);
 				int quantite2 = Math.Abs(quantite);
 				MouvementStock item = new MouvementStock
 				{
@@ -399,9 +416,10 @@ public partial class FormMain : Form
 				dgvStock.Rows[highlight.rowIndex].Cells["StockAct"].Value = article.StockActuel;
 				dgvStock.Rows[highlight.rowIndex].Cells["NvQte"].Value = "";
 				dgvStock.Rows[highlight.rowIndex].Cells["Motif"].Value = "";
-				// The original colour must be captured before the tint on the next line, or the
-				// restore would bring back the tint.
-				highlight.origColor = dgvStock.Rows[highlight.rowIndex].DefaultCellStyle.BackColor;
+				// The restore brings back the row's own colour, which is none: the rows of this grid
+				// take theirs from the grid. Reading the row here would take the tint of an
+				// adjustment made less than 800 ms before for the original colour.
+				highlight.origColor = Color.Empty;
 				dgvStock.Rows[highlight.rowIndex].DefaultCellStyle.BackColor = ((quantite > 0) ? Color.FromArgb(220, 252, 231) : Color.FromArgb(254, 226, 226));
 				// The restore runs off the UI thread after a delay. The highlight object keeps the
 				// row index and colour it needs.
@@ -604,7 +622,7 @@ public partial class FormMain : Form
 				// delta.
 				text2 = $"Fixation du stock à {Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value) + num}";
 			}
-			await ApplyQuickAdjustmentAsync(e.RowIndex, num, text2);
+			await ApplyQuickAdjustmentAsync(e.RowIndex, num, text2, flag);
 		}
 
 		internal void DgvHisto_CellDoubleClick(object s, DataGridViewCellEventArgs e)
@@ -654,7 +672,9 @@ public partial class FormMain : Form
 
 		internal void RestoreColor()
 		{
-			owner.dgvStock.Rows[rowIndex].DefaultCellStyle.BackColor = origColor;
+			// The grid may have been reloaded with fewer rows during the delay.
+			if (rowIndex < owner.dgvStock.Rows.Count)
+				owner.dgvStock.Rows[rowIndex].DefaultCellStyle.BackColor = origColor;
 		}
 	}
 
@@ -699,6 +719,10 @@ public partial class FormMain : Form
 		public Button btnPrintPdf;
 
 		public int userId;
+
+		public bool chargementEnCours;
+
+		public bool rechargerEnSuite;
 
 		internal void Hero_Paint(object s, PaintEventArgs e)
 		{

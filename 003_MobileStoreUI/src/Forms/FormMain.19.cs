@@ -74,6 +74,11 @@ namespace MobileStore.UI.Forms
             }
             internal async Task ChargerInventairesAsync()
             {
+                // A load asked for while another one runs is made once that one ends, with the
+                // filters as they are then: two loads at once would both add their rows to the grid
+                // and share the database context.
+                if (chargementEnCours) { rechargerEnSuite = true; return; }
+                chargementEnCours = true;
                 try
                 {
                     // The grid is cleared before the await, so a failed load leaves an empty grid
@@ -144,6 +149,8 @@ namespace MobileStore.UI.Forms
                 {
                     UIHelper.ShowError(abm, "Erreur chargement inventaires : " + ex.Message);
                 }
+                chargementEnCours = false;
+                if (rechargerEnSuite) { rechargerEnSuite = false; await ChargerInventairesAsync(); }
             }
             internal int? GetInventaireSelectionneId()
             {
@@ -155,14 +162,15 @@ namespace MobileStore.UI.Forms
             }
             /// <summary>
             /// ShowDialog blocks until the count form closes. The content panel is then rebuilt so
-            /// a newly created count shows up in the list.
+            /// a newly created count shows up in the list; the old controls are disposed.
             /// </summary>
             internal async void NouvelInventaire_Click(object s, EventArgs e)
             {
-                MobileStore.UI.Forms.Inventaire.FormInventaire i =
+                using MobileStore.UI.Forms.Inventaire.FormInventaire i =
                     new MobileStore.UI.Forms.Inventaire.FormInventaire(
                         abm._inventaireService, abm._uow, userId);
                 i.ShowDialog((IWin32Window)abm);
+                foreach (Control c in abm.panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
                 abm.panelContent.Controls.Clear();
                 await abm.LoadInventaire();
             }
@@ -368,6 +376,8 @@ namespace MobileStore.UI.Forms
 
                 dtDu.Value = debut;
                 dtAu.Value = fin;
+                // The pickers' handlers just took the highlight off, as for a manual edit.
+                if (btn != null) { btn.BackColor = form.SidebarActive; btn.ForeColor = Color.White; btnPeriodeActive = btn; }
                 lblPeriodeActive.Text = "Periode : " + FormMain.FormatPeriodeLabel(tag, debut, fin);
             }
             /// <summary>

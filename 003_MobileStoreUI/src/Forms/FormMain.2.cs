@@ -16,7 +16,9 @@ public partial class FormMain
         var devise = string.IsNullOrWhiteSpace(deviseBoutique.Devise) ? "FCFA" : deviseBoutique.Devise;
         panelContent.SuspendLayout();
         // Clearing is needed because "Actualiser" calls LoadDepenses again to rebuild the whole
-        // screen; without it a second toolbar, filter and grid would stack on the first.
+        // screen; without it a second toolbar, filter and grid would stack on the first. The
+        // removed controls are disposed, so their handles and fonts do not pile up.
+        foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
         panelContent.Controls.Clear();
         panelContent.AutoScroll = true;
         int uid = _authService.UtilisateurConnecte?.Id ?? 1;

@@ -96,7 +96,7 @@ public partial class FormMain : Form
         {
             // Existing values load off the UI thread, so the controls are set only inside
             // BeginInvoke. Until that load finishes the fields keep their defaults, and a failed
-            // or missing lookup leaves them as they are.
+            // or missing lookup leaves them as they are; a failed one says so under the fields.
             dlg.Load += (_, _) => _ = Task.Run(async () =>
             {
                 try
@@ -121,7 +121,7 @@ public partial class FormMain : Form
                             { cmbMode.SelectedIndex = i; break; }
                     });
                 }
-                catch { }
+                catch (Exception ex) { dlg.BeginInvoke(() => { lblErr.Text = "Erreur chargement : " + ex.Message; }); }
             });
         }
 
@@ -141,6 +141,9 @@ public partial class FormMain : Form
             var catSel = (cmbCat.SelectedItem as DepenseCategorieComboItem)?.Value ?? CategorieDepense.Autre;
             var modeSel = (cmbMode.SelectedItem as DepenseModePaiementComboItem)?.Value ?? ModePaiementDepense.Especes;
 
+            // The button stays off while the save runs, so a second click cannot start another
+            // save of the same expense.
+            btnSave.Enabled = false;
             try
             {
                 if (isEdit)
@@ -180,6 +183,7 @@ public partial class FormMain : Form
                 await onSaved();
             }
             catch (Exception ex) { lblErr.Text = ex.Message; }
+            finally { btnSave.Enabled = true; }
         };
 
         // The dialog is modal. This call returns once it closes, whether through save, cancel or

@@ -19,8 +19,9 @@ public partial class FormMain : Form
         var userId = _authService.UtilisateurConnecte?.Id ?? 1;
         var mv = new bw { zc = this, userId = userId };
         // Layout is suspended while every section is rebuilt from scratch, and resumed once they
-        // are all added.
+        // are all added. The previous screen's controls are disposed, not only removed.
         panelContent.SuspendLayout();
+        foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
         panelContent.Controls.Clear();
         panelContent.AutoScroll = true;
 

@@ -85,7 +85,7 @@ namespace MobileStore.UI.Forms
                         row.Cells["BtnDel"].Style.Font = new System.Drawing.Font("Segoe UI", 8f, FontStyle.Bold);
                     }
                 }
-                catch { }
+                catch (Exception ex) { UIHelper.ShowError(this, "Erreur chargement articles : " + ex.Message); }
             };
 
             await refresh(null);

@@ -192,7 +192,7 @@ public partial class FormMain : Form
 
     private string? ShowInputDialog(string title, string label, string defaultValue = "")
     {
-        var dlg = new Form { Text = title, Size = new Size(400, 160), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = Color.White };
+        using var dlg = new Form { Text = title, Size = new Size(400, 160), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = Color.White };
         dlg.Controls.Add(new Label { Text = label, Font = new Font("Segoe UI", 10), Location = new Point(16, 14), AutoSize = true });
         var txt = new TextBox { Text = defaultValue, Font = new Font("Segoe UI", 11), Location = new Point(16, 38), Size = new Size(350, 30), BackColor = Color.FromArgb(248, 250, 252), BorderStyle = BorderStyle.FixedSingle };
         dlg.Controls.Add(txt);
@@ -251,7 +251,7 @@ public partial class FormMain : Form
                 dgv.Rows.Add(f.Id, f.RaisonSociale, f.Telephone ?? "", f.Email ?? "",
                     f.Ville ?? "", f.DelaiLivraisonJours, $"{f.Solde:N0}");
         }
-        catch { }
+        catch (Exception ex) { UIHelper.ShowError(this, "Erreur chargement fournisseurs : " + ex.Message); }
 
         // La ligne ci-dessous ouvre le détail/modification
         dgv.CellDoubleClick += async (s, e) =>

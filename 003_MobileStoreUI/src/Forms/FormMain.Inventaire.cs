@@ -18,8 +18,10 @@ public partial class FormMain : Form
         int userId = _authService.UtilisateurConnecte?.Id ?? 1;
 
         // Layout is suspended while the whole screen is rebuilt, and resumed before the first data
-        // load. Clearing the controls drops the previous screen, including any filter choices.
+        // load. Clearing the controls drops the previous screen, including any filter choices, and
+        // its controls are disposed.
         panelContent.SuspendLayout();
+        foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
         panelContent.Controls.Clear();
         panelContent.AutoScroll = true;
 
@@ -140,12 +142,13 @@ public partial class FormMain : Form
         var txtRecherche = new TextBox
         {
             Location = new Point(720, 34),
-            Size = new Size(240, 28),
+            Size = new Size(140, 28),
             Font = new Font("Segoe UI", 9),
             PlaceholderText = "N° inventaire, opérateur, validateur..."
         };
 
-        var btnFiltrer = UIHelper.MakeButton("Filtrer", 972, 32, 100, SidebarActive);
+        // The button ends at 972, inside a card that is never narrower than 980 px.
+        var btnFiltrer = UIHelper.MakeButton("Filtrer", 872, 32, 100, SidebarActive);
 
         filterCard.Controls.Add(MakeLabel("Période", 16));
         filterCard.Controls.Add(MakeLabel("Du", 150));
@@ -282,13 +285,13 @@ public partial class FormMain : Form
             }
         };
 
-        // This fires on every change of current row, so each such change opens the summary message
-        // box.
+        // This fires on every change of current row; only a row picked with the mouse opens the
+        // summary message box, so moving through the rows with the arrow keys stays free.
         dgv.SelectionChanged += async (s, e) =>
         {
             // Only a row the user picks in the grid: under Mono, clearing the grid or taking it off the
             // screen also reselects the old row, while the list is being reloaded.
-            if (!dgv.Focused)
+            if (!dgv.Focused || Control.MouseButtons == MouseButtons.None)
                 return;
             if (dgv.CurrentRow?.Tag is InventaireHistoriqueItem item)
                 await AfficherDetailInventaireAsync(item);
@@ -353,7 +356,7 @@ public partial class FormMain : Form
                 return;
             }
 
-            var frm = new FormInventaireDetails(_uow, inventaireId);
+            using var frm = new FormInventaireDetails(_uow, inventaireId);
             frm.ShowDialog(this);
         }
         catch (Exception ex)

@@ -283,6 +283,8 @@ public class FormInventaireDetails : Form
 
     private async Task ChargerAsync()
     {
+        // Actualiser stays off while a load runs: two loads at once would both fill _cache.
+        btnActualiser.Enabled = false;
         try
         {
             // Categories are rebuilt on every refresh, so the category filter returns to "all"
@@ -361,6 +363,7 @@ public class FormInventaireDetails : Form
         {
             UIHelper.ShowError(this, "Erreur chargement inventaire : " + ex.Message);
         }
+        finally { btnActualiser.Enabled = true; }
     }
 
     private async Task ChargerCategoriesAsync()
@@ -613,8 +616,9 @@ public class FormInventaireDetails : Form
                 currentIndex++;
 
                 // The page-break test runs after a row has been drawn and counted. Every page
-                // therefore carries at least one row, and the loop always advances.
-                if (y > e.MarginBounds.Bottom - 30)
+                // therefore carries at least one row, and the loop always advances. After the last
+                // row there is no page to ask for.
+                if (y > e.MarginBounds.Bottom - 30 && currentIndex < rows.Count)
                 {
                     e.HasMorePages = true;
                     return;

@@ -185,7 +185,7 @@ namespace MobileStore.UI.Forms.Reparations
                 if (cmbClient.Items.Count > 0) cmbClient.SelectedIndex = 0;
                 if (_reparationId != null) await ChargerDossierAsync();
             }
-            catch { }
+            catch (Exception ex) { UIHelper.ShowError(this, "Erreur chargement : " + ex.Message); }
         }
 
         private async Task ChargerDossierAsync()

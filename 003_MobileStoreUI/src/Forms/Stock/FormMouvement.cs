@@ -215,7 +215,7 @@ namespace MobileStore.UI.Forms.Stock
                     dgvArticles.Rows.Add(a.Id, a.Reference, a.Designation,
                         a.StockActuel, $"{a.PrixAchatHT:N0}");
             }
-            catch { }
+            catch (Exception ex) { UIHelper.ShowError(this, "Erreur recherche articles : " + ex.Message); }
         }
 
         /// <summary>
