@@ -21,9 +21,9 @@ namespace MobileStore.UI.Forms
                     // LoadClients only adds controls, so the panel is cleared first; otherwise a
                     // second toolbar and grid would stack on the old ones. The old ones are
                     // disposed, or their handles would stay behind on every reload.
-                    if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadClients(); }
+                    if (f.Saved) { ClearContent(); await LoadClients(); }
                 }),
-                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadClients(); })
+                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { ClearContent(); await LoadClients(); })
             );
             panelContent.Controls.Add(toolbar);
 
@@ -63,7 +63,7 @@ namespace MobileStore.UI.Forms
                 var id = Convert.ToInt32(dgv.Rows[e.RowIndex].Cells["Id"].Value);
                 var f  = new FormClient(_clientService, id);
                 f.ShowDialog(this);
-                if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadClients(); }
+                if (f.Saved) { ClearContent(); await LoadClients(); }
             };
             panelContent.Controls.Add(dgv);
         }
@@ -75,9 +75,9 @@ namespace MobileStore.UI.Forms
                 ("+ Nouveau dossier", SidebarActive, async () => {
                     var f = new FormReparation(_reparationService, _clientService, null);
                     f.ShowDialog(this);
-                    if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadReparations(); }
+                    if (f.Saved) { ClearContent(); await LoadReparations(); }
                 }),
-                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadReparations(); })
+                ("Actualiser", Color.FromArgb(100, 116, 139), async () => { ClearContent(); await LoadReparations(); })
             );
             panelContent.Controls.Add(toolbar);
 
@@ -114,7 +114,7 @@ namespace MobileStore.UI.Forms
                 if (e.RowIndex < 0) return;
                 var f = new FormReparation(_reparationService, _clientService, Convert.ToInt32(dgv.Rows[e.RowIndex].Cells["Id"].Value));
                 f.ShowDialog(this);
-                if (f.Saved) { foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose(); panelContent.Controls.Clear(); await LoadReparations(); }
+                if (f.Saved) { ClearContent(); await LoadReparations(); }
             };
             panelContent.Controls.Add(dgv);
         }

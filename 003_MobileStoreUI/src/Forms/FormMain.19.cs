@@ -170,8 +170,7 @@ namespace MobileStore.UI.Forms
                     new MobileStore.UI.Forms.Inventaire.FormInventaire(
                         abm._inventaireService, abm._uow, userId);
                 i.ShowDialog((IWin32Window)abm);
-                foreach (Control c in abm.panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
-                abm.panelContent.Controls.Clear();
+                abm.ClearContent();
                 await abm.LoadInventaire();
             }
             internal async void Recherche_Click(object s, EventArgs e)

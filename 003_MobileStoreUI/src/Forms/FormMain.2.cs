@@ -18,9 +18,7 @@ public partial class FormMain
         // Clearing is needed because "Actualiser" calls LoadDepenses again to rebuild the whole
         // screen; without it a second toolbar, filter and grid would stack on the first. The
         // removed controls are disposed, so their handles and fonts do not pile up.
-        foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
-        panelContent.Controls.Clear();
-        panelContent.AutoScroll = true;
+        ClearContent();
         int uid = _authService.UtilisateurConnecte?.Id ?? 1;
 
         // ── Toolbar ──

@@ -16,8 +16,7 @@ namespace MobileStore.UI.Forms
             // Layout is suspended while the screen is rebuilt and resumed at the end, so the
             // controls are not laid out one by one.
             panelContent.SuspendLayout();
-            panelContent.Controls.Clear();
-            panelContent.AutoScroll = true;
+            ClearContent();
 
             // Stocker les références pour les événements
             ComboBox? cmbPeriode = null;

@@ -21,9 +21,7 @@ public partial class FormMain : Form
         // Layout is suspended while every section is rebuilt from scratch, and resumed once they
         // are all added. The previous screen's controls are disposed, not only removed.
         panelContent.SuspendLayout();
-        foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
-        panelContent.Controls.Clear();
-        panelContent.AutoScroll = true;
+        ClearContent();
 
         // Largeur "zen" : garde-fous et contenu lisible sur écran large
         var zen = Math.Max(980, panelContent.ClientSize.Width - 56);

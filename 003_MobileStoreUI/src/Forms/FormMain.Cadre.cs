@@ -211,8 +211,10 @@ public partial class FormMain : Form
         else ShowEcranLicence(module);
     }
 
+    /// <summary>Vide le contenu ; les contrôles retirés sont libérés (handles, polices).</summary>
     private void ClearContent()
     {
+        foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
         panelContent.Controls.Clear();
         panelContent.AutoScroll = true;
     }

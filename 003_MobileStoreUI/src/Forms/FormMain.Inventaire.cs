@@ -21,9 +21,7 @@ public partial class FormMain : Form
         // load. Clearing the controls drops the previous screen, including any filter choices, and
         // its controls are disposed.
         panelContent.SuspendLayout();
-        foreach (Control c in panelContent.Controls.Cast<Control>().ToList()) c.Dispose();
-        panelContent.Controls.Clear();
-        panelContent.AutoScroll = true;
+        ClearContent();
 
         const int targetWidth = 980;
         // The content is never narrower than 980 px and otherwise leaves a 56 px margin. For
