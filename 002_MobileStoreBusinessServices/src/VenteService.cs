@@ -85,6 +85,9 @@ namespace MobileStore.Business.Services
         {
             var vente = await _uow.Ventes.GetByIdAsync(venteId)
                 ?? throw new InvalidOperationException("Vente introuvable.");
+            // Only a draft is validated: its stock has not been taken out yet.
+            if (vente.Statut != StatutVente.BROUILLON)
+                throw new InvalidOperationException("Vente déjà validée ou annulée.");
 
             var lignes = await _uow.LignesVente.FindAsync(l => l.VenteId == venteId);
 
@@ -155,12 +158,16 @@ namespace MobileStore.Business.Services
             };
 
             // Payments add up. With TTC 3186, paying 2000 gives PARTIEL, and a further 1186 gives
-            // PAYE. Overpaying also gives PAYE.
+            // PAYE. Overpaying also gives PAYE. A draft or cancelled sale keeps its status, which
+            // tells AnnulerVenteAsync whether its stock was taken out.
             vente.MontantPaye += montant;
-            if (vente.MontantPaye >= vente.MontantTTC)
-                vente.Statut = StatutVente.PAYE;
-            else if (vente.MontantPaye > 0)
-                vente.Statut = StatutVente.PARTIEL;
+            if (vente.Statut != StatutVente.BROUILLON && vente.Statut != StatutVente.Annulee)
+            {
+                if (vente.MontantPaye >= vente.MontantTTC)
+                    vente.Statut = StatutVente.PAYE;
+                else if (vente.MontantPaye > 0)
+                    vente.Statut = StatutVente.PARTIEL;
+            }
 
             if (vente.ClientId.HasValue && mode == ModePaiement.Credit)
             {

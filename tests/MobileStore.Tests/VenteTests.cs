@@ -63,6 +63,37 @@ public class VenteTests
     }
 
     [Fact]
+    public async Task AnnulerUneVentePayeeJamaisValideeNeRemetPasDeStock()
+    {
+        using var b = new BaseDeTest();
+        var vendeur = await JeuDeTest.VendeurAsync(b);
+        var article = await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var service = new VenteService(b.Uow, new ArticleService(b.Uow));
+        var vente = await service.CreerVenteAsync(new Vente(),
+            new List<LigneVente> { new() { ArticleId = article.Id, Quantite = 3, PrixUnitaire = 100_000 } }, vendeur.Id, true, 18);
+
+        await service.EnregistrerPaiementAsync(vente.Id, 354_000, ModePaiement.Especes, vendeur.Id);
+        await service.AnnulerVenteAsync(vente.Id, vendeur.Id);
+
+        using var db = b.NouveauContexte();
+        Assert.Equal(10, (await db.Articles.SingleAsync(a => a.Id == article.Id)).StockActuel);
+    }
+
+    [Fact]
+    public async Task UneVentePayeeNeSeValidePasUneSecondeFois()
+    {
+        using var b = new BaseDeTest();
+        var (vente, article) = await VenteValideeAsync(b, 354_000);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new VenteService(b.Uow, new ArticleService(b.Uow)).ValiderVenteAsync(vente.Id, vente.VendeurId));
+
+        using var db = b.NouveauContexte();
+        Assert.Equal(7, (await db.Articles.SingleAsync(a => a.Id == article.Id)).StockActuel);
+        Assert.Equal(StatutVente.PAYE, (await db.Ventes.SingleAsync(v => v.Id == vente.Id)).Statut);
+    }
+
+    [Fact]
     public async Task UneVenteSupprimeeSortDesVentesDuJour()
     {
         using var b = new BaseDeTest();
