@@ -63,14 +63,14 @@ public class InventaireService
 
         foreach (var article in articlesList)
         {
-            // StockTheorique is a snapshot of the stock at start. StockPhysique starts at 0, so a
-            // line never counted is validated as zero stock.
+            // StockTheorique is a snapshot of the stock at start. StockPhysique starts at the same
+            // value, so a line never counted is validated with no gap.
             var ligne = new LigneInventaire
             {
                 InventaireId    = inventaire.Id,
                 ArticleId       = article.Id,
                 StockTheorique  = article.StockActuel,
-                StockPhysique   = 0,
+                StockPhysique   = article.StockActuel,
                 ValeurEcart     = 0
             };
 

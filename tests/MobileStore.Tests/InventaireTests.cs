@@ -36,6 +36,23 @@ public class InventaireTests
     }
 
     [Fact]
+    public async Task UnArticleNonCompteGardeSonStockALaValidation()
+    {
+        using var b = new BaseDeTest();
+        var galaxy = await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 10);
+        var coque = await JeuDeTest.ArticleAsync(b, "Coque A15", 5_000, 5);
+        var service = new InventaireService(b.Uow);
+
+        var inventaire = await service.DemarrerInventaireAsync(1);
+        await service.SaisirComptageAsync((await service.ObtenirLignesAsync(inventaire.Id)).Single(l => l.ArticleId == galaxy.Id).Id, 8);
+        await service.ValiderInventaireAsync(inventaire.Id, 1);
+
+        using var db = b.NouveauContexte();
+        Assert.Equal(5, (await db.Articles.SingleAsync(a => a.Id == coque.Id)).StockActuel);
+        Assert.Equal(galaxy.Id, (await db.MouvementsStock.SingleAsync()).ArticleId);
+    }
+
+    [Fact]
     public async Task LInventaireAutomatiqueEstEcritLaOuSonServiceLeCherche()
     {
         using var b = new BaseDeTest();
