@@ -129,18 +129,23 @@ namespace MobileStore.Business.Services
                 WITH REPLACE, 
                      STATS = 10";
 
-            using (var cmd2 = Commande(restoreSql, conn))
+            try
             {
-                cmd2.Parameters.Add(Parametre("@fichier", fichierBak));
-                // Restore may take a long time; the final ALTER keeps the default timeout.
-                cmd2.CommandTimeout = 300;
-                await cmd2.ExecuteNonQueryAsync();
+                using (var cmd2 = Commande(restoreSql, conn))
+                {
+                    cmd2.Parameters.Add(Parametre("@fichier", fichierBak));
+                    // Restore may take a long time; the final ALTER keeps the default timeout.
+                    cmd2.CommandTimeout = 300;
+                    await cmd2.ExecuteNonQueryAsync();
+                }
             }
-
-            // 4. Remettre en MULTI_USER
-            var setMultiSql = $"ALTER DATABASE [{dbNameSql}] SET MULTI_USER;";
-            using var cmd3 = Commande(setMultiSql, conn);
-            await cmd3.ExecuteNonQueryAsync();
+            finally
+            {
+                // 4. Remettre en MULTI_USER, même si la restauration échoue
+                var setMultiSql = $"ALTER DATABASE [{dbNameSql}] SET MULTI_USER;";
+                using var cmd3 = Commande(setMultiSql, conn);
+                await cmd3.ExecuteNonQueryAsync();
+            }
         }
 
         // ==================== LISTER ====================
