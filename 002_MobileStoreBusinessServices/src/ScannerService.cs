@@ -249,6 +249,15 @@ namespace MobileStore.Business.Services
                         responseBody = "";
                         contentType = "image/x-icon";
                     }
+                    else if (method == "POST" && path == "/scan" && request.Headers.TryGetValue("Origin", out var origine)
+                        && !string.Equals(origine, "https://" + (request.Headers.TryGetValue("Host", out var hote) ? hote : ""), StringComparison.OrdinalIgnoreCase))
+                    {
+                        // Une page d'un autre site poste avec sa propre Origin : refusée. La page du
+                        // téléphone est servie par ce poste, son Origin est l'adresse qu'elle appelle.
+                        statusLine = "HTTP/1.1 403 Forbidden\r\n";
+                        responseBody = "403 - Origine refusee";
+                        contentType = "text/plain; charset=utf-8";
+                    }
                     else if (method == "POST" && path == "/scan")
                     {
                         var code = (request.Body ?? "").Trim().Trim('"');
@@ -361,6 +370,10 @@ namespace MobileStore.Business.Services
 
             if (headers.TryGetValue("Content-Length", out var lengthValue))
                 int.TryParse(lengthValue, out contentLength);
+
+            // Le corps a la même limite que l'en-tête.
+            if (contentLength > 1024 * 1024)
+                throw new InvalidOperationException("Requete HTTP trop volumineuse.");
 
             var bodyBytes = Encoding.UTF8.GetBytes(body);
             var remaining = contentLength - bodyBytes.Length;
