@@ -62,8 +62,8 @@ namespace MobileStore.Business.Services
                 // separator falls through to the barcode branch.
                 result.TypeDetection = "QR";
                 ParseQRData(rawCode, result);
-                // Runs after parsing. When no article matches, it sets Reference to null and
-                // CodeBarres to the raw text, replacing any REF or EAN read from the QR.
+                // Runs after parsing, on the EAN or REF read from the QR. When no article matches,
+                // they are kept, and CodeBarres falls back to the raw text.
                 await ChercherArticleExistant(result);
                 return result;
             }
@@ -80,11 +80,13 @@ namespace MobileStore.Business.Services
         // ── Chercher dans la base ─────────────────────────────────
         private async Task ChercherArticleExistant(ScanProduitResult result)
         {
-            // The search uses the full raw text. Preference is an exact barcode match, then an
-            // exact reference match, then the first search result of any kind.
-            var articles = await _articleService.SearchAsync(result.RawCode);
-            var article  = articles.FirstOrDefault(a => a.CodeBarres == result.RawCode)
-                           ?? articles.FirstOrDefault(a => a.Reference == result.RawCode)
+            // The search uses the barcode, else the reference, read from a QR code, else the raw
+            // text. Preference is an exact barcode match, then an exact reference match, then the
+            // first search result of any kind.
+            var code     = result.CodeBarres ?? result.Reference ?? result.RawCode;
+            var articles = await _articleService.SearchAsync(code);
+            var article  = articles.FirstOrDefault(a => a.CodeBarres == code)
+                           ?? articles.FirstOrDefault(a => a.Reference == code)
                            ?? articles.FirstOrDefault();
 
             if (article != null)
@@ -96,8 +98,8 @@ namespace MobileStore.Business.Services
             }
             else
             {
-                result.Reference    = null; // sera auto-généré
-                result.CodeBarres   = result.RawCode;
+                // Sans REF lue du QR, la référence reste vide : elle sera auto-générée
+                result.CodeBarres ??= result.RawCode;
             }
         }
 

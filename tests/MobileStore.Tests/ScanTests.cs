@@ -24,4 +24,19 @@ public class ScanTests
         Assert.Equal("BARCODE", luhnFaux.TypeDetection);
         Assert.Null(luhnFaux.Imei);
     }
+
+    [Fact]
+    public async Task UnQrCodeAvecReferenceEtCodeBarresTrouveSonArticle()
+    {
+        using var b = new BaseDeTest();
+        var galaxy = await JeuDeTest.ArticleAsync(b, "Galaxy A15", 100_000, 1);
+        galaxy.CodeBarres = "6001234567890";
+        await b.Uow.SaveChangesAsync();
+
+        var scan = await new ScanProduitService(b.Uow, new ArticleService(b.Uow))
+            .AnalyserEtVerifierAsync($"NOM:Galaxy A15;REF:{galaxy.Reference};EAN:6001234567890");
+
+        Assert.Equal(("QR", true), (scan.TypeDetection, scan.ExisteDeja));
+        Assert.Equal(galaxy.Id, scan.ArticleTrouve.Id);
+    }
 }
