@@ -423,8 +423,8 @@ public partial class RapportPdfService
                         HeaderCell(header.Cell(), "Stock");
                         HeaderCell(header.Cell(), "P. Achat");
                         HeaderCell(header.Cell(), "P. Vente");
-                        HeaderCell(header.Cell(), "Marge %");
                         HeaderCell(header.Cell(), "Valeur (T)");
+                        HeaderCell(header.Cell(), "Marge %");
                     });
 
                     foreach (var item in stocks)
@@ -439,9 +439,9 @@ public partial class RapportPdfService
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(alertStock ? "#DC2626" : MarginLight).AlignRight().Text($"{art.StockActuel}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{art.PrixAchatHT:N0}");
                         table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{art.PrixVenteHT:N0}");
-                        // TauxTVA is taken as a fraction, so 100 000 HT at 0.2 prints 120 000. A
-                        // rate of zero or below prints the HT price unchanged.
-                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{(art.TauxTVA > 0 ? art.PrixVenteHT * (decimal)(1 + art.TauxTVA) : art.PrixVenteHT):N0}");
+                        // TauxTVA is a percentage, so 100 000 HT at 18 prints 118 000. A rate of
+                        // zero or below prints the HT price unchanged.
+                        table.Cell().Padding(5).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{(art.TauxTVA > 0 ? art.PrixVenteHT * (1 + art.TauxTVA / 100m) : art.PrixVenteHT):N0}");
                         // Marge is printed as given, followed by a literal %, so it must already
                         // be a percentage: 25 prints "25.0%". The decimal separator follows the
                         // current culture.
@@ -1027,9 +1027,9 @@ public partial class RapportPdfService
                             // fallback have a null Article, so they never match here and print 0,
                             // unless a real article carries that exact name.
                             var lv = lignesVente.FirstOrDefault(x => x.PrixUnitaire > 0 && x.Article?.Designation == a.Nom);
-                            // TauxTVA is applied as a fraction, and a null Article counts as zero
-                            // tax. For example, 10 000 HT at 0.2 gives 12 000.
-                            decimal prix = lv != null ? (lv.PrixUnitaire * (1 + (decimal)(lv.Article?.TauxTVA ?? 0))) : 0;
+                            // TauxTVA is a percentage, and a null Article counts as zero tax. For
+                            // example, 10 000 HT at 20 gives 12 000.
+                            decimal prix = lv != null ? (lv.PrixUnitaire * (1 + (lv.Article?.TauxTVA ?? 0) / 100m)) : 0;
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).Text($"{a.Nom}").Bold();
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{a.Qte}");
                             table.Cell().Padding(4).BorderBottom(1).BorderColor(MarginLight).AlignRight().Text($"{prix:N0} {p.Devise}");

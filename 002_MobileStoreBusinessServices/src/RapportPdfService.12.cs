@@ -128,27 +128,6 @@ public partial class RapportPdfService
                         });
                     });
                     col.Item().PaddingVertical(6).LineHorizontal(1).LineColor(Indigo);
-                    col.Item().PaddingTop(6).Row(row =>
-                    {
-                        row.RelativeItem(1).Column(c =>
-                        {
-                            c.Item().Text(p.NomBoutique)
-                                .FontSize(16).Bold().FontColor(BleuPrimaire);
-                            c.Item().Text("ÉTAT DES CRÉANCES CLIENTS")
-                                .FontSize(11).Bold().FontColor(Indigo);
-                            c.Item().Text($"Édité le : {DateTime.Now:dd/MM/yyyy HH:mm}")
-                                .FontSize(8).FontColor(Gris);
-                        });
-                        row.RelativeItem(1).AlignRight().Column(c =>
-                        {
-                            c.Item().Text($"Clients débiteurs : {nbClients}")
-                                .FontColor(Gris);
-                            c.Item().Text($"Factures impayées : {nbFacturesTotal}")
-                                .FontColor(Gris);
-                            c.Item().Text($"Encours total : {totalCreances:N0} {devise}")
-                                .FontSize(12).Bold().FontColor(Rouge);
-                        });
-                    });
                 });
 
                 page.Content().PaddingTop(8).Column(col => ComposerContenuCreances(col, creancesParClient, devise));

@@ -422,7 +422,7 @@ namespace MobileStore.Business.Services
 
                                 content.Item().PaddingBottom(4).Row(r =>
                                 {
-                                    r.RelativeItem(3).Text("  dont TVA (20%)")
+                                    r.RelativeItem(3).Text($"  dont TVA ({p.TauxTVA * 100m:0.##}%)")
                                         .FontSize(8).FontColor(Gris);
                                     r.RelativeItem(2).AlignRight()
                                         .Text($"{caTVA:N0} {devise}")
@@ -616,8 +616,10 @@ namespace MobileStore.Business.Services
                                     rc.Item().PaddingTop(8).Row(r =>
                                     {
                                         r.RelativeItem(3).Text("Revenu total").FontSize(8).FontColor(Gris);
+                                        // The gross margin: less the expenses below, it gives the
+                                        // net result.
                                         r.RelativeItem(2).AlignRight()
-                                            .Text($"{caHT + totalChargesFixes + totalChargesVariables:N0} {devise}")
+                                            .Text($"{margeBrute:N0} {devise}")
                                             .FontSize(8).FontColor(Gris);
                                     });
 

@@ -233,11 +233,11 @@ public partial class RapportPdfService
                         });
                     }
 
-                    // ✅ "annulee" (sans apostrophe typographique)
+                    // Le message configuré de la boutique, sinon la mention de confidentialité.
                     var texteFooter = string.IsNullOrWhiteSpace(p.PiedDePageRecu)
                         ? $"Ce rapport est confidentiel et fonctionne exclusivement pour {p.NomBoutique}."
                         : $"Ce rapport est confidentiel. " +
-                          $"{rapport.NombreVentesAnnulees} vente(s) annulee(s) exclue(s) du CA.";
+                          $"{p.PiedDePageRecu}";
 
                     content.Item().PaddingTop(8)
                         .LineHorizontal(0.5f).LineColor("#D1D5DB");
@@ -257,9 +257,9 @@ public partial class RapportPdfService
         var devise = p.Devise;
         var afficherTva = p.TVAActive && p.TauxTVA > 0;
         var caTTC = r.ChiffreAffairesTTC;
-        // HT is derived from TTC with a fixed 1.18 divisor. p.TauxTVA only decides below which of
-        // the two figures is printed. Example: 118 000 TTC gives 100 000 HT.
-        var caHT = caTTC / 1.18m;
+        // HT is derived from TTC with the shop's rate, or equals TTC when VAT is off or zero.
+        // Example: 118 000 TTC at 18% gives 100 000 HT.
+        var caHT = caTTC / (1 + (afficherTva ? p.TauxTVA : 0m));
         // Gross margin is taken on the HT figure, so it is the same whether or not VAT is
         // displayed. Example: 100 000 HT minus 60 000 purchase cost gives 40 000.
         var margeBrute = caHT - r.CoutTotalAchat;

@@ -184,20 +184,19 @@ public partial class RapportPdfService
             .Where(x => x.Reste > 0.5m)
             .ToList();
 
-        // Sales with no client are grouped under key 0. Their name, phone and email stay empty
-        // unless an active client has Id 0.
+        // Sales with no client are grouped under key 0 and named "Client anonyme".
         var creancesParClient = ventesAvecReste
             .GroupBy(x => x.ClientId ?? 0)
             .Select(g =>
             {
-                // Inactive or missing clients are not in the dictionary, so the lookup fails and
-                // the fields fall back to empty strings.
+                // An inactive client is not in the dictionary: its details come from its sale.
                 clients.TryGetValue(g.Key, out var cl);
+                cl ??= g.First().Vente.Client;
                 var frs = g.ToList();
                 return new
                 {
                     ClientId = g.Key,
-                    Nom = cl?.Nom ?? "",
+                    Nom = cl?.Nom ?? "Client anonyme",
                     Tel = cl?.Telephone ?? "",
                     Email = cl?.Email ?? "",
                     TotalCreance = frs.Sum(x => x.Reste),
@@ -211,7 +210,8 @@ public partial class RapportPdfService
             .ToList();
 
         decimal totalCreances = creancesParClient.Sum(x => x.TotalCreance);
-        int nbClients = creancesParClient.Count;
+        // Only active clients count as debtors, so that the settled ones are the rest of them.
+        int nbClients = creancesParClient.Count(x => clients.ContainsKey(x.ClientId));
         int nbFacturesTotal = creancesParClient.Sum(x => x.NbFactures);
 
         // The file name and the "Situation au" header both use the local current date, not a

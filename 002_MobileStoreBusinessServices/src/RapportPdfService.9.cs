@@ -36,9 +36,9 @@ public partial class RapportPdfService
         // 000. Negative stock lowers the total.
         decimal valeurAchat = articles.Sum(a => a.PrixAchatHT * a.StockActuel);
         decimal valeurVente = articles.Sum(a => a.PrixVenteHT * a.StockActuel);
-        // Counts articles at or below their minimum but leaves out negative stock. A zero-stock
-        // article is counted here and also in stockZero.
-        int enRupture = articles.Count(a => a.StockActuel <= a.StockMinimum && a.StockActuel >= 0);
+        // Counts articles at or below their minimum, negative stock included, as the category
+        // rows do. A zero-stock article is counted here and also in stockZero.
+        int enRupture = articles.Count(a => a.StockActuel <= a.StockMinimum);
         int stockZero = articles.Count(a => a.StockActuel == 0);
 
         // Grouper par catégorie

@@ -305,7 +305,7 @@ public partial class RapportPdfService
                             .FontColor(Colors.White);
                         table.Header(header =>
                         {
-                            foreach (var col in new[] { "N° Ticket", "Heure", "Client", "Total TTC", "Mode" })
+                            foreach (var col in new[] { "N° Ticket", "Heure", "Client", "Total TTC", "Statut" })
                                 header.Cell().Background(BleuPrimaire).Padding(5).Text(col).Style(headerStyle);
                         });
 
