@@ -38,6 +38,8 @@ namespace MobileStore.Business.Services
             var delaiInitial = CalculerDelaiInitial();
             var intervalle = TimeSpan.FromHours(_intervalleHeures);
 
+            // Le minuteur d'un démarrage précédent, seulement mis en pause par Arreter, est libéré.
+            _timer?.Dispose();
             _timer = new System.Threading.Timer(
                 callback: async _ => await ExecuterSauvegardeAsync(),
                 state: null,

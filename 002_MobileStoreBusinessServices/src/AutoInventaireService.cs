@@ -34,7 +34,8 @@ namespace MobileStore.Business.Services
             var intervalle = TimeSpan.FromDays(1);
 
             // Ticks once a day after the first delay; each tick decides for itself whether to
-            // generate.
+            // generate. The timer of an earlier start, only paused by Arreter, is released.
+            _timer?.Dispose();
             _timer = new System.Threading.Timer(
                 callback: async _ => await VerifierEtGenererAsync(),
                 state: null,
@@ -81,8 +82,11 @@ namespace MobileStore.Business.Services
                 }
             }
 
-            // Attendre jusqu'au prochain 1er du mois à 6h
+            // Attendre jusqu'au prochain 1er du mois à 6h, ou jusqu'aux 30 jours du dernier s'ils
+            // viennent avant
             var prochain = CalculerProchainPremierDuMois();
+            if (DernierInventaire?.AddDays(30) < prochain)
+                prochain = DernierInventaire.Value.AddDays(30);
             var delai = prochain - DateTime.Now;
             return delai.TotalMinutes >= 1 ? delai : TimeSpan.FromMinutes(1);
         }
