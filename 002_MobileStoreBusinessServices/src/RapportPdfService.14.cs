@@ -237,7 +237,7 @@ public partial class RapportPdfService
                     var texteFooter = string.IsNullOrWhiteSpace(p.PiedDePageRecu)
                         ? $"Ce rapport est confidentiel et fonctionne exclusivement pour {p.NomBoutique}."
                         : $"Ce rapport est confidentiel. " +
-                          $"{p.PiedDePageRecu}";
+                          p.PiedDePageRecu;
 
                     content.Item().PaddingTop(8)
                         .LineHorizontal(0.5f).LineColor("#D1D5DB");
