@@ -615,9 +615,8 @@ namespace MobileStore.Business.Services
 
                                     rc.Item().PaddingTop(8).Row(r =>
                                     {
-                                        r.RelativeItem(3).Text("Revenu total").FontSize(8).FontColor(Gris);
-                                        // The gross margin: less the expenses below, it gives the
-                                        // net result.
+                                        r.RelativeItem(3).Text("Marge brute").FontSize(8).FontColor(Gris);
+                                        // Less the expenses below, it gives the net result.
                                         r.RelativeItem(2).AlignRight()
                                             .Text($"{margeBrute:N0} {devise}")
                                             .FontSize(8).FontColor(Gris);

@@ -112,7 +112,7 @@ public class RapportTests
             new List<Depense> { loyer }, new List<Client>(), new[] { CategorieDepense.Loyer }, 10_000, 0, 0, 0, "Jour",
             new ParametresBoutique(), new List<Paiement>(), new List<Vente> { vente }));
 
-        Assert.Matches($@"Revenu total\s+{30_000:N0} FCFA", texte);
+        Assert.Matches($@"Marge brute\s+{30_000:N0} FCFA\s+Depenses totales", texte);
         Assert.Matches($@"RESULTAT NET\s+{20_000:N0} FCFA", texte);
     }
 
