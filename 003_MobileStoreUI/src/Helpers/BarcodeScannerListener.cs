@@ -8,7 +8,7 @@ namespace MobileStore.UI.Helpers;
 /// </summary>
 public class BarcodeScannerListener : IDisposable
 {
-    private readonly System.Windows.Forms.Form _form;
+    private readonly Form _form;
     private readonly Stopwatch _stopwatch = new();
     private string _buffer = "";
 
@@ -18,7 +18,7 @@ public class BarcodeScannerListener : IDisposable
     /// <summary>Evenement declenche quand un code-barres est detecte.</summary>
     public event EventHandler<string>? BarcodeScanned;
 
-    public BarcodeScannerListener(System.Windows.Forms.Form form)
+    public BarcodeScannerListener(Form form)
     {
         _form = form;
     }
@@ -37,7 +37,7 @@ public class BarcodeScannerListener : IDisposable
         _form.KeyPress -= OnKeyPress;
     }
 
-    private void OnKeyPress(object? sender, System.Windows.Forms.KeyPressEventArgs e)
+    private void OnKeyPress(object? sender, KeyPressEventArgs e)
     {
         // detection de vitesse : si le caractere arrive trop tard, on reinitialise le buffer
         if (_stopwatch.IsRunning && _stopwatch.ElapsedMilliseconds > MaxDelaiEntreCaracteres_Ms)

@@ -1,4 +1,5 @@
 using MobileStore.Business.Services;
+using MobileStore.UI.Helpers;
 
 namespace MobileStore.UI.UserControls;
 
@@ -34,11 +35,11 @@ public class ScannerPanel : Panel
         BackColor = Color.White;
         Paint += (s, e) =>
         {
-            using var pen = new Pen(MobileStore.UI.Helpers.UIHelper.CardBorder);
+            using var pen = new Pen(UIHelper.CardBorder);
             // Width - 1 and Height - 1 keep the right and bottom edges inside the client area. The
             // 3 px blue strip is drawn afterwards and covers the top border line.
             e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
-            using var topBrush = new SolidBrush(MobileStore.UI.Helpers.UIHelper.Blue);
+            using var topBrush = new SolidBrush(UIHelper.Blue);
             e.Graphics.FillRectangle(topBrush, 0, 0, Width, 3);
         };
 
@@ -46,7 +47,7 @@ public class ScannerPanel : Panel
         {
             Text = "SCANNER CODE-BARRES",
             Font = new Font("Segoe UI", 9F, FontStyle.Bold),
-            ForeColor = MobileStore.UI.Helpers.UIHelper.TextDark,
+            ForeColor = UIHelper.TextDark,
             Location = new Point(12, 10),
             AutoSize = true
         });
@@ -55,7 +56,7 @@ public class ScannerPanel : Panel
         {
             Text = "Arrete",
             Font = new Font("Segoe UI", 9F),
-            ForeColor = MobileStore.UI.Helpers.UIHelper.Red,
+            ForeColor = UIHelper.Red,
             Location = new Point(12, 32),
             AutoSize = true
         };
@@ -65,7 +66,7 @@ public class ScannerPanel : Panel
         {
             Text = "",
             Font = new Font("Segoe UI", 8F),
-            ForeColor = MobileStore.UI.Helpers.UIHelper.Blue,
+            ForeColor = UIHelper.Blue,
             Location = new Point(12, 52),
             Size = new Size(296, 18),
             Cursor = Cursors.Hand
@@ -87,17 +88,17 @@ public class ScannerPanel : Panel
         {
             Text = "Dernier scan: -",
             Font = new Font("Segoe UI", 9F, FontStyle.Bold),
-            ForeColor = MobileStore.UI.Helpers.UIHelper.Green,
+            ForeColor = UIHelper.Green,
             Location = new Point(12, 75),
             Size = new Size(296, 20)
         };
         Controls.Add(lblLastCode);
 
-        btnStart = MobileStore.UI.Helpers.UIHelper.MakeButton("Demarrer", 12, 102, 140, MobileStore.UI.Helpers.UIHelper.Green);
+        btnStart = UIHelper.MakeButton("Demarrer", 12, 102, 140, UIHelper.Green);
         btnStart.Click += (s, e) => { StartScanner(); };
         Controls.Add(btnStart);
 
-        btnStop = MobileStore.UI.Helpers.UIHelper.MakeButton("Arreter", 160, 102, 140, MobileStore.UI.Helpers.UIHelper.Red);
+        btnStop = UIHelper.MakeButton("Arreter", 160, 102, 140, UIHelper.Red);
         btnStop.Click += (s, e) => { StopScanner(); };
         Controls.Add(btnStop);
 
@@ -119,13 +120,13 @@ public class ScannerPanel : Panel
             // URL label keeps whatever text it had.
             _scanner.Start();
             lblStatus.Text = "Actif - En ecoute...";
-            lblStatus.ForeColor = MobileStore.UI.Helpers.UIHelper.Green;
+            lblStatus.ForeColor = UIHelper.Green;
             lblUrl.Text = "URL: " + _scanner.ScanUrl;
         }
         catch (Exception ex)
         {
             lblStatus.Text = "Erreur: " + ex.Message;
-            lblStatus.ForeColor = MobileStore.UI.Helpers.UIHelper.Red;
+            lblStatus.ForeColor = UIHelper.Red;
         }
     }
 
@@ -133,7 +134,7 @@ public class ScannerPanel : Panel
     {
         _scanner.Stop();
         lblStatus.Text = "Arrete";
-        lblStatus.ForeColor = MobileStore.UI.Helpers.UIHelper.Red;
+        lblStatus.ForeColor = UIHelper.Red;
         lblUrl.Text = "";
     }
 

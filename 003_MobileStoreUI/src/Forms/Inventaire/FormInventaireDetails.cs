@@ -505,7 +505,7 @@ public class FormInventaireDetails : Form
                 "FCFA");
 
             if (MessageBox.Show(
-                "PDF généré avec succès :\n" + System.IO.Path.GetFileName(path) + "\n\nOuvrir le fichier ?",
+                "PDF généré avec succès :\n" + Path.GetFileName(path) + "\n\nOuvrir le fichier ?",
                 "Inventaire PDF",
                 MessageBoxButtons.YesNo,
                 MessageBoxIcon.Information) == DialogResult.Yes)
