@@ -154,8 +154,8 @@ public class FormPOS : Form
             ForeColor=GreenC, Dock=DockStyle.Fill,
             PlaceholderText="Scannez ou saisissez un code..."
         };
-        // Args.Item1 is the validated code text.
-        txtBarcode.CodeValidated += async (s, args) => { await AjouterParCodeBarres(args.Item1); };
+        // Args.Code is the validated code text.
+        txtBarcode.CodeValidated += async (s, args) => { await AjouterParCodeBarres(args.Code); };
         pScanContainer.Controls.Add(txtBarcode);
 
         // Indicateur de statut du scanner
@@ -284,7 +284,7 @@ public class FormPOS : Form
 
         // The grid's Tag carries the count label so RefreshPanier can update it.
         p.Controls.Add(dgvPanier);
-        ((DataGridView)dgvPanier).Tag = lblPanCount;
+        dgvPanier.Tag = lblPanCount;
     }
 
     private void BuildRightPanel(Panel p)
@@ -313,7 +313,7 @@ public class FormPOS : Form
         panelScannerPhone.Controls.Add(lblScanUrl);
         p.Controls.Add(panelScannerPhone);
         y+=62;
-        ((Panel)panelScannerPhone).Tag = (lblScanStatut, lblScanUrl);
+        panelScannerPhone.Tag = (lblScanStatut, lblScanUrl);
 
         p.Controls.Add(MakeSep(0,y,p)); y+=12;
 
@@ -405,8 +405,8 @@ public class FormPOS : Form
         btnClear.Click += (s,e) => { if(panier.Count>0&&UIHelper.Confirm("Vider le panier ?","Confirmation")) { panier.Clear(); RefreshPanier(); } };
         p.Controls.Add(btnClear);
 
-        ((Panel)p).Resize += (s,e) => {
-            int mw = ((Panel)p).ClientSize.Width - 40;
+        p.Resize += (s,e) => {
+            int mw = p.ClientSize.Width - 40;
             int halfMw = mw / 2 - 2;
             cmbClient.Width = mw;
             panelScannerPhone.Width=mw;
