@@ -99,13 +99,13 @@ public class FormPOS : Form
 
         var header = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = White };
         // A 1 px bottom border on the 52 px header.
-        header.Paint += (s,e) => { using var p = new Pen(Slate200); e.Graphics.DrawLine(p,0,51,header.Width,51); };
+        header.Paint += (s,e) => { using var pen = new Pen(Slate200); e.Graphics.DrawLine(pen,0,51,header.Width,51); };
         header.Controls.Add(new Label { Text="⚡  Point de Vente", Font=new Font("Segoe UI",15f,FontStyle.Bold), ForeColor=Slate900, AutoSize=true, Location=new Point(20,12) });
 
         // Badges TVA et Remise
         var badgeTVA = new Panel { Size=new Size(130,28), BackColor=_tvaActive ? Color.FromArgb(240,253,244) : Color.FromArgb(254,242,242),
             Anchor=AnchorStyles.Top|AnchorStyles.Right };
-        badgeTVA.Paint += (s,e) => { using var p=new Pen(_tvaActive?Color.FromArgb(187,247,208):Color.FromArgb(254,202,202)); e.Graphics.DrawRectangle(p,0,0,badgeTVA.Width-1,badgeTVA.Height-1); };
+        badgeTVA.Paint += (s,e) => { using var pen=new Pen(_tvaActive?Color.FromArgb(187,247,208):Color.FromArgb(254,202,202)); e.Graphics.DrawRectangle(pen,0,0,badgeTVA.Width-1,badgeTVA.Height-1); };
         badgeTVA.Controls.Add(new Label { Text = _tvaActive ? $"● TVA {GetTauxTVAPourcentage():0.##}%" : "○ TVA désactivée", Font=new Font("Segoe UI",8f,FontStyle.Bold),
             ForeColor=_tvaActive?GreenC:RedC, Dock=DockStyle.Fill, TextAlign=ContentAlignment.MiddleCenter });
         // Right-side header items are positioned by hand on each resize, measured from the right
@@ -160,7 +160,7 @@ public class FormPOS : Form
 
         // Indicateur de statut du scanner
         pScanStatus = new Panel { Dock=DockStyle.Left, Width=80, BackColor=Color.FromArgb(240,253,244) };
-        pScanStatus.Paint += (s,e) => { using var p=new Pen(Color.FromArgb(187,247,208)); e.Graphics.DrawLine(p,0,0,0,pScanStatus.Height); };
+        pScanStatus.Paint += (s,e) => { using var pen=new Pen(Color.FromArgb(187,247,208)); e.Graphics.DrawLine(pen,0,0,0,pScanStatus.Height); };
         lblScanStatus = new Label { Text="PRÊT", Font=new Font("Segoe UI",8f,FontStyle.Bold),
             ForeColor=GreenC, Dock=DockStyle.Fill, TextAlign=ContentAlignment.MiddleCenter };
         pScanStatus.Controls.Add(lblScanStatus);
@@ -306,7 +306,7 @@ public class FormPOS : Form
 
         // ─── Scanner téléphone ───
         panelScannerPhone = new Panel { Location=new Point(0,y), Size=new Size(300,52), BackColor=Slate50 };
-        panelScannerPhone.Paint += (s,e) => { using var p2=new Pen(Slate200); e.Graphics.DrawRectangle(p2,0,0,panelScannerPhone.Width-1,panelScannerPhone.Height-1); };
+        panelScannerPhone.Paint += (s,e) => { using var pen=new Pen(Slate200); e.Graphics.DrawRectangle(pen,0,0,panelScannerPhone.Width-1,panelScannerPhone.Height-1); };
         var lblScanStatut = new Label { Text="● Scanner téléphone : initialisation…", Font=new Font("Segoe UI",8f,FontStyle.Bold), ForeColor=Slate500, Location=new Point(10,8), AutoSize=true };
         var lblScanUrl    = new Label { Text="—", Font=new Font("Consolas",8f), ForeColor=Blue, Location=new Point(10,28), AutoSize=true, Cursor=Cursors.Hand };
         panelScannerPhone.Controls.Add(lblScanStatut);
@@ -358,7 +358,7 @@ public class FormPOS : Form
 
         // ─── Total ───
         var pTotalRow = new Panel { Location=new Point(0,y), Height=50, Width=300, BackColor=Color.FromArgb(239,246,255) };
-        pTotalRow.Paint += (s,e) => { using var bp=new Pen(Color.FromArgb(191,219,254)); e.Graphics.DrawRectangle(bp,0,0,pTotalRow.Width-1,pTotalRow.Height-1); using var bp2=new SolidBrush(Blue); e.Graphics.FillRectangle(bp2,0,0,4,pTotalRow.Height); };
+        pTotalRow.Paint += (s,e) => { using var pen=new Pen(Color.FromArgb(191,219,254)); e.Graphics.DrawRectangle(pen,0,0,pTotalRow.Width-1,pTotalRow.Height-1); using var brush=new SolidBrush(Blue); e.Graphics.FillRectangle(brush,0,0,4,pTotalRow.Height); };
         lblTotalTTC = new Label { Text=_tvaActive ? "TOTAL TTC" : "TOTAL HT", Font=new Font("Segoe UI",13f,FontStyle.Bold), ForeColor=Blue, AutoSize=true, Location=new Point(12,12) };
         lblTotal = new Label { Text="0 "+_devise, Font=new Font("Segoe UI",15f,FontStyle.Bold), ForeColor=Blue, AutoSize=true };
         pTotalRow.Controls.Add(lblTotalTTC);
@@ -413,12 +413,12 @@ public class FormPOS : Form
             numRemise.Maximum=_remiseMax;
             btnClear.Width=mw;
             pTotalRow.Width=mw;
-            int c=0, ry=y, n=0;
+            int x=0, ry=y, n=0;
             foreach(Control ct in p.Controls)
                 if(ct is Button b && b.Tag is ModePaiement) {
-                    b.Width=halfMw; b.Location=new Point(c,ry); c+=halfMw+4;
+                    b.Width=halfMw; b.Location=new Point(x,ry); x+=halfMw+4;
                     n++;
-                    if(n%2==0) { c=0; ry+=46; }
+                    if(n%2==0) { x=0; ry+=46; }
                 }
         };
     }
@@ -433,7 +433,7 @@ public class FormPOS : Form
             cmbClient!.Items.Clear();
             cmbClient.Items.Add(new ComboItem(0,"(Client anonyme)"));
             var clients = await _clientService.GetAllAsync();
-            foreach(var c in clients) cmbClient.Items.Add(new ComboItem(c.Id,(c.Nom+" "+c.Prenom).Trim()));
+            foreach(var client in clients) cmbClient.Items.Add(new ComboItem(client.Id,(client.Nom+" "+client.Prenom).Trim()));
             cmbClient.SelectedIndex=0;
         } catch {}
     }
@@ -446,8 +446,8 @@ public class FormPOS : Form
         try {
             dgvResultats!.Rows.Clear();
             var articles = await _articleService.GetAllAsync();
-            foreach(var a in articles)
-                dgvResultats.Rows.Add(a.Id,a.Reference,a.Designation,a.CodeBarres??"",$"{a.PrixVenteHT:N0}",a.StockActuel);
+            foreach(var article in articles)
+                dgvResultats.Rows.Add(article.Id,article.Reference,article.Designation,article.CodeBarres??"",$"{article.PrixVenteHT:N0}",article.StockActuel);
         } catch(Exception ex) { UIHelper.ShowError(this,"Erreur chargement des articles : "+ex.Message); }
     }
 
@@ -599,18 +599,18 @@ public class FormPOS : Form
             else
                 articles = await _articleService.SearchAsync(txtSearch.Text);
 
-            foreach(var a in articles)
+            foreach(var article in articles)
             {
-                int idx = dgvResultats.Rows.Add(a.Id,a.Reference,a.Designation,a.CodeBarres??"",$"{a.PrixVenteHT:N0}",a.StockActuel);
+                int idx = dgvResultats.Rows.Add(article.Id,article.Reference,article.Designation,article.CodeBarres??"",$"{article.PrixVenteHT:N0}",article.StockActuel);
                 var row = dgvResultats.Rows[idx];
                 // Out-of-stock rows are all red. Stock from 1 to 5 gets only an orange, bold stock
                 // cell.
-                if(a.StockActuel<=0)
+                if(article.StockActuel<=0)
                 {
                     row.DefaultCellStyle.ForeColor=RedC;
                     row.DefaultCellStyle.Font=new Font("Segoe UI",9f);
                 }
-                else if(a.StockActuel<=5)
+                else if(article.StockActuel<=5)
                 {
                     row.Cells["Stock"].Style.ForeColor=Orange;
                     row.Cells["Stock"].Style.Font=new Font("Segoe UI",9f,FontStyle.Bold);
@@ -623,18 +623,18 @@ public class FormPOS : Form
     private void DgvResultats_CellClick(object? sender, DataGridViewCellEventArgs e)
     {
         if(e.ColumnIndex!=dgvResultats!.Columns["Add"]!.Index || e.RowIndex<0) return;
-        var r = dgvResultats.Rows[e.RowIndex];
+        var row = dgvResultats.Rows[e.RowIndex];
         // The values come from the grid row as loaded, not from a fresh read. Stock is therefore
         // what was last listed.
-        int artId = Convert.ToInt32(r.Cells["Id"].Value);
-        string nom= r.Cells["Nom"].Value?.ToString()??"";
-        int stock = Convert.ToInt32(r.Cells["Stock"].Value);
+        int artId = Convert.ToInt32(row.Cells["Id"].Value);
+        string nom= row.Cells["Nom"].Value?.ToString()??"";
+        int stock = Convert.ToInt32(row.Cells["Stock"].Value);
         if(stock<=0) { UIHelper.ShowError(this,"Stock insuffisant !"); return; }
 
         decimal prix=0;
         // The price is parsed back from N0 text, so it is the whole-number displayed value. A
         // parse failure leaves 0.
-        decimal.TryParse(r.Cells["Prix"].Value?.ToString()?.Replace(" ","").Replace(",","")??"0",out prix);
+        decimal.TryParse(row.Cells["Prix"].Value?.ToString()?.Replace(" ","").Replace(",","")??"0",out prix);
         var existing = panier.FirstOrDefault(p=>p.ArticleId==artId);
         if(existing!=null)
         {
