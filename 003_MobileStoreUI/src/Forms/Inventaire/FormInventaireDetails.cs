@@ -372,8 +372,8 @@ public class FormInventaireDetails : Form
         cmbCategorie.Items.Add(new ComboItem(0, "Toutes les catégories"));
 
         var cats = await _uow.Categories.GetAllActiveAsync();
-        foreach (var c in cats.OrderBy(x => x.Nom))
-            cmbCategorie.Items.Add(new ComboItem(c.Id, c.Nom));
+        foreach (var categorie in cats.OrderBy(x => x.Nom))
+            cmbCategorie.Items.Add(new ComboItem(categorie.Id, categorie.Nom));
 
         if (cmbCategorie.Items.Count > 0 && cmbCategorie.SelectedIndex < 0)
             cmbCategorie.SelectedIndex = 0;
@@ -421,29 +421,29 @@ public class FormInventaireDetails : Form
     {
         dgv.Rows.Clear();
 
-        foreach (var l in lignes)
+        foreach (var ligne in lignes)
         {
             int idx = dgv.Rows.Add(
-                l.LigneId,
-                l.Reference,
-                l.Designation,
-                l.Categorie,
-                l.StockTheorique,
-                l.StockPhysique,
-                l.Ecart,
-                $"{l.ValeurEcart:N0}",
-                l.Statut);
+                ligne.LigneId,
+                ligne.Reference,
+                ligne.Designation,
+                ligne.Categorie,
+                ligne.StockTheorique,
+                ligne.StockPhysique,
+                ligne.Ecart,
+                $"{ligne.ValeurEcart:N0}",
+                ligne.Statut);
 
             var row = dgv.Rows[idx];
             // Conforme is green, Écart is red, and anything else (À compter) is orange.
-            row.Cells["Ecart"].Style.ForeColor = l.Statut == "Conforme" ? Green : l.Statut == "Écart" ? Red : Orange;
+            row.Cells["Ecart"].Style.ForeColor = ligne.Statut == "Conforme" ? Green : ligne.Statut == "Écart" ? Red : Orange;
             row.Cells["Ecart"].Style.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
-            row.Cells["Statut"].Style.ForeColor = l.Statut == "Conforme" ? Green : l.Statut == "Écart" ? Red : Orange;
+            row.Cells["Statut"].Style.ForeColor = ligne.Statut == "Conforme" ? Green : ligne.Statut == "Écart" ? Red : Orange;
             row.Cells["Statut"].Style.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
 
-            if (l.Statut == "Conforme")
+            if (ligne.Statut == "Conforme")
                 row.DefaultCellStyle.BackColor = Color.FromArgb(240, 253, 244);
-            else if (l.Statut == "Écart")
+            else if (ligne.Statut == "Écart")
                 row.DefaultCellStyle.BackColor = Color.FromArgb(254, 242, 242);
             else
                 row.DefaultCellStyle.BackColor = Color.FromArgb(255, 251, 235);

@@ -74,9 +74,9 @@ namespace MobileStore.UI.Forms.Reparations
             btnNewClient.Click += (s, e) =>
             {
                 // Le client enregistré rejoint la liste.
-                using var f = new Clients.FormClient(_clientService);
-                f.ShowDialog(this);
-                if (f.Saved) LoadComboData();
+                using var fiche = new Clients.FormClient(_clientService);
+                fiche.ShowDialog(this);
+                if (fiche.Saved) LoadComboData();
             };
             sec1.Controls.Add(btnNewClient);
             yPos += 40;
@@ -178,8 +178,8 @@ namespace MobileStore.UI.Forms.Reparations
             {
                 var clients = await _clientService.GetAllAsync();
                 cmbClient.Items.Clear();
-                foreach (var c in clients)
-                    cmbClient.Items.Add(new Articles.ComboItem(c.Id, $"{c.Nom} {c.Prenom} - {c.Telephone}"));
+                foreach (var client in clients)
+                    cmbClient.Items.Add(new Articles.ComboItem(client.Id, $"{client.Nom} {client.Prenom} - {client.Telephone}"));
                 // Preselecting the first client means the client check in SaveReparation fails
                 // only when the list came back empty or the load failed.
                 if (cmbClient.Items.Count > 0) cmbClient.SelectedIndex = 0;
@@ -208,8 +208,8 @@ namespace MobileStore.UI.Forms.Reparations
             txtObservations.Text = _reparation.Observations ?? "";
 
             var articles = await Program.ServiceProvider.GetRequiredService<ArticleService>().GetAllAsync();
-            foreach (var a in articles)
-                cmbArticle.Items.Add(new Articles.ComboItem(a.Id, $"{a.Designation} ({a.StockActuel})"));
+            foreach (var article in articles)
+                cmbArticle.Items.Add(new Articles.ComboItem(article.Id, $"{article.Designation} ({article.StockActuel})"));
             cmbStatut.SelectedItem = _reparation.Statut;
         }
 

@@ -47,9 +47,9 @@ namespace MobileStore.UI.Forms.Stock
             cmbArticle.DisplayMember = nameof(Article.Designation);
             cmbArticle.SelectedIndexChanged += (s, e) =>
             {
-                if (cmbArticle.SelectedItem is not Article a) return;
-                lblStockActuel.Text = $"Stock actuel : {a.StockActuel}";
-                numNouveauStock.Value = Math.Max(0, a.StockActuel);
+                if (cmbArticle.SelectedItem is not Article article) return;
+                lblStockActuel.Text = $"Stock actuel : {article.StockActuel}";
+                numNouveauStock.Value = Math.Max(0, article.StockActuel);
             };
             section.Controls.Add(cmbArticle);
             y += 40;

@@ -211,9 +211,9 @@ namespace MobileStore.UI.Forms.Stock
                 var articles = await _articleService.SearchAsync(txtSearchArticle.Text);
                 // N0 drops decimals and uses the current culture's group separator, e.g. 12500
                 // becomes "12 500" under a French culture.
-                foreach (var a in articles)
-                    dgvArticles.Rows.Add(a.Id, a.Reference, a.Designation,
-                        a.StockActuel, $"{a.PrixAchatHT:N0}");
+                foreach (var article in articles)
+                    dgvArticles.Rows.Add(article.Id, article.Reference, article.Designation,
+                        article.StockActuel, $"{article.PrixAchatHT:N0}");
             }
             catch (Exception ex) { UIHelper.ShowError(this, "Erreur recherche articles : " + ex.Message); }
         }
