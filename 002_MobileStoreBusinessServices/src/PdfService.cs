@@ -293,7 +293,7 @@ public class PdfService
             rows.Add(new[] { r.NumeroDossier, client?.Nom ?? "?", r.NumeroIMEI ?? "", r.Statut.ToString(), $"{r.CoutTotal:N0}", r.DateDepot.ToString("dd/MM/yyyy") });
         }
         // "En cours" counts every active file whose status is not Livre.
-        return await GenererRapportHtml("Reparations SAV", dossier, "rapport_reparations", new[] { "Dossier", "Client", "IMEI", "Statut", "Cout FCFA", "Date Depot" }, rows, $"Total: {reps.Count} dossiers | En cours: {reps.Count(r => r.Statut != Core.Enums.StatutReparation.Livre)}");
+        return await GenererRapportHtml("Reparations SAV", dossier, "rapport_reparations", new[] { "Dossier", "Client", "IMEI", "Statut", "Cout FCFA", "Date Depot" }, rows, $"Total: {reps.Count} dossiers | En cours: {reps.Count(r => r.Statut != StatutReparation.Livre)}");
     }
 
     public async Task<string> GenererRapportValorisationAsync(string dossier)

@@ -64,7 +64,7 @@ public partial class RapportPdfService
                 string nom = "Client anonyme";
                 string tel = "";
                 string type = "";
-                if (clientId > 0 && clients.TryGetValue(clientId, out MobileStore.Core.Entities.Client? c))
+                if (clientId > 0 && clients.TryGetValue(clientId, out Client? c))
                 {
                     // Trim drops the separating space when Nom or Prenom is missing. Both missing
                     // give an empty name.
@@ -140,7 +140,7 @@ public partial class RapportPdfService
     /// <summary>
     /// Carte indicateur du chiffre d'affaires (TTC si la TVA est affichée, sinon HT).
     /// </summary>
-    private void AddChiffreAffairesCard(QuestPDF.Fluent.ColumnDescriptor c, bool tva, decimal caTotal, string devise)
+    private void AddChiffreAffairesCard(ColumnDescriptor c, bool tva, decimal caTotal, string devise)
     {
         c.Item().Text(tva ? "Chiffre d'affaires TTC" : "Chiffre d'affaires HT")
             .FontSize(8).FontColor(Gris);
@@ -151,7 +151,7 @@ public partial class RapportPdfService
     /// <summary>
     /// Carte indicateur du panier moyen (chiffre d'affaires / nombre de ventes).
     /// </summary>
-    private void AddPanierMoyenCard(QuestPDF.Fluent.ColumnDescriptor c, decimal caTotal, int nbVentes, string devise)
+    private void AddPanierMoyenCard(ColumnDescriptor c, decimal caTotal, int nbVentes, string devise)
     {
         c.Item().Text("Panier moyen")
             .FontSize(8).FontColor(Gris);
@@ -165,7 +165,7 @@ public partial class RapportPdfService
     /// Tableau détaillé des ventes, triées par date : facture, heure, client,
     /// nombre d'articles, montants (HT, TVA, TTC si la TVA est affichée) et mode de paiement.
     /// </summary>
-    private void AddSalesTable(QuestPDF.Infrastructure.IContainer container, System.Collections.Generic.List<MobileStore.Core.Entities.Vente> ventes, bool tva)
+    private void AddSalesTable(IContainer container, List<Vente> ventes, bool tva)
     {
         container.Table(table =>
         {

@@ -28,7 +28,7 @@ public partial class RapportPdfService
         // The file name carries only the date, so a second run on the same day targets the same
         // file.
         string path = Path.Combine(GetDossierRapports(p), $"Fournisseurs_{DateTime.Now:yyyyMMdd}.pdf");
-        QuestPDF.Fluent.Document.Create(container =>
+        Document.Create(container =>
         {
             container.Page(page =>
             {
@@ -91,7 +91,7 @@ public partial class RapportPdfService
         decimal coutMoyen = total > 0 ? reparations.Average(r => r.CoutTotal) : 0;
 
         string path = Path.Combine(GetDossierRapports(p), $"Reparations_SAV_{DateTime.Now:yyyyMMdd}.pdf");
-        QuestPDF.Fluent.Document.Create(container =>
+        Document.Create(container =>
         {
             container.Page(page =>
             {

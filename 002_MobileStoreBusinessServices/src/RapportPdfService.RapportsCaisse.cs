@@ -16,10 +16,10 @@ public partial class RapportPdfService
         // Closing report for one CompteBoutique. Only these four modes are summed, so a payment
         // with any other ModePaiement value appears neither in totalPaiements nor in the detail
         // table. For example, 50 000 cash and 20 000 Orange Money give 70 000.
-        decimal enCaisse = paiements.Where(x => x.ModePaiement == MobileStore.Core.Enums.ModePaiement.Especes).Sum(x => x.Montant);
-        decimal enOM = paiements.Where(x => x.ModePaiement == MobileStore.Core.Enums.ModePaiement.OrangeMoney).Sum(x => x.Montant);
-        decimal enMM = paiements.Where(x => x.ModePaiement == MobileStore.Core.Enums.ModePaiement.MvolaMoney).Sum(x => x.Montant);
-        decimal enWave = paiements.Where(x => x.ModePaiement == MobileStore.Core.Enums.ModePaiement.Wave).Sum(x => x.Montant);
+        decimal enCaisse = paiements.Where(x => x.ModePaiement == ModePaiement.Especes).Sum(x => x.Montant);
+        decimal enOM = paiements.Where(x => x.ModePaiement == ModePaiement.OrangeMoney).Sum(x => x.Montant);
+        decimal enMM = paiements.Where(x => x.ModePaiement == ModePaiement.MvolaMoney).Sum(x => x.Montant);
+        decimal enWave = paiements.Where(x => x.ModePaiement == ModePaiement.Wave).Sum(x => x.Montant);
         decimal totalPaiements = enCaisse + enOM + enMM + enWave;
         // QuestPDF refuses to generate a document until a license type is set. The setting is
         // static and process-wide, so once this has run it also applies to the other reports in

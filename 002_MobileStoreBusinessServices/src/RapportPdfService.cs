@@ -181,7 +181,7 @@ public partial class RapportPdfService
                     // spans.
                     table.Header(header =>
                     {
-                        var style = QuestPDF.Infrastructure.TextStyle.Default.FontSize(7).Bold()
+                        var style = TextStyle.Default.FontSize(7).Bold()
                             .FontColor(Colors.White);
                         foreach (var col in new[]
                         {
@@ -301,7 +301,7 @@ public partial class RapportPdfService
                             columns.RelativeColumn(1.5f);
                         });
 
-                        var headerStyle = QuestPDF.Infrastructure.TextStyle.Default.FontSize(9).Bold()
+                        var headerStyle = TextStyle.Default.FontSize(9).Bold()
                             .FontColor(Colors.White);
                         table.Header(header =>
                         {

@@ -41,7 +41,7 @@ public class RecuPdfService
         _fallbackParams = new ParametresBoutique();
     }
 
-    public async System.Threading.Tasks.Task<string> GenererRecuAsync(
+    public async Task<string> GenererRecuAsync(
         Vente vente, List<LigneVente> lignes, string? nomClient,
         ModePaiement modePaiement, string nomCaissier, decimal remisePourcent = 0)
     {
@@ -50,7 +50,7 @@ public class RecuPdfService
             remisePourcent, null, null, null);
     }
 
-    public async System.Threading.Tasks.Task<string> GenererRecuAsync(
+    public async Task<string> GenererRecuAsync(
         Vente vente, List<LigneVente> lignes, string? nomClient,
         ModePaiement modePaiement, string nomCaissier, decimal remisePourcent,
         decimal montantPaye, decimal resteAPayer, decimal monnaieRendue)
@@ -72,7 +72,7 @@ public class RecuPdfService
     }
 
     /// <summary>Charge les parametres depuis le service si dispo, sinon utilise le fallback.</summary>
-    private async System.Threading.Tasks.Task<ParametresBoutique> ResolveParamsAsync()
+    private async Task<ParametresBoutique> ResolveParamsAsync()
     {
         // Settings are requested on every receipt when a service is present. The fallback is only
         // used without one.

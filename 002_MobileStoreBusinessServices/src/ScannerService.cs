@@ -33,7 +33,7 @@ namespace MobileStore.Business.Services
 
         /// <param name="adresse">Adresse de ce poste que le téléphone joint ; vide : celle que le système trouve.</param>
         public ScannerService(int port = 5555, string? adresse = null) : this(
-            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MobileStore", "certs", "mobilestore.pfx"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MobileStore", "certs", "mobilestore.pfx"),
             "<certificate-password>",
             port, adresse)
         {
@@ -108,12 +108,12 @@ namespace MobileStore.Business.Services
         {
             try
             {
-                var directory = System.IO.Path.GetDirectoryName(_certificatePath);
+                var directory = Path.GetDirectoryName(_certificatePath);
 
-                if (!string.IsNullOrWhiteSpace(directory) && !System.IO.Directory.Exists(directory))
-                    System.IO.Directory.CreateDirectory(directory);
+                if (!string.IsNullOrWhiteSpace(directory) && !Directory.Exists(directory))
+                    Directory.CreateDirectory(directory);
 
-                if (System.IO.File.Exists(_certificatePath))
+                if (File.Exists(_certificatePath))
                     return;
 
                 CreateSelfSignedCertificate(_certificatePath, _certificatePassword);
@@ -155,10 +155,10 @@ namespace MobileStore.Business.Services
             sanBuilder.AddDnsName("localhost");
             sanBuilder.AddDnsName(commonName);
 
-            if (System.Net.IPAddress.TryParse(hostName, out var ip))
+            if (IPAddress.TryParse(hostName, out var ip))
                 sanBuilder.AddIpAddress(ip);
 
-            sanBuilder.AddIpAddress(System.Net.IPAddress.Loopback);
+            sanBuilder.AddIpAddress(IPAddress.Loopback);
 
             request.CertificateExtensions.Add(sanBuilder.Build());
 
@@ -167,7 +167,7 @@ namespace MobileStore.Business.Services
                 DateTimeOffset.Now.AddYears(2));
 
             var pfxBytes = certificate.Export(X509ContentType.Pfx, certificatePassword);
-            System.IO.File.WriteAllBytes(certificatePath, pfxBytes);
+            File.WriteAllBytes(certificatePath, pfxBytes);
         }
 
         private async Task ListenLoop(CancellationToken ct)
@@ -682,13 +682,13 @@ namespace MobileStore.Business.Services
         {
             try
             {
-                using var socket = new System.Net.Sockets.Socket(
-                    System.Net.Sockets.AddressFamily.InterNetwork,
-                    System.Net.Sockets.SocketType.Dgram,
-                    System.Net.Sockets.ProtocolType.IP);
+                using var socket = new Socket(
+                    AddressFamily.InterNetwork,
+                    SocketType.Dgram,
+                    ProtocolType.IP);
 
                 socket.Connect("8.8.8.8", 65530);
-                return (socket.LocalEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "127.0.0.1";
+                return (socket.LocalEndPoint as IPEndPoint)?.Address.ToString() ?? "127.0.0.1";
             }
             catch
             {
