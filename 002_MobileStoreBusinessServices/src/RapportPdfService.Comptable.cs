@@ -59,7 +59,7 @@ public partial class RapportPdfService
 
         // The whole document is built and rendered in memory, and the PDF is returned as a byte
         // array.
-        var bytes = Document.Create(container =>
+        return Document.Create(container =>
         {
             container.Page(page =>
             {
@@ -210,8 +210,6 @@ public partial class RapportPdfService
                 page.Footer().Element(EnPiedRapport);
             });
         }).GeneratePdf();
-
-        return bytes;
     }
 
     private static void EnTeteRapport(IContainer container, string titre, string periode,

@@ -240,10 +240,9 @@ public partial class RapportPdfService
                 }
 
                 // Mode paiement
-                var paiementsList = v.Paiements;
                 // Only the first payment's mode is shown. A sale with no payments, or an unloaded
                 // list, gives an empty cell.
-                string? modePaiement = paiementsList?.FirstOrDefault()?.ModePaiement.ToString();
+                string? modePaiement = v.Paiements?.FirstOrDefault()?.ModePaiement.ToString();
                 table.Cell().Background(bgColor).Padding(4).Text(modePaiement ?? "").FontSize(8);
 
                 i++;

@@ -111,8 +111,7 @@ public partial class RapportPdfService
 
     public async Task<string> GenererRapportStock()
     {
-        var parametres = await ResolveParamsAsync();
-        var p = parametres;
+        var p = await ResolveParamsAsync();
         // A blank currency setting shows as "FCFA".
         string devise = string.IsNullOrWhiteSpace(p.Devise) ? "FCFA" : p.Devise;
         var articles = (await _articleService.GetAllAsync()).ToList();
@@ -239,8 +238,7 @@ public partial class RapportPdfService
     /// </summary>
     public async Task<string> GenererRapportVentesJour(DateTime date)
     {
-        var parametres = await ResolveParamsAsync();
-        var p = parametres;
+        var p = await ResolveParamsAsync();
         string devise = string.IsNullOrWhiteSpace(p.Devise) ? "FCFA" : p.Devise;
         bool afficherTva = p.TVAActive;
         // The range starts at midnight of the given day whatever time date carries, and ends at
