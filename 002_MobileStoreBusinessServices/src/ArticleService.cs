@@ -171,10 +171,10 @@ namespace MobileStore.Business.Services
                 var blocs = article.Reference.Split(SEPARATEUR);
                 // Only the last dash-separated block is read. References whose last block is not
                 // an integer are ignored.
-                if (blocs.Length >= 3 && int.TryParse(blocs[^1], out int num))
+                if (blocs.Length >= 3 && int.TryParse(blocs[^1], out int numero))
                 {
-                    if (num > dernierNumero)
-                        dernierNumero = num;
+                    if (numero > dernierNumero)
+                        dernierNumero = numero;
                 }
             }
 

@@ -35,7 +35,7 @@ public class ParametresBoutique
 
 public class ParametreService
 {
-    private const string V = "Stock";
+    private const string GroupeStock = "Stock";
     private readonly MobileStoreDbContext _db;
     private Dictionary<string, string>? _cache;
 
@@ -221,7 +221,7 @@ public class ParametreService
             _ when cle.Contains("Boutique") => "Boutique",
             "NomBoutique" or "Slogan" or "SiteWeb" or "RCCM" or "NINEA" or "MentionsLegales" or "PiedDePageRecu" or "CheminLogo" => "Boutique",
             "Devise" or "TauxTVA" or "TVAActive" or "RegimeFiscal" or "RemiseMax" => "Finance",
-            _ when cle.Contains(V) || cle.Contains("Valorisation") || cle.Contains("Jours") => V,
+            _ when cle.Contains(GroupeStock) || cle.Contains("Valorisation") || cle.Contains("Jours") => GroupeStock,
             _ when cle.Contains("Prefixe") => "Numerotation",
             _ when cle.Contains("Tentatives") || cle.Contains("Timeout") => "Securite",
             _ when cle.Contains("PDF") || cle.Contains("Dossier") || cle.Contains("Impression") => "PDF",

@@ -162,20 +162,20 @@ namespace MobileStore.Business.Services
         private static string? DetecterMarqueDepuisTAC(string imei)
         {
             // Mapping simplifié des préfixes les plus courants
-            var prefix2 = imei.Substring(0, 6);
+            var prefixe = imei.Substring(0, 6);
 
             // Arms are tried top to bottom and the first matching prefix wins. Null is returned
             // when none match.
-            return prefix2 switch
+            return prefixe switch
             {
-                _ when prefix2.StartsWith("35")  => "Samsung",
-                _ when prefix2.StartsWith("01")  => "Apple",
-                _ when prefix2.StartsWith("86")
-                     || prefix2.StartsWith("87") => "Huawei",
-                _ when prefix2.StartsWith("35")
-                     || prefix2.StartsWith("49") => "Nokia",
-                _ when prefix2.StartsWith("99")  => "Tecno",
-                _ when prefix2.StartsWith("91")  => "Infinix",
+                _ when prefixe.StartsWith("35")  => "Samsung",
+                _ when prefixe.StartsWith("01")  => "Apple",
+                _ when prefixe.StartsWith("86")
+                     || prefixe.StartsWith("87") => "Huawei",
+                _ when prefixe.StartsWith("35")
+                     || prefixe.StartsWith("49") => "Nokia",
+                _ when prefixe.StartsWith("99")  => "Tecno",
+                _ when prefixe.StartsWith("91")  => "Infinix",
                 _ => null // Inconnu → l'utilisateur choisira
             };
         }
