@@ -113,13 +113,13 @@ public partial class RapportPdfService
                             tInd.ColumnsDefinition(c => { c.RelativeColumn(2.5f); c.RelativeColumn(1.5f); });
                             // Adds one label/value row. When no colour is given the value uses
                             // Ardoise900.
-                            void Row(string lbl, string val, string? col2 = null)
+                            void Row(string lbl, string val, string? couleur = null)
                             {
                                 tInd.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(3)
                                     .Text(lbl).FontSize(8f).FontColor(Ardoise600);
                                 tInd.Cell().BorderBottom(0.3f).BorderColor(MarginLight).Padding(3)
                                     .AlignRight().Text(val).FontSize(8f).Bold()
-                                    .FontColor(col2 ?? Ardoise900);
+                                    .FontColor(couleur ?? Ardoise900);
                             }
                             Row("Nombre de ventes", $"{nbVentes}");
                             // Uses TTC under the TVA system and HT otherwise, matching the first
@@ -192,18 +192,18 @@ public partial class RapportPdfService
                 // An inactive client is not in the dictionary: its details come from its sale.
                 clients.TryGetValue(g.Key, out var cl);
                 cl ??= g.First().Vente.Client;
-                var frs = g.ToList();
+                var factures = g.ToList();
                 return new
                 {
                     ClientId = g.Key,
                     Nom = cl?.Nom ?? "Client anonyme",
                     Tel = cl?.Telephone ?? "",
                     Email = cl?.Email ?? "",
-                    TotalCreance = frs.Sum(x => x.Reste),
-                    NbFactures = frs.Count,
-                    PlusAncien = frs.Min(x => x.Vente.DateVente),
-                    JoursMax = (int)(DateTime.Now - frs.Min(x => x.Vente.DateVente)).TotalDays,
-                    Frs = frs
+                    TotalCreance = factures.Sum(x => x.Reste),
+                    NbFactures = factures.Count,
+                    PlusAncien = factures.Min(x => x.Vente.DateVente),
+                    JoursMax = (int)(DateTime.Now - factures.Min(x => x.Vente.DateVente)).TotalDays,
+                    Factures = factures
                 };
             })
             .OrderByDescending(x => x.TotalCreance)
