@@ -11,7 +11,7 @@ namespace MobileStore.Business.Services
     public partial class RapportPdfService
     {
         // ════════════════════════════════════════════════════════
-        // SECTION 4 — ÉTAT DES CRÉANCES CLIENTS
+        // ÉTAT DES CRÉANCES CLIENTS
         // ════════════════════════════════════════════════════════
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace MobileStore.Business.Services
         }
 
         // ════════════════════════════════════════════════════════
-        // SECTION 5 — BILAN FINANCIER COMPLET
+        // BILAN FINANCIER COMPLET
         // ════════════════════════════════════════════════════════
 
         /// <summary>

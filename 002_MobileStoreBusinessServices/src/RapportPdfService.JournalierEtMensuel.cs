@@ -130,7 +130,7 @@ public partial class RapportPdfService
                         }
                     });
 
-                    // ✅ "ANNULEES" (sans apostrophe typographique)
+                    // "ANNULEES" (sans apostrophe typographique)
                     var ventesAnnulees = rapport.DetailVentes.Where(v => v.EstAnnulee).ToList();
                     // The cancelled section is emitted only when at least one entry is cancelled,
                     // so an empty heading never appears.
@@ -162,7 +162,7 @@ public partial class RapportPdfService
                         });
                     }
 
-                    // ✅ "COMMISSIONS"
+                    // "COMMISSIONS"
                     if (rapport.DetailCommissions.Any())
                     {
                         content.Item().PaddingTop(14)
