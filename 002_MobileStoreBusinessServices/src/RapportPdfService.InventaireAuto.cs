@@ -108,8 +108,8 @@ public partial class RapportPdfService
                             // These five widths must match the five header cells and the five
                             // cells added per category.
                             tCat.ColumnsDefinition(c => { c.RelativeColumn(2); c.RelativeColumn(0.8f); c.RelativeColumn(0.8f); c.RelativeColumn(1.2f); c.RelativeColumn(0.7f); });
-                            var hs2 = TextStyle.Default.Bold().FontSize(7).FontColor(Colors.White);
-                            tCat.Header(h => { h.Cell().Background(BleuPrimaire).Padding(3).Text("Categorie").Style(hs2); h.Cell().Background(BleuPrimaire).Padding(3).Text("Refs").Style(hs2); h.Cell().Background(BleuPrimaire).Padding(3).Text("Pieces").Style(hs2); h.Cell().Background(BleuPrimaire).Padding(3).Text("Valeur").Style(hs2); h.Cell().Background(BleuPrimaire).Padding(3).Text("Ruptures").Style(hs2); });
+                            var hs = TextStyle.Default.Bold().FontSize(7).FontColor(Colors.White);
+                            tCat.Header(h => { h.Cell().Background(BleuPrimaire).Padding(3).Text("Categorie").Style(hs); h.Cell().Background(BleuPrimaire).Padding(3).Text("Refs").Style(hs); h.Cell().Background(BleuPrimaire).Padding(3).Text("Pieces").Style(hs); h.Cell().Background(BleuPrimaire).Padding(3).Text("Valeur").Style(hs); h.Cell().Background(BleuPrimaire).Padding(3).Text("Ruptures").Style(hs); });
                             foreach (var cat in parCategorie)
                             {
                                 tCat.Cell().Padding(2).Text(cat.Categorie).FontSize(7);

@@ -154,19 +154,19 @@ namespace MobileStore.Business.Services
         internal static void CarteIndicateur(IContainer c, string title, string value, string bg, string color)
         {
             // Same layout as CarteResume, with 8-point padding instead of 10.
-            c.Background(bg).Padding(8).Column(col2 =>
+            c.Background(bg).Padding(8).Column(col =>
             {
-                col2.Item().Text(title).FontSize(7).FontColor(Gris);
-                col2.Item().Text(value).Bold().FontSize(14).FontColor(color);
+                col.Item().Text(title).FontSize(7).FontColor(Gris);
+                col.Item().Text(value).Bold().FontSize(14).FontColor(color);
             });
         }
 
         internal static void CarteResume(IContainer c, string title, string value, string bg, string color)
         {
-            c.Background(bg).Padding(10).Column(col2 =>
+            c.Background(bg).Padding(10).Column(col =>
             {
-                col2.Item().Text(title).FontSize(7).FontColor(Gris);
-                col2.Item().Text(value).Bold().FontSize(14).FontColor(color);
+                col.Item().Text(title).FontSize(7).FontColor(Gris);
+                col.Item().Text(value).Bold().FontSize(14).FontColor(color);
             });
         }
 
@@ -185,10 +185,10 @@ namespace MobileStore.Business.Services
 
         internal static void CarteSynthese(IContainer c, string title, string value, string bg, string color)
         {
-            c.Background(bg).Padding(8).Column(col2 =>
+            c.Background(bg).Padding(8).Column(col =>
             {
-                col2.Item().Text(title).FontSize(7).FontColor(Gris);
-                col2.Item().Text(value).Bold().FontSize(14).FontColor(color);
+                col.Item().Text(title).FontSize(7).FontColor(Gris);
+                col.Item().Text(value).Bold().FontSize(14).FontColor(color);
             });
         }
     }
