@@ -111,8 +111,7 @@ public partial class RapportPdfService
 
     public async Task<string> GenererRapportStock()
     {
-        var parametres = await ResolveParamsAsync();
-        var p = parametres;
+        var p = await ResolveParamsAsync();
         // A blank currency setting shows as "FCFA".
         string devise = string.IsNullOrWhiteSpace(p.Devise) ? "FCFA" : p.Devise;
         var articles = (await _articleService.GetAllAsync()).ToList();
@@ -181,7 +180,7 @@ public partial class RapportPdfService
                     // spans.
                     table.Header(header =>
                     {
-                        var style = QuestPDF.Infrastructure.TextStyle.Default.FontSize(7).Bold()
+                        var style = TextStyle.Default.FontSize(7).Bold()
                             .FontColor(Colors.White);
                         foreach (var col in new[]
                         {
@@ -239,8 +238,7 @@ public partial class RapportPdfService
     /// </summary>
     public async Task<string> GenererRapportVentesJour(DateTime date)
     {
-        var parametres = await ResolveParamsAsync();
-        var p = parametres;
+        var p = await ResolveParamsAsync();
         string devise = string.IsNullOrWhiteSpace(p.Devise) ? "FCFA" : p.Devise;
         bool afficherTva = p.TVAActive;
         // The range starts at midnight of the given day whatever time date carries, and ends at
@@ -301,7 +299,7 @@ public partial class RapportPdfService
                             columns.RelativeColumn(1.5f);
                         });
 
-                        var headerStyle = QuestPDF.Infrastructure.TextStyle.Default.FontSize(9).Bold()
+                        var headerStyle = TextStyle.Default.FontSize(9).Bold()
                             .FontColor(Colors.White);
                         table.Header(header =>
                         {
