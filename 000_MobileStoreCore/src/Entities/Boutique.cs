@@ -1,7 +1,7 @@
 namespace MobileStore.Core.Entities;
 
 // Boutique, compte de clôture et session de caisse : lus par les rapports de caisse
-// (RapportPdfService.8 et .11) ; ils n'ont pas de table.
+// (RapportPdfService.BilanFinancier et .RapportsCaisse) ; ils n'ont pas de table.
 public class Boutique
 {
     public int Id { get; set; }
