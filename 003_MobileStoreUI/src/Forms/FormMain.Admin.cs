@@ -10,10 +10,10 @@ namespace MobileStore.UI.Forms;
 /// </summary>
 public partial class FormMain
 {
-    /// <summary>Conteneur où les panneaux de FormMain.21 s'ajoutent (cachés).</summary>
+    /// <summary>Conteneur où les panneaux de FormMain.PanneauxAdmin s'ajoutent (cachés).</summary>
     private Control contentPanel = null!;
 
-    /// <summary>Construit un panneau de FormMain.21 dans l'onglet, l'affiche et rend son chargement.</summary>
+    /// <summary>Construit un panneau de FormMain.PanneauxAdmin dans l'onglet, l'affiche et rend son chargement.</summary>
     private Func<Task> PanneauDansOnglet(TabPage tab, Func<Func<Task>> construire)
     {
         contentPanel = tab;
@@ -95,7 +95,7 @@ public partial class FormMain
         dlg.ShowDialog(this);
     }
 
-    // ── Pièces des onglets construits en panneau (FormMain.20) ──
+    // ── Pièces des onglets construits en panneau (FormMain.OngletsEnPanneau) ──
 
     private Panel MakeTabPanel() => new() { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ContentBg, Padding = new Padding(0, 0, 0, 20) };
 

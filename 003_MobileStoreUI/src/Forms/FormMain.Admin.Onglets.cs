@@ -6,7 +6,7 @@ namespace MobileStore.UI.Forms;
 
 public partial class FormMain : Form
 {
-    // Les onglets Paramètres et Utilisateurs montrent les panneaux complets de FormMain.21.
+    // Les onglets Paramètres et Utilisateurs montrent les panneaux complets de FormMain.PanneauxAdmin.
     private Func<Task> BuildTabParametres(TabPage tab) => PanneauDansOnglet(tab, PanelParametres_Panel);
 
     private Func<Task> BuildTabUtilisateurs(TabPage tab) => PanneauDansOnglet(tab, PanelUtilisateurs_Panel);
