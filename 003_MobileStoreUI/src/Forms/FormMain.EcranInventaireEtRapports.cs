@@ -16,7 +16,7 @@ namespace MobileStore.UI.Forms
 {
     public partial class FormMain : Form
     {
-        private sealed partial class cj
+        private sealed partial class EcranInventaire
         {
             internal void FilterCard_Paint(object s, PaintEventArgs e)
             {
@@ -24,11 +24,11 @@ namespace MobileStore.UI.Forms
                 a.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 // The size is reduced by one pixel so the right and bottom border edges are drawn
                 // inside the panel instead of being clipped.
-                abm.DrawSoftCard(a, new Rectangle(0, 0, filterCard.Width - 1, filterCard.Height - 1), 12, Color.White, abm.CardBorder);
+                form.DrawSoftCard(a, new Rectangle(0, 0, filterCard.Width - 1, filterCard.Height - 1), 12, Color.White, form.CardBorder);
             }
             internal Label CreerLabelFiltre(string text, int x)
             {
-                return new Label { Text = text, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = abm.TextSecondary, AutoSize = true, Location = new Point(x, 12) };
+                return new Label { Text = text, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = form.TextSecondary, AutoSize = true, Location = new Point(x, 12) };
             }
             /// <summary>
             /// The value label is handed back through out so the caller can update the figure
@@ -39,12 +39,12 @@ namespace MobileStore.UI.Forms
                 // CarteStat keeps the card and its accent colour so the paint handler can reach
                 // them after this method returns.
                 FormMain.CarteStat a = new FormMain.CarteStat();
-                a.parent = this;
+                a.ecran = this;
                 a.accent = accent;
                 a.card = new Panel { BackColor = Color.White };
                 a.card.Paint += new PaintEventHandler(a.Card_Paint);
-                a.card.Controls.Add(new Label { Text = title, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = abm.TextSecondary, Location = new Point(14, 10), AutoSize = true });
-                lblValue = new Label { Text = "0", Font = new Font("Segoe UI", 16f, FontStyle.Bold), ForeColor = abm.TextPrimary, Location = new Point(14, 30), AutoSize = true };
+                a.card.Controls.Add(new Label { Text = title, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = form.TextSecondary, Location = new Point(14, 10), AutoSize = true });
+                lblValue = new Label { Text = "0", Font = new Font("Segoe UI", 16f, FontStyle.Bold), ForeColor = form.TextPrimary, Location = new Point(14, 30), AutoSize = true };
                 a.card.Controls.Add(lblValue);
                 return a.card;
             }
@@ -52,7 +52,7 @@ namespace MobileStore.UI.Forms
             {
                 Graphics a = e.Graphics;
                 a.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                abm.DrawSoftCard(a, new Rectangle(0, 0, gridCard.Width - 1, gridCard.Height - 1), 12, Color.White, abm.CardBorder);
+                form.DrawSoftCard(a, new Rectangle(0, 0, gridCard.Width - 1, gridCard.Height - 1), 12, Color.White, form.CardBorder);
             }
             /// <summary>
             /// A custom range becomes a half-open interval, from the start of the first day up to
@@ -87,7 +87,7 @@ namespace MobileStore.UI.Forms
                     var (du, au) = ResoudrePeriodeSelectionnee();
                     string statut = cmbStatut.SelectedItem?.ToString() ?? "Tous";
                     string recherche = txtRecherche.Text.Trim();
-                    cache = await abm.ChargerListeInventairesAsync(du, au, statut, recherche, chkEcartsSeulement.Checked);
+                    cache = await form.ChargerListeInventairesAsync(du, au, statut, recherche, chkEcartsSeulement.Checked);
 
                     foreach (FormMain.InventaireHistoriqueItem m in cache)
                     {
@@ -112,20 +112,20 @@ namespace MobileStore.UI.Forms
                         DataGridViewRow q = dgv.Rows[p];
                         q.Tag = m;
                         q.Cells["Statut"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-                        q.Cells["Statut"].Style.ForeColor = abm.GetStatutInventaireColor(m.Statut);
+                        q.Cells["Statut"].Style.ForeColor = form.GetStatutInventaireColor(m.Statut);
                         q.Cells["Ecarts"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
                         q.Cells["Valeur"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
                         // Zero discrepancies shows green. Any positive total shows both the count
                         // and its value in red.
                         if (m.TotalEcarts > 0)
                         {
-                            q.Cells["Ecarts"].Style.ForeColor = abm.RedColor;
-                            q.Cells["Valeur"].Style.ForeColor = abm.RedColor;
+                            q.Cells["Ecarts"].Style.ForeColor = form.RedColor;
+                            q.Cells["Valeur"].Style.ForeColor = form.RedColor;
                         }
                         else
                         {
-                            q.Cells["Ecarts"].Style.ForeColor = abm.GreenColor;
-                            q.Cells["Valeur"].Style.ForeColor = abm.GreenColor;
+                            q.Cells["Ecarts"].Style.ForeColor = form.GreenColor;
+                            q.Cells["Valeur"].Style.ForeColor = form.GreenColor;
                         }
 
                         // Counts still in progress get a tinted row so they stand out from closed
@@ -147,7 +147,7 @@ namespace MobileStore.UI.Forms
                 }
                 catch (Exception ex)
                 {
-                    UIHelper.ShowError(abm, "Erreur chargement inventaires : " + ex.Message);
+                    UIHelper.ShowError(form, "Erreur chargement inventaires : " + ex.Message);
                 }
                 chargementEnCours = false;
                 if (rechargerEnSuite) { rechargerEnSuite = false; await ChargerInventairesAsync(); }
@@ -168,10 +168,10 @@ namespace MobileStore.UI.Forms
             {
                 using MobileStore.UI.Forms.Inventaire.FormInventaire i =
                     new MobileStore.UI.Forms.Inventaire.FormInventaire(
-                        abm._inventaireService, abm._uow, userId);
-                i.ShowDialog((IWin32Window)abm);
-                abm.ClearContent();
-                await abm.LoadInventaire();
+                        form._inventaireService, form._uow, userId);
+                i.ShowDialog((IWin32Window)form);
+                form.ClearContent();
+                await form.LoadInventaire();
             }
             internal async void Recherche_Click(object s, EventArgs e)
             {
@@ -224,7 +224,7 @@ namespace MobileStore.UI.Forms
                 // has no matching cache entry.
                 if (e.RowIndex < 0 || e.RowIndex >= cache.Count)
                     return;
-                await abm.OuvrirDetailInventaireAsync(cache[e.RowIndex].Id);
+                await form.OuvrirDetailInventaireAsync(cache[e.RowIndex].Id);
             }
             /// <summary>
             /// Exports cache, which is the list as currently filtered. The title stamps the time it
@@ -233,17 +233,17 @@ namespace MobileStore.UI.Forms
             internal void PrintList_Click(object s, EventArgs e)
             {
                 string a = $"Historique filtré — {DateTime.Now:dd/MM/yyyy HH:mm}";
-                abm.ImprimerHistoriqueInventaires(cache, a);
+                form.ImprimerHistoriqueInventaires(cache, a);
             }
             internal async void PrintPdf_Click(object s, EventArgs e)
             {
                 int? id = GetInventaireSelectionneId();
                 if (!id.HasValue)
                 {
-                    UIHelper.ShowError(abm, "Sélectionnez un inventaire.");
+                    UIHelper.ShowError(form, "Sélectionnez un inventaire.");
                     return;
                 }
-                await abm.ExporterInventaireSelectionnePdfAsync(id.Value);
+                await form.ExporterInventaireSelectionnePdfAsync(id.Value);
             }
         }
 
@@ -251,7 +251,7 @@ namespace MobileStore.UI.Forms
         {
             public Panel card;
             public System.Drawing.Color accent;
-            public cj parent;
+            public EcranInventaire ecran;
             /// <summary>
             /// The 4-pixel accent strip is painted after the card body so it stays visible on the
             /// left edge.
@@ -260,7 +260,7 @@ namespace MobileStore.UI.Forms
             {
                 Graphics a = e.Graphics;
                 a.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                parent.abm.DrawSoftCard(a, new Rectangle(0, 0, card.Width - 1, card.Height - 1), 12, Color.White, parent.abm.CardBorder);
+                ecran.form.DrawSoftCard(a, new Rectangle(0, 0, card.Width - 1, card.Height - 1), 12, Color.White, ecran.form.CardBorder);
                 using (SolidBrush c = new SolidBrush(accent))
                     a.FillRectangle(c, 0, 0, 4, card.Height);
             }
@@ -503,7 +503,7 @@ namespace MobileStore.UI.Forms
                 filtre.AppliquerPeriode(capturedTag, capturedBtn);
             }
         }
-        private sealed partial class cs
+        private sealed partial class CarteRapport
         {
             public Panel card;
             public System.Drawing.Color cardColor;

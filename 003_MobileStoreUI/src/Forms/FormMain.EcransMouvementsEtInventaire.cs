@@ -14,7 +14,7 @@ namespace MobileStore.UI.Forms;
 
 public partial class FormMain : Form
 {
-	private sealed partial class bw
+	private sealed partial class EcranMouvements
 	{
 		public bool chargementEnCours;
 
@@ -28,7 +28,7 @@ public partial class FormMain : Form
 				Location = new Point(x, 10),
 				AutoSize = true,
 				Font = new Font("Segoe UI", 8f, FontStyle.Bold),
-				ForeColor = zc.TextSecondary
+				ForeColor = form.TextSecondary
 			});
 		}
 
@@ -42,7 +42,7 @@ public partial class FormMain : Form
 			};
 			card.Paint += delegate(object s, PaintEventArgs e)
 			{
-				using (Pen pen = new Pen(zc.CardBorder))
+				using (Pen pen = new Pen(form.CardBorder))
 				{
 					// Width and height minus one keep the border inside the card's bounds.
 					e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1);
@@ -57,7 +57,7 @@ public partial class FormMain : Form
 			{
 				Text = title,
 				Font = new Font("Segoe UI", 7.5f, FontStyle.Bold),
-				ForeColor = zc.TextSecondary,
+				ForeColor = form.TextSecondary,
 				Location = new Point(12, 8),
 				AutoSize = true
 			});
@@ -65,7 +65,7 @@ public partial class FormMain : Form
 			{
 				Text = "0",
 				Font = new Font("Segoe UI", 14f, FontStyle.Bold),
-				ForeColor = zc.TextPrimary,
+				ForeColor = form.TextPrimary,
 				Location = new Point(12, 28),
 				AutoSize = true
 			};
@@ -104,17 +104,17 @@ public partial class FormMain : Form
 					// green. A stock equal to the minimum already takes the accent colour.
 					if (result <= 0)
 					{
-						e.CellStyle.ForeColor = zc.RedColor;
+						e.CellStyle.ForeColor = form.RedColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 					}
 					else if (result <= result2)
 					{
-						e.CellStyle.ForeColor = zc.AccentColor;
+						e.CellStyle.ForeColor = form.AccentColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 					}
 					else
 					{
-						e.CellStyle.ForeColor = zc.GreenColor;
+						e.CellStyle.ForeColor = form.GreenColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 					}
 				}
@@ -131,7 +131,7 @@ public partial class FormMain : Form
 		{
 			try
 			{
-				IEnumerable<Article> all = await zc._uow.Articles.GetAllActiveAsync();
+				IEnumerable<Article> all = await form._uow.Articles.GetAllActiveAsync();
 				// If this fails, for example because ToDictionary meets a duplicate Id,
 				// articleNoms keeps its previous content. Articles without a designation get
 				// "Art#<id>".
@@ -147,21 +147,21 @@ public partial class FormMain : Form
 			switch (type)
 			{
 			case MobileStore.Core.Enums.TypeMouvement.Entree:
-				return zc.GreenColor;
+				return form.GreenColor;
 			case MobileStore.Core.Enums.TypeMouvement.Sortie:
-				return zc.RedColor;
+				return form.RedColor;
 			case MobileStore.Core.Enums.TypeMouvement.EntreeInventaire:
-				return zc.TealColor;
+				return form.TealColor;
 			case MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire:
-				return zc.AccentColor;
+				return form.AccentColor;
 			case MobileStore.Core.Enums.TypeMouvement.AjustementPerte:
-				return zc.RedColor;
+				return form.RedColor;
 			case MobileStore.Core.Enums.TypeMouvement.SortieRetour:
-				return zc.SidebarActive;
+				return form.SidebarActive;
 			case MobileStore.Core.Enums.TypeMouvement.EntreeRetour:
-				return zc.VioletColor;
+				return form.VioletColor;
 			default:
-				return zc.TextPrimary;
+				return form.TextPrimary;
 			}
 		}
 
@@ -208,7 +208,7 @@ public partial class FormMain : Form
 			try
 			{
 				// All active movements are loaded and then filtered in memory, newest first.
-				List<MouvementStock> data = (await zc._uow.MouvementsStock.GetAllActiveAsync()).OrderByDescending((MouvementStock m) => m.DateMouvement).ToList();
+				List<MouvementStock> data = (await form._uow.MouvementsStock.GetAllActiveAsync()).OrderByDescending((MouvementStock m) => m.DateMouvement).ToList();
 				if (debut.HasValue)
 				{
 					data = data.Where((MouvementStock m) => m.DateMouvement >= debut.Value).ToList();
@@ -256,7 +256,7 @@ public partial class FormMain : Form
 					row.Cells["Type"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
 					row.Cells["Type"].Style.ForeColor = GetTypeColor(item.TypeMouvement);
 					row.Cells["Ecart"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-					row.Cells["Ecart"].Style.ForeColor = ((num5 >= 0) ? zc.GreenColor : zc.RedColor);
+					row.Cells["Ecart"].Style.ForeColor = ((num5 >= 0) ? form.GreenColor : form.RedColor);
 					row.Cells["Qte"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
 					// Entries, exits and losses add up quantities. The two inventory types only
 					// count movements, so the adjustments card shows a number of operations, not
@@ -281,17 +281,17 @@ public partial class FormMain : Form
 					}
 				}
 				lblStatEntrees.Text = $"+{num:N0}";
-				lblStatEntrees.ForeColor = zc.GreenColor;
+				lblStatEntrees.ForeColor = form.GreenColor;
 				lblStatSorties.Text = $"-{num2:N0}";
-				lblStatSorties.ForeColor = zc.RedColor;
+				lblStatSorties.ForeColor = form.RedColor;
 				lblStatAjustements.Text = $"{num3:N0}";
 				lblStatPertes.Text = $"-{num4:N0}";
-				lblStatPertes.ForeColor = ((num4 > 0) ? zc.RedColor : zc.TextPrimary);
+				lblStatPertes.ForeColor = ((num4 > 0) ? form.RedColor : form.TextPrimary);
 				lblStatTotal.Text = $"{data.Count:N0}";
 			}
 			catch (Exception ex)
 			{
-				UIHelper.ShowError(zc, "Erreur chargement mouvements : " + ex.Message);
+				UIHelper.ShowError(form, "Erreur chargement mouvements : " + ex.Message);
 			}
 			chargementEnCours = false;
 			if (rechargerEnSuite) { rechargerEnSuite = false; await LoadMouvementsAsync(); }
@@ -305,11 +305,11 @@ public partial class FormMain : Form
 				List<Article> list;
 				if (string.IsNullOrWhiteSpace(search))
 				{
-					list = (await zc._articleService.GetAllAsync()).ToList();
+					list = (await form._articleService.GetAllAsync()).ToList();
 				}
 				else
 				{
-					list = (await zc._articleService.SearchAsync(search)).ToList();
+					list = (await form._articleService.SearchAsync(search)).ToList();
 				}
 				foreach (Article item in list)
 				{
@@ -328,7 +328,7 @@ public partial class FormMain : Form
 			}
 			catch (Exception ex)
 			{
-				UIHelper.ShowError(zc, "Erreur chargement articles : " + ex.Message);
+				UIHelper.ShowError(form, "Erreur chargement articles : " + ex.Message);
 			}
 		}
 
@@ -363,7 +363,7 @@ public partial class FormMain : Form
 			string motifFinal = text;
 			try
 			{
-				Article article = await zc._uow.Articles.GetByIdAsync(articleId);
+				Article article = await form._uow.Articles.GetByIdAsync(articleId);
 				// If the article is not found, nothing is saved and the grid row stays as it was.
 				if ((object)article == null)
 				{
@@ -377,13 +377,13 @@ public partial class FormMain : Form
 				if (fixer) quantite = stockActuel + quantite - stockAvant;
 				if (quantite == 0)
 				{
-					UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+					UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 					return;
 				}
 				// The check also uses the database value, never the stock shown in the grid.
 				if (quantite < 0 && stockAvant + quantite < 0)
 				{
-					UIHelper.ShowError(zc, $"Stock insuffisant pour \"{articleNom}\".\n" + $"Stock actuel : {stockAvant}, demandé : {quantite}");
+					UIHelper.ShowError(form, $"Stock insuffisant pour \"{articleNom}\".\n" + $"Stock actuel : {stockAvant}, demandé : {quantite}");
 					return;
 				}
 				// The sign of the change picks the type: a positive change is EntreeInventaire and a
@@ -408,9 +408,9 @@ public partial class FormMain : Form
 				((BaseEntity)article).DateModification = DateTime.Now;
 				// The movement and the article update are written by the same SaveChangesAsync
 				// call.
-				await zc._uow.MouvementsStock.AddAsync(item);
-				await zc._uow.Articles.UpdateAsync(article);
-				await zc._uow.SaveChangesAsync();
+				await form._uow.MouvementsStock.AddAsync(item);
+				await form._uow.Articles.UpdateAsync(article);
+				await form._uow.SaveChangesAsync();
 				// The row is updated in place instead of reloading the grid, which keeps rowIndex
 				// valid for the highlight.
 				dgvStock.Rows[highlight.rowIndex].Cells["StockAct"].Value = article.StockActuel;
@@ -428,7 +428,7 @@ public partial class FormMain : Form
 			}
 			catch (Exception ex)
 			{
-				UIHelper.ShowError(zc, "Erreur mouvement : " + ex.Message);
+				UIHelper.ShowError(form, "Erreur mouvement : " + ex.Message);
 			}
 		}
 
@@ -474,8 +474,8 @@ public partial class FormMain : Form
 
 		internal async Task OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement type)
 		{
-			FormMouvement f = new FormMouvement(zc._articleService, zc._uow, userId, type);
-			f.ShowDialog(zc);
+			FormMouvement f = new FormMouvement(form._articleService, form._uow, userId, type);
+			f.ShowDialog(form);
 			// Both grids are reloaded only when the dialog reports a save. The stock search keeps
 			// its current text.
 			if (f.Saved)
@@ -553,7 +553,7 @@ public partial class FormMain : Form
 			string text2 = dgvStock.Rows[e.RowIndex].Cells["Motif"].Value?.ToString() ?? "";
 			if (string.IsNullOrWhiteSpace(text))
 			{
-				UIHelper.ShowError(zc, "Saisissez une quantité dans la colonne \"Quantité (+/-)\".\n\nExemple : +5 pour ajouter, -3 pour retirer, ou 20 pour fixer le stock à 20.");
+				UIHelper.ShowError(form, "Saisissez une quantité dans la colonne \"Quantité (+/-)\".\n\nExemple : +5 pour ajouter, -3 pour retirer, ou 20 pour fixer le stock à 20.");
 				return;
 			}
 			int num;
@@ -562,7 +562,7 @@ public partial class FormMain : Form
 			{
 				if (!int.TryParse(text, out num) || num == 0)
 				{
-					UIHelper.ShowError(zc, "Quantité invalide. Exemples : +5, -3");
+					UIHelper.ShowError(form, "Quantité invalide. Exemples : +5, -3");
 					return;
 				}
 			}
@@ -570,7 +570,7 @@ public partial class FormMain : Form
 			{
 				if (!int.TryParse(text.Substring(1).Trim(), out var result) || result < 0)
 				{
-					UIHelper.ShowError(zc, "Valeur invalide après '='. Exemple : =20");
+					UIHelper.ShowError(form, "Valeur invalide après '='. Exemple : =20");
 					return;
 				}
 				int num2 = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
@@ -580,7 +580,7 @@ public partial class FormMain : Form
 				flag = true;
 				if (num == 0)
 				{
-					UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+					UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 					return;
 				}
 			}
@@ -590,7 +590,7 @@ public partial class FormMain : Form
 				// returns without saving anything.
 				if (!int.TryParse(text, out num))
 				{
-					UIHelper.ShowError(zc, "Quantité invalide.\n\nExemples :\n  +5 → ajouter 5\n  -3 → retirer 3\n  =20 → fixer à 20");
+					UIHelper.ShowError(form, "Quantité invalide.\n\nExemples :\n  +5 → ajouter 5\n  -3 → retirer 3\n  =20 → fixer à 20");
 					return;
 				}
 				if (num > 0)
@@ -610,7 +610,7 @@ public partial class FormMain : Form
 						flag = true;
 						if (num == 0)
 						{
-							UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+							UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 							return;
 						}
 					}
@@ -652,7 +652,7 @@ public partial class FormMain : Form
 
 		public Color origColor;
 
-		public bw owner;
+		public EcranMouvements owner;
 
 		public Action restoreAction;
 
@@ -663,7 +663,7 @@ public partial class FormMain : Form
 			{
 				// BeginInvoke marshals the colour reset back to the form's thread. Any exception,
 				// for instance once the form's handle is gone, is dropped.
-				owner.zc.BeginInvoke(restoreAction ??= RestoreColor);
+				owner.form.BeginInvoke(restoreAction ??= RestoreColor);
 			}
 			catch
 			{
@@ -678,9 +678,9 @@ public partial class FormMain : Form
 		}
 	}
 
-	private sealed partial class cj
+	private sealed partial class EcranInventaire
 	{
-		public FormMain abm;
+		public FormMain form;
 
 		public Panel hero;
 
@@ -728,8 +728,8 @@ public partial class FormMain : Form
 		{
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			abm.DrawSoftCard(graphics, new Rectangle(0, 0, hero.Width - 1, hero.Height - 1), 14, Color.White, abm.CardBorder);
-			using (SolidBrush solidBrush = new SolidBrush(abm.SidebarActive))
+			form.DrawSoftCard(graphics, new Rectangle(0, 0, hero.Width - 1, hero.Height - 1), 14, Color.White, form.CardBorder);
+			using (SolidBrush solidBrush = new SolidBrush(form.SidebarActive))
 			{
 				// A 5-pixel accent strip is drawn over the left edge of the card.
 				graphics.FillRectangle(solidBrush, 0, 0, 5, hero.Height);
@@ -740,7 +740,7 @@ public partial class FormMain : Form
 		{
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			abm.DrawSoftCard(graphics, new Rectangle(0, 0, actionCard.Width - 1, actionCard.Height - 1), 12, Color.White, abm.CardBorder);
+			form.DrawSoftCard(graphics, new Rectangle(0, 0, actionCard.Width - 1, actionCard.Height - 1), 12, Color.White, form.CardBorder);
 		}
 	}
 }

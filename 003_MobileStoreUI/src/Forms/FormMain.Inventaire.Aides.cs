@@ -3,9 +3,9 @@ namespace MobileStore.UI.Forms;
 public partial class FormMain : Form
 {
     /// <summary>Libellé d'un filtre, au-dessus de son contrôle.</summary>
-    private Control MakeLabel(string texte, int x) => new cj { abm = this }.CreerLabelFiltre(texte, x);
+    private Control MakeLabel(string texte, int x) => new EcranInventaire { form = this }.CreerLabelFiltre(texte, x);
 
     /// <summary>Carte de statistique ; la valeur est rendue par <paramref name="lblValeur"/>.</summary>
     private Panel MakeBigStatCard(string titre, Color accent, out Label lblValeur)
-        => new cj { abm = this }.CreerCarteStat(titre, accent, out lblValeur);
+        => new EcranInventaire { form = this }.CreerCarteStat(titre, accent, out lblValeur);
 }

@@ -237,9 +237,9 @@ public partial class FormMain : Form
         panelContent.Controls.Add(gridCard);
 
         var cache = new List<InventaireHistoriqueItem>();
-        var ecran = new cj
+        var ecran = new EcranInventaire
         {
-            abm = this, cmbPeriode = cmbPeriode, dtDu = dtDu, dtAu = dtAu, dgv = dgv, cmbStatut = cmbStatut,
+            form = this, cmbPeriode = cmbPeriode, dtDu = dtDu, dtAu = dtAu, dgv = dgv, cmbStatut = cmbStatut,
             txtRecherche = txtRecherche, chkEcartsSeulement = chkEcartsSeulement, cache = cache,
             lblStatTotal = lblStatTotal, lblStatEnCours = lblStatEnCours, lblStatValides = lblStatValides,
             lblStatValeur = lblStatValeur, btnPrintList = btnPrintList, btnPrintPdf = btnPrintPdf, userId = userId

@@ -17,7 +17,7 @@ public partial class FormMain : Form
         var parametres = await _parametreService.ChargerParametresBoutiqueAsync();
         var devise = string.IsNullOrWhiteSpace(parametres.Devise) ? "FCFA" : parametres.Devise;
         var userId = _authService.UtilisateurConnecte?.Id ?? 1;
-        var mv = new bw { zc = this, userId = userId };
+        var mv = new EcranMouvements { form = this, userId = userId };
         // Layout is suspended while every section is rebuilt from scratch, and resumed once they
         // are all added. The previous screen's controls are disposed, not only removed.
         panelContent.SuspendLayout();
@@ -273,7 +273,7 @@ public partial class FormMain : Form
         dgvStock.CellClick += async (_, e) =>
         {
             // Clicks on the header row are ignored; the apply column reads the typed quantity,
-            // +1 and -1 go through bw's dispatch.
+            // +1 and -1 go through the dispatch of EcranMouvements.
             if (e.RowIndex < 0) return;
             if (e.ColumnIndex == dgvStock.Columns["BtnSet"].Index)
                 await AppliquerStockInputAsync(e.RowIndex);
@@ -305,7 +305,7 @@ public partial class FormMain : Form
         panelContent.ResumeLayout();
         await LoadStock();
 
-        // ── Pièces de l'écran : les membres de bw travaillent sur ses contrôles ──
+        // ── Pièces de l'écran : les membres d'EcranMouvements travaillent sur ses contrôles ──
         Button MakeBtn(string texte, Color couleur, int largeur)
         {
             var b = UIHelper.MakeButton(texte, tx, 6, largeur, couleur);
@@ -317,7 +317,7 @@ public partial class FormMain : Form
         Task LoadStock() => mv.LoadMouvementsAsync();
         Task RefreshAll() => mv.BtnActualiser_Click(this, EventArgs.Empty);
         Task LoadStockRapide(string? recherche = null) => mv.LoadStockRapideAsync(recherche);
-        // Le bouton Appliquer passe par l'analyse de bw (+n, -n, =n, nombre seul).
+        // Le bouton Appliquer passe par l'analyse d'EcranMouvements (+n, -n, =n, nombre seul).
         Task AppliquerStockInputAsync(int ligne) => mv.DgvStock_CellContentClick(dgvStock, new DataGridViewCellEventArgs(dgvStock.Columns["BtnSet"].Index, ligne));
     }
 }

@@ -3,12 +3,12 @@ namespace MobileStore.UI.Forms;
 public partial class FormMain : Form
 {
 	/// <summary>
-	/// Contrôles de l'écran Mouvements de stock (LoadMouvements) que les membres de bw lisent et
+	/// Contrôles de l'écran Mouvements de stock (LoadMouvements) que les membres d'EcranMouvements lisent et
 	/// remplissent.
 	/// </summary>
-	private sealed partial class bw
+	private sealed partial class EcranMouvements
 	{
-		public FormMain zc = null!;
+		public FormMain form = null!;
 
 		public Panel filtrePanel = null!;
 
