@@ -94,20 +94,18 @@ public partial class FormMain : Form
 					{
 						return;
 					}
-					int result;
 					// A value that cannot be parsed counts as 0, so an empty stock cell is shown
 					// in red.
-					int.TryParse(e.Value?.ToString(), out result);
-					int result2;
-					int.TryParse(dgvStock.Rows[e.RowIndex].Cells["StockMin"].Value?.ToString(), out result2);
+					int.TryParse(e.Value?.ToString(), out int stock);
+					int.TryParse(dgvStock.Rows[e.RowIndex].Cells["StockMin"].Value?.ToString(), out int stockMin);
 					// With a minimum of 5: 0 is shown in red, 3 in the accent colour and 6 in
 					// green. A stock equal to the minimum already takes the accent colour.
-					if (result <= 0)
+					if (stock <= 0)
 					{
 						e.CellStyle.ForeColor = form.RedColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 					}
-					else if (result <= result2)
+					else if (stock <= stockMin)
 					{
 						e.CellStyle.ForeColor = form.AccentColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
@@ -135,30 +133,30 @@ public partial class FormMain : Form
 				// If this fails, for example because ToDictionary meets a duplicate Id,
 				// articleNoms keeps its previous content. Articles without a designation get
 				// "Art#<id>".
-				articleNoms = all.ToDictionary((Article a) => ((BaseEntity)a).Id, (Article a) => a.Designation ?? $"Art#{((BaseEntity)a).Id}");
+				articleNoms = all.ToDictionary((Article a) => a.Id, (Article a) => a.Designation ?? $"Art#{a.Id}");
 			}
 			catch
 			{
 			}
 		}
 
-		internal Color GetTypeColor(MobileStore.Core.Enums.TypeMouvement type)
+		internal Color GetTypeColor(TypeMouvement type)
 		{
 			switch (type)
 			{
-			case MobileStore.Core.Enums.TypeMouvement.Entree:
+			case TypeMouvement.Entree:
 				return form.GreenColor;
-			case MobileStore.Core.Enums.TypeMouvement.Sortie:
+			case TypeMouvement.Sortie:
 				return form.RedColor;
-			case MobileStore.Core.Enums.TypeMouvement.EntreeInventaire:
+			case TypeMouvement.EntreeInventaire:
 				return form.TealColor;
-			case MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire:
+			case TypeMouvement.CorrectionInventaire:
 				return form.AccentColor;
-			case MobileStore.Core.Enums.TypeMouvement.AjustementPerte:
+			case TypeMouvement.AjustementPerte:
 				return form.RedColor;
-			case MobileStore.Core.Enums.TypeMouvement.SortieRetour:
+			case TypeMouvement.SortieRetour:
 				return form.SidebarActive;
-			case MobileStore.Core.Enums.TypeMouvement.EntreeRetour:
+			case TypeMouvement.EntreeRetour:
 				return form.VioletColor;
 			default:
 				return form.TextPrimary;
@@ -173,34 +171,28 @@ public partial class FormMain : Form
 			chargementEnCours = true;
 			DateTime? debut;
 			DateTime? fin;
-			MouvementTypeComboItem mouvementTypeComboItem;
 			// Names are loaded first because the text search and the Art column both read
 			// articleNoms.
 			await LoadArticleNamesAsync();
 			// With no selection, the period falls back to "Tout".
-			string text = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
-			if (text == "Personnalisée")
+			string periode = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
+			if (periode == "Personnalisée")
 			{
-				DateTime value = dtDu.Value;
-				debut = value.Date;
-				value = dtAu.Value;
-				value = value.Date;
+				debut = dtDu.Value.Date;
 				// The custom end day is made exclusive: picking the 14th gives an upper bound of
 				// the 15th at 00:00, and the filter below uses "<". Movements at any time on the
 				// 14th are therefore included.
-				fin = value.AddDays(1.0);
+				fin = dtAu.Value.Date.AddDays(1.0);
 			}
 			else
 			{
-				var (dateTime, dateTime2) = FormMain.ResoudrePeriodeAchat(text);
-				debut = dateTime;
-				fin = dateTime2;
+				(debut, fin) = ResoudrePeriodeAchat(periode);
 			}
-			MobileStore.Core.Enums.TypeMouvement? typeFiltre = null;
-			mouvementTypeComboItem = cmbType.SelectedItem as MouvementTypeComboItem;
-			if (mouvementTypeComboItem != null)
+			TypeMouvement? typeFiltre = null;
+			var typeItem = cmbType.SelectedItem as MouvementTypeComboItem;
+			if (typeItem != null)
 			{
-				typeFiltre = mouvementTypeComboItem.Value;
+				typeFiltre = typeItem.Value;
 			}
 			string recherche = txtRecherche.Text.Trim().ToLowerInvariant();
 			// The grid is emptied before the query, so a load error leaves it empty.
@@ -227,28 +219,27 @@ public partial class FormMain : Form
 					// article missing from articleNoms can match only by motif or reference.
 					data = data.Where((MouvementStock m) => (articleNoms.TryGetValue(m.ArticleId, out string n) ? n.ToLowerInvariant() : "").Contains(recherche) || (m.Motif ?? "").ToLowerInvariant().Contains(recherche) || (m.ReferenceDocument ?? "").ToLowerInvariant().Contains(recherche)).ToList();
 				}
-				int num = 0;
-				int num2 = 0;
-				int num3 = 0;
-				int num4 = 0;
+				int entrees = 0;
+				int sorties = 0;
+				int ajustements = 0;
+				int pertes = 0;
 				foreach (MouvementStock item in data)
 				{
-					string result;
-					string arg = (articleNoms.TryGetValue(item.ArticleId, out result) ? result : $"Art#{item.ArticleId}");
+					string nomArticle = (articleNoms.TryGetValue(item.ArticleId, out string nom) ? nom : $"Art#{item.ArticleId}");
 					// The gap comes from Après minus Avant, not from Quantite, because Quantite is
 					// always stored without a sign.
-					int num5 = item.StockApres - item.StockAvant;
-					string arg2 = ((num5 >= 0) ? $"+{num5}" : $"{num5}");
+					int ecart = item.StockApres - item.StockAvant;
+					string ecartTexte = ((ecart >= 0) ? $"+{ecart}" : $"{ecart}");
 					int index = dgvHisto.Rows.Add(new object[10]
 					{
-						((BaseEntity)item).Id,
+						item.Id,
 						item.DateMouvement.ToString("dd/MM/yyyy HH:mm"),
-						FormMain.GetTypeMouvementLabel(item.TypeMouvement),
-						arg,
+						GetTypeMouvementLabel(item.TypeMouvement),
+						nomArticle,
 						item.Quantite,
 						item.StockAvant,
 						item.StockApres,
-						arg2,
+						ecartTexte,
 						item.Motif ?? "",
 						item.ReferenceDocument ?? ""
 					});
@@ -256,37 +247,37 @@ public partial class FormMain : Form
 					row.Cells["Type"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
 					row.Cells["Type"].Style.ForeColor = GetTypeColor(item.TypeMouvement);
 					row.Cells["Ecart"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-					row.Cells["Ecart"].Style.ForeColor = ((num5 >= 0) ? form.GreenColor : form.RedColor);
+					row.Cells["Ecart"].Style.ForeColor = ((ecart >= 0) ? form.GreenColor : form.RedColor);
 					row.Cells["Qte"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
 					// Entries, exits and losses add up quantities. The two inventory types only
 					// count movements, so the adjustments card shows a number of operations, not
 					// units.
 					switch (item.TypeMouvement)
 					{
-					case MobileStore.Core.Enums.TypeMouvement.Entree:
-					case MobileStore.Core.Enums.TypeMouvement.EntreeRetour:
-						num += item.Quantite;
+					case TypeMouvement.Entree:
+					case TypeMouvement.EntreeRetour:
+						entrees += item.Quantite;
 						break;
-					case MobileStore.Core.Enums.TypeMouvement.Sortie:
-					case MobileStore.Core.Enums.TypeMouvement.SortieRetour:
-						num2 += item.Quantite;
+					case TypeMouvement.Sortie:
+					case TypeMouvement.SortieRetour:
+						sorties += item.Quantite;
 						break;
-					case MobileStore.Core.Enums.TypeMouvement.EntreeInventaire:
-					case MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire:
-						num3++;
+					case TypeMouvement.EntreeInventaire:
+					case TypeMouvement.CorrectionInventaire:
+						ajustements++;
 						break;
-					case MobileStore.Core.Enums.TypeMouvement.AjustementPerte:
-						num4 += item.Quantite;
+					case TypeMouvement.AjustementPerte:
+						pertes += item.Quantite;
 						break;
 					}
 				}
-				lblStatEntrees.Text = $"+{num:N0}";
+				lblStatEntrees.Text = $"+{entrees:N0}";
 				lblStatEntrees.ForeColor = form.GreenColor;
-				lblStatSorties.Text = $"-{num2:N0}";
+				lblStatSorties.Text = $"-{sorties:N0}";
 				lblStatSorties.ForeColor = form.RedColor;
-				lblStatAjustements.Text = $"{num3:N0}";
-				lblStatPertes.Text = $"-{num4:N0}";
-				lblStatPertes.ForeColor = ((num4 > 0) ? form.RedColor : form.TextPrimary);
+				lblStatAjustements.Text = $"{ajustements:N0}";
+				lblStatPertes.Text = $"-{pertes:N0}";
+				lblStatPertes.ForeColor = ((pertes > 0) ? form.RedColor : form.TextPrimary);
 				lblStatTotal.Text = $"{data.Count:N0}";
 			}
 			catch (Exception ex)
@@ -315,7 +306,7 @@ public partial class FormMain : Form
 				{
 					dgvStock.Rows.Add(new object[8]
 					{
-						((BaseEntity)item).Id,
+						item.Id,
 						item.Reference,
 						item.Designation,
 						item.Categorie?.Nom ?? "",
@@ -348,24 +339,23 @@ public partial class FormMain : Form
 			{
 				return;
 			}
-			string text;
+			string motifFinal;
 			if (!string.IsNullOrWhiteSpace(motif))
 			{
-				text = motif.Trim();
+				motifFinal = motif.Trim();
 			}
 			else
 			{
 				// Only positive values need a "+", because negative numbers already print their
 				// minus sign. This gives "(+5)" or "(-3)".
-				string text2 = ((quantite > 0) ? "+" : "");
-				text = "Ajustement rapide (" + text2 + quantite + ")";
+				string signe = ((quantite > 0) ? "+" : "");
+				motifFinal = "Ajustement rapide (" + signe + quantite + ")";
 			}
-			string motifFinal = text;
 			try
 			{
 				Article article = await form._uow.Articles.GetByIdAsync(articleId);
 				// If the article is not found, nothing is saved and the grid row stays as it was.
-				if ((object)article == null)
+				if (article == null)
 				{
 					return;
 				}
@@ -390,13 +380,12 @@ public partial class FormMain : Form
 				// negative one is CorrectionInventaire. Quantite is stored as an absolute value, so
 				// the direction survives only as StockApres minus StockAvant. For example, -3 on a
 				// stock of 10 saves Quantite 3, Avant 10, Apres 7.
-				MobileStore.Core.Enums.TypeMouvement type = ((quantite > 0) ? MobileStore.Core.Enums.TypeMouvement.EntreeInventaire : MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire);
-				int quantite2 = Math.Abs(quantite);
-				MouvementStock item = new MouvementStock
+				TypeMouvement type = ((quantite > 0) ? TypeMouvement.EntreeInventaire : TypeMouvement.CorrectionInventaire);
+				MouvementStock mouvement = new MouvementStock
 				{
 					ArticleId = articleId,
 					TypeMouvement = type,
-					Quantite = quantite2,
+					Quantite = Math.Abs(quantite),
 					StockAvant = stockAvant,
 					StockApres = stockAvant + quantite,
 					Motif = motifFinal,
@@ -405,10 +394,10 @@ public partial class FormMain : Form
 					UtilisateurId = userId
 				};
 				article.StockActuel = stockAvant + quantite;
-				((BaseEntity)article).DateModification = DateTime.Now;
+				article.DateModification = DateTime.Now;
 				// The movement and the article update are written by the same SaveChangesAsync
 				// call.
-				await form._uow.MouvementsStock.AddAsync(item);
+				await form._uow.MouvementsStock.AddAsync(mouvement);
 				await form._uow.Articles.UpdateAsync(article);
 				await form._uow.SaveChangesAsync();
 				// The row is updated in place instead of reloading the grid, which keeps rowIndex
@@ -436,24 +425,22 @@ public partial class FormMain : Form
 		{
 			// Only "Personnalisée" enables the pickers. For any other period they just mirror the
 			// preset range.
-			bool flag = (cmbPeriode.SelectedItem?.ToString() ?? "") == "Personnalisée";
-			dtDu.Enabled = flag;
-			dtAu.Enabled = flag;
-			if (!flag)
+			bool personnalisee = (cmbPeriode.SelectedItem?.ToString() ?? "") == "Personnalisée";
+			dtDu.Enabled = personnalisee;
+			dtAu.Enabled = personnalisee;
+			if (!personnalisee)
 			{
-				var (dateTime, dateTime2) = FormMain.ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
-				DateTime? dateTime3 = dateTime;
-				DateTime? dateTime4 = dateTime2;
-				if (dateTime3.HasValue)
+				var (debut, fin) = ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
+				if (debut.HasValue)
 				{
-					dtDu.Value = dateTime3.Value;
+					dtDu.Value = debut.Value;
 				}
-				if (dateTime4.HasValue)
+				if (fin.HasValue)
 				{
 					// Preset periods return an exclusive end, so the picker shows the day before
 					// it. This matches how the custom range above is turned back into an exclusive
 					// bound.
-					dtAu.Value = dateTime4.Value.AddDays(-1.0);
+					dtAu.Value = fin.Value.AddDays(-1.0);
 				}
 			}
 			await LoadMouvementsAsync();
@@ -472,7 +459,7 @@ public partial class FormMain : Form
 			}
 		}
 
-		internal async Task OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement type)
+		internal async Task OpenFormMouvementAsync(TypeMouvement type)
 		{
 			FormMouvement f = new FormMouvement(form._articleService, form._uow, userId, type);
 			f.ShowDialog(form);
@@ -487,23 +474,23 @@ public partial class FormMain : Form
 
 		internal async void BtnEntree_Click(object s, EventArgs e)
 		{
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.Entree);
+			await OpenFormMouvementAsync(TypeMouvement.Entree);
 		}
 
 		internal async void BtnSortie_Click(object s, EventArgs e)
 		{
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.Sortie);
+			await OpenFormMouvementAsync(TypeMouvement.Sortie);
 		}
 
 		internal async void BtnAjustement_Click(object s, EventArgs e)
 		{
 			// The adjustment button opens the movement form with the EntreeInventaire type.
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.EntreeInventaire);
+			await OpenFormMouvementAsync(TypeMouvement.EntreeInventaire);
 		}
 
 		internal async void BtnPerte_Click(object s, EventArgs e)
 		{
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.AjustementPerte);
+			await OpenFormMouvementAsync(TypeMouvement.AjustementPerte);
 		}
 
 		internal void BtnStockRapide_Click(object s, EventArgs e)
@@ -549,36 +536,36 @@ public partial class FormMain : Form
 			// The input rules are: "+n" or "-n" is a relative change and must not be zero; "=n"
 			// sets the stock to n, with n of 0 or more; a bare negative number removes stock; a
 			// bare positive number asks whether to add or to set.
-			string text = dgvStock.Rows[e.RowIndex].Cells["NvQte"].Value?.ToString()?.Trim() ?? "";
-			string text2 = dgvStock.Rows[e.RowIndex].Cells["Motif"].Value?.ToString() ?? "";
-			if (string.IsNullOrWhiteSpace(text))
+			string saisie = dgvStock.Rows[e.RowIndex].Cells["NvQte"].Value?.ToString()?.Trim() ?? "";
+			string motif = dgvStock.Rows[e.RowIndex].Cells["Motif"].Value?.ToString() ?? "";
+			if (string.IsNullOrWhiteSpace(saisie))
 			{
 				UIHelper.ShowError(form, "Saisissez une quantité dans la colonne \"Quantité (+/-)\".\n\nExemple : +5 pour ajouter, -3 pour retirer, ou 20 pour fixer le stock à 20.");
 				return;
 			}
-			int num;
-			bool flag = false;
-			if (text.StartsWith("+") || text.StartsWith("-"))
+			int quantite;
+			bool fixer = false;
+			if (saisie.StartsWith("+") || saisie.StartsWith("-"))
 			{
-				if (!int.TryParse(text, out num) || num == 0)
+				if (!int.TryParse(saisie, out quantite) || quantite == 0)
 				{
 					UIHelper.ShowError(form, "Quantité invalide. Exemples : +5, -3");
 					return;
 				}
 			}
-			else if (text.StartsWith("="))
+			else if (saisie.StartsWith("="))
 			{
-				if (!int.TryParse(text.Substring(1).Trim(), out var result) || result < 0)
+				if (!int.TryParse(saisie.Substring(1).Trim(), out var cible) || cible < 0)
 				{
 					UIHelper.ShowError(form, "Valeur invalide après '='. Exemple : =20");
 					return;
 				}
-				int num2 = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
+				int stockActuel = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
 				// The target is turned into a delta against the grid stock. For example, "=20"
 				// with 12 in stock gives +8.
-				num = result - num2;
-				flag = true;
-				if (num == 0)
+				quantite = cible - stockActuel;
+				fixer = true;
+				if (quantite == 0)
 				{
 					UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 					return;
@@ -588,27 +575,27 @@ public partial class FormMain : Form
 			{
 				// A bare "0" parses and goes through unchanged. ApplyQuickAdjustmentAsync then
 				// returns without saving anything.
-				if (!int.TryParse(text, out num))
+				if (!int.TryParse(saisie, out quantite))
 				{
 					UIHelper.ShowError(form, "Quantité invalide.\n\nExemples :\n  +5 → ajouter 5\n  -3 → retirer 3\n  =20 → fixer à 20");
 					return;
 				}
-				if (num > 0)
+				if (quantite > 0)
 				{
-					string arg = dgvStock.Rows[e.RowIndex].Cells["Design"].Value?.ToString() ?? "";
-					int num3 = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
+					string designation = dgvStock.Rows[e.RowIndex].Cells["Design"].Value?.ToString() ?? "";
+					int stockActuel = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
 					// The "+#;-#;0" format shows the gap with its sign. For example, setting 20 on
 					// a stock of 25 shows "-5".
-					DialogResult dialogResult = MessageBox.Show(($"Article : {arg}\nStock actuel : {num3}\n\nQue souhaitez-vous faire avec la valeur \"{num}\" ?\n\n" + $"[Oui] → Ajouter +{num} (nouveau stock : {num3 + num})\n" + $"[Non] → Fixer le stock à {num} (écart : {num - num3:+#;-#;0})"), "Ajouter ou fixer ?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-					if (dialogResult == DialogResult.Cancel)
+					DialogResult reponse = MessageBox.Show(($"Article : {designation}\nStock actuel : {stockActuel}\n\nQue souhaitez-vous faire avec la valeur \"{quantite}\" ?\n\n" + $"[Oui] → Ajouter +{quantite} (nouveau stock : {stockActuel + quantite})\n" + $"[Non] → Fixer le stock à {quantite} (écart : {quantite - stockActuel:+#;-#;0})"), "Ajouter ou fixer ?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+					if (reponse == DialogResult.Cancel)
 					{
 						return;
 					}
-					if (dialogResult == DialogResult.No)
+					if (reponse == DialogResult.No)
 					{
-						num -= num3;
-						flag = true;
-						if (num == 0)
+						quantite -= stockActuel;
+						fixer = true;
+						if (quantite == 0)
 						{
 							UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 							return;
@@ -616,21 +603,21 @@ public partial class FormMain : Form
 					}
 				}
 			}
-			if (string.IsNullOrWhiteSpace(text2) && flag)
+			if (string.IsNullOrWhiteSpace(motif) && fixer)
 			{
 				// The default motif restates the target, computed as the grid stock plus the
 				// delta.
-				text2 = $"Fixation du stock à {Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value) + num}";
+				motif = $"Fixation du stock à {Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value) + quantite}";
 			}
-			await ApplyQuickAdjustmentAsync(e.RowIndex, num, text2, flag);
+			await ApplyQuickAdjustmentAsync(e.RowIndex, quantite, motif, fixer);
 		}
 
 		internal void DgvHisto_CellDoubleClick(object s, DataGridViewCellEventArgs e)
 		{
 			if (e.RowIndex >= 0)
 			{
-				DataGridViewRow dataGridViewRow = dgvHisto.Rows[e.RowIndex];
-				MessageBox.Show($"Mouvement de stock\n{'─',40}\n\n" + $"Date      : {dataGridViewRow.Cells["Date"].Value}\n" + $"Type      : {dataGridViewRow.Cells["Type"].Value}\n" + $"Article   : {dataGridViewRow.Cells["Art"].Value}\n" + $"Quantité  : {dataGridViewRow.Cells["Qte"].Value}\n" + $"Avant     : {dataGridViewRow.Cells["Av"].Value}\n" + $"Après     : {dataGridViewRow.Cells["Ap"].Value}\n" + $"Écart     : {dataGridViewRow.Cells["Ecart"].Value}\n" + $"Motif     : {dataGridViewRow.Cells["Motif"].Value}\n" + $"Référence : {dataGridViewRow.Cells["Ref"].Value}", "Détail du mouvement", MessageBoxButtons.OK, MessageBoxIcon.Information);
+				DataGridViewRow row = dgvHisto.Rows[e.RowIndex];
+				MessageBox.Show($"Mouvement de stock\n{'─',40}\n\n" + $"Date      : {row.Cells["Date"].Value}\n" + $"Type      : {row.Cells["Type"].Value}\n" + $"Article   : {row.Cells["Art"].Value}\n" + $"Quantité  : {row.Cells["Qte"].Value}\n" + $"Avant     : {row.Cells["Av"].Value}\n" + $"Après     : {row.Cells["Ap"].Value}\n" + $"Écart     : {row.Cells["Ecart"].Value}\n" + $"Motif     : {row.Cells["Motif"].Value}\n" + $"Référence : {row.Cells["Ref"].Value}", "Détail du mouvement", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 		}
 
