@@ -20,11 +20,11 @@ namespace MobileStore.UI.Forms
         {
             internal void FilterCard_Paint(object s, PaintEventArgs e)
             {
-                Graphics a = e.Graphics;
-                a.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                Graphics g = e.Graphics;
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 // The size is reduced by one pixel so the right and bottom border edges are drawn
                 // inside the panel instead of being clipped.
-                form.DrawSoftCard(a, new Rectangle(0, 0, filterCard.Width - 1, filterCard.Height - 1), 12, Color.White, form.CardBorder);
+                form.DrawSoftCard(g, new Rectangle(0, 0, filterCard.Width - 1, filterCard.Height - 1), 12, Color.White, form.CardBorder);
             }
             internal Label CreerLabelFiltre(string text, int x)
             {
@@ -34,43 +34,40 @@ namespace MobileStore.UI.Forms
             /// The value label is handed back through out so the caller can update the figure
             /// later. It starts at "0".
             /// </summary>
-            internal Panel CreerCarteStat(string title, System.Drawing.Color accent, out Label lblValue)
+            internal Panel CreerCarteStat(string title, Color accent, out Label lblValue)
             {
                 // CarteStat keeps the card and its accent colour so the paint handler can reach
                 // them after this method returns.
-                FormMain.CarteStat a = new FormMain.CarteStat();
-                a.ecran = this;
-                a.accent = accent;
-                a.card = new Panel { BackColor = Color.White };
-                a.card.Paint += new PaintEventHandler(a.Card_Paint);
-                a.card.Controls.Add(new Label { Text = title, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = form.TextSecondary, Location = new Point(14, 10), AutoSize = true });
+                CarteStat carte = new CarteStat();
+                carte.ecran = this;
+                carte.accent = accent;
+                carte.card = new Panel { BackColor = Color.White };
+                carte.card.Paint += carte.Card_Paint;
+                carte.card.Controls.Add(new Label { Text = title, Font = new Font("Segoe UI", 8f, FontStyle.Bold), ForeColor = form.TextSecondary, Location = new Point(14, 10), AutoSize = true });
                 lblValue = new Label { Text = "0", Font = new Font("Segoe UI", 16f, FontStyle.Bold), ForeColor = form.TextPrimary, Location = new Point(14, 30), AutoSize = true };
-                a.card.Controls.Add(lblValue);
-                return a.card;
+                carte.card.Controls.Add(lblValue);
+                return carte.card;
             }
             internal void GridCard_Paint(object s, PaintEventArgs e)
             {
-                Graphics a = e.Graphics;
-                a.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                form.DrawSoftCard(a, new Rectangle(0, 0, gridCard.Width - 1, gridCard.Height - 1), 12, Color.White, form.CardBorder);
+                Graphics g = e.Graphics;
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                form.DrawSoftCard(g, new Rectangle(0, 0, gridCard.Width - 1, gridCard.Height - 1), 12, Color.White, form.CardBorder);
             }
             /// <summary>
             /// A custom range becomes a half-open interval, from the start of the first day up to
             /// midnight after the last day, so the whole last day is included. For example, the 3rd
             /// to the 10th yields the 3rd at 00:00 up to, but not including, the 11th at 00:00.
             /// </summary>
-            internal System.ValueTuple<DateTime?, DateTime?> ResoudrePeriodeSelectionnee()
+            internal (DateTime?, DateTime?) ResoudrePeriodeSelectionnee()
             {
-                string a = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
-                if (a == "Personnalisée")
+                string periode = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
+                if (periode == "Personnalisée")
                 {
-                    DateTime c = dtDu.Value;
-                    System.Nullable<DateTime> f = new System.Nullable<DateTime>(c.Date);
-                    c = dtAu.Value;
-                    c = c.Date;
-                    return new System.ValueTuple<DateTime?, DateTime?>(f, new System.Nullable<DateTime>(c.AddDays(1.0)));
+                    DateTime? debut = dtDu.Value.Date;
+                    return (debut, dtAu.Value.Date.AddDays(1.0));
                 }
-                return FormMain.ResoudrePeriodeInventaire(a);
+                return ResoudrePeriodeInventaire(periode);
             }
             internal async Task ChargerInventairesAsync()
             {
@@ -89,7 +86,7 @@ namespace MobileStore.UI.Forms
                     string recherche = txtRecherche.Text.Trim();
                     cache = await form.ChargerListeInventairesAsync(du, au, statut, recherche, chkEcartsSeulement.Checked);
 
-                    foreach (FormMain.InventaireHistoriqueItem m in cache)
+                    foreach (InventaireHistoriqueItem m in cache)
                     {
                         // An open count has no closing date, so a label is shown instead.
                         string cloture = m.DateCloture.HasValue
@@ -98,40 +95,40 @@ namespace MobileStore.UI.Forms
                         // Rows are added in the same order as cache, so a row index is also an
                         // index into cache. Dgv_CellDoubleClick relies on this, so sorting or
                         // inserting rows would make it open the wrong count.
-                        int p = dgv.Rows.Add(
+                        int index = dgv.Rows.Add(
                             m.Id,
                             m.NumeroInventaire,
                             m.DateOuverture.ToString("dd/MM/yyyy HH:mm"),
                             cloture,
-                            FormMain.FormatStatutInventaireLabel(m.Statut),
+                            FormatStatutInventaireLabel(m.Statut),
                             m.TotalArticles,
                             m.TotalEcarts,
                             $"{m.ValeurEcarts:N0} FCFA",
                             m.Operateur,
                             m.Validateur);
-                        DataGridViewRow q = dgv.Rows[p];
-                        q.Tag = m;
-                        q.Cells["Statut"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-                        q.Cells["Statut"].Style.ForeColor = form.GetStatutInventaireColor(m.Statut);
-                        q.Cells["Ecarts"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-                        q.Cells["Valeur"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                        DataGridViewRow row = dgv.Rows[index];
+                        row.Tag = m;
+                        row.Cells["Statut"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                        row.Cells["Statut"].Style.ForeColor = form.GetStatutInventaireColor(m.Statut);
+                        row.Cells["Ecarts"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                        row.Cells["Valeur"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
                         // Zero discrepancies shows green. Any positive total shows both the count
                         // and its value in red.
                         if (m.TotalEcarts > 0)
                         {
-                            q.Cells["Ecarts"].Style.ForeColor = form.RedColor;
-                            q.Cells["Valeur"].Style.ForeColor = form.RedColor;
+                            row.Cells["Ecarts"].Style.ForeColor = form.RedColor;
+                            row.Cells["Valeur"].Style.ForeColor = form.RedColor;
                         }
                         else
                         {
-                            q.Cells["Ecarts"].Style.ForeColor = form.GreenColor;
-                            q.Cells["Valeur"].Style.ForeColor = form.GreenColor;
+                            row.Cells["Ecarts"].Style.ForeColor = form.GreenColor;
+                            row.Cells["Valeur"].Style.ForeColor = form.GreenColor;
                         }
 
                         // Counts still in progress get a tinted row so they stand out from closed
                         // ones.
                         if (m.Statut == StatutInventaire.EnCours)
-                            q.DefaultCellStyle.BackColor = Color.FromArgb(255, 251, 235);
+                            row.DefaultCellStyle.BackColor = Color.FromArgb(255, 251, 235);
                     }
 
                     // These totals come from cache, so they cover only the filtered list and not
@@ -156,9 +153,9 @@ namespace MobileStore.UI.Forms
             {
                 // Returns null when there is no current row or its Id cell is empty.
                 // PrintPdf_Click depends on this to refuse to export.
-                if ((object)dgv.CurrentRow == null || dgv.CurrentRow.Cells["Id"].Value == null)
-                    return default(int?);
-                return new int?(Convert.ToInt32(dgv.CurrentRow.Cells["Id"].Value));
+                if (dgv.CurrentRow == null || dgv.CurrentRow.Cells["Id"].Value == null)
+                    return null;
+                return Convert.ToInt32(dgv.CurrentRow.Cells["Id"].Value);
             }
             /// <summary>
             /// ShowDialog blocks until the count form closes. The content panel is then rebuilt so
@@ -166,10 +163,10 @@ namespace MobileStore.UI.Forms
             /// </summary>
             internal async void NouvelInventaire_Click(object s, EventArgs e)
             {
-                using MobileStore.UI.Forms.Inventaire.FormInventaire i =
-                    new MobileStore.UI.Forms.Inventaire.FormInventaire(
+                using FormInventaire dlg =
+                    new FormInventaire(
                         form._inventaireService, form._uow, userId);
-                i.ShowDialog((IWin32Window)form);
+                dlg.ShowDialog(form);
                 form.ClearContent();
                 await form.LoadInventaire();
             }
@@ -183,18 +180,16 @@ namespace MobileStore.UI.Forms
             }
             internal async void Periode_Changed(object s, EventArgs e)
             {
-                bool a = (cmbPeriode.SelectedItem?.ToString() ?? "") == "Personnalisée";
-                dtDu.Enabled = a;
-                dtAu.Enabled = a;
-                if (!a)
+                bool personnalisee = (cmbPeriode.SelectedItem?.ToString() ?? "") == "Personnalisée";
+                dtDu.Enabled = personnalisee;
+                dtAu.Enabled = personnalisee;
+                if (!personnalisee)
                 {
-                    System.ValueTuple<DateTime?, DateTime?> m = FormMain.ResoudrePeriodeInventaire(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
-                    DateTime? c = m.Item1;
-                    DateTime? d = m.Item2;
-                    if (c.HasValue)
-                        dtDu.Value = c.Value;
-                    if (d.HasValue)
-                        dtAu.Value = d.Value.AddDays(-1.0);
+                    var (debut, fin) = ResoudrePeriodeInventaire(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
+                    if (debut.HasValue)
+                        dtDu.Value = debut.Value;
+                    if (fin.HasValue)
+                        dtAu.Value = fin.Value.AddDays(-1.0);
                 }
                 await ChargerInventairesAsync();
             }
@@ -216,7 +211,7 @@ namespace MobileStore.UI.Forms
             }
             internal void Dgv_SelectionChanged(object s, EventArgs e)
             {
-                btnPrintPdf.Enabled = (object)dgv.CurrentRow != null;
+                btnPrintPdf.Enabled = dgv.CurrentRow != null;
             }
             internal async void Dgv_CellDoubleClick(object s, DataGridViewCellEventArgs e)
             {
@@ -232,8 +227,7 @@ namespace MobileStore.UI.Forms
             /// </summary>
             internal void PrintList_Click(object s, EventArgs e)
             {
-                string a = $"Historique filtré — {DateTime.Now:dd/MM/yyyy HH:mm}";
-                form.ImprimerHistoriqueInventaires(cache, a);
+                form.ImprimerHistoriqueInventaires(cache, $"Historique filtré — {DateTime.Now:dd/MM/yyyy HH:mm}");
             }
             internal async void PrintPdf_Click(object s, EventArgs e)
             {
@@ -250,7 +244,7 @@ namespace MobileStore.UI.Forms
         private sealed class CarteStat
         {
             public Panel card;
-            public System.Drawing.Color accent;
+            public Color accent;
             public EcranInventaire ecran;
             /// <summary>
             /// The 4-pixel accent strip is painted after the card body so it stays visible on the
@@ -258,11 +252,11 @@ namespace MobileStore.UI.Forms
             /// </summary>
             internal void Card_Paint(object s, PaintEventArgs e)
             {
-                Graphics a = e.Graphics;
-                a.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                ecran.form.DrawSoftCard(a, new Rectangle(0, 0, card.Width - 1, card.Height - 1), 12, Color.White, ecran.form.CardBorder);
-                using (SolidBrush c = new SolidBrush(accent))
-                    a.FillRectangle(c, 0, 0, 4, card.Height);
+                Graphics g = e.Graphics;
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                ecran.form.DrawSoftCard(g, new Rectangle(0, 0, card.Width - 1, card.Height - 1), 12, Color.White, ecran.form.CardBorder);
+                using (SolidBrush brush = new SolidBrush(accent))
+                    g.FillRectangle(brush, 0, 0, 4, card.Height);
             }
         }
         private sealed class RapportsFiltre
@@ -279,10 +273,10 @@ namespace MobileStore.UI.Forms
             /// </summary>
             internal void FilterCard_Paint(object s, PaintEventArgs e)
             {
-                using (Pen a = new Pen(form.CardBorder))
-                    e.Graphics.DrawRectangle(a, 0, 0, filterCard.Width - 1, filterCard.Height - 1);
-                using (SolidBrush c = new SolidBrush(form.SidebarActive))
-                    e.Graphics.FillRectangle(c, 0, 0, 4, filterCard.Height);
+                using (Pen pen = new Pen(form.CardBorder))
+                    e.Graphics.DrawRectangle(pen, 0, 0, filterCard.Width - 1, filterCard.Height - 1);
+                using (SolidBrush brush = new SolidBrush(form.SidebarActive))
+                    e.Graphics.FillRectangle(brush, 0, 0, 4, filterCard.Height);
             }
             /// <summary>
             /// Resets the previously highlighted button before marking the new one, so only one
@@ -325,7 +319,7 @@ namespace MobileStore.UI.Forms
                         int n = (int)maintenant.DayOfWeek - 1;
                         if (n < 0)
                             n += 7;
-                        debut = DateTime.Today.AddDays((double)(-n));
+                        debut = DateTime.Today.AddDays(-n);
                         fin = DateTime.Today;
                         break;
                     case "SemDerniere":
@@ -335,7 +329,7 @@ namespace MobileStore.UI.Forms
                         // Last week ends on the Sunday before this week's Monday and starts six
                         // days earlier. On a Wednesday, i is 2, so the end is three days ago and
                         // the start is nine days ago.
-                        fin = DateTime.Today.AddDays((double)(-i - 1));
+                        fin = DateTime.Today.AddDays(-i - 1);
                         debut = fin.AddDays(-6.0);
                         break;
                     case "Mois":
@@ -346,15 +340,15 @@ namespace MobileStore.UI.Forms
                         // The period runs from the first of the previous month to the day before
                         // the first of the current month. AddMonths carries January back to
                         // December of the prior year.
-                        DateTime py = new DateTime(maintenant.Year, maintenant.Month, 1).AddMonths(-1);
-                        debut = py;
-                        fin = py.AddMonths(1).AddDays(-1.0);
+                        DateTime moisPrecedent = new DateTime(maintenant.Year, maintenant.Month, 1).AddMonths(-1);
+                        debut = moisPrecedent;
+                        fin = moisPrecedent.AddMonths(1).AddDays(-1.0);
                         break;
                     case "Trimestre":
                         // This gives the zero-based quarter. For May, month 5 gives (5 - 1) / 3 =
                         // 1, so the quarter starts in month 4.
-                        int qa = (maintenant.Month - 1) / 3;
-                        debut = new DateTime(maintenant.Year, qa * 3 + 1, 1);
+                        int trimestre = (maintenant.Month - 1) / 3;
+                        debut = new DateTime(maintenant.Year, trimestre * 3 + 1, 1);
                         fin = DateTime.Today;
                         break;
                     case "Annee":
@@ -377,7 +371,7 @@ namespace MobileStore.UI.Forms
                 dtAu.Value = fin;
                 // The pickers' handlers just took the highlight off, as for a manual edit.
                 if (btn != null) { btn.BackColor = form.SidebarActive; btn.ForeColor = Color.White; btnPeriodeActive = btn; }
-                lblPeriodeActive.Text = "Periode : " + FormMain.FormatPeriodeLabel(tag, debut, fin);
+                lblPeriodeActive.Text = "Periode : " + FormatPeriodeLabel(tag, debut, fin);
             }
             /// <summary>
             /// A manual date edit drops the preset highlight, and the label then shows the raw
@@ -392,7 +386,7 @@ namespace MobileStore.UI.Forms
                 }
 
                 btnPeriodeActive = null;
-                lblPeriodeActive.Text = (string)$"Periode : {dtDu.Value:dd/MM/yyyy} au {dtAu.Value:dd/MM/yyyy}";
+                lblPeriodeActive.Text = $"Periode : {dtDu.Value:dd/MM/yyyy} au {dtAu.Value:dd/MM/yyyy}";
             }
             internal void DtAu_ValueChanged(object s, EventArgs e)
             {
@@ -403,88 +397,88 @@ namespace MobileStore.UI.Forms
                 }
 
                 btnPeriodeActive = null;
-                lblPeriodeActive.Text = (string)$"Periode : {dtDu.Value:dd/MM/yyyy} au {dtAu.Value:dd/MM/yyyy}";
+                lblPeriodeActive.Text = $"Periode : {dtDu.Value:dd/MM/yyyy} au {dtAu.Value:dd/MM/yyyy}";
             }
             /// <summary>
             /// Every generator has the same (start, end) signature so each fits a Func&lt;DateTime,
             /// DateTime, Task&lt;string&gt;&gt;. Some of them ignore one or both dates.
             /// </summary>
-            internal async Task<string> GenererVentesJour(DateTime d, DateTime f)
+            internal async Task<string> GenererVentesJour(DateTime debut, DateTime fin)
             {
-                return await form._rapportPdfService.GenererRapportVentesJour(d);
+                return await form._rapportPdfService.GenererRapportVentesJour(debut);
             }
-            internal async Task<string> GenererVentesMensuelles(DateTime d, DateTime f)
+            internal async Task<string> GenererVentesMensuelles(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportVentesMensuelles(
-                    new System.Nullable<DateTime>(d));
+                    debut);
             }
-            internal async Task<string> GenererHistoriqueVentes(DateTime d, DateTime f)
+            internal async Task<string> GenererHistoriqueVentes(DateTime debut, DateTime fin)
             {
                 // The inclusive end date is turned into an exclusive bound by adding one day,
                 // matching how the count list builds its range.
                 return await form._rapportPdfService.GenererRapportHistoriqueVentes(
-                    new System.Nullable<DateTime>(d),
-                    new System.Nullable<DateTime>(f.AddDays(1.0)),
-                    new ModePaiement?(),
+                    debut,
+                    fin.AddDays(1.0),
+                    null,
                     null);
             }
-            internal async Task<string> GenererDepenses(DateTime d, DateTime f)
+            internal async Task<string> GenererDepenses(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportDepenses(
-                    new System.Nullable<DateTime>(d),
-                    new System.Nullable<DateTime>(f.AddDays(1.0)));
+                    debut,
+                    fin.AddDays(1.0));
             }
-            internal async Task<string> GenererBilan(DateTime d, DateTime f)
+            internal async Task<string> GenererBilan(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererBilanFinancier(
-                    new System.Nullable<DateTime>(d),
-                    new System.Nullable<DateTime>(f.AddDays(1.0)));
+                    debut,
+                    fin.AddDays(1.0));
             }
-            internal async Task<string> GenererMeilleuresVentes(DateTime d, DateTime f)
+            internal async Task<string> GenererMeilleuresVentes(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportMeilleuresVentes(
-                    new System.Nullable<DateTime>(d),
-                    new System.Nullable<DateTime>(f.AddDays(1.0)));
+                    debut,
+                    fin.AddDays(1.0));
             }
-            internal async Task<string> GenererJournalMouvements(DateTime d, DateTime f)
+            internal async Task<string> GenererJournalMouvements(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportJournalMouvements(
-                    new System.Nullable<DateTime>(d),
-                    new System.Nullable<DateTime>(f.AddDays(1.0)));
+                    debut,
+                    fin.AddDays(1.0));
             }
-            internal async Task<string> GenererReparationsSav(DateTime d, DateTime f)
+            internal async Task<string> GenererReparationsSav(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportReparationsSav();
             }
-            internal async Task<string> GenererStock(DateTime d, DateTime f)
+            internal async Task<string> GenererStock(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportStock();
             }
-            internal async Task<string> GenererRuptures(DateTime d, DateTime f)
+            internal async Task<string> GenererRuptures(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportRuptures();
             }
-            internal async Task<string> GenererStockDormant(DateTime d, DateTime f)
+            internal async Task<string> GenererStockDormant(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportStockDormant(90);
             }
-            internal async Task<string> GenererInventaireAuto(DateTime d, DateTime f)
+            internal async Task<string> GenererInventaireAuto(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportInventaireAuto();
             }
-            internal async Task<string> GenererCreancesClients(DateTime d, DateTime f)
+            internal async Task<string> GenererCreancesClients(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportCreancesAsync();
             }
-            internal async Task<string> GenererFournisseurs(DateTime d, DateTime f)
+            internal async Task<string> GenererFournisseurs(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportFournisseurs();
             }
-            internal async Task<string> GenererValorisation(DateTime d, DateTime f)
+            internal async Task<string> GenererValorisation(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportValorisation();
             }
-            internal async Task<string> GenererMarges(DateTime d, DateTime f)
+            internal async Task<string> GenererMarges(DateTime debut, DateTime fin)
             {
                 return await form._rapportPdfService.GenererRapportMarges();
             }
@@ -506,7 +500,7 @@ namespace MobileStore.UI.Forms
         private sealed partial class CarteRapport
         {
             public Panel card;
-            public System.Drawing.Color cardColor;
+            public Color cardColor;
             public string cardTitle;
             public string cardDesc;
             public bool cardUsePeriode;
