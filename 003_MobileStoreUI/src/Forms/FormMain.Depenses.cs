@@ -87,7 +87,7 @@ public partial class FormMain
         };
         panelContent.Controls.Add(statsPanel);
         StatMini("Depenses du jour", 0, RedColor,   out Label lblJour);
-        StatMini("Depenses du mois", SIDEBAR_WIDTH, AccentColor, out Label lblMois);
+        StatMini("Depenses du mois", 230, AccentColor, out Label lblMois);
         StatMini("Depenses de l'annee", 460, VioletColor, out Label lblAnnee);
         StatMini("Total filtre", 690, SidebarActive, out Label lblFiltre);
 
