@@ -12,7 +12,7 @@ namespace MobileStore.UI.Forms;
 
 public partial class FormMain : Form
 {
-    private async System.Threading.Tasks.Task LoadMouvements()
+    private async Task LoadMouvements()
     {
         var parametres = await _parametreService.ChargerParametresBoutiqueAsync();
         var devise = string.IsNullOrWhiteSpace(parametres.Devise) ? "FCFA" : parametres.Devise;
