@@ -103,23 +103,23 @@ public partial class FormMain : Form
         pd.PrintPage += (s, e) =>
         {
             var g = e.Graphics;
-            float y = e.MarginBounds.Left, top = e.MarginBounds.Top;
+            float gauche = e.MarginBounds.Left, top = e.MarginBounds.Top;
             // Fonts are created and disposed on every page, so nothing is held between PrintPage
             // calls.
             using var titleFont = new Font("Segoe UI", 14, FontStyle.Bold);
             using var subFont = new Font("Segoe UI", 8);
             using var boldFont = new Font("Segoe UI", 8, FontStyle.Bold);
             using var rowFont = new Font("Segoe UI", 8);
-            g.DrawString("MOBILE STORE — HISTORIQUE DES INVENTAIRES", titleFont, Brushes.Black, y, top); top += 24;
-            g.DrawString(titre, subFont, Brushes.Gray, y, top); top += 18;
-            g.DrawString($"Imprimé le {DateTime.Now:dd/MM/yyyy HH:mm}", subFont, Brushes.Gray, y, top); top += 18;
+            g.DrawString("MOBILE STORE — HISTORIQUE DES INVENTAIRES", titleFont, Brushes.Black, gauche, top); top += 24;
+            g.DrawString(titre, subFont, Brushes.Gray, gauche, top); top += 18;
+            g.DrawString($"Imprimé le {DateTime.Now:dd/MM/yyyy HH:mm}", subFont, Brushes.Gray, gauche, top); top += 18;
             // The widths must stay in step with the headers and with the cell order below; they
             // add up to 895 pixels, printed across a landscape page.
             var widths = new[] { 135, 105, 105, 80, 65, 60, 95, 125, 125 };
             var headers = new[] { "Inventaire", "Ouverture", "Clôture", "Statut", "Articles", "Écarts", "Valeur", "Opérateur", "Validateur" };
-            float x = y;
+            float x = gauche;
             for (int i = 0; i < headers.Length; i++) { g.DrawString(headers[i], boldFont, Brushes.Black, x, top); x += widths[i]; }
-            top += 18; g.DrawLine(Pens.Black, y, top, y + widths.Sum(), top); top += 6;
+            top += 18; g.DrawLine(Pens.Black, gauche, top, gauche + widths.Sum(), top); top += 6;
             // Rows are drawn until the page is full or the list ends. HasMorePages false stops the
             // job.
             while (printIdx < source.Count)
@@ -137,7 +137,7 @@ public partial class FormMain : Form
                     item.Operateur,
                     item.Validateur
                 };
-                float x2 = y;
+                float x2 = gauche;
                 for (int c = 0; c < cells.Length; c++)
                 {
                     string cellText = cells[c];
@@ -297,14 +297,14 @@ public partial class FormMain : Form
         panelContent.Controls.Add(new Label { Text = "RAPPORTS AVEC FILTRE DE PERIODE", Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = SidebarActive, Location = new Point(0, 122), AutoSize = true });
 
         int bx2 = 0, by2 = 122 + 22, cardW = 300, cardH = 78, gap = 10;
-        bool rappCouparSectionEtat = false;
+        bool sectionEtatAjoutee = false;
         foreach (var (title, desc, color, gen, usePeriode) in cards)
         {
             // This starts a new row for the state section, whatever column the previous card ended
             // in.
-            if (!usePeriode && !rappCouparSectionEtat)
+            if (!usePeriode && !sectionEtatAjoutee)
             {
-                rappCouparSectionEtat = true; bx2 = 0; by2 += cardH + gap + 10;
+                sectionEtatAjoutee = true; bx2 = 0; by2 += cardH + gap + 10;
                 panelContent.Controls.Add(new Label { Text = "RAPPORTS ETAT ACTUEL (sans filtre de periode)", Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = AccentColor, Location = new Point(0, by2), AutoSize = true });
                 by2 += 22;
             }
@@ -339,11 +339,10 @@ public partial class FormMain : Form
                             // range.
                             path = await capturedGen(DateTime.MinValue, DateTime.MaxValue);
                         }
-                        string p = path;
-                        var ouvrir = MessageBox.Show($"{capturedTitle}\n\nPDF généré :\n{Path.GetFileName(p)}\n\nOuvrir le document ?",
+                        var ouvrir = MessageBox.Show($"{capturedTitle}\n\nPDF généré :\n{Path.GetFileName(path)}\n\nOuvrir le document ?",
                             "Rapport genere", MessageBoxButtons.YesNo, MessageBoxIcon.Information,
                             MessageBoxDefaultButton.Button1);
-                        if (ouvrir == DialogResult.Yes) Process.Start(new ProcessStartInfo { FileName = p, UseShellExecute = true });
+                        if (ouvrir == DialogResult.Yes) Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
                     }
                     catch (Exception ex) { UIHelper.ShowError(this, "Erreur rapport: " + ex.Message); }
             };
@@ -425,7 +424,7 @@ public partial class FormMain : Form
             new { Rubrique = "Nombre de reparations facturees", Montant = (decimal)reparations.Count(r => r.StatutFacturation == StatutFacturation.Facturee) },
             new { Rubrique = "Nombre de depenses", Montant = (decimal)depenses.Count },
         };
-        report.Data.AddRange(summary.Select(s => (dynamic)s));
+        report.Data.AddRange(summary);
 
         // Slashes from the dates are replaced because they are not allowed in file names.
         string bilanName = $"Bilan_Financier_{periodeLabel.Replace("/", "-")}.pdf";
