@@ -308,9 +308,9 @@ public partial class FormMain : Form
             IEnumerable<Vente> ventes;
             // The date filter applies only when both bounds are set. If either bound is null,
             // every non-deleted sale is loaded.
-            if (dateDebut is DateTime d && dateFin is DateTime f)
+            if (dateDebut is DateTime debut && dateFin is DateTime fin)
             {
-                ventes = await _uow.Ventes.FindAsync(v => !v.EstSupprime && v.DateVente >= d && v.DateVente < f);
+                ventes = await _uow.Ventes.FindAsync(v => !v.EstSupprime && v.DateVente >= debut && v.DateVente < fin);
             }
             else
             {
@@ -459,9 +459,9 @@ public partial class FormMain : Form
             dtAu.Enabled = custom;
             if (!custom)
             {
-                var (a, b) = ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Toutes les ventes");
-                if (a.HasValue) dtDu.Value = a.Value;
-                if (b.HasValue) dtAu.Value = b.Value.AddDays(-1);
+                var (debut, fin) = ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Toutes les ventes");
+                if (debut.HasValue) dtDu.Value = debut.Value;
+                if (fin.HasValue) dtAu.Value = fin.Value.AddDays(-1);
             }
             await ChargerAsync();
         };
@@ -485,19 +485,19 @@ public partial class FormMain : Form
                 // Deja paye : on ouvre le recu en fallback utile.
                 try
                 {
-                    var v2 = await _uow.Ventes.GetByIdAsync(it.Id);
-                    if (v2 == null) return;
-                    var ligs2 = (await _uow.LignesVente.FindAsync(l => l.VenteId == it.Id)).ToList();
-                    var pays2 = (await _uow.Paiements.FindAsync(p => !p.EstSupprime && p.VenteId == it.Id && p.TypePaiement == TypePaiement.Encaissement)).ToList();
+                    var vente = await _uow.Ventes.GetByIdAsync(it.Id);
+                    if (vente == null) return;
+                    var lignes = (await _uow.LignesVente.FindAsync(l => l.VenteId == it.Id)).ToList();
+                    var paiements = (await _uow.Paiements.FindAsync(p => !p.EstSupprime && p.VenteId == it.Id && p.TypePaiement == TypePaiement.Encaissement)).ToList();
                     // The payment mode shown on the receipt comes from the last payment in the
                     // order FindAsync returns them, with no ordering applied. It falls back to
                     // Cash when there is none.
-                    var md2 = pays2.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
-                    var path2 = await _recuPdfService.GenererRecuAsync(v2, ligs2, it.Client,
-                        md2,
+                    var modePaiement = paiements.LastOrDefault()?.ModePaiement ?? ModePaiement.Especes;
+                    var path = await _recuPdfService.GenererRecuAsync(vente, lignes, it.Client,
+                        modePaiement,
                         _authService.UtilisateurConnecte?.NomComplet ?? "Caissier",
                         0, it.MontantPaye, it.ResteAPayer, 0);
-                    Process.Start(new ProcessStartInfo { FileName = path2, UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
                 }
                 catch (Exception ex) { UIHelper.ShowError(this, "Erreur recu : " + ex.Message); }
                 return;
@@ -517,15 +517,14 @@ public partial class FormMain : Form
         {
             if (e.RowIndex < 0 || e.RowIndex >= cache.Count) return;
             var v = cache[e.RowIndex];
-            int colIdx = e.ColumnIndex;
-            var col = dgv.Columns[colIdx].Name;
+            var col = dgv.Columns[e.ColumnIndex].Name;
 
             // Each branch keys on the clicked column's Name. A click in any other column does
             // nothing.
             if (col == "Supprimer")
             {
-                var dlg = ShowConfirmYesNo($"Supprimer la vente {v.NumeroFacture} ?", "Suppression");
-                if (dlg != DialogResult.Yes) return;
+                var confirm = ShowConfirmYesNo($"Supprimer la vente {v.NumeroFacture} ?", "Suppression");
+                if (confirm != DialogResult.Yes) return;
 
                 // The restored stock is saved by SupprimerAsync together with the deletion. If the
                 // deletion throws, the pending quantities are dropped and nothing is committed.
@@ -933,7 +932,7 @@ public partial class FormMain : Form
         };
         btnMax.FlatAppearance.BorderSize = 0;
         // Max puts back the full remainder received as a parameter.
-        btnMax.Click += (s2, e2) => txtMontant.Text = $"{resteAPayer:0}";
+        btnMax.Click += (s, e) => txtMontant.Text = $"{resteAPayer:0}";
         pInfo.Controls.Add(btnMax);
 
         var lblErr = new Label
@@ -1241,19 +1240,19 @@ public partial class FormMain : Form
 
         async Task ChargerAsync()
         {
-            string p = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
+            string periode = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
             DateTime? dateDebut, dateFin;
 
             // A custom range uses the same half-open rule as the sales list: "Au" plus one day, so
             // the last day is included whole.
-            if (p == "Personnalisee")
+            if (periode == "Personnalisee")
             {
                 dateDebut = dtDu.Value.Date;
                 dateFin = dtAu.Value.Date.AddDays(1);
             }
             else
             {
-                (dateDebut, dateFin) = ResoudrePeriodeAchat(p);
+                (dateDebut, dateFin) = ResoudrePeriodeAchat(periode);
             }
 
             // "Toutes" is a plain string, so it leaves cat null and no category filter applies.
@@ -1304,11 +1303,11 @@ public partial class FormMain : Form
             dtAu.Enabled = custom;
             if (!custom)
             {
-                var (a, b) = ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
-                if (a.HasValue) dtDu.Value = a.Value;
+                var (debut, fin) = ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
+                if (debut.HasValue) dtDu.Value = debut.Value;
                 // The end is shown minus one day, so the picker displays the inclusive last day of
                 // the preset.
-                if (b.HasValue) dtAu.Value = b.Value.AddDays(-1);
+                if (fin.HasValue) dtAu.Value = fin.Value.AddDays(-1);
             }
             await ChargerAsync();
         };
