@@ -209,7 +209,7 @@ namespace MobileStore.UI.Forms
                 var hasAccent = tile.Tag is true; var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
                 // Width and height are reduced by 1 so the right and bottom border edges fall
                 // inside the panel.
-                owner.DrawSoftCard(g, new Rectangle(0, 0, tile.Width - 1, tile.Height - 1), 10, hasAccent ? System.Drawing.Color.FromArgb(248, 250, 252) : Color.White, owner.CardBorder);
+                owner.DrawSoftCard(g, new Rectangle(0, 0, tile.Width - 1, tile.Height - 1), 10, hasAccent ? Color.FromArgb(248, 250, 252) : Color.White, owner.CardBorder);
                 // The accent bar is 3 px wide and stops 10 px short of the top and bottom edges.
                 using var bar = new SolidBrush(accent); g.FillRectangle(bar, 0, 10, 3, tile.Height - 20);
                 using var glow = new SolidBrush(Color.FromArgb(18, accent)); g.FillEllipse(glow, tile.Width - 36, 14, 18, 18);
@@ -382,7 +382,7 @@ namespace MobileStore.UI.Forms
                         return;
                     txtLogin.Text = u.Login ?? ""; txtNom.Text = u.Nom ?? ""; txtPrenom.Text = u.Prenom ?? "";
                     txtEmail.Text = u.Email ?? ""; txtTelephone.Text = u.Telephone ?? ""; chkActif.Checked = u.EstActif;
-                    var selectedRole = FormMain.GetUtilisateurRoleLabel(u);
+                    var selectedRole = GetUtilisateurRoleLabel(u);
                     // A role is selected only if its label is already in the combo, otherwise the
                     // current selection is kept.
                     if (cmbRole.Items.Contains(selectedRole)) cmbRole.SelectedItem = selectedRole;
@@ -404,7 +404,7 @@ namespace MobileStore.UI.Forms
                     var login = txtLogin.Text.Trim(); var nom = txtNom.Text.Trim(); var prenom = txtPrenom.Text.Trim();
                     var email = txtEmail.Text.Trim(); var telephone = txtTelephone.Text.Trim();
                     // With no role selected, the first known role name is used.
-                    var roleName = cmbRole.SelectedItem?.ToString() ?? FormMain.GetUtilisateurRoleNames().First();
+                    var roleName = cmbRole.SelectedItem?.ToString() ?? GetUtilisateurRoleNames().First();
                     if (string.IsNullOrWhiteSpace(login)) { lblError.Text = "Le login est obligatoire."; return; }
                     if (string.IsNullOrWhiteSpace(nom)) { lblError.Text = "Le nom est obligatoire."; return; }
                     // Soft-deleted users are ignored. When editing, the user's own row is
@@ -424,7 +424,7 @@ namespace MobileStore.UI.Forms
                         u.Email = string.IsNullOrWhiteSpace(email) ? null : email;
                         u.Telephone = string.IsNullOrWhiteSpace(telephone) ? null : telephone;
                         u.EstActif = chkActif.Checked; u.DateModification = DateTime.Now;
-                        FormMain.SetUtilisateurRole(u, roleName);
+                        SetUtilisateurRole(u, roleName);
                         await owner._uow.Utilisateurs.UpdateAsync(u);
                     }
                     else
@@ -458,7 +458,7 @@ namespace MobileStore.UI.Forms
                             MotDePasseHash = BCrypt.Net.BCrypt.HashPassword(txtPwd.Text),
                             Salt = null
                         };
-                        FormMain.SetUtilisateurRole(u, roleName);
+                        SetUtilisateurRole(u, roleName);
                         await owner._uow.Utilisateurs.AddAsync(u);
                     }
                     // Changes are saved before onSaved, so the refresh sees the new or updated
