@@ -15,7 +15,7 @@ namespace MobileStore.UI.Forms
     public partial class FormMain : Form
     {
         // ════════════════════════════════════════════════════════════
-        // SECTION 1 — PARAMÈTRES BOUTIQUE
+        // PARAMÈTRES BOUTIQUE
         // ════════════════════════════════════════════════════════════
 
         private Func<Task> PanelParametres_Panel()
@@ -502,7 +502,7 @@ namespace MobileStore.UI.Forms
     }
 
     // ════════════════════════════════════════════════════════════
-    // SECTION 2 — GESTION DES UTILISATEURS
+    // GESTION DES UTILISATEURS
     // ════════════════════════════════════════════════════════════
 
     public partial class FormMain
@@ -583,13 +583,13 @@ namespace MobileStore.UI.Forms
                 btnAddUser.Location = new Point(panel.ClientSize.Width - 210, 16);
 
             // ── Stats rapides (3 cartes) ─────────────────────────────
-            var lblTotalU  = CreateUserStatCard("👥", "TOTAL UTILISATEURS",  "…", panel, 180, 100, false);
-            var lblActifsU = CreateUserStatCard("✅", "COMPTES ACTIFS",       "…", panel, 180, 100, false);
+            var carteTotal  = CreateUserStatCard("👥", "TOTAL UTILISATEURS",  "…", panel, 180, 100, false);
+            var carteActifs = CreateUserStatCard("✅", "COMPTES ACTIFS",       "…", panel, 180, 100, false);
             // The count matches the role names offered in the filter list below.
-            var lblRolesU  = CreateUserStatCard("🔑", "RÔLES DISPONIBLES",    GetUtilisateurRoleNames().Length.ToString(), panel, 180, 100, false);
+            var carteRoles  = CreateUserStatCard("🔑", "RÔLES DISPONIBLES",    GetUtilisateurRoleNames().Length.ToString(), panel, 180, 100, false);
 
             // Les panels ont Dock=Top, marge 20px de chaque côté, 3 cartes de 280px
-            lblTotalU.Height = lblActifsU.Height = lblRolesU.Height = 100;
+            carteTotal.Height = carteActifs.Height = carteRoles.Height = 100;
             // Recalculer la hauteur du header pour accueillir les 3 cartes
             uHeader.Height = 190;
             // Removing and re-adding the header moves it to the end of the Controls collection.
