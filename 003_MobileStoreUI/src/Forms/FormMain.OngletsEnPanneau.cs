@@ -397,7 +397,7 @@ namespace MobileStore.UI.Forms
                 }
             };
 
-            // ✅ Bouton Restaurer depuis fichier externe
+            // Bouton Restaurer depuis fichier externe
             var btnRestoreExt = new Button
             {
                 Text = "📂 Restaurer depuis un fichier .bak",
@@ -409,7 +409,7 @@ namespace MobileStore.UI.Forms
             };
             btnRestoreExt.Click += async (s, e) =>
             {
-                // ✅ Ouvrir le dossier des sauvegardes par défaut
+                // Ouvrir le dossier des sauvegardes par défaut
                 var backupDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                     "MobileStore", "Sauvegardes");
@@ -484,7 +484,7 @@ namespace MobileStore.UI.Forms
                 }
             };
 
-            // ✅ Rafraîchir au chargement de l'onglet (pas seulement à la création)
+            // Rafraîchir au chargement de l'onglet (pas seulement à la création)
             OnTabReady(() =>
             {
                 refreshGrid();
