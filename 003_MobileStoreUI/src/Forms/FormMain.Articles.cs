@@ -13,7 +13,7 @@ namespace MobileStore.UI.Forms
             var panelToolbar = MakeToolbar(
                 ("+ Nouvel article", SidebarActive, async () =>
                 {
-                    var f = new MobileStore.UI.Forms.Articles.FormArticle(_articleService, _uow);
+                    var f = new Articles.FormArticle(_articleService, _uow);
                     f.ShowDialog(this);
                     // The page is rebuilt from scratch, so the content panel must be cleared first
                     // or the toolbar, search bar and grid would be added twice.
@@ -33,18 +33,18 @@ namespace MobileStore.UI.Forms
 
             var panelSearch = new Panel
             {
-                Location = new System.Drawing.Point(0, 50),
-                Size = new System.Drawing.Size(panelContent.ClientSize.Width - 56, 38)
+                Location = new Point(0, 50),
+                Size = new Size(panelContent.ClientSize.Width - 56, 38)
             };
-            var txtS = new TextBox { Size = new(350, 34), Location = new(0, 2), Font = new System.Drawing.Font("Segoe UI", 11f), PlaceholderText = "Rechercher…" };
+            var txtS = new TextBox { Size = new(350, 34), Location = new(0, 2), Font = new Font("Segoe UI", 11f), PlaceholderText = "Rechercher…" };
             var btnS = UIHelper.MakeButton("Rechercher", 358, 0, 120, SidebarActive);
             panelSearch.Controls.Add(txtS);
             panelSearch.Controls.Add(btnS);
             panelContent.Controls.Add(panelSearch);
 
             var dgv = UIHelper.MakeDataGrid();
-            dgv.Location = new System.Drawing.Point(0, 94);
-            dgv.Size = new System.Drawing.Size(panelContent.ClientSize.Width - 56, panelContent.ClientSize.Height - 170);
+            dgv.Location = new Point(0, 94);
+            dgv.Size = new Size(panelContent.ClientSize.Width - 56, panelContent.ClientSize.Height - 170);
             dgv.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             // The click handlers look up cells by these column names, and the hidden "Id" column
             // carries the key they pass on, so renaming a column breaks them.
@@ -79,10 +79,10 @@ namespace MobileStore.UI.Forms
                         // Zero or negative stock is shown in red; otherwise stock at or below the
                         // minimum is shown in the accent colour, e.g. minimum 5 and stock 5 is
                         // flagged, stock 6 is not.
-                        if (a.StockActuel <= 0) { row.Cells["Stk"].Style.ForeColor = RedColor; row.Cells["Stk"].Style.Font = new System.Drawing.Font("Segoe UI", 9f, FontStyle.Bold); }
-                        else if (a.StockActuel <= a.StockMinimum) { row.Cells["Stk"].Style.ForeColor = AccentColor; row.Cells["Stk"].Style.Font = new System.Drawing.Font("Segoe UI", 9f, FontStyle.Bold); }
+                        if (a.StockActuel <= 0) { row.Cells["Stk"].Style.ForeColor = RedColor; row.Cells["Stk"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold); }
+                        else if (a.StockActuel <= a.StockMinimum) { row.Cells["Stk"].Style.ForeColor = AccentColor; row.Cells["Stk"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold); }
                         row.Cells["BtnDel"].Style.ForeColor = RedColor;
-                        row.Cells["BtnDel"].Style.Font = new System.Drawing.Font("Segoe UI", 8f, FontStyle.Bold);
+                        row.Cells["BtnDel"].Style.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
                     }
                 }
                 catch (Exception ex) { UIHelper.ShowError(this, "Erreur chargement articles : " + ex.Message); }
@@ -99,7 +99,7 @@ namespace MobileStore.UI.Forms
                 // A double-click on the delete button column must not also open the editor.
                 if (e.ColumnIndex == dgv.Columns["BtnDel"]!.Index) return;
                 int id = Convert.ToInt32(dgv.Rows[e.RowIndex].Cells["Id"].Value);
-                var f = new MobileStore.UI.Forms.Articles.FormArticle(_articleService, _uow, id);
+                var f = new Articles.FormArticle(_articleService, _uow, id);
                 f.ShowDialog(this);
                 if (f.Saved) await refresh(txtS.Text);
             };

@@ -217,7 +217,7 @@ public partial class FormMain : Form
         var toolbar = MakeToolbar(
             ("+ Nouveau", SidebarActive, async () =>
             {
-                var f = new MobileStore.UI.Forms.Fournisseurs.FormFournisseur(_fournisseurService);
+                var f = new FormFournisseur(_fournisseurService);
                 f.ShowDialog(this);
                 // The panel is cleared first because LoadFournisseurs adds a new toolbar and grid.
                 // Without clearing, both would stack up. The list is reloaded only when the dialog
@@ -259,7 +259,7 @@ public partial class FormMain : Form
             if (e.RowIndex < 0) return;
             // The hidden Id column holds the supplier key used to open it for editing.
             int id = Convert.ToInt32(dgv.Rows[e.RowIndex].Cells["Id"].Value);
-            var f  = new MobileStore.UI.Forms.Fournisseurs.FormFournisseur(_fournisseurService, id);
+            var f  = new FormFournisseur(_fournisseurService, id);
             f.ShowDialog(this);
             if (f.Saved) { panelContent.Controls.Clear(); await LoadFournisseurs(); }
         };
