@@ -211,16 +211,16 @@ public partial class FormMain : Form
                 using var scope = Program.ServiceProvider.CreateScope();
                 var svc = scope.ServiceProvider.GetRequiredService<BackupService>();
                 var sauvegardes = svc.ListerSauvegardes();
-                foreach (var sb in sauvegardes)
+                foreach (var sauvegarde in sauvegardes)
                 {
                     // Values follow the column order: hidden Path, Fichier, Date, Taille, Desc.
                     // The two button columns take their text from the column because
                     // UseColumnTextForButtonValue is set.
-                    int idx = dgv.Rows.Add(sb.CheminFichier, sb.NomFichier, sb.DateCreation.ToString("dd/MM/yyyy HH:mm"), $"{sb.TailleMo:N2}", sb.Description);
+                    int idx = dgv.Rows.Add(sauvegarde.CheminFichier, sauvegarde.NomFichier, sauvegarde.DateCreation.ToString("dd/MM/yyyy HH:mm"), $"{sauvegarde.TailleMo:N2}", sauvegarde.Description);
                     // Backups created in the last 24 hours are shaded green. At 15:00, a file from
                     // 16:00 the previous day is shaded, and one from 14:00 the previous day is
                     // not.
-                    if (sb.DateCreation > DateTime.Now.AddHours(-24)) dgv.Rows[idx].DefaultCellStyle.BackColor = Color.FromArgb(240, 255, 240);
+                    if (sauvegarde.DateCreation > DateTime.Now.AddHours(-24)) dgv.Rows[idx].DefaultCellStyle.BackColor = Color.FromArgb(240, 255, 240);
                 }
             }
             catch (Exception ex) { UIHelper.ShowError(this, "Erreur liste des sauvegardes : " + ex.Message); }
@@ -294,12 +294,12 @@ public partial class FormMain : Form
         // ── Restaurer depuis fichier ────────────────
         btnRestore.Click += async (s, e) =>
         {
-            var dossiers = DossierSauvegardes();
+            var dossier = DossierSauvegardes();
             using var ofd = new OpenFileDialog
             {
                 Title = "Choisir un fichier de sauvegarde (.bak)",
                 Filter = "Sauvegardes SQL Server (*.bak)|*.bak|Tous les fichiers (*.*)|*.*",
-                InitialDirectory = Directory.Exists(dossiers) ? dossiers : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
+                InitialDirectory = Directory.Exists(dossier) ? dossier : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };
             if (ofd.ShowDialog() != DialogResult.OK) return;
             await RestaurerDepuisFichier(ofd.FileName);
@@ -375,14 +375,14 @@ public partial class FormMain : Form
         // Restoring takes two separate Yes answers; any other answer to either box aborts.
         if (confirm != DialogResult.Yes) return;
 
-        var s2 = MessageBox.Show(
+        var confirmFinale = MessageBox.Show(
             $"DERNIERE CONFIRMATION\n\n" +
             $"Toutes les donnees actuelles vont etre perdues.\n" +
             $"L'application va redemarrer apres la restauration.\n\n" +
             $"Il est recommande de faire une sauvegarde AVANT de restaurer.\n\n" +
             $"Etes-vous absolument sur ?",
             "Confirmer la restauration", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-        if (s2 != DialogResult.Yes) return;
+        if (confirmFinale != DialogResult.Yes) return;
 
         Cursor = Cursors.WaitCursor;
         try
