@@ -305,7 +305,7 @@ public partial class FormMain : Form
         // top-to-bottom order of the fields.
         void AddField(string label, out TextBox txt, bool pwd = false)
         {
-            var l = new Label
+            var lbl = new Label
             {
                 Text = label, Font = new Font("Segoe UI", 9f), ForeColor = TextSecondary,
                 Location = new Point(labelX, uy + 5), AutoSize = true
@@ -316,7 +316,7 @@ public partial class FormMain : Form
                 Font = new Font("Segoe UI", 10f),
                 PasswordChar = pwd ? '●' : '\0'
             };
-            dlg.Controls.Add(l); dlg.Controls.Add(txt);
+            dlg.Controls.Add(lbl); dlg.Controls.Add(txt);
             uy += 42;
         }
 
@@ -357,9 +357,8 @@ public partial class FormMain : Form
 
         if (!utilisateurId.HasValue)
         {
-            AddField("Mot de passe", out var pwdField, true);
-            AddField("Confirmer MDP", out var pwdField2, true);
-            txtPwd = pwdField; txtPwd2 = pwdField2;
+            AddField("Mot de passe", out txtPwd, true);
+            AddField("Confirmer MDP", out txtPwd2, true);
         }
 
         var lblError = new Label
