@@ -186,28 +186,28 @@ namespace MobileStore.UI.Forms
 
             // This local function captures y and moves it down 30 px per row. Rows therefore stack
             // in the order of the calls.
-            void vf(string lbl, string val, Color? vc = null)
+            void AjouterLigne(string lbl, string val, Color? couleur = null)
             {
                 dlg.Controls.Add(new Label { Text = lbl, Location = new Point(20, y), Size = new Size(leftW, 22), ForeColor = TextSecondary, TextAlign = ContentAlignment.MiddleLeft });
-                dlg.Controls.Add(new Label { Text = val, Location = new Point(20 + leftW, y), Size = new Size(390, 22), Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = vc ?? Color.FromArgb(44, 62, 80), TextAlign = ContentAlignment.MiddleLeft });
+                dlg.Controls.Add(new Label { Text = val, Location = new Point(20 + leftW, y), Size = new Size(390, 22), Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = couleur ?? Color.FromArgb(44, 62, 80), TextAlign = ContentAlignment.MiddleLeft });
                 y += 30;
             }
 
-            vf("Date :", item.DateVente.ToString("dd/MM/yyyy HH:mm"));
-            vf("Client :", item.Client);
-            vf("Articles :", $"{item.NbArticles} article(s)");
-            vf("Mode paiement :", item.ModePaiementLabel);
+            AjouterLigne("Date :", item.DateVente.ToString("dd/MM/yyyy HH:mm"));
+            AjouterLigne("Client :", item.Client);
+            AjouterLigne("Articles :", $"{item.NbArticles} article(s)");
+            AjouterLigne("Mode paiement :", item.ModePaiementLabel);
             y += 6;
 
             dlg.Controls.Add(new Label { Text = "MONTANTS", Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = TextSecondary, Location = new Point(20, y), AutoSize = true });
             y += 24;
-            vf("Montant HT :", $"{item.MontantHT:N0} {devise}");
-            vf("TVA :", $"{item.MontantTVA:N0} {devise}");
-            vf("Montant TTC :", $"{item.MontantTTC:N0} {devise}", SidebarActive);
-            vf("Total encaisse :", $"{item.MontantPaye:N0} {devise}", GreenColor);
+            AjouterLigne("Montant HT :", $"{item.MontantHT:N0} {devise}");
+            AjouterLigne("TVA :", $"{item.MontantTVA:N0} {devise}");
+            AjouterLigne("Montant TTC :", $"{item.MontantTTC:N0} {devise}", SidebarActive);
+            AjouterLigne("Total encaisse :", $"{item.MontantPaye:N0} {devise}", GreenColor);
             // The balance row is only added while something is still owed.
             if (item.ResteAPayer > 0)
-                vf("Reste a payer :", $"{item.ResteAPayer:N0} {devise}", RedColor);
+                AjouterLigne("Reste a payer :", $"{item.ResteAPayer:N0} {devise}", RedColor);
 
             y += 10;
             dlg.Controls.Add(new Panel { Location = new Point(20, y), Size = new Size(620, 1), BackColor = CardBorder });
