@@ -249,17 +249,16 @@ public partial class FormMain : Form
             // "Ce mois" starts highlighted to match the default dates (1st of the month to today)
             // and the initial label.
             if (tag == "Mois") { bar.BackColor = SidebarActive; bar.ForeColor = Color.White; btnPeriodeActive = bar; }
-            string capturedTag = tag; Button capturedBtn = bar;
             bar.Click += (s, e) =>
             {
-                var (debut, fin) = PeriodeHelper.Period(capturedTag);
+                var (debut, fin) = PeriodeHelper.Period(tag);
                 dtDu.Value = debut; dtAu.Value = fin;
                 lblPeriodeActive.Text = $"Periode : {txt}";
                 // btnPeriodeActive is one local shared by every button handler, which lets a click
                 // clear the highlight of the previous button.
                 if (btnPeriodeActive != null) { btnPeriodeActive.BackColor = Color.White; btnPeriodeActive.ForeColor = TextPrimary; }
-                capturedBtn.BackColor = SidebarActive; capturedBtn.ForeColor = Color.White;
-                btnPeriodeActive = capturedBtn;
+                bar.BackColor = SidebarActive; bar.ForeColor = Color.White;
+                btnPeriodeActive = bar;
             };
             filterCard.Controls.Add(bar);
             bx += bar.Width + 4;
@@ -308,38 +307,34 @@ public partial class FormMain : Form
                 panelContent.Controls.Add(new Label { Text = "RAPPORTS ETAT ACTUEL (sans filtre de periode)", Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = AccentColor, Location = new Point(0, by2), AutoSize = true });
                 by2 += 22;
             }
-            string capturedTitle = title, capturedDesc = desc;
-            Color capturedColor = color;
-            Func<DateTime, DateTime, Task<string>> capturedGen = gen;
-            bool capturedUsePeriode = usePeriode;
             var card = new Panel { Size = new Size(cardW, cardH), Location = new Point(bx2, by2), BackColor = Color.White, Cursor = Cursors.Hand };
             card.Paint += (s, e) =>
             {
-                using var bs = new SolidBrush(capturedColor); e.Graphics.FillEllipse(bs, 14, 14, 16, 16);
+                using var bs = new SolidBrush(color); e.Graphics.FillEllipse(bs, 14, 14, 16, 16);
                 using var fTitre = new Font("Segoe UI", 10f, FontStyle.Bold); using var fDesc = new Font("Segoe UI", 8f);
                 using var brTitre = new SolidBrush(TextPrimary); using var brDesc = new SolidBrush(TextSecondary);
-                e.Graphics.DrawString(capturedTitle, fTitre, brTitre, 38, 12);
-                e.Graphics.DrawString(capturedDesc, fDesc, brDesc, 38, 38);
+                e.Graphics.DrawString(title, fTitre, brTitre, 38, 12);
+                e.Graphics.DrawString(desc, fDesc, brDesc, 38, 38);
             };
             card.Click += async (s, e) =>
             {
                     string path;
                     try
                     {
-                        if (capturedUsePeriode)
+                        if (usePeriode)
                         {
                             // Period reports read the pickers at click time, so manually edited
                             // dates are used too.
                             var (debut, fin) = PeriodeHelper.Period(dtDu.Value, dtAu.Value);
-                            path = await capturedGen(debut, fin);
+                            path = await gen(debut, fin);
                         }
                         else
                         {
                             // State reports ignore the date pickers and get the widest possible
                             // range.
-                            path = await capturedGen(DateTime.MinValue, DateTime.MaxValue);
+                            path = await gen(DateTime.MinValue, DateTime.MaxValue);
                         }
-                        var ouvrir = MessageBox.Show($"{capturedTitle}\n\nPDF généré :\n{Path.GetFileName(path)}\n\nOuvrir le document ?",
+                        var ouvrir = MessageBox.Show($"{title}\n\nPDF généré :\n{Path.GetFileName(path)}\n\nOuvrir le document ?",
                             "Rapport genere", MessageBoxButtons.YesNo, MessageBoxIcon.Information,
                             MessageBoxDefaultButton.Button1);
                         if (ouvrir == DialogResult.Yes) Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
