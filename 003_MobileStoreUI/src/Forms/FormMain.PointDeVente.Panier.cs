@@ -158,10 +158,10 @@ namespace MobileStore.UI.Forms
                 // shown.
                 if (cheminRecu != null)
                 {
-                    var opener = MessageBox.Show(message + "\n\nRecu enregistre. Ouvrir ?", "Vente validee", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                    var ouvrir = MessageBox.Show(message + "\n\nRecu enregistre. Ouvrir ?", "Vente validee", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                     // The sale is recorded: a receipt that cannot be opened is reported, and the
                     // cart is still cleared below.
-                    if (opener == DialogResult.Yes)
+                    if (ouvrir == DialogResult.Yes)
                     {
                         try
                         {
