@@ -19,7 +19,7 @@ public partial class FormMain : Form
 				var toolbar = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.White };
 				toolbar.Paint += (s, e) =>
 				{
-					using var pen = new Pen(Color.FromArgb(226, 232, 240));
+					using var pen = new Pen(CardBorder);
 					// Height is 52, so y = 51 is the bottom pixel row.
 					e.Graphics.DrawLine(pen, 0, 51, toolbar.Width, 51);
 				};

@@ -32,7 +32,7 @@ namespace MobileStore.UI.Forms
                 BackColor = Color.White
             };
             filtrePanel.Paint += (s, e) =>
-                ControlPaint.DrawBorder(e.Graphics, filtrePanel.ClientRectangle, Color.FromArgb(226, 232, 240), ButtonBorderStyle.Solid);
+                ControlPaint.DrawBorder(e.Graphics, filtrePanel.ClientRectangle, CardBorder, ButtonBorderStyle.Solid);
 
             cmbPeriode = new ComboBox { Location = new Point(12, 30), Size = new Size(120, 28), Font = new Font("Segoe UI", 9), DropDownStyle = ComboBoxStyle.DropDownList };
             cmbPeriode.Items.AddRange(new object[] { "Tout", "Jour", "Mois", "Année", "Personnalisée" });
@@ -73,7 +73,7 @@ namespace MobileStore.UI.Forms
                     Location = new Point(x, 8),
                     Size = new Size(120, 20),
                     Font = new Font("Segoe UI", 8f, FontStyle.Bold),
-                    ForeColor = Color.FromArgb(100, 116, 139)
+                    ForeColor = TextSecondary
                 });
             }
 

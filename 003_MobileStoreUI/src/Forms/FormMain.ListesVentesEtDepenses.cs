@@ -687,7 +687,7 @@ public partial class FormMain : Form
             MultiSelect = false,
             ColumnHeadersHeight = 32,
             Font = new Font("Segoe UI", 8.5f),
-            GridColor = Color.FromArgb(226, 232, 240),
+            GridColor = CardBorder,
             CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal,
         };
         dgvPaiements.Columns.Add(new DataGridViewTextBoxColumn { Name = "Numero", HeaderText = "N" });

@@ -329,7 +329,7 @@ namespace MobileStore.UI.Forms
                     Font = new Font("Segoe UI", 10f),
                     Size = new Size(100, 40), Location = new Point(130, 85),
                     BackColor = Color.White,
-                    ForeColor = Color.FromArgb(100, 116, 139),
+                    ForeColor = TextSecondary,
                     FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand
                 };
                 btnNo.FlatAppearance.BorderSize = 1;
