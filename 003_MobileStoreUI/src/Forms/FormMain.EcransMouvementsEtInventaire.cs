@@ -14,7 +14,7 @@ namespace MobileStore.UI.Forms;
 
 public partial class FormMain : Form
 {
-	private sealed partial class bw
+	private sealed partial class EcranMouvements
 	{
 		public bool chargementEnCours;
 
@@ -28,7 +28,7 @@ public partial class FormMain : Form
 				Location = new Point(x, 10),
 				AutoSize = true,
 				Font = new Font("Segoe UI", 8f, FontStyle.Bold),
-				ForeColor = zc.TextSecondary
+				ForeColor = form.TextSecondary
 			});
 		}
 
@@ -42,7 +42,7 @@ public partial class FormMain : Form
 			};
 			card.Paint += delegate(object s, PaintEventArgs e)
 			{
-				using (Pen pen = new Pen(zc.CardBorder))
+				using (Pen pen = new Pen(form.CardBorder))
 				{
 					// Width and height minus one keep the border inside the card's bounds.
 					e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1);
@@ -57,7 +57,7 @@ public partial class FormMain : Form
 			{
 				Text = title,
 				Font = new Font("Segoe UI", 7.5f, FontStyle.Bold),
-				ForeColor = zc.TextSecondary,
+				ForeColor = form.TextSecondary,
 				Location = new Point(12, 8),
 				AutoSize = true
 			});
@@ -65,7 +65,7 @@ public partial class FormMain : Form
 			{
 				Text = "0",
 				Font = new Font("Segoe UI", 14f, FontStyle.Bold),
-				ForeColor = zc.TextPrimary,
+				ForeColor = form.TextPrimary,
 				Location = new Point(12, 28),
 				AutoSize = true
 			};
@@ -94,27 +94,25 @@ public partial class FormMain : Form
 					{
 						return;
 					}
-					int result;
 					// A value that cannot be parsed counts as 0, so an empty stock cell is shown
 					// in red.
-					int.TryParse(e.Value?.ToString(), out result);
-					int result2;
-					int.TryParse(dgvStock.Rows[e.RowIndex].Cells["StockMin"].Value?.ToString(), out result2);
+					int.TryParse(e.Value?.ToString(), out int stock);
+					int.TryParse(dgvStock.Rows[e.RowIndex].Cells["StockMin"].Value?.ToString(), out int stockMin);
 					// With a minimum of 5: 0 is shown in red, 3 in the accent colour and 6 in
 					// green. A stock equal to the minimum already takes the accent colour.
-					if (result <= 0)
+					if (stock <= 0)
 					{
-						e.CellStyle.ForeColor = zc.RedColor;
+						e.CellStyle.ForeColor = form.RedColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 					}
-					else if (result <= result2)
+					else if (stock <= stockMin)
 					{
-						e.CellStyle.ForeColor = zc.AccentColor;
+						e.CellStyle.ForeColor = form.AccentColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 					}
 					else
 					{
-						e.CellStyle.ForeColor = zc.GreenColor;
+						e.CellStyle.ForeColor = form.GreenColor;
 						e.CellStyle.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 					}
 				}
@@ -131,37 +129,37 @@ public partial class FormMain : Form
 		{
 			try
 			{
-				IEnumerable<Article> all = await zc._uow.Articles.GetAllActiveAsync();
+				IEnumerable<Article> all = await form._uow.Articles.GetAllActiveAsync();
 				// If this fails, for example because ToDictionary meets a duplicate Id,
 				// articleNoms keeps its previous content. Articles without a designation get
 				// "Art#<id>".
-				articleNoms = all.ToDictionary((Article a) => ((BaseEntity)a).Id, (Article a) => a.Designation ?? $"Art#{((BaseEntity)a).Id}");
+				articleNoms = all.ToDictionary((Article a) => a.Id, (Article a) => a.Designation ?? $"Art#{a.Id}");
 			}
 			catch
 			{
 			}
 		}
 
-		internal Color GetTypeColor(MobileStore.Core.Enums.TypeMouvement type)
+		internal Color GetTypeColor(TypeMouvement type)
 		{
 			switch (type)
 			{
-			case MobileStore.Core.Enums.TypeMouvement.Entree:
-				return zc.GreenColor;
-			case MobileStore.Core.Enums.TypeMouvement.Sortie:
-				return zc.RedColor;
-			case MobileStore.Core.Enums.TypeMouvement.EntreeInventaire:
-				return zc.TealColor;
-			case MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire:
-				return zc.AccentColor;
-			case MobileStore.Core.Enums.TypeMouvement.AjustementPerte:
-				return zc.RedColor;
-			case MobileStore.Core.Enums.TypeMouvement.SortieRetour:
-				return zc.SidebarActive;
-			case MobileStore.Core.Enums.TypeMouvement.EntreeRetour:
-				return zc.VioletColor;
+			case TypeMouvement.Entree:
+				return form.GreenColor;
+			case TypeMouvement.Sortie:
+				return form.RedColor;
+			case TypeMouvement.EntreeInventaire:
+				return form.TealColor;
+			case TypeMouvement.CorrectionInventaire:
+				return form.AccentColor;
+			case TypeMouvement.AjustementPerte:
+				return form.RedColor;
+			case TypeMouvement.SortieRetour:
+				return form.SidebarActive;
+			case TypeMouvement.EntreeRetour:
+				return form.VioletColor;
 			default:
-				return zc.TextPrimary;
+				return form.TextPrimary;
 			}
 		}
 
@@ -173,34 +171,28 @@ public partial class FormMain : Form
 			chargementEnCours = true;
 			DateTime? debut;
 			DateTime? fin;
-			MouvementTypeComboItem mouvementTypeComboItem;
 			// Names are loaded first because the text search and the Art column both read
 			// articleNoms.
 			await LoadArticleNamesAsync();
 			// With no selection, the period falls back to "Tout".
-			string text = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
-			if (text == "Personnalisée")
+			string periode = cmbPeriode.SelectedItem?.ToString() ?? "Tout";
+			if (periode == "Personnalisée")
 			{
-				DateTime value = dtDu.Value;
-				debut = value.Date;
-				value = dtAu.Value;
-				value = value.Date;
+				debut = dtDu.Value.Date;
 				// The custom end day is made exclusive: picking the 14th gives an upper bound of
 				// the 15th at 00:00, and the filter below uses "<". Movements at any time on the
 				// 14th are therefore included.
-				fin = value.AddDays(1.0);
+				fin = dtAu.Value.Date.AddDays(1.0);
 			}
 			else
 			{
-				var (dateTime, dateTime2) = FormMain.ResoudrePeriodeAchat(text);
-				debut = dateTime;
-				fin = dateTime2;
+				(debut, fin) = ResoudrePeriodeAchat(periode);
 			}
-			MobileStore.Core.Enums.TypeMouvement? typeFiltre = null;
-			mouvementTypeComboItem = cmbType.SelectedItem as MouvementTypeComboItem;
-			if (mouvementTypeComboItem != null)
+			TypeMouvement? typeFiltre = null;
+			var typeItem = cmbType.SelectedItem as MouvementTypeComboItem;
+			if (typeItem != null)
 			{
-				typeFiltre = mouvementTypeComboItem.Value;
+				typeFiltre = typeItem.Value;
 			}
 			string recherche = txtRecherche.Text.Trim().ToLowerInvariant();
 			// The grid is emptied before the query, so a load error leaves it empty.
@@ -208,7 +200,7 @@ public partial class FormMain : Form
 			try
 			{
 				// All active movements are loaded and then filtered in memory, newest first.
-				List<MouvementStock> data = (await zc._uow.MouvementsStock.GetAllActiveAsync()).OrderByDescending((MouvementStock m) => m.DateMouvement).ToList();
+				List<MouvementStock> data = (await form._uow.MouvementsStock.GetAllActiveAsync()).OrderByDescending((MouvementStock m) => m.DateMouvement).ToList();
 				if (debut.HasValue)
 				{
 					data = data.Where((MouvementStock m) => m.DateMouvement >= debut.Value).ToList();
@@ -227,28 +219,27 @@ public partial class FormMain : Form
 					// article missing from articleNoms can match only by motif or reference.
 					data = data.Where((MouvementStock m) => (articleNoms.TryGetValue(m.ArticleId, out string n) ? n.ToLowerInvariant() : "").Contains(recherche) || (m.Motif ?? "").ToLowerInvariant().Contains(recherche) || (m.ReferenceDocument ?? "").ToLowerInvariant().Contains(recherche)).ToList();
 				}
-				int num = 0;
-				int num2 = 0;
-				int num3 = 0;
-				int num4 = 0;
+				int entrees = 0;
+				int sorties = 0;
+				int ajustements = 0;
+				int pertes = 0;
 				foreach (MouvementStock item in data)
 				{
-					string result;
-					string arg = (articleNoms.TryGetValue(item.ArticleId, out result) ? result : $"Art#{item.ArticleId}");
+					string nomArticle = (articleNoms.TryGetValue(item.ArticleId, out string nom) ? nom : $"Art#{item.ArticleId}");
 					// The gap comes from Après minus Avant, not from Quantite, because Quantite is
 					// always stored without a sign.
-					int num5 = item.StockApres - item.StockAvant;
-					string arg2 = ((num5 >= 0) ? $"+{num5}" : $"{num5}");
+					int ecart = item.StockApres - item.StockAvant;
+					string ecartTexte = ((ecart >= 0) ? $"+{ecart}" : $"{ecart}");
 					int index = dgvHisto.Rows.Add(new object[10]
 					{
-						((BaseEntity)item).Id,
+						item.Id,
 						item.DateMouvement.ToString("dd/MM/yyyy HH:mm"),
-						FormMain.GetTypeMouvementLabel(item.TypeMouvement),
-						arg,
+						GetTypeMouvementLabel(item.TypeMouvement),
+						nomArticle,
 						item.Quantite,
 						item.StockAvant,
 						item.StockApres,
-						arg2,
+						ecartTexte,
 						item.Motif ?? "",
 						item.ReferenceDocument ?? ""
 					});
@@ -256,42 +247,42 @@ public partial class FormMain : Form
 					row.Cells["Type"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
 					row.Cells["Type"].Style.ForeColor = GetTypeColor(item.TypeMouvement);
 					row.Cells["Ecart"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-					row.Cells["Ecart"].Style.ForeColor = ((num5 >= 0) ? zc.GreenColor : zc.RedColor);
+					row.Cells["Ecart"].Style.ForeColor = ((ecart >= 0) ? form.GreenColor : form.RedColor);
 					row.Cells["Qte"].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
 					// Entries, exits and losses add up quantities. The two inventory types only
 					// count movements, so the adjustments card shows a number of operations, not
 					// units.
 					switch (item.TypeMouvement)
 					{
-					case MobileStore.Core.Enums.TypeMouvement.Entree:
-					case MobileStore.Core.Enums.TypeMouvement.EntreeRetour:
-						num += item.Quantite;
+					case TypeMouvement.Entree:
+					case TypeMouvement.EntreeRetour:
+						entrees += item.Quantite;
 						break;
-					case MobileStore.Core.Enums.TypeMouvement.Sortie:
-					case MobileStore.Core.Enums.TypeMouvement.SortieRetour:
-						num2 += item.Quantite;
+					case TypeMouvement.Sortie:
+					case TypeMouvement.SortieRetour:
+						sorties += item.Quantite;
 						break;
-					case MobileStore.Core.Enums.TypeMouvement.EntreeInventaire:
-					case MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire:
-						num3++;
+					case TypeMouvement.EntreeInventaire:
+					case TypeMouvement.CorrectionInventaire:
+						ajustements++;
 						break;
-					case MobileStore.Core.Enums.TypeMouvement.AjustementPerte:
-						num4 += item.Quantite;
+					case TypeMouvement.AjustementPerte:
+						pertes += item.Quantite;
 						break;
 					}
 				}
-				lblStatEntrees.Text = $"+{num:N0}";
-				lblStatEntrees.ForeColor = zc.GreenColor;
-				lblStatSorties.Text = $"-{num2:N0}";
-				lblStatSorties.ForeColor = zc.RedColor;
-				lblStatAjustements.Text = $"{num3:N0}";
-				lblStatPertes.Text = $"-{num4:N0}";
-				lblStatPertes.ForeColor = ((num4 > 0) ? zc.RedColor : zc.TextPrimary);
+				lblStatEntrees.Text = $"+{entrees:N0}";
+				lblStatEntrees.ForeColor = form.GreenColor;
+				lblStatSorties.Text = $"-{sorties:N0}";
+				lblStatSorties.ForeColor = form.RedColor;
+				lblStatAjustements.Text = $"{ajustements:N0}";
+				lblStatPertes.Text = $"-{pertes:N0}";
+				lblStatPertes.ForeColor = ((pertes > 0) ? form.RedColor : form.TextPrimary);
 				lblStatTotal.Text = $"{data.Count:N0}";
 			}
 			catch (Exception ex)
 			{
-				UIHelper.ShowError(zc, "Erreur chargement mouvements : " + ex.Message);
+				UIHelper.ShowError(form, "Erreur chargement mouvements : " + ex.Message);
 			}
 			chargementEnCours = false;
 			if (rechargerEnSuite) { rechargerEnSuite = false; await LoadMouvementsAsync(); }
@@ -305,17 +296,17 @@ public partial class FormMain : Form
 				List<Article> list;
 				if (string.IsNullOrWhiteSpace(search))
 				{
-					list = (await zc._articleService.GetAllAsync()).ToList();
+					list = (await form._articleService.GetAllAsync()).ToList();
 				}
 				else
 				{
-					list = (await zc._articleService.SearchAsync(search)).ToList();
+					list = (await form._articleService.SearchAsync(search)).ToList();
 				}
 				foreach (Article item in list)
 				{
 					dgvStock.Rows.Add(new object[8]
 					{
-						((BaseEntity)item).Id,
+						item.Id,
 						item.Reference,
 						item.Designation,
 						item.Categorie?.Nom ?? "",
@@ -328,7 +319,7 @@ public partial class FormMain : Form
 			}
 			catch (Exception ex)
 			{
-				UIHelper.ShowError(zc, "Erreur chargement articles : " + ex.Message);
+				UIHelper.ShowError(form, "Erreur chargement articles : " + ex.Message);
 			}
 		}
 
@@ -348,24 +339,23 @@ public partial class FormMain : Form
 			{
 				return;
 			}
-			string text;
+			string motifFinal;
 			if (!string.IsNullOrWhiteSpace(motif))
 			{
-				text = motif.Trim();
+				motifFinal = motif.Trim();
 			}
 			else
 			{
 				// Only positive values need a "+", because negative numbers already print their
 				// minus sign. This gives "(+5)" or "(-3)".
-				string text2 = ((quantite > 0) ? "+" : "");
-				text = "Ajustement rapide (" + text2 + quantite + ")";
+				string signe = ((quantite > 0) ? "+" : "");
+				motifFinal = "Ajustement rapide (" + signe + quantite + ")";
 			}
-			string motifFinal = text;
 			try
 			{
-				Article article = await zc._uow.Articles.GetByIdAsync(articleId);
+				Article article = await form._uow.Articles.GetByIdAsync(articleId);
 				// If the article is not found, nothing is saved and the grid row stays as it was.
-				if ((object)article == null)
+				if (article == null)
 				{
 					return;
 				}
@@ -377,26 +367,25 @@ public partial class FormMain : Form
 				if (fixer) quantite = stockActuel + quantite - stockAvant;
 				if (quantite == 0)
 				{
-					UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+					UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 					return;
 				}
 				// The check also uses the database value, never the stock shown in the grid.
 				if (quantite < 0 && stockAvant + quantite < 0)
 				{
-					UIHelper.ShowError(zc, $"Stock insuffisant pour \"{articleNom}\".\n" + $"Stock actuel : {stockAvant}, demandé : {quantite}");
+					UIHelper.ShowError(form, $"Stock insuffisant pour \"{articleNom}\".\n" + $"Stock actuel : {stockAvant}, demandé : {quantite}");
 					return;
 				}
 				// The sign of the change picks the type: a positive change is EntreeInventaire and a
 				// negative one is CorrectionInventaire. Quantite is stored as an absolute value, so
 				// the direction survives only as StockApres minus StockAvant. For example, -3 on a
 				// stock of 10 saves Quantite 3, Avant 10, Apres 7.
-				MobileStore.Core.Enums.TypeMouvement type = ((quantite > 0) ? MobileStore.Core.Enums.TypeMouvement.EntreeInventaire : MobileStore.Core.Enums.TypeMouvement.CorrectionInventaire);
-				int quantite2 = Math.Abs(quantite);
-				MouvementStock item = new MouvementStock
+				TypeMouvement type = ((quantite > 0) ? TypeMouvement.EntreeInventaire : TypeMouvement.CorrectionInventaire);
+				MouvementStock mouvement = new MouvementStock
 				{
 					ArticleId = articleId,
 					TypeMouvement = type,
-					Quantite = quantite2,
+					Quantite = Math.Abs(quantite),
 					StockAvant = stockAvant,
 					StockApres = stockAvant + quantite,
 					Motif = motifFinal,
@@ -405,12 +394,12 @@ public partial class FormMain : Form
 					UtilisateurId = userId
 				};
 				article.StockActuel = stockAvant + quantite;
-				((BaseEntity)article).DateModification = DateTime.Now;
+				article.DateModification = DateTime.Now;
 				// The movement and the article update are written by the same SaveChangesAsync
 				// call.
-				await zc._uow.MouvementsStock.AddAsync(item);
-				await zc._uow.Articles.UpdateAsync(article);
-				await zc._uow.SaveChangesAsync();
+				await form._uow.MouvementsStock.AddAsync(mouvement);
+				await form._uow.Articles.UpdateAsync(article);
+				await form._uow.SaveChangesAsync();
 				// The row is updated in place instead of reloading the grid, which keeps rowIndex
 				// valid for the highlight.
 				dgvStock.Rows[highlight.rowIndex].Cells["StockAct"].Value = article.StockActuel;
@@ -428,7 +417,7 @@ public partial class FormMain : Form
 			}
 			catch (Exception ex)
 			{
-				UIHelper.ShowError(zc, "Erreur mouvement : " + ex.Message);
+				UIHelper.ShowError(form, "Erreur mouvement : " + ex.Message);
 			}
 		}
 
@@ -436,24 +425,22 @@ public partial class FormMain : Form
 		{
 			// Only "Personnalisée" enables the pickers. For any other period they just mirror the
 			// preset range.
-			bool flag = (cmbPeriode.SelectedItem?.ToString() ?? "") == "Personnalisée";
-			dtDu.Enabled = flag;
-			dtAu.Enabled = flag;
-			if (!flag)
+			bool personnalisee = (cmbPeriode.SelectedItem?.ToString() ?? "") == "Personnalisée";
+			dtDu.Enabled = personnalisee;
+			dtAu.Enabled = personnalisee;
+			if (!personnalisee)
 			{
-				var (dateTime, dateTime2) = FormMain.ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
-				DateTime? dateTime3 = dateTime;
-				DateTime? dateTime4 = dateTime2;
-				if (dateTime3.HasValue)
+				var (debut, fin) = ResoudrePeriodeAchat(cmbPeriode.SelectedItem?.ToString() ?? "Tout");
+				if (debut.HasValue)
 				{
-					dtDu.Value = dateTime3.Value;
+					dtDu.Value = debut.Value;
 				}
-				if (dateTime4.HasValue)
+				if (fin.HasValue)
 				{
 					// Preset periods return an exclusive end, so the picker shows the day before
 					// it. This matches how the custom range above is turned back into an exclusive
 					// bound.
-					dtAu.Value = dateTime4.Value.AddDays(-1.0);
+					dtAu.Value = fin.Value.AddDays(-1.0);
 				}
 			}
 			await LoadMouvementsAsync();
@@ -472,10 +459,10 @@ public partial class FormMain : Form
 			}
 		}
 
-		internal async Task OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement type)
+		internal async Task OpenFormMouvementAsync(TypeMouvement type)
 		{
-			FormMouvement f = new FormMouvement(zc._articleService, zc._uow, userId, type);
-			f.ShowDialog(zc);
+			FormMouvement f = new FormMouvement(form._articleService, form._uow, userId, type);
+			f.ShowDialog(form);
 			// Both grids are reloaded only when the dialog reports a save. The stock search keeps
 			// its current text.
 			if (f.Saved)
@@ -487,23 +474,23 @@ public partial class FormMain : Form
 
 		internal async void BtnEntree_Click(object s, EventArgs e)
 		{
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.Entree);
+			await OpenFormMouvementAsync(TypeMouvement.Entree);
 		}
 
 		internal async void BtnSortie_Click(object s, EventArgs e)
 		{
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.Sortie);
+			await OpenFormMouvementAsync(TypeMouvement.Sortie);
 		}
 
 		internal async void BtnAjustement_Click(object s, EventArgs e)
 		{
 			// The adjustment button opens the movement form with the EntreeInventaire type.
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.EntreeInventaire);
+			await OpenFormMouvementAsync(TypeMouvement.EntreeInventaire);
 		}
 
 		internal async void BtnPerte_Click(object s, EventArgs e)
 		{
-			await OpenFormMouvementAsync(MobileStore.Core.Enums.TypeMouvement.AjustementPerte);
+			await OpenFormMouvementAsync(TypeMouvement.AjustementPerte);
 		}
 
 		internal void BtnStockRapide_Click(object s, EventArgs e)
@@ -549,38 +536,38 @@ public partial class FormMain : Form
 			// The input rules are: "+n" or "-n" is a relative change and must not be zero; "=n"
 			// sets the stock to n, with n of 0 or more; a bare negative number removes stock; a
 			// bare positive number asks whether to add or to set.
-			string text = dgvStock.Rows[e.RowIndex].Cells["NvQte"].Value?.ToString()?.Trim() ?? "";
-			string text2 = dgvStock.Rows[e.RowIndex].Cells["Motif"].Value?.ToString() ?? "";
-			if (string.IsNullOrWhiteSpace(text))
+			string saisie = dgvStock.Rows[e.RowIndex].Cells["NvQte"].Value?.ToString()?.Trim() ?? "";
+			string motif = dgvStock.Rows[e.RowIndex].Cells["Motif"].Value?.ToString() ?? "";
+			if (string.IsNullOrWhiteSpace(saisie))
 			{
-				UIHelper.ShowError(zc, "Saisissez une quantité dans la colonne \"Quantité (+/-)\".\n\nExemple : +5 pour ajouter, -3 pour retirer, ou 20 pour fixer le stock à 20.");
+				UIHelper.ShowError(form, "Saisissez une quantité dans la colonne \"Quantité (+/-)\".\n\nExemple : +5 pour ajouter, -3 pour retirer, ou 20 pour fixer le stock à 20.");
 				return;
 			}
-			int num;
-			bool flag = false;
-			if (text.StartsWith("+") || text.StartsWith("-"))
+			int quantite;
+			bool fixer = false;
+			if (saisie.StartsWith("+") || saisie.StartsWith("-"))
 			{
-				if (!int.TryParse(text, out num) || num == 0)
+				if (!int.TryParse(saisie, out quantite) || quantite == 0)
 				{
-					UIHelper.ShowError(zc, "Quantité invalide. Exemples : +5, -3");
+					UIHelper.ShowError(form, "Quantité invalide. Exemples : +5, -3");
 					return;
 				}
 			}
-			else if (text.StartsWith("="))
+			else if (saisie.StartsWith("="))
 			{
-				if (!int.TryParse(text.Substring(1).Trim(), out var result) || result < 0)
+				if (!int.TryParse(saisie.Substring(1).Trim(), out var cible) || cible < 0)
 				{
-					UIHelper.ShowError(zc, "Valeur invalide après '='. Exemple : =20");
+					UIHelper.ShowError(form, "Valeur invalide après '='. Exemple : =20");
 					return;
 				}
-				int num2 = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
+				int stockActuel = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
 				// The target is turned into a delta against the grid stock. For example, "=20"
 				// with 12 in stock gives +8.
-				num = result - num2;
-				flag = true;
-				if (num == 0)
+				quantite = cible - stockActuel;
+				fixer = true;
+				if (quantite == 0)
 				{
-					UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+					UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 					return;
 				}
 			}
@@ -588,49 +575,49 @@ public partial class FormMain : Form
 			{
 				// A bare "0" parses and goes through unchanged. ApplyQuickAdjustmentAsync then
 				// returns without saving anything.
-				if (!int.TryParse(text, out num))
+				if (!int.TryParse(saisie, out quantite))
 				{
-					UIHelper.ShowError(zc, "Quantité invalide.\n\nExemples :\n  +5 → ajouter 5\n  -3 → retirer 3\n  =20 → fixer à 20");
+					UIHelper.ShowError(form, "Quantité invalide.\n\nExemples :\n  +5 → ajouter 5\n  -3 → retirer 3\n  =20 → fixer à 20");
 					return;
 				}
-				if (num > 0)
+				if (quantite > 0)
 				{
-					string arg = dgvStock.Rows[e.RowIndex].Cells["Design"].Value?.ToString() ?? "";
-					int num3 = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
+					string designation = dgvStock.Rows[e.RowIndex].Cells["Design"].Value?.ToString() ?? "";
+					int stockActuel = Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value);
 					// The "+#;-#;0" format shows the gap with its sign. For example, setting 20 on
 					// a stock of 25 shows "-5".
-					DialogResult dialogResult = MessageBox.Show(($"Article : {arg}\nStock actuel : {num3}\n\nQue souhaitez-vous faire avec la valeur \"{num}\" ?\n\n" + $"[Oui] → Ajouter +{num} (nouveau stock : {num3 + num})\n" + $"[Non] → Fixer le stock à {num} (écart : {num - num3:+#;-#;0})"), "Ajouter ou fixer ?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-					if (dialogResult == DialogResult.Cancel)
+					DialogResult reponse = MessageBox.Show(($"Article : {designation}\nStock actuel : {stockActuel}\n\nQue souhaitez-vous faire avec la valeur \"{quantite}\" ?\n\n" + $"[Oui] → Ajouter +{quantite} (nouveau stock : {stockActuel + quantite})\n" + $"[Non] → Fixer le stock à {quantite} (écart : {quantite - stockActuel:+#;-#;0})"), "Ajouter ou fixer ?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+					if (reponse == DialogResult.Cancel)
 					{
 						return;
 					}
-					if (dialogResult == DialogResult.No)
+					if (reponse == DialogResult.No)
 					{
-						num -= num3;
-						flag = true;
-						if (num == 0)
+						quantite -= stockActuel;
+						fixer = true;
+						if (quantite == 0)
 						{
-							UIHelper.ShowError(zc, "Le stock est déjà à cette valeur.");
+							UIHelper.ShowError(form, "Le stock est déjà à cette valeur.");
 							return;
 						}
 					}
 				}
 			}
-			if (string.IsNullOrWhiteSpace(text2) && flag)
+			if (string.IsNullOrWhiteSpace(motif) && fixer)
 			{
 				// The default motif restates the target, computed as the grid stock plus the
 				// delta.
-				text2 = $"Fixation du stock à {Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value) + num}";
+				motif = $"Fixation du stock à {Convert.ToInt32(dgvStock.Rows[e.RowIndex].Cells["StockAct"].Value) + quantite}";
 			}
-			await ApplyQuickAdjustmentAsync(e.RowIndex, num, text2, flag);
+			await ApplyQuickAdjustmentAsync(e.RowIndex, quantite, motif, fixer);
 		}
 
 		internal void DgvHisto_CellDoubleClick(object s, DataGridViewCellEventArgs e)
 		{
 			if (e.RowIndex >= 0)
 			{
-				DataGridViewRow dataGridViewRow = dgvHisto.Rows[e.RowIndex];
-				MessageBox.Show($"Mouvement de stock\n{'─',40}\n\n" + $"Date      : {dataGridViewRow.Cells["Date"].Value}\n" + $"Type      : {dataGridViewRow.Cells["Type"].Value}\n" + $"Article   : {dataGridViewRow.Cells["Art"].Value}\n" + $"Quantité  : {dataGridViewRow.Cells["Qte"].Value}\n" + $"Avant     : {dataGridViewRow.Cells["Av"].Value}\n" + $"Après     : {dataGridViewRow.Cells["Ap"].Value}\n" + $"Écart     : {dataGridViewRow.Cells["Ecart"].Value}\n" + $"Motif     : {dataGridViewRow.Cells["Motif"].Value}\n" + $"Référence : {dataGridViewRow.Cells["Ref"].Value}", "Détail du mouvement", MessageBoxButtons.OK, MessageBoxIcon.Information);
+				DataGridViewRow row = dgvHisto.Rows[e.RowIndex];
+				MessageBox.Show($"Mouvement de stock\n{'─',40}\n\n" + $"Date      : {row.Cells["Date"].Value}\n" + $"Type      : {row.Cells["Type"].Value}\n" + $"Article   : {row.Cells["Art"].Value}\n" + $"Quantité  : {row.Cells["Qte"].Value}\n" + $"Avant     : {row.Cells["Av"].Value}\n" + $"Après     : {row.Cells["Ap"].Value}\n" + $"Écart     : {row.Cells["Ecart"].Value}\n" + $"Motif     : {row.Cells["Motif"].Value}\n" + $"Référence : {row.Cells["Ref"].Value}", "Détail du mouvement", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 		}
 
@@ -652,7 +639,7 @@ public partial class FormMain : Form
 
 		public Color origColor;
 
-		public bw owner;
+		public EcranMouvements owner;
 
 		public Action restoreAction;
 
@@ -663,7 +650,7 @@ public partial class FormMain : Form
 			{
 				// BeginInvoke marshals the colour reset back to the form's thread. Any exception,
 				// for instance once the form's handle is gone, is dropped.
-				owner.zc.BeginInvoke(restoreAction ??= RestoreColor);
+				owner.form.BeginInvoke(restoreAction ??= RestoreColor);
 			}
 			catch
 			{
@@ -678,9 +665,9 @@ public partial class FormMain : Form
 		}
 	}
 
-	private sealed partial class cj
+	private sealed partial class EcranInventaire
 	{
-		public FormMain abm;
+		public FormMain form;
 
 		public Panel hero;
 
@@ -728,8 +715,8 @@ public partial class FormMain : Form
 		{
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			abm.DrawSoftCard(graphics, new Rectangle(0, 0, hero.Width - 1, hero.Height - 1), 14, Color.White, abm.CardBorder);
-			using (SolidBrush solidBrush = new SolidBrush(abm.SidebarActive))
+			form.DrawSoftCard(graphics, new Rectangle(0, 0, hero.Width - 1, hero.Height - 1), 14, Color.White, form.CardBorder);
+			using (SolidBrush solidBrush = new SolidBrush(form.SidebarActive))
 			{
 				// A 5-pixel accent strip is drawn over the left edge of the card.
 				graphics.FillRectangle(solidBrush, 0, 0, 5, hero.Height);
@@ -740,7 +727,7 @@ public partial class FormMain : Form
 		{
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			abm.DrawSoftCard(graphics, new Rectangle(0, 0, actionCard.Width - 1, actionCard.Height - 1), 12, Color.White, abm.CardBorder);
+			form.DrawSoftCard(graphics, new Rectangle(0, 0, actionCard.Width - 1, actionCard.Height - 1), 12, Color.White, form.CardBorder);
 		}
 	}
 }

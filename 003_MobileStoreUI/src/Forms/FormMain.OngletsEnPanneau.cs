@@ -329,7 +329,7 @@ namespace MobileStore.UI.Forms
                     Font = new Font("Segoe UI", 10f),
                     Size = new Size(100, 40), Location = new Point(130, 85),
                     BackColor = Color.White,
-                    ForeColor = Color.FromArgb(100, 116, 139),
+                    ForeColor = TextSecondary,
                     FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand
                 };
                 btnNo.FlatAppearance.BorderSize = 1;
@@ -397,7 +397,7 @@ namespace MobileStore.UI.Forms
                 }
             };
 
-            // ✅ Bouton Restaurer depuis fichier externe
+            // Bouton Restaurer depuis fichier externe
             var btnRestoreExt = new Button
             {
                 Text = "📂 Restaurer depuis un fichier .bak",
@@ -409,7 +409,7 @@ namespace MobileStore.UI.Forms
             };
             btnRestoreExt.Click += async (s, e) =>
             {
-                // ✅ Ouvrir le dossier des sauvegardes par défaut
+                // Ouvrir le dossier des sauvegardes par défaut
                 var backupDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                     "MobileStore", "Sauvegardes");
@@ -484,7 +484,7 @@ namespace MobileStore.UI.Forms
                 }
             };
 
-            // ✅ Rafraîchir au chargement de l'onglet (pas seulement à la création)
+            // Rafraîchir au chargement de l'onglet (pas seulement à la création)
             OnTabReady(() =>
             {
                 refreshGrid();
